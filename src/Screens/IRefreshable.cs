@@ -1,0 +1,6 @@
+namespace BrareTec.Screens;
+
+public interface IRefreshable
+{
+    void Refresh();
+}

@@ -1,0 +1,9 @@
+namespace BrareTec.Screens.Locations;
+
+public enum LocationEditorAction
+{
+    None,
+    Save,
+    Archive,
+    Restore
+}

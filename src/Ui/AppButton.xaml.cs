@@ -1,0 +1,8 @@
+namespace BrareTec.Ui;
+
+public enum ButtonKind
+{
+    Normal,
+    Primary,
+    Danger
+}

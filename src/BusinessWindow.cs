@@ -79,7 +79,7 @@ public sealed class BusinessWindow : Window
     /// </summary>
     private BusinessSession? _session;
     /// <summary>
-    /// Taken from options and used only by the first shop home screen, then cleared.
+    /// Taken from options and used only by the first restaurant home screen, then cleared.
     /// </summary>
     private string? _pendingTab;
     /// <summary>
@@ -262,7 +262,7 @@ public sealed class BusinessWindow : Window
             case BusinessDeepLink.Route.InApp { Target: { Kind: BusinessDeepLink.Kind.Reservation } t }:
                 PushDeepLink.Shared.SetReservation(t.Id); break;
             case BusinessDeepLink.Route.Web web when target.Kind == BusinessDeepLink.Kind.Reservation &&
-                _prefs.Mode == AdminMode.Shop &&
+                _prefs.Mode == AdminMode.Restaurant &&
                 ReservationsHub.Open(this, _session, target.Id, _notifications.TakeReservationLocation(target.Id)):
                 break;
             case BusinessDeepLink.Route.Web web:
@@ -319,12 +319,12 @@ public sealed class BusinessWindow : Window
             // targets stay queued.
             if (needSetup) return; // открыт шаг настройки компании
         }
-        // Shop gets the home screen with the one-time tab, and Salon gets its own screen. With no
-        // mode, the picker stores the choice and re-enters this method. Any other mode gets the
+        // Restaurant gets the home screen with the one-time tab, and Salon gets its own screen. With
+        // no mode, the picker stores the choice and re-enters this method. Any other mode gets the
         // shop screen.
         switch (_prefs.Mode)
         {
-            case AdminMode.Shop:
+            case AdminMode.Restaurant:
                 var shopHome = new HomeScreen(this, _session);
                 if (_pendingTab is { } tab) shopHome.InitialTab = tab;
                 _pendingTab = null;
@@ -654,6 +654,7 @@ public sealed class BusinessWindow : Window
         _pendingGuest = false;
         _pendingGuestConversation = null;
         _pendingLead = null;
+        _pendingEnrollment = null;
         // Pending targets are cleared and the session is ended before the gateway sign-out. The
         // sign-in screen is shown last.
         await EndSessionAsync();

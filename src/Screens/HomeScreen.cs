@@ -58,8 +58,11 @@ public sealed class HomeScreen : UserControl
         // the id to the pane; the direct call below covers an Orders pane that already exists.
         _pendingOrderId = orderId;
         _nav.Select(AdminHomeTabs.TestId(AdminHomeTab.Orders));
-        if (_views.TryGetValue(AdminHomeTab.Orders, out FrameworkElement? panel) && panel is OrdersPane orders)
+        if (_pendingOrderId is not null && _views.TryGetValue(AdminHomeTab.Orders, out FrameworkElement? panel) && panel is OrdersPane orders)
+        {
             orders.OpenPending(orderId);
+            _pendingOrderId = null;
+        }
     }
     /// <summary>
     /// How many section actions fit the current width; int.MaxValue until the first render, meaning
@@ -179,9 +182,12 @@ public sealed class HomeScreen : UserControl
         }
         else if (content is IRefreshable stale) stale.Refresh();   // reopen == refresh
         _nav.Content = content;
-        // A new or cached Orders pane receives the pending order each time Orders is shown.
+        // A new or cached Orders pane receives the pending order once, the next time Orders is shown.
         if (shown == AdminHomeTab.Orders && _pendingOrderId is { } pending && content is OrdersPane pane)
+        {
             pane.OpenPending(pending);
+            _pendingOrderId = null;
+        }
         // Redrawn because the strip depends on the tab: the location switcher appears only on
         // Menu.
         RenderChrome();

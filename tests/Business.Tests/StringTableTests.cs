@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Resources;
 using BrareTec.Strings;
 using Garvora.UI.Localization;
 
@@ -32,23 +34,25 @@ public sealed class StringTableTests
 
     [Theory]
     [MemberData(nameof(Tables))]
-    public void EveryKeyOfABuiltTableHasAText(GarvoraStringTable table, string[] keys)
+    public void EveryKeyOfABuiltTableHasAText(Type table, string[] keys)
     {
-        var missing = keys.Where(k => table.Get(k, "en") == k).ToArray();
+        // Each table reads the resource named after its own class.
+        var resources = new ResourceManager(table.FullName!, table.Assembly);
+        var missing = keys.Where(k => string.IsNullOrWhiteSpace(resources.GetString(k, CultureInfo.InvariantCulture))).ToArray();
         Assert.Empty(missing);
     }
 
-    public static TheoryData<GarvoraStringTable, string[]> Tables() => new()
+    public static TheoryData<Type, string[]> Tables() => new()
     {
-        { BusinessStrings.Table, BusinessStrings.AllKeys },
-        { BusinessDeviceStrings.Table, BusinessDeviceStrings.AllKeys },
-        { ConnectDeviceStrings.Table, ConnectDeviceStrings.AllKeys },
-        { EnrollmentsStrings.Table, EnrollmentsStrings.AllKeys },
-        { GuestChatStrings.Table, GuestChatStrings.AllKeys },
-        { LeadsStrings.Table, LeadsStrings.AllKeys },
-        { OrdersStrings.Table, OrdersStrings.AllKeys },
-        { ReservationsStrings.Table, ReservationsStrings.AllKeys },
-        { TalkStrings.Table, TalkStrings.AllKeys },
-        { VerticalStrings.Table, VerticalStrings.AllKeys },
+        { typeof(BusinessStrings), BusinessStrings.AllKeys },
+        { typeof(BusinessDeviceStrings), BusinessDeviceStrings.AllKeys },
+        { typeof(ConnectDeviceStrings), ConnectDeviceStrings.AllKeys },
+        { typeof(EnrollmentsStrings), EnrollmentsStrings.AllKeys },
+        { typeof(GuestChatStrings), GuestChatStrings.AllKeys },
+        { typeof(LeadsStrings), LeadsStrings.AllKeys },
+        { typeof(OrdersStrings), OrdersStrings.AllKeys },
+        { typeof(ReservationsStrings), ReservationsStrings.AllKeys },
+        { typeof(TalkStrings), TalkStrings.AllKeys },
+        { typeof(VerticalStrings), VerticalStrings.AllKeys },
     };
 }

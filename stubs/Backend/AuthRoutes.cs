@@ -41,13 +41,50 @@ public static class AuthRoutes
         });
 
         app.MapPost("/auth/signin", (JsonObject body) =>
+            Check(store, Email(body), (string?)body["password"]) is { } user
+                ? Results.Ok(Issue(store, user))
+                : Results.Json(new { error = "not_authorized" }, statusCode: 401));
+
+        // Social sign-in stand-in: no outside provider; the "provider page" asks for the e-mail and
+        // password of an existing account and redirects back to the app with a one-time code.
+        app.MapGet("/auth/social/authorize", (HttpRequest r) =>
         {
-            var email = Email(body);
-            var user = email is null ? null : store.Doc("users")[email] as JsonObject;
-            if (user is null || user["deleted"] is not null || (string?)body["password"] is not { } password ||
-                !CryptographicOperations.FixedTimeEquals(
-                    Encoding.ASCII.GetBytes(Hash(password, Convert.FromBase64String((string)user["salt"]!))),
-                    Encoding.ASCII.GetBytes((string)user["hash"]!)))
+            string Field(string n) => System.Net.WebUtility.HtmlEncode(r.Query[n].ToString());
+            return Results.Content($"""
+                <!doctype html><title>Sign in</title>
+                <form method="post">
+                <input type="hidden" name="app_id" value="{Field("app_id")}">
+                <input type="hidden" name="redirect_uri" value="{Field("redirect_uri")}">
+                <p>{Field("provider")} (local stand-in)</p>
+                <p><input name="email" placeholder="e-mail"> <input name="password" type="password" placeholder="password"></p>
+                <button>Continue</button></form>
+                """, "text/html");
+        });
+
+        app.MapPost("/auth/social/authorize", async (HttpRequest r) =>
+        {
+            var form = await r.ReadFormAsync();
+            var redirect = form["redirect_uri"].ToString();
+            if (!Uri.TryCreate(redirect, UriKind.Absolute, out var target) || target.Scheme is "http" or "https" or "javascript")
+                return Results.BadRequest(new { error = "bad_redirect" });
+            var user = Check(store, ((string?)form["email"])?.Trim().ToLowerInvariant(), form["password"]);
+            if (user is null) return Results.Json(new { error = "not_authorized" }, statusCode: 401);
+            var code = Store.Base64Url(RandomNumberGenerator.GetBytes(24));
+            store.Update("social-codes", d => d[code] = new JsonObject
+            {
+                ["email"] = (string?)user["email"], ["appId"] = form["app_id"].ToString(),
+                ["exp"] = DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeSeconds(),
+            });
+            return Results.Redirect(redirect + (redirect.Contains('?') ? "&" : "?") + "code=" + code);
+        });
+
+        app.MapPost("/auth/social/exchange", (JsonObject body) =>
+        {
+            var code = (string?)body["code"] ?? "";
+            var grant = store.Update("social-codes", d => d.Remove(code, out var g) ? g as JsonObject : null);
+            if (grant is null || (string?)grant["appId"] != (string?)body["appId"] ||
+                (long?)grant["exp"] < DateTimeOffset.UtcNow.ToUnixTimeSeconds() ||
+                store.Doc("users")[(string?)grant["email"] ?? ""] is not JsonObject user || user["deleted"] is not null)
                 return Results.Json(new { error = "not_authorized" }, statusCode: 401);
             return Results.Ok(Issue(store, user));
         });
@@ -93,6 +130,16 @@ public static class AuthRoutes
             ["codesHost"] = r.Host.ToString(),
             ["circuit"] = contour == "russia" ? "account" : "aws-owner",
         };
+    }
+
+    /// <summary>The user with this e-mail and password, or null.</summary>
+    private static JsonObject? Check(Store store, string? email, string? password)
+    {
+        var user = email is null ? null : store.Doc("users")[email] as JsonObject;
+        if (user is null || user["deleted"] is not null || password is null) return null;
+        var hash = Hash(password, Convert.FromBase64String((string)user["salt"]!));
+        return CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(hash), Encoding.ASCII.GetBytes((string)user["hash"]!))
+            ? user : null;
     }
 
     private static string? Email(JsonObject body) =>

@@ -56,6 +56,37 @@ public sealed class SignInTests(BackendFixture backend)
     }
 
     [Fact]
+    public async Task ASocialCallbackUrlFinishesTheSignIn()
+    {
+        var email = BackendFixture.NewEmail();
+        await backend.NewAuth().Gateway.SignUpAsync(email, "secret-1", "Cy");
+        var auth = backend.NewAuth();
+        var flow = Flow(auth, SignInOptions.Owner);
+        // The browser's part: the provider page posts the person's details and redirects back.
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var start = new Uri(flow.SocialStartUrl("google"));
+        var query = System.Web.HttpUtility.ParseQueryString(start.Query);
+        using var page = await browser.PostAsync(start.GetLeftPart(UriPartial.Path), new FormUrlEncodedContent(
+            new Dictionary<string, string>
+            {
+                ["app_id"] = query["app_id"]!, ["redirect_uri"] = query["redirect_uri"]!,
+                ["email"] = email, ["password"] = "secret-1",
+            }));
+        var callback = page.Headers.Location!.ToString();
+        Assert.StartsWith("braretec://auth/callback?code=", callback);
+
+        await flow.CompleteSocialAsync(callback);
+
+        Assert.Null(flow.Error);
+        Assert.Equal(email, await auth.Sessions.CurrentEmailAsync());
+        // The code is single-use.
+        var again = backend.NewAuth();
+        var replay = Flow(again, SignInOptions.Owner);
+        await replay.CompleteSocialAsync(callback);
+        Assert.Equal("not_authorized", replay.Error);
+    }
+
+    [Fact]
     public async Task AStoredSignInRestoresInANewSessionManager()
     {
         var layout = backend.NewLayout();

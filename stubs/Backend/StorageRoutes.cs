@@ -16,7 +16,7 @@ public static class StorageRoutes
         app.MapGet("/s3/{bucket}/{**key}", (string bucket, string key, HttpContext c) =>
         {
             var publicRead = bucket == OrdersBucket(store);
-            if (!publicRead && !Allowed(store, c.Request, "get", bucket, key)) return Results.StatusCode(403);
+            if (!publicRead && Refusal(store, c.Request, "get", bucket, key) is { } no) return Results.StatusCode(no);
             var o = store.Get(bucket, key);
             if (o is null) return Results.NotFound();
             c.Response.Headers.ETag = o.ETag;
@@ -26,7 +26,7 @@ public static class StorageRoutes
 
         app.MapPut("/s3/{bucket}/{**key}", async (string bucket, string key, HttpContext c) =>
         {
-            if (!Allowed(store, c.Request, "put", bucket, key)) return Results.StatusCode(403);
+            if (Refusal(store, c.Request, "put", bucket, key) is { } no) return Results.StatusCode(no);
             using var ms = new MemoryStream();
             await c.Request.Body.CopyToAsync(ms);
             var ifMatch = c.Request.Headers.IfMatch.ToString();
@@ -40,7 +40,7 @@ public static class StorageRoutes
 
         app.MapDelete("/s3/{bucket}/{**key}", (string bucket, string key, HttpContext c) =>
         {
-            if (!Allowed(store, c.Request, "delete", bucket, key)) return Results.StatusCode(403);
+            if (Refusal(store, c.Request, "delete", bucket, key) is { } no) return Results.StatusCode(no);
             store.Delete(bucket, key);
             return Results.NoContent();
         });
@@ -79,9 +79,10 @@ public static class StorageRoutes
     public static string DataBucket(Store store) => (string?)store.Doc("brand")["dataBucket"] ?? "garvora-data";
     public static string OrdersBucket(Store store) => (string?)store.Doc("brand")["ordersBucket"] ?? "garvora-orders";
 
-    /// <summary>A presigned URL (unexpired, signed for this method, key and condition) or a bearer
-    /// token whose owner owns the key.</summary>
-    private static bool Allowed(Store store, HttpRequest r, string method, string bucket, string key)
+    /// <summary>Null when the request may go on: a presigned URL (unexpired, signed for this method,
+    /// key and condition) or a bearer token whose owner owns the key. Else 403, or 401 for a
+    /// missing or refused token.</summary>
+    private static int? Refusal(Store store, HttpRequest r, string method, string bucket, string key)
     {
         var q = r.Query;
         if (q.ContainsKey("X-Amz-Signature"))
@@ -90,9 +91,10 @@ public static class StorageRoutes
             string? value = signed.Contains("if-match") ? r.Headers.IfMatch.ToString()
                 : signed.Contains("if-none-match") ? r.Headers.IfNoneMatch.ToString() : null;
             if (!long.TryParse(q["X-Amz-Date"], out var date) || !int.TryParse(q["X-Amz-Expires"], out var life) ||
-                DateTimeOffset.UtcNow.ToUnixTimeSeconds() > date + life) return false;
-            return store.Sign($"{method}|{bucket}|{key}|{date}|{life}|{signed}|{value}") == q["X-Amz-Signature"].ToString();
+                DateTimeOffset.UtcNow.ToUnixTimeSeconds() > date + life) return 403;
+            return store.Sign($"{method}|{bucket}|{key}|{date}|{life}|{signed}|{value}") == q["X-Amz-Signature"].ToString() ? null : 403;
         }
-        return Tokens.Caller(store, r) is { } caller && key.StartsWith($"users/{(string?)caller["owner"]}/");
+        if (Tokens.Caller(store, r) is not { } caller) return 401;
+        return key.StartsWith($"users/{(string?)caller["owner"]}/") ? null : 403;
     }
 }

@@ -36,6 +36,7 @@ public sealed class SignInTests(BackendFixture backend)
         Assert.Equal(email, await s.CurrentEmailAsync());
         Assert.Equal("owner", await s.CurrentRoleAsync());
         Assert.Equal(backend.Address, s.Brand.ApiBase);
+        Assert.Equal(Garvora.Auth.Aws.WriterTrust.Trusted, await s.WriterTrustAsync(refresh: false));
     }
 
     [Fact]
@@ -117,8 +118,8 @@ public sealed class SignInTests(BackendFixture backend)
         await other.Sessions.RestoreAsync();
         await other.Gateway.SignOutAsync();
 
-        Assert.False(await auth.Sessions.WriterTrustAsync(refresh: true));
-        Assert.False(await auth.Sessions.WriterTrustAsync(refresh: true));
+        Assert.Null(await auth.Sessions.WriterTrustAsync(refresh: true));
+        Assert.Null(await auth.Sessions.WriterTrustAsync(refresh: true));
         Assert.Equal(1, dormant);
         Assert.False(await auth.Sessions.IsSignedInAsync());
     }

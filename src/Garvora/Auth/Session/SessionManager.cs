@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using Garvora.Auth.Aws;
 using Garvora.Core.Config;
 using Garvora.Core.Session;
 using Garvora.Core.Storage;
@@ -28,6 +29,7 @@ public sealed class SessionManager
     private Tokens? _tokens;
     private BrandInfo? _brand;
     private bool _dormant;
+    private (string? Person, WriterTrust Trust)? _trust;
 
     public SessionManager(string apiBase, ISecretStore secrets, HttpClient http, ICoreLog? log = null, Func<string?>? contour = null)
     {
@@ -93,10 +95,27 @@ public sealed class SessionManager
     public async Task<string?> CurrentIdTokenAsync(CancellationToken ct = default) => (await ValidTokensAsync(false, ct).ConfigureAwait(false))?.IdToken;
     public async Task<string?> CurrentAccessTokenAsync(CancellationToken ct = default) => (await ValidTokensAsync(false, ct).ConfigureAwait(false))?.AccessToken;
 
-    /// <summary>Whether this session may write now: its token is accepted (refreshed first when
-    /// <paramref name="refresh"/>).</summary>
-    public async Task<bool> WriterTrustAsync(bool refresh, CancellationToken ct = default) =>
-        await ValidTokensAsync(refresh, ct).ConfigureAwait(false) is not null;
+    /// <summary>Whether the storage takes this person's writes: a small probe written under the
+    /// owner's prefix, once per sign-in (again when <paramref name="refresh"/>). Null when signed out
+    /// or the storage could not be reached.</summary>
+    public async Task<WriterTrust?> WriterTrustAsync(bool refresh, CancellationToken ct = default)
+    {
+        if (!refresh && _trust is { } known && known.Person == CachePersonKey) return known.Trust;
+        if (await ValidTokensAsync(refresh, ct).ConfigureAwait(false) is not { } t) return null;
+        var brand = await BrandAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await StorageClient.PutBytesAsync(brand.DataBucket, $"users/{t.Claim("owner")}/.writers/{t.Claim("sub")}",
+                Encoding.UTF8.GetBytes(DateTimeOffset.UtcNow.ToString("O")), "text/plain", ct).ConfigureAwait(false);
+            _trust = (CachePersonKey, WriterTrust.Trusted);
+        }
+        catch (HttpRequestException e) when (e.StatusCode is HttpStatusCode.Forbidden)
+        {
+            _trust = (CachePersonKey, WriterTrust.StorageDenied);
+        }
+        catch (HttpRequestException) { return null; }
+        return _trust?.Trust;
+    }
 
     /// <summary>Takes the tokens of a sign-in reply and keeps them.</summary>
     internal async Task AcceptAsync(JsonObject reply, CancellationToken ct)

@@ -117,9 +117,10 @@ public static class AuthRoutes
         // The contour the app asks for picks the circuit: the account circuit for "russia",
         // the owner circuit otherwise.
         var contour = r.Query["contour"].ToString();
+        var domain = r.Query["domain"].ToString();
         return new JsonObject
         {
-            ["domain"] = r.Host.Host,
+            ["domain"] = domain.Length > 0 ? domain : r.Host.Host,
             ["apiBase"] = b,
             ["storageBase"] = b + "/s3",
             ["wsUrl"] = (r.Scheme == "https" ? "wss://" : "ws://") + r.Host + "/ws",

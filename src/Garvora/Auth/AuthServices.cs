@@ -24,11 +24,11 @@ public sealed class AuthServices
         Contour = new ContourPrefs(Path.Combine(layout.Root, "contour.json"));
         var contour = Contour;
         var sessions = Sessions = new SessionManager(ApiBaseSetting.Resolve(layout.Root), secrets,
-            new HttpClient { Timeout = TimeSpan.FromSeconds(30) }, log, () => contour.Query);
+            new HttpClient { Timeout = TimeSpan.FromSeconds(30) }, log, () => contour.BrandQuery);
         Social = social;
         Log = log;
         Http = sessions.Http;
-        Gateway = new AuthGateway(sessions);
+        Gateway = new AuthGateway(sessions, contour);
         Storage = sessions.Storage();
         StaffScope = new StaffScope(sessions);
         Cache = new CacheStore(layout.Root, () => sessions.CachePersonKey);
@@ -48,7 +48,7 @@ public sealed class AuthServices
 }
 
 /// <summary>The sign-in service's calls: sign up, sign in, social code exchange, sign out.</summary>
-public sealed class AuthGateway(SessionManager sessions)
+public sealed class AuthGateway(SessionManager sessions, ContourPrefs? contour = null)
 {
     public Task SignUpAsync(string email, string password, string? name, CancellationToken ct = default) =>
         PostAsync("/auth/signup", new JsonObject { ["email"] = email, ["password"] = password, ["name"] = name }, ct);
@@ -79,6 +79,7 @@ public sealed class AuthGateway(SessionManager sessions)
         if (!r.IsSuccessStatusCode)
             throw new AuthRefusedException((string?)reply["error"] ?? $"http_{(int)r.StatusCode}");
         await sessions.AcceptAsync(reply, ct).ConfigureAwait(false);
+        contour?.Stick(sessions.Brand.Circuit == BrandCircuit.AccountCircuit ? "russia" : "international");
     }
 }
 

@@ -32,16 +32,27 @@ public sealed class ContourPrefs(string path)
         _ => Sticky,
     };
 
+    /// <summary>The brand info's query for this choice (contour and brand domain).</summary>
+    public string BrandQuery =>
+        string.Join("&", new[] { ("contour", Query), ("domain", BrandDomain) }
+            .Where(p => p.Item2 is not null).Select(p => p.Item1 + "=" + Uri.EscapeDataString(p.Item2!)));
+
+    /// <summary>After a sign-in under automatic choice: keeps to the contour that served it.</summary>
+    public void Stick(string contour)
+    {
+        if (Mode == ContourMode.Auto && Sticky is null) Set("sticky", contour, quiet: true);
+    }
+
     public void SetMode(ContourMode mode) => Set("mode", mode.ToString());
     public void ClearSticky() => Set("sticky", null);
     public void SetBrandDomain(string? domain) => Set("brandDomain", domain);
 
-    private void Set(string name, string? value)
+    private void Set(string name, string? value, bool quiet = false)
     {
         var doc = Doc;
         doc[name] = value;
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         File.WriteAllText(path, doc.ToJsonString());
-        Changed?.Invoke();
+        if (!quiet) Changed?.Invoke();
     }
 }

@@ -24,20 +24,20 @@ public sealed class SessionManager
 
     private readonly ISecretStore _secrets;
     private readonly ICoreLog? _log;
-    private readonly Func<string?> _contour;
+    private readonly Func<string?> _contour;  // the brand info's query string
     private readonly SemaphoreSlim _refresh = new(1, 1);
     private Tokens? _tokens;
     private BrandInfo? _brand;
     private bool _dormant;
     private (string? Person, WriterTrust Trust)? _trust;
 
-    public SessionManager(string apiBase, ISecretStore secrets, HttpClient http, ICoreLog? log = null, Func<string?>? contour = null)
+    public SessionManager(string apiBase, ISecretStore secrets, HttpClient http, ICoreLog? log = null, Func<string?>? brandQuery = null)
     {
         ApiBase = apiBase.TrimEnd('/');
         _secrets = secrets;
         Http = http;
         _log = log;
-        _contour = contour ?? (() => null);
+        _contour = brandQuery ?? (() => null);
         StorageClient = new SessionStorage(this, http);
     }
 
@@ -64,8 +64,8 @@ public sealed class SessionManager
     public async Task<BrandInfo> BrandAsync(CancellationToken ct = default)
     {
         if (_brand is { } b) return b;
-        var contour = _contour();
-        var url = ApiBase + "/brand" + (contour is null ? "" : "?contour=" + Uri.EscapeDataString(contour));
+        var query = _contour();
+        var url = ApiBase + "/brand" + (string.IsNullOrEmpty(query) ? "" : "?" + query);
         var o = await Http.GetFromJsonAsync<JsonObject>(url, ct).ConfigureAwait(false)
                 ?? throw new HttpRequestException("brand: empty reply");
         return _brand = BrandInfo.Parse(o);

@@ -282,7 +282,7 @@ public sealed class HomeScreen : UserControl
             int undone = Session.SyncStatus.Status.Waiting + Session.SyncStatus.Status.Failed;
             _banners.Children.Add(new StateBanner
             {
-                Kind    = banner.Tone == Sync.SyncBannerTone.Danger ? StateBannerKind.Danger : StateBannerKind.Warning,
+                Kind    = banner.Tone == Sync.SyncBannerTone.Danger ? StateBannerKind.Error : StateBannerKind.Warning,
                 Text    = banner.Text,
                 Count   = undone,
                 Command = new RelayCommand(() =>

@@ -106,7 +106,7 @@ public sealed class LabelsView : UserControl, IRefreshable
 
         if (_error is { } error)
         {
-            var banner = new StateBanner { Kind = StateBannerKind.Warn, Text = error, Command = new RelayCommand(Refresh) };
+            var banner = new StateBanner { Kind = StateBannerKind.Warning, Text = error, Command = new RelayCommand(Refresh) };
             DockPanel.SetDock(banner, Dock.Top);
             _root.Children.Add(banner);
         }
@@ -134,7 +134,7 @@ public sealed class LabelsView : UserControl, IRefreshable
                 continue;
             }
 
-            var header = new Border { Padding = new Thickness(16, 6, 16, 6), Child = Ux.Text(CategoryLabel(cat), "Garvora.Text.Caption", emphasis: true) };
+            var header = new Border { Padding = new Thickness(16, 6, 16, 6), Child = Ux.Text(CategoryLabel(cat), "Garvora.Text.Caption", bold: true) };
             header.SetResourceReference(Border.BackgroundProperty, "Garvora.Brand.SurfaceAlt.Brush");
             body.Children.Add(header);
             foreach (var label in section)
@@ -206,8 +206,8 @@ public sealed class LabelsView : UserControl, IRefreshable
         var panel = new StackPanel { MinWidth = 460 };
         panel.Children.Add(iconHost);
 
-        var nameField = new TranslatableField(BusinessStrings.LabelName, draft.Name, draft.NameTranslations, S.ContentLanguages, S.Locale, "label-name", rows: 1);
-        var descField = new TranslatableField(BusinessStrings.LabelDescription, draft.Description ?? "", draft.DescriptionTranslations, S.ContentLanguages, S.Locale, "", rows: 2);
+        var nameField = new TranslatableField(BusinessStrings.LabelName, draft.Name, draft.NameTranslations, S.ContentLanguages, S.Locale, "label-name", minLines: 1);
+        var descField = new TranslatableField(BusinessStrings.LabelDescription, draft.Description ?? "", draft.DescriptionTranslations, S.ContentLanguages, S.Locale, "", minLines: 2);
 
         var ml = MenuLabels.ForLocale(S.Locale);
         var iconErr = new TextBlock

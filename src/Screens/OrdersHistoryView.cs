@@ -176,7 +176,7 @@ internal sealed class OrdersHistoryView : UserControl
         var headerButtons = Ux.Row(refreshBtn, closeBtn);
         DockPanel.SetDock(headerButtons, Dock.Right);
         header.Children.Add(headerButtons);
-        var title = Ux.Text("🕘 " + _t.Title, "Garvora.Text.Title", isBold: true);
+        var title = Ux.Text("🕘 " + _t.Title, "Garvora.Text.Title", bold: true);
         title.VerticalAlignment = VerticalAlignment.Center;
         header.Children.Add(title);
         DockPanel.SetDock(header, Dock.Top);
@@ -468,7 +468,7 @@ internal sealed class OrdersHistoryView : UserControl
 
     static TextBlock Note(string text, string testId)
     {
-        var note = Ux.Text(text, "Garvora.Text.Caption", isLight: true);
+        var note = Ux.Text(text, "Garvora.Text.Caption", subtle: true);
         note.Margin = new Thickness(4, 2, 4, 2);
         return note.TestId(testId);
     }
@@ -584,7 +584,7 @@ internal sealed class OrdersHistoryView : UserControl
             DockPanel.SetDock(retry, Dock.Right);
             var strip = new DockPanel();
             strip.Children.Add(retry);
-            var text = Ux.Text(stamp, "Garvora.Text.Caption", Ux.Rgb(0xDC2626), isLight: true);
+            var text = Ux.Text(stamp, "Garvora.Text.Caption", Ux.Rgb(0xDC2626), subtle: true);
             text.VerticalAlignment = VerticalAlignment.Center;
             strip.Children.Add(text);
             _notes.Children.Add(Ux.Group("orders-history-error", new Border
@@ -661,7 +661,7 @@ internal sealed class OrdersHistoryView : UserControl
             // Only a set the cursor chain ran out of answers to: a stopped
             // chain means more pages exist and this period holds nothing that
             // matches, which says something else (ORDERS_PHONE_SEARCH_SPEC §6.2)
-            foot.Children.Add(Ux.Text(_ps.Nothing, "Garvora.Text.Body", isLight: true).TestId("orders-history-phone-nothing"));
+            foot.Children.Add(Ux.Text(_ps.Nothing, "Garvora.Text.Body", subtle: true).TestId("orders-history-phone-nothing"));
         else if (!phone)
         {
             // The foot spinner appears only for paging that extends existing rows; a first load
@@ -678,7 +678,7 @@ internal sealed class OrdersHistoryView : UserControl
         // Added under the foot item when a local search matches none of the loaded rows, and never
         // while loading.
         if (!phone && searching && visible.Count == 0 && _rows.Count > 0 && !_loading)
-            foot.Children.Add(Ux.Text(OrdersHistoryText.Fill(_t.NothingFound, ("n", _rows.Count)), "Garvora.Text.Body", isLight: true).TestId("orders-history-nothing"));
+            foot.Children.Add(Ux.Text(OrdersHistoryText.Fill(_t.NothingFound, ("n", _rows.Count)), "Garvora.Text.Body", subtle: true).TestId("orders-history-nothing"));
         _list.Children.Add(foot);
     }
 
@@ -700,7 +700,7 @@ internal sealed class OrdersHistoryView : UserControl
             ? i.ToLocalTime().ToString("t", _culture)
             : "";
         var meta = Ux.Row(
-            Ux.Text(number, "Garvora.Text.Body", isBold: true));
+            Ux.Text(number, "Garvora.Text.Body", bold: true));
         var icon = OrdersHistoryCodec.TypeIcon(r.OrderType);
         if (!string.IsNullOrEmpty(icon)) meta.Children.Add(Ux.Text("  " + icon, "Garvora.Text.Body"));
         meta.Children.Add(Ux.Caption("  " + time));
@@ -717,7 +717,7 @@ internal sealed class OrdersHistoryView : UserControl
         var left = Ux.Column(2, meta, Ux.Text(sub, "Garvora.Text.Caption", tone));
 
         // Each row is priced in its own location's currency through CurrencyOf.
-        var total = Ux.Text(Garvora.Orders.Logic.OrderDisplay.FormatPrice(r.Total, CurrencyOf(r.LocationId)), "Garvora.Text.Body", isBold: true);
+        var total = Ux.Text(Garvora.Orders.Logic.OrderDisplay.FormatPrice(r.Total, CurrencyOf(r.LocationId)), "Garvora.Text.Body", bold: true);
         var right = Ux.Column(2, total);
         right.HorizontalAlignment = HorizontalAlignment.Right;
         // The items caption appears only for a positive count.
@@ -742,7 +742,7 @@ internal sealed class OrdersHistoryView : UserControl
             // more" text by whether its chain completed.
             _footer.Content = PhoneFound is { } fp
                 ? Ux.Group("orders-history-total", FooterBox(
-                    Ux.Text(OrdersPhoneSearchText.Fill(OrdersPhoneSearch.Complete(fp) ? _ps.Found : _ps.FoundMore, ("n", fp.Rows.Count)), "Garvora.Text.Body", isLight: true)))
+                    Ux.Text(OrdersPhoneSearchText.Fill(OrdersPhoneSearch.Complete(fp) ? _ps.Found : _ps.FoundMore, ("n", fp.Rows.Count)), "Garvora.Text.Body", subtle: true)))
                 : null;
             return;
         }
@@ -753,13 +753,13 @@ internal sealed class OrdersHistoryView : UserControl
         if (Searching)
         {
             // Search shows "n of m": matches against loaded rows, without any sums.
-            inner = Ux.Text(OrdersHistoryText.Fill(_t.Found, ("n", OrdersHistoryCodec.SearchRows(_rows, Query).Count), ("m", _rows.Count)), "Garvora.Text.Body", isLight: true);
+            inner = Ux.Text(OrdersHistoryText.Fill(_t.Found, ("n", OrdersHistoryCodec.SearchRows(_rows, Query).Count), ("m", _rows.Count)), "Garvora.Text.Body", subtle: true);
         }
         else if (OrdersHistoryCodec.Total(_rows, Complete, CurrencyOf) is { } t)
         {
             string sum = string.Join(" + ", t.ByCurrency.Select(kv => Garvora.Orders.Logic.OrderDisplay.FormatPrice(kv.Value, kv.Key)));
             inner = Ux.Column(2,
-                Ux.Text(OrdersHistoryText.Fill(_t.Total, ("n", t.Count), ("sum", sum.Length == 0 ? "0" : sum)), "Garvora.Text.Body", isBold: true, isLight: true),
+                Ux.Text(OrdersHistoryText.Fill(_t.Total, ("n", t.Count), ("sum", sum.Length == 0 ? "0" : sum)), "Garvora.Text.Body", bold: true, subtle: true),
                 Ux.Caption(_t.TotalNote));
         }
         else inner = Ux.Caption(_t.TotalPending);   // never a partly-filled total (§6.3)

@@ -137,7 +137,7 @@ public sealed class OrdersListView : UserControl
         foreach (var o in tables)
         {
             var b = Ux.Button($"{o.QrCodeName ?? o.QrCode} · {OrderDisplay.FormatElapsed(now, o.SessionStart ?? o.UpdatedAt)}",
-                test: $"browsing-session-{o.OrderId}", onClick: () => _onOpen(o));
+                testId: $"browsing-session-{o.OrderId}", onClick: () => _onOpen(o));
             b.Margin = new Thickness(0, 0, 6, 6);
             b.MinHeight = 36;
             rows.Children.Add(b);

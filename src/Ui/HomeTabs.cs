@@ -107,6 +107,8 @@ public sealed class TranslatableField : UserControl
 
     /// <summary>The value in the base language.</summary>
     public string Base { get; private set; }
+    /// <summary>The text as the owner wrote it, in the base language (the same as <see cref="Base"/>).</summary>
+    public string Authored => Base;
     public Dictionary<string, string> Translations { get; }
 
     /// <summary>When <see cref="_baseLanguage"/> is unknown, the base is whichever language the base

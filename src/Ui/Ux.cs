@@ -8,12 +8,18 @@ using Garvora.UI.Controls;
 
 namespace BrareTec.Ui;
 
-public enum ButtonKind { Normal, Primary, Danger }
+public enum ButtonKind { Normal, Primary, Danger, Subtle }
 
 /// Tiny element factories shared by the screens.
 public static class Ux
 {
     public const double Touch = 48;
+
+    /// Icon-font glyphs the screens share.
+    public static class Icon
+    {
+        public const string Refresh = "\uE72C";
+    }
 
     public static Brush Argb(uint argb, double alpha = 1)
     {
@@ -27,8 +33,11 @@ public static class Ux
 
     // ---- text ------------------------------------------------------------
 
+    /// `subtle` draws the text dimmed, `markdown` turns **double-starred** runs bold, and
+    /// `explicitForeground` only says the colour is meant (a local colour already outranks the style).
     public static TextBlock Text(string text, string style = "Garvora.Text.Body", Brush? color = null,
-        bool bold = false, bool wrap = true)
+        bool bold = false, bool wrap = true, bool italic = false, bool subtle = false, bool markdown = false,
+        bool explicitForeground = false)
     {
         var t = new TextBlock
         {
@@ -39,7 +48,21 @@ public static class Ux
         t.SetResourceReference(FrameworkElement.StyleProperty, style);
         if (color != null) t.Foreground = color;
         if (bold) t.FontWeight = FontWeights.SemiBold;
+        if (italic) t.FontStyle = FontStyles.Italic;
+        if (subtle) t.Opacity = 0.7;
+        if (markdown) SetMarkdown(t, text);
         return t;
+    }
+
+    /// Fills the block from `text`, with the parts between `**` pairs in bold.
+    static void SetMarkdown(TextBlock t, string text)
+    {
+        var parts = text.Split("**");
+        if (parts.Length < 3) return;
+        t.Inlines.Clear();
+        for (var i = 0; i < parts.Length; i++)
+            if (parts[i].Length > 0)
+                t.Inlines.Add(i % 2 == 1 ? new System.Windows.Documents.Bold(new System.Windows.Documents.Run(parts[i])) : new System.Windows.Documents.Run(parts[i]));
     }
 
     public static TextBlock Title(string text) => Text(text, "Garvora.Text.Title");
@@ -49,35 +72,57 @@ public static class Ux
 
     // ---- buttons ---------------------------------------------------------
 
-    public static Button Button(string label, string? testId, Action onClick,
-        ButtonKind kind = ButtonKind.Normal, bool enabled = true)
+    /// Sizes: `compact` is a short toolbar button, `large` a big call to action, `wide` has a
+    /// generous minimum width, `fullWidth` stretches across its column, and `touch` keeps the full
+    /// touch height even when compact. `mirror` draws the kind as an outline (its colour on the text
+    /// and border) instead of a fill. `markdown` turns **double-starred** runs of the label bold.
+    public static Button Button(string label, string? testId = null, Action? onClick = null,
+        ButtonKind kind = ButtonKind.Normal, bool enabled = true, bool fullWidth = false, bool compact = false,
+        bool touch = false, bool large = false, bool wide = false, bool markdown = false, bool mirror = false)
     {
         var b = new Button { Content = label, MinHeight = Touch, Padding = new Thickness(14, 6, 14, 6), IsEnabled = enabled };
-        if (kind == ButtonKind.Primary) b.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Style.PrimaryButton");
-        if (kind == ButtonKind.Danger) b.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Style.DangerButton");
+        var color = kind switch
+        {
+            ButtonKind.Primary => "Garvora.Brand.Accent.Brush",
+            ButtonKind.Danger => "Garvora.Brand.Danger.Brush",
+            _ => null,
+        };
+        if (mirror)
+        {
+            b.Background = Brushes.Transparent;
+            if (color != null) { b.SetResourceReference(Control.ForegroundProperty, color); b.SetResourceReference(Control.BorderBrushProperty, color); }
+        }
+        else if (kind == ButtonKind.Primary) b.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Style.PrimaryButton");
+        else if (kind == ButtonKind.Danger) b.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Style.DangerButton");
+        else if (kind == ButtonKind.Subtle) b.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Style.IconButton");
+        if (compact) { b.MinHeight = touch ? Touch : 32; b.Padding = new Thickness(10, 2, 10, 2); }
+        if (large) { b.MinHeight = 56; b.Padding = new Thickness(24, 10, 24, 10); b.FontSize = 18; }
+        if (wide) b.MinWidth = 200;
+        if (fullWidth) b.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+        if (markdown) { var t = new TextBlock { Text = label }; SetMarkdown(t, label); b.Content = t; }
         if (testId != null) AutomationProperties.SetAutomationId(b, testId);
-        AutomationProperties.SetName(b, label);
-        b.Click += (_, _) => onClick();
+        AutomationProperties.SetName(b, label.Replace("**", ""));
+        if (onClick != null) b.Click += (_, _) => onClick();
         return b;
     }
 
     /// Toolbar-style button with an icon glyph. The name doubles as tooltip
     /// and automation name.
-    public static Button IconButton(string glyph, string name, string? testId, Action onClick)
+    public static Button IconButton(string glyph, string name, string? testId = null, Action? onClick = null)
     {
         var b = new Button { Content = new GarvoraIcon { Glyph = glyph }, MinWidth = Touch, MinHeight = Touch, ToolTip = name };
         b.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Style.IconButton");
         if (testId != null) AutomationProperties.SetAutomationId(b, testId);
         AutomationProperties.SetName(b, name);
-        b.Click += (_, _) => onClick();
+        if (onClick != null) b.Click += (_, _) => onClick();
         return b;
     }
 
     // ---- chips / pills / cards -------------------------------------------
 
-    public static ToggleButton Chip(string label, bool selected, string? testId, Action onClick)
+    public static ToggleButton Chip(string label, bool selected, string? testId = null, Action? onClick = null)
     {
-        var c = new ChipButton(onClick) { Content = label, IsChecked = selected, MinHeight = 40, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 6, 6) };
+        var c = new ChipButton(onClick ?? (() => { })) { Content = label, IsChecked = selected, MinHeight = 40, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 6, 6) };
         if (testId != null) AutomationProperties.SetAutomationId(c, testId);
         AutomationProperties.SetName(c, label);
         return c;
@@ -99,7 +144,8 @@ public static class Ux
         return pill;
     }
 
-    public static Border Pill(string text, uint argb, string? testId = null)
+    /// A pill without a colour is neutral grey.
+    public static Border Pill(string text, uint argb = 0xFF6B7280, string? testId = null)
         => Pill(text, Argb(argb), Argb(argb, 0.16), testId);
 
     /// Bordered card as a button, for tile/photo grids. Selection is shown by
@@ -159,13 +205,13 @@ public static class Ux
         return p;
     }
 
-    public static StackPanel Column(double spacing, params UIElement[] children)
+    public static StackPanel Column(double gap, params UIElement[] children)
     {
         var p = new StackPanel();
         foreach (var c in children)
         {
             if (c is FrameworkElement fe && p.Children.Count > 0)
-                fe.Margin = new Thickness(fe.Margin.Left, spacing, fe.Margin.Right, fe.Margin.Bottom);
+                fe.Margin = new Thickness(fe.Margin.Left, gap, fe.Margin.Right, fe.Margin.Bottom);
             p.Children.Add(c);
         }
         return p;

@@ -414,7 +414,7 @@ public sealed class EnrollmentsScreen : Sections.SectionScreen
 			// Only the first action offered can be Primary, because the flag is cleared after it
 			// even when it is Cancel. For example, Seated, NoShow, Cancel gives Primary, Normal,
 			// Destructive, while Cancel alone is only Destructive.
-			var kind = a == SeatAction.Cancel ? ButtonKind.Destructive : primary ? ButtonKind.Primary : ButtonKind.Normal;
+			var kind = a == SeatAction.Cancel ? ButtonKind.Danger : primary ? ButtonKind.Primary : ButtonKind.Normal;
 			primary = false;
 			var label = ActionText(a);
 			var automation = "enrollments-seat-" + ActionId(a) + "-" + seat.Id;

@@ -20,7 +20,7 @@ internal static partial class LocWidgets
     public static UIElement SectionHeader(string text, string? hint = null)
     {
         StackPanel s = new() { Margin = new(0, 10, 0, 6) };
-        s.Children.Add(Ux.Text(text, "Garvora.Text.Body", weight: true));
+        s.Children.Add(Ux.Text(text, "Garvora.Text.Body", bold: true));
         if (hint is not null) s.Children.Add(Ux.Muted(hint));
         return s;
     }

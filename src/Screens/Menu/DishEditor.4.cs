@@ -152,7 +152,7 @@ internal sealed partial class DishEditor
             p.Children.Add(Ux.Muted(BusinessStrings.Saving));
         if (_photoError is { } photoError)
             p.Children.Add(Ux.Text(photoError, "Garvora.Text.Body",
-                Ux.Rgb(0xDC2626), markup: true));
+                Ux.Rgb(0xDC2626), markdown: true));
 
         // The button is disabled while busy. UploadAsync also rechecks _photoBusy, so a drop
         // during an upload is ignored.
@@ -219,7 +219,7 @@ internal sealed partial class DishEditor
         p.Children.Add(generate);
         if (_genError is { } message)
             p.Children.Add(Ux.Text(message, "Garvora.Text.Body",
-                Ux.Rgb(0xDC2626), markup: true).TestId("ai-generate-error"));
+                Ux.Rgb(0xDC2626), markdown: true).TestId("ai-generate-error"));
     }
 
     private string PhotoEnhanceStoreDir => System.IO.Path.Combine(S.Layout.Root, "photo-enhance");

@@ -84,7 +84,7 @@ internal static class MenuDialogs
     {
         var name = new TranslatableField(
             BusinessStrings.CustomMenuName, menu.Name, menu.NameTranslations,
-            languages, locale, "custom-menu-name", defaultLanguage: menu.NameLanguage);
+            languages, locale, "custom-menu-name", baseLanguage: menu.NameLanguage);
         var market = new CheckBox
         {
             Content = BusinessStrings.IncludeInMarket,

@@ -337,7 +337,7 @@ public sealed class ReservationsScreen : SectionScreen
       var label = LabelOf(a);
       var kind = first && a is not (RsvAction.Move or RsvAction.AssignTable)
         ? ButtonKind.Primary
-        : (a is RsvAction.Decline or RsvAction.Cancel ? ButtonKind.Destructive : ButtonKind.Normal);
+        : (a is RsvAction.Decline or RsvAction.Cancel ? ButtonKind.Danger : ButtonKind.Normal);
       first = false;
       // Declared before the handlers so the AssignTable closure can anchor its menu on this
       // button. It is assigned below, before the button can be clicked.

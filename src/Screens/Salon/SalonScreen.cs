@@ -221,7 +221,7 @@ public sealed class SalonScreen : UserControl
     {
         var prev = Ux.IconButton("\uE76B", "‹", null, () => _controller.SetDay(_controller.Ui.Day.AddDays(-1)));
         var next = Ux.IconButton("\uE76C", "›", null, () => _controller.SetDay(_controller.Ui.Day.AddDays(1)));
-        var date = Ux.Text(day.ToString("ddd, d MMM", _culture), "Garvora.Text.Section", null, heavy: true);
+        var date = Ux.Text(day.ToString("ddd, d MMM", _culture), "Garvora.Text.Section", null, bold: true);
         date.VerticalAlignment = VerticalAlignment.Center;
         date.Margin = new Thickness(4, 0, 4, 0);
         var today = Ux.Button(VerticalStrings.SalonToday, null, () => _controller.SetDay(_controller.Today()));
@@ -262,7 +262,7 @@ public sealed class SalonScreen : UserControl
             Background = Ux.Argb(col.Color),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        var label = Ux.Text(title, "Garvora.Text.Body", null, heavy: true);
+        var label = Ux.Text(title, "Garvora.Text.Body", null, bold: true);
         label.TextTrimming = TextTrimming.CharacterEllipsis;
         label.Margin = new Thickness(6, 0, 0, 0);
         label.VerticalAlignment = VerticalAlignment.Center;
@@ -293,7 +293,7 @@ public sealed class SalonScreen : UserControl
     /// <summary>The card's text column; only the accent colours differ between states.</summary>
     private UIElement CardBody(Reservation r, Brush timeColor, string second, Brush? secondColor, string? third)
     {
-        var time = Ux.Text(SalonBoard.LocalTime(r.Start, _zone), "Garvora.Text.Body", timeColor, heavy: true);
+        var time = Ux.Text(SalonBoard.LocalTime(r.Start, _zone), "Garvora.Text.Body", timeColor, bold: true);
         var duration = Ux.Caption($"{r.DurationMinutes} {VerticalStrings.SalonMinutesSuffix}");
         duration.Margin = new Thickness(6, 0, 0, 0);
         duration.VerticalAlignment = VerticalAlignment.Center;

@@ -236,7 +236,7 @@ internal sealed class StorePauseHost : ContentControl
             extra.Add(_t.Sending);
 
         var text = Column(2, Text($"{Join(name, (busy ? "⏳ " : "⏸ ") + what)}", "Garvora.Text.Body",
-            Rgb(busy ? 0xB45309 : 0xDC2626), true));
+            Rgb(busy ? 0xB45309u : 0xDC2626u), true));
         if (extra.Count > 0)
             text.Children.Add(Caption(string.Join(" · ", extra)));
 
@@ -256,7 +256,7 @@ internal sealed class StorePauseHost : ContentControl
         bar.Children.Add(text);
         var panel = new Border
         {
-            Background = Rgb(busy ? 0xB45309 : 0xDC2626, 0.12),
+            Background = Rgb(busy ? 0xB45309u : 0xDC2626u, 0.12),
             Padding = new Thickness(12, 6, 8, 6),
             Margin = new Thickness(0, 0, 0, 4),
             Child = bar,
@@ -265,7 +265,7 @@ internal sealed class StorePauseHost : ContentControl
         if (can)
             panel.MouseLeftButtonUp += (_, ev) =>
             {
-                if (ev.OriginalSource is not Button)
+                if (ev.OriginalSource is not System.Windows.Controls.Button)
                     _ = OpenSheetAsync(locationId);
             };
         return Group("orders-pause-bar", panel, Join(name, what));

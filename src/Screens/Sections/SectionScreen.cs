@@ -1,6 +1,8 @@
 using BrareTec.Session;
 using BrareTec.Ui;
 using Garvora.UI.Controls;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace BrareTec.Screens.Sections;
 
@@ -14,6 +16,10 @@ public abstract class SectionScreen : UserControl
 
     /// <summary>Открыт с главного экрана — доступен <see cref="Home"/>.</summary>
     protected SectionScreen(HomeScreen home, string title) : this(home.Window, home.Session, title) => _home = home;
+
+    /// <summary>Открыт без главного экрана: окно — главное окно приложения, заголовок задаёт наследник.</summary>
+    protected SectionScreen(BusinessSession session)
+        : this((BusinessWindow)Application.Current.MainWindow, session, "") { }
 
     protected SectionScreen(BusinessWindow window, BusinessSession session, string title)
     {

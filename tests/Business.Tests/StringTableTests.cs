@@ -54,5 +54,9 @@ public sealed class StringTableTests
         { typeof(ReservationsStrings), ReservationsStrings.AllKeys },
         { typeof(TalkStrings), TalkStrings.AllKeys },
         { typeof(VerticalStrings), VerticalStrings.AllKeys },
+        { typeof(Garvora.UI.Strings.UiStrings), Garvora.UI.Strings.UiStrings.AllKeys },
+        { typeof(Garvora.UI.Strings.RecoveryStrings), Garvora.UI.Strings.RecoveryStrings.AllKeys },
+        { typeof(Garvora.Auth.UI.Strings.OwnerSignupStrings), Garvora.Auth.UI.Strings.OwnerSignupStrings.AllKeys },
+        { typeof(Garvora.Auth.UI.Strings.AuthStrings), Garvora.Auth.UI.Strings.AuthStrings.AllKeys },
     };
 }

@@ -55,6 +55,7 @@ public sealed class StringTableTests
         { typeof(TalkStrings), TalkStrings.AllKeys },
         { typeof(VerticalStrings), VerticalStrings.AllKeys },
         { typeof(Garvora.UI.Strings.UiStrings), Garvora.UI.Strings.UiStrings.AllKeys },
+        { typeof(Garvora.Voice.Windows.Strings.VoiceStrings), Garvora.Voice.Windows.Strings.VoiceStrings.AllKeys },
         { typeof(Garvora.UI.Strings.RecoveryStrings), Garvora.UI.Strings.RecoveryStrings.AllKeys },
         { typeof(Garvora.Auth.UI.Strings.OwnerSignupStrings), Garvora.Auth.UI.Strings.OwnerSignupStrings.AllKeys },
         { typeof(Garvora.Auth.UI.Strings.AuthStrings), Garvora.Auth.UI.Strings.AuthStrings.AllKeys },

@@ -21,6 +21,7 @@ public static class BackendApp
         AccountRoutes.Map(app, store);
         TelemetryRoutes.Map(app, store);
         VoiceRoutes.Map(app, store);
+        TalkRoutes.Map(app, store);
         return app;
     }
 

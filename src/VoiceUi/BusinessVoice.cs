@@ -410,7 +410,7 @@ public sealed class BusinessVoice : IAdminVoiceHost
         // Unlike the menu writes, a location save passes its result to the home screen's
         // ToastResult whether it succeeded or failed, together with the saved text.
         var result = await _s.LocationsRepo.SaveLocationAsync(locationId, updates, _s.Life);
-        _home?.ToastResult(result, BusinessStrings.SavedToast);
+        OnUi(() => _home?.ToastResult(result, BusinessStrings.SavedToast));
         if (result.Success) RefreshLocations();
         return result.Success;
     }

@@ -276,7 +276,7 @@ internal sealed partial class DishEditor
         BusinessVoice voice = BusinessVoice.For(S);
         // The finally block ends the voice modal and unsubscribes even when showing the dialog
         // throws, so no menu event reaches a closed editor.
-        string modalToken = voice.BeginModal("dish", _itemId, null, "menu");
+        string modalToken = voice.BeginModal("dish", _itemId, "menu", "dish");
         bool saved;
         try
         {

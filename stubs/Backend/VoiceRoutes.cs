@@ -49,6 +49,10 @@ public static class VoiceRoutes
         Match m;
         if ((m = Regex.Match(t, @"^(?:rename category|переименуй категорию) (?<cat>.+?) (?:to|в|на) (?<name>.+)$", Opt)).Success)
             return ("rename_category", new() { ["category"] = m.Groups["cat"].Value, ["name"] = m.Groups["name"].Value });
+        if ((m = Regex.Match(t, @"^(?:rename location|переименуй (?:локацию|заведение)) (?<loc>.+?) (?:to|в|на) (?<name>.+)$", Opt)).Success)
+            return ("rename_location", new() { ["location"] = m.Groups["loc"].Value, ["name"] = m.Groups["name"].Value });
+        if ((m = Regex.Match(t, @"^(?:rename|переименуй)(?: dish| блюдо)? (?<dish>.+?) (?:to|в|на) (?<name>.+)$", Opt)).Success)
+            return ("rename_dish", new() { ["dish"] = m.Groups["dish"].Value, ["name"] = m.Groups["name"].Value });
         if ((m = Regex.Match(t, @"^(?:create|add|new|создай|добавь) (?:a )?(?:category|категорию) (?<name>.+)$", Opt)).Success)
             return ("create_category", new() { ["name"] = m.Groups["name"].Value });
         if ((m = Regex.Match(t, @"^(?:create|add|new|создай|добавь) (?:a )?(?:dish|блюдо) (?<name>.+?) (?:to|in|into|в) (?<cat>.+?)(?: (?:for|price|за|по цене|цена) " + Num + @")?$", Opt)).Success)
@@ -65,7 +69,7 @@ public static class VoiceRoutes
             || (m = Regex.Match(t, @"^(?<dish>.+?) (?:is )?(?:out of stock|закончил(?:ся|ась|ось|ись))$", Opt)).Success)
         {
             var s = new JsonObject { ["dish"] = m.Groups["dish"].Value, ["on"] = true };
-            if (m.Groups["until"].Success) s["until"] = m.Groups["until"].Value;
+            if (m.Groups["until"].Success && Until(m.Groups["until"].Value) is { } until) s["until"] = until;
             return ("stop", s);
         }
         // Before hide/show, so "show orders" opens the tab and "show borscht" un-hides a dish.
@@ -99,6 +103,19 @@ public static class VoiceRoutes
                 System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var p))
             slots["price"] = p;
         return slots;
+    }
+
+    /// <summary>"tomorrow", "today" or a yyyy-mm-dd date as a date; else nothing.</summary>
+    private static string? Until(string s)
+    {
+        var today = DateOnly.FromDateTime(DateTime.UtcNow);
+        return s.Trim().ToLowerInvariant() switch
+        {
+            "tomorrow" or "завтра" => today.AddDays(1).ToString("yyyy-MM-dd"),
+            "today" or "end of day" or "tonight" or "сегодня" or "конца дня" => today.ToString("yyyy-MM-dd"),
+            var d when DateOnly.TryParseExact(d, "yyyy-MM-dd", out var date) => date.ToString("yyyy-MM-dd"),
+            _ => null,
+        };
     }
 
     private static bool IsThis(string s) => s.ToLowerInvariant() is "this" or "it" or "this dish" or "это" or "его" or "это блюдо";

@@ -13,4 +13,5 @@ public interface IBusinessTransport
 public sealed record ApiResponse(int Status, string Body)
 {
     public int? RetryAfterSec { get; init; }
+    public bool Ok => Status is >= 200 and < 300;
 }

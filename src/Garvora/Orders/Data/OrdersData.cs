@@ -1,0 +1,108 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Garvora.Auth.Orders;
+using Garvora.Auth.Session;
+using Garvora.Core.Cache;
+using Garvora.Core.Models;
+using Garvora.Core.Staff;
+using Garvora.Core.Storage;
+using Garvora.Core.Support;
+
+namespace Garvora.Orders.Data;
+
+/// <summary>The orders aggregate text as last read, kept on disk per person.</summary>
+public sealed class SwrOrdersStore(CacheStore cache)
+{
+    private const string Key = "orders.user.json";
+
+    public void Save(string text) => cache.Write(Key, text);
+
+    /// <summary>The last text and how old it is.</summary>
+    public (string Text, long AgeMs)? Peek() =>
+        cache.Read(Key) is { } c ? (c.Text, (long)(DateTimeOffset.UtcNow - c.SavedAt).TotalMilliseconds) : null;
+}
+
+/// <summary>The live orders list: the owner's aggregate read now (and kept), or the kept one.</summary>
+public sealed class OrdersLiveList
+{
+    private readonly SwrOrdersStore _store;
+    private readonly Func<CancellationToken, Task<string>> _read;
+
+    public OrdersLiveList(SessionOrdersListAuth auth, SwrOrdersStore store, Func<CancellationToken, Task<string>> readAggregate,
+        HttpClient http, ICoreLog? log = null)
+    {
+        Auth = auth;
+        _store = store;
+        _read = readAggregate;
+    }
+
+    public SessionOrdersListAuth Auth { get; }
+
+    public async Task<string> FetchAggregateTextAsync(CancellationToken ct)
+    {
+        var text = await _read(ct).ConfigureAwait(false);
+        _store.Save(text);
+        return text;
+    }
+
+    public Task<(string Text, long AgeMs)?> PeekAggregateTextAgedAsync(CancellationToken ct) => Task.FromResult(_store.Peek());
+}
+
+/// <summary>The orders as the monitor reads them; <see cref="SyncedAtMs"/> is set when they come
+/// from the kept copy.</summary>
+public sealed record OrdersFeed(IReadOnlyList<OrderSummary> Orders, long? SyncedAtMs);
+
+/// <summary>Reads the owner's orders aggregate: <c>{"orders":[…]}</c>.</summary>
+public sealed class OrdersRepository(IS3Storing storage, SessionManager sessions,
+    Func<CancellationToken, Task<string>> fetch, Func<CancellationToken, Task<(string Text, long AgeMs)?>> peek)
+{
+    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+
+    public IS3Storing Storage { get; } = storage;
+    public SessionManager Sessions { get; } = sessions;
+
+    /// <summary>Reads the aggregate; offline, the kept one with its time (no network and nothing
+    /// kept throws).</summary>
+    public async Task<OrdersFeed> LoadAsync(CancellationToken ct)
+    {
+        try { return new OrdersFeed(Parse(await fetch(ct).ConfigureAwait(false)), null); }
+        catch (HttpRequestException e) when (e.StatusCode == System.Net.HttpStatusCode.NotFound) { return new OrdersFeed([], null); }
+        catch (Exception e) when (StorageReadFailures.Classify(e) == StorageReadFailure.Network)
+        {
+            if (await peek(ct).ConfigureAwait(false) is not { } kept) throw;
+            return new OrdersFeed(Parse(kept.Text), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - kept.AgeMs);
+        }
+    }
+
+    public static IReadOnlyList<OrderSummary> Parse(string text) =>
+        (JsonNode.Parse(text) as JsonObject)?["orders"] is JsonArray a
+            ? a.OfType<JsonObject>().Select(o => o.Deserialize<OrderSummary>(Web)).OfType<OrderSummary>().ToList()
+            : [];
+}
+
+/// <summary>The locations the orders feed shows (the ones the signed-in person may see).</summary>
+public sealed class LocationsRepository(IS3Storing storage, SessionManager sessions, StaffScope scope)
+{
+    public async Task<IReadOnlyList<LocationInfo>> LoadAsync(CancellationToken ct)
+    {
+        var brand = await sessions.BrandAsync(ct).ConfigureAwait(false);
+        using var req = new HttpRequestMessage(HttpMethod.Get, brand.ApiBase.TrimEnd('/') + "/locations");
+        req.Headers.Authorization = new("Bearer", await sessions.CurrentIdTokenAsync(ct).ConfigureAwait(false));
+        using var r = await sessions.Http.SendAsync(req, ct).ConfigureAwait(false);
+        r.EnsureSuccessStatusCode();
+        var o = await r.Content.ReadFromJsonAsync<JsonObject>(ct).ConfigureAwait(false);
+        return (o?["locations"] as JsonArray ?? []).OfType<JsonObject>()
+            .Where(l => (string?)l["id"] is { Length: > 0 })
+            .Select(l => new LocationInfo((string)l["id"]!, (string?)l["displayName"] ?? (string?)l["name"] ?? (string)l["id"]!,
+                (string?)l["currency"] ?? "GEL"))
+            .ToList();
+    }
+}
+
+/// <summary>Names of menu items and options for order lines.</summary>
+public sealed class MenuNamesRepository(IS3Storing storage, SessionManager sessions)
+{
+    public IS3Storing Storage { get; } = storage;
+    public SessionManager Sessions { get; } = sessions;
+}

@@ -240,6 +240,19 @@ public sealed class BusinessSession : IAsyncDisposable
         }
     }
 
+    /// <summary>The company has just been created: the account and its locations are read again.</summary>
+    public async Task ApplySignupResultAsync(Garvora.Auth.Account.BootstrapReply.Completed company)
+    {
+        _log.Info("signup", $"company ready for {company.OwnerId}");
+        await RefreshAccountAsync().ConfigureAwait(true);
+        await RefreshLocationsAsync().ConfigureAwait(true);
+    }
+
+    /// <summary>The data layer's way to the backend (dish photos, photo enhance).</summary>
+    public BusinessEnv Api => Env;
+    /// <summary>The app these calls come from, as the backend knows it.</summary>
+    public string Host => "business";
+
     /// <summary>Выбирает локацию и запоминает её в настройках.</summary>
     public void SelectLocation(BizLocInfo loc)
     {

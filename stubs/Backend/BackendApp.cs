@@ -20,6 +20,9 @@ public static class BackendApp
         StorageRoutes.Map(app, store);
         AccountRoutes.Map(app, store);
         TelemetryRoutes.Map(app, store);
+        LocationsRoutes.Map(app, store);
+        AdminAccountRoutes.Map(app, store);
+        OrdersRoutes.Map(app, store);
         return app;
     }
 

@@ -1,0 +1,99 @@
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+
+namespace Backend;
+
+/// <summary>Customer orders and the live channel: a placed order is stored in the orders bucket
+/// ({owner}/{location}/{id}.json), its row is added to the owner's aggregate
+/// (users/{owner}/orders.user.json in the data bucket), and every websocket of that owner (/ws,
+/// bearer token) is told "orders.changed".</summary>
+public static class OrdersRoutes
+{
+    public static void Map(WebApplication app, Store store)
+    {
+        var live = new ConcurrentDictionary<string, ConcurrentDictionary<WebSocket, byte>>();
+
+        app.MapPost("/public/orders", async (JsonObject body) =>
+        {
+            var owner = (string?)body["owner"];
+            var location = (string?)body["locationId"];
+            if (owner is not { Length: > 0 } || location is not { Length: > 0 } || owner.Contains('/') || location.Contains('/')
+                || body["items"] is not JsonArray { Count: > 0 } items)
+                return Results.BadRequest(new { error = "invalid_input" });
+            var data = StorageRoutes.DataBucket(store);
+            if (store.Get(data, $"users/{owner}/locations/{location}.json") is null) return Results.NotFound(new { error = "no_location" });
+            var now = DateTimeOffset.UtcNow.ToString("O");
+            var id = Guid.NewGuid().ToString("N")[..12];
+            int count = items.Sum(i => (int?)i?["qty"] ?? 1);
+            decimal total = items.Sum(i => ((int?)i?["qty"] ?? 1) * ((decimal?)i?["price"] ?? 0));
+            var number = store.Update("order-numbers", d => (int)(d[owner] = ((int?)d[owner] ?? 0) + 1)!);
+            var order = new JsonObject
+            {
+                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = "new",
+                ["orderType"] = (string?)body["orderType"] ?? "dine_in", ["source"] = "guest",
+                ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"], ["qrCodeName"] = (string?)body["qrCodeName"],
+                ["items"] = items.DeepClone(), ["createdAt"] = now, ["updatedAt"] = now,
+            };
+            store.Put(StorageRoutes.OrdersBucket(store), $"{owner}/{location}/{id}.json",
+                Encoding.UTF8.GetBytes(order.ToJsonString()), "application/json", null, null);
+            var row = new JsonObject
+            {
+                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = "new", ["orderType"] = order["orderType"]!.DeepClone(),
+                ["source"] = "guest", ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"],
+                ["qrCodeName"] = (string?)body["qrCodeName"], ["sessionStart"] = now, ["updatedAt"] = now,
+                ["itemsCount"] = count, ["totalAmount"] = total,
+            };
+            var key = $"users/{owner}/orders.user.json";
+            // The aggregate is rewritten only over the version read, so two orders never lose each other.
+            while (true)
+            {
+                var current = store.Get(data, key);
+                var aggregate = current is null ? new JsonObject() : JsonNode.Parse(current.Bytes) as JsonObject ?? [];
+                if (aggregate["orders"] is not JsonArray rows) aggregate["orders"] = rows = [];
+                rows.Add(row.DeepClone());
+                aggregate["updatedAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                if (store.Put(data, key, Encoding.UTF8.GetBytes(aggregate.ToJsonString()), "application/json",
+                        current?.ETag, current is null ? "*" : null) is not null) break;
+            }
+            await NotifyAsync(live, owner);
+            return Results.Ok(new JsonObject { ["orderId"] = id, ["orderNumber"] = number.ToString() });
+        });
+
+        app.Map("/ws", async (HttpContext c) =>
+        {
+            if (!c.WebSockets.IsWebSocketRequest) return Results.BadRequest();
+            if (Tokens.Caller(store, c.Request) is not { } caller) return Results.StatusCode(401);
+            var owner = (string)caller["owner"]!;
+            using var socket = await c.WebSockets.AcceptWebSocketAsync();
+            var set = live.GetOrAdd(owner, _ => new());
+            set[socket] = 0;
+            try
+            {
+                var buffer = new byte[1024];
+                while (socket.State == WebSocketState.Open)
+                {
+                    var r = await socket.ReceiveAsync(buffer, c.RequestAborted);
+                    if (r.MessageType == WebSocketMessageType.Close) break;
+                }
+            }
+            catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
+            finally { set.TryRemove(socket, out _); }
+            return Results.Empty;
+        });
+    }
+
+    private static async Task NotifyAsync(ConcurrentDictionary<string, ConcurrentDictionary<WebSocket, byte>> live, string owner)
+    {
+        if (!live.TryGetValue(owner, out var set)) return;
+        var message = Encoding.UTF8.GetBytes("{\"type\":\"orders.changed\"}");
+        foreach (var socket in set.Keys)
+        {
+            try { await socket.SendAsync(message, WebSocketMessageType.Text, true, CancellationToken.None); }
+            catch (Exception e) when (e is WebSocketException or ObjectDisposedException) { set.TryRemove(socket, out _); }
+        }
+    }
+}

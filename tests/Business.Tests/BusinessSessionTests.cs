@@ -1,0 +1,137 @@
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json.Nodes;
+using BrareTec.Session;
+using BrareTec.Strings;
+using Garvora.Auth;
+using Garvora.Auth.Contour;
+using Garvora.Core.Platform;
+using Garvora.Core.Signal;
+using Garvora.Core.Storage;
+using Garvora.Orders.State;
+
+namespace Business.Tests;
+
+[Collection("backend")]
+public sealed class BusinessSessionTests(BackendFixture backend)
+{
+    private const string Password = "secret-1";
+
+    /// <summary>A signed-up owner with two stored locations, and its app folder.</summary>
+    private async Task<(AuthServices Auth, AppDataLayout Layout, string Email)> OwnerAsync(bool accountCircuit = false)
+    {
+        var layout = backend.NewLayout();
+        var auth = backend.NewAuth(layout);
+        if (accountCircuit) auth.Contour.SetMode(ContourMode.Russia);
+        var email = BackendFixture.NewEmail();
+        await auth.Gateway.SignUpAsync(email, Password, "Ann Owner");
+        var owner = await auth.Sessions.CurrentOwnerIdAsync();
+        foreach (var (id, name) in new[] { ("hall", "Hall"), ("terrace", "Terrace") })
+            await auth.Storage.PutBytesAsync(auth.Sessions.Brand.DataBucket, $"users/{owner}/locations/{id}.json",
+                Encoding.UTF8.GetBytes(new JsonObject { ["displayName"] = name, ["currency"] = "EUR", ["businessType"] = "restaurant" }.ToJsonString()),
+                "application/json");
+        return (auth, layout, email);
+    }
+
+    private static BusinessSession Session(AuthServices auth, AppDataLayout layout) =>
+        new(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);
+
+    [Fact]
+    public async Task ASignedInSessionReadsItsClaimsLocationsAndAccountAndRemembersTheLocation()
+    {
+        var (auth, layout, email) = await OwnerAsync();
+        await using (var s = Session(auth, layout))
+        {
+            await s.StartAsync();
+            Assert.Equal(await auth.Sessions.CurrentUserSubAsync(), s.MySub);
+            Assert.True(s.IsAccountOwner);
+            Assert.Equal(email, s.MyEmail);
+            Assert.Equal("Ann Owner", s.Me?.Name);
+            Assert.Equal(["hall", "terrace"], s.Locations.Select(l => l.Id));
+            Assert.False(s.LocationsLoading);
+            Assert.Null(s.LocationsError);
+            await s.RefreshAccountAsync();
+            Assert.Equal("Ann Owner", s.AccountInfo?.Name);
+            Assert.Equal(["hall", "terrace"], s.Monitor.Orders.Locations.Select(l => l.Id));
+            s.SelectLocation(s.Locations[1]);
+        }
+
+        await using var again = Session(auth, layout);
+        await again.StartAsync();
+        Assert.Equal("terrace", again.Selected?.Id);
+    }
+
+    [Fact]
+    public async Task AnOrderPlacedAtTheStandInReachesTheMonitorOverTheWebsocket()
+    {
+        var (auth, layout, _) = await OwnerAsync();
+        await using var s = Session(auth, layout);
+        var alert = new TaskCompletionSource<OrderAlert>(TaskCreationOptions.RunContinuationsAsynchronously);
+        s.Monitor.OrderAlertRaised += a => alert.TrySetResult(a);
+        await s.StartAsync();
+        s.Monitor.SetForeground(false);   // background polling is slow: the websocket brings it
+        await Task.Delay(500);            // let the live channel connect
+
+        using var http = new HttpClient();
+        using var r = await http.PostAsJsonAsync(backend.Address + "/public/orders", new JsonObject
+        {
+            ["owner"] = s.OwnerSub, ["locationId"] = "hall", ["qrCode"] = "T4",
+            ["items"] = new JsonArray(new JsonObject { ["name"] = "Soup", ["qty"] = 2, ["price"] = 7.5 }),
+        });
+        r.EnsureSuccessStatusCode();
+        var placed = (string?)(await r.Content.ReadFromJsonAsync<JsonObject>())?["orderId"];
+
+        var a = await alert.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        Assert.Equal(OrderAlert.AlertKind.None, a.Kind);
+        Assert.Equal(placed, a.OrderId);
+        var row = Assert.Single(s.Monitor.Orders.Orders);
+        Assert.Equal((2, 15m, "hall"), (row.ItemsCount, row.TotalAmount, row.LocationId));
+    }
+
+    [Fact]
+    public async Task ALocationChangeSentAsASignalIsMergedIntoTheStoredProfile()
+    {
+        // The account circuit: the change reaches the document through presigned, conditional writes.
+        var (auth, layout, _) = await OwnerAsync(accountCircuit: true);
+        await using var s = Session(auth, layout);
+        await s.StartAsync();
+
+        var result = await s.LocationsRepo.SaveLocationAsync("hall", new JsonObject { ["displayName"] = "Main hall", ["timezone"] = "Asia/Tbilisi" }, s.Life);
+
+        Assert.True(SignalResults.IsConfirmed(result), result.Reason);
+        var stored = JsonNode.Parse(await auth.Storage.DownloadTextAsync(s.Brand.DataBucket, $"users/{s.OwnerSub}/locations/hall.json"))!;
+        Assert.Equal(("Main hall", "Asia/Tbilisi", "EUR"), ((string?)stored["displayName"], (string?)stored["timezone"], (string?)stored["currency"]));
+        await s.RefreshLocationsAsync();
+        Assert.Equal("Main hall", s.Locations.Single(l => l.Id == "hall").DisplayName);
+        Assert.Empty(s.Sync.Items);
+    }
+
+    [Fact]
+    public async Task AReadThatFindsNoNetworkIsToldApartFromARefusedOne()
+    {
+        var (auth, layout, _) = await OwnerAsync();
+        await using var s = Session(auth, layout);
+        var refused = await Assert.ThrowsAsync<HttpRequestException>(() => s.Env.ReadOrNullAsync("users/someone-else/locations/x.json"));
+        Assert.Equal(StorageReadFailure.Denied, StorageReadFailures.Classify(refused));
+        Assert.NotEqual(BusinessStrings.NoNetwork, ReadFailures.Text(refused));
+
+        // The same sign-in, restored in a folder whose API base nobody listens on.
+        var offlineLayout = new AppDataLayout(Directory.CreateTempSubdirectory("garvora-offline-").FullName);
+        File.WriteAllText(Path.Combine(offlineLayout.Root, "settings.json"), new JsonObject { ["apiBase"] = "http://127.0.0.1:9" }.ToJsonString());
+        CopyDir(Path.Combine(layout.Root, "secrets"), Path.Combine(offlineLayout.Root, "secrets"));
+        var offline = backend.NewAuth(offlineLayout);
+        await offline.Sessions.RestoreAsync();
+        await using var o = Session(offline, offlineLayout);
+        var lost = await Assert.ThrowsAsync<HttpRequestException>(() => o.Env.ReadOrNullAsync($"users/{s.OwnerSub}/locations/hall.json"));
+        Assert.Equal(StorageReadFailure.Network, StorageReadFailures.Classify(lost));
+        Assert.Equal(BusinessStrings.NoNetwork, ReadFailures.Text(lost));
+        await o.RefreshLocationsAsync();
+        Assert.Equal(Garvora.Core.Staff.StaffLocationsEmpty.ReadFailed, o.LocationsEmptyReason);
+    }
+
+    private static void CopyDir(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
+    }
+}

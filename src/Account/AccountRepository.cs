@@ -17,6 +17,9 @@ public sealed record AccountInfo
     public string? DefaultCurrency { get; init; }
     public string? DefaultCountry { get; init; }
     public bool DishesAreProducts { get; init; }
+    /// <summary>Balance by currency.</summary>
+    public IReadOnlyDictionary<string, decimal> Balance { get; init; } = new Dictionary<string, decimal>();
+    public IReadOnlyList<Tariff> Plans { get; init; } = [];
 }
 
 /// <summary>Reads the account and asks for subscription links.</summary>
@@ -36,6 +39,7 @@ public sealed class AccountRepository(BusinessEnv env)
             catch (Exception e) { failed = e; throw; }
         }, null, snap =>
         {
+            if (snap.Value is { Plans.Count: > 0 } withPlans) Tariffs.Plans = withPlans.Plans;
             if (snap.Value is { } v) onSnap(new Snapshot<AccountInfo>(v, snap.Source, snap.Failure));
             else if (failed is null) failed = new HttpRequestException("account: empty reply");
         }, ct).ConfigureAwait(false);

@@ -30,6 +30,15 @@ public static class AdminAccountRoutes
                 ["defaultCurrency"] = settings?["currency"]?.DeepClone(),
                 ["defaultCountry"] = settings?["country"]?.DeepClone(),
                 ["dishesAreProducts"] = (string?)company?["businessType"] == "shop",
+                ["balance"] = settings?["balance"]?.DeepClone() ?? new JsonObject(),
+                ["plans"] = new JsonArray(store.Doc("plans").Select(p => (JsonNode)new JsonObject
+                {
+                    ["id"] = (string?)p.Value?["code"] ?? p.Key,
+                    ["name"] = (string?)p.Value?["name"] ?? p.Key,
+                    ["price"] = (decimal?)p.Value?["price"] ?? 0,
+                    ["currency"] = (string?)p.Value?["currency"] ?? "",
+                    ["features"] = p.Value?["features"]?.DeepClone() ?? new JsonArray(),
+                }).ToArray()),
             });
         });
 

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Garvora.Auth.Aws;
 using Garvora.Core.Models;
 using Garvora.Core.Net;
 using Garvora.Core.Support;
@@ -76,7 +77,7 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     private readonly OrdersRepository _orders;
     private readonly Data.LocationsRepository _locations;
     private readonly WebSocketLiveFeed? _feed;
-    private readonly Func<bool, CancellationToken, Task<bool>> _writerTrust;
+    private readonly Func<bool, CancellationToken, Task<WriterTrust?>> _writerTrust;
     private readonly Func<bool> _wsEnabled;
     private readonly ICoreLog? _log;
     private readonly CancellationTokenSource _life = new();
@@ -91,7 +92,7 @@ public sealed class OrdersMonitorController : IAsyncDisposable
 
     public OrdersMonitorController(OrdersRepository orders, Data.LocationsRepository locations, MenuNamesRepository menuNames,
         OrderActionsRepository actions, OrdersText strings, OrdersMonitorOptions options, WebSocketLiveFeed? feed,
-        Func<bool, CancellationToken, Task<bool>> writerTrust, Func<bool> wsEnabled, ICoreLog? log = null)
+        Func<bool, CancellationToken, Task<WriterTrust?>> writerTrust, Func<bool> wsEnabled, ICoreLog? log = null)
     {
         _orders = orders;
         _locations = locations;
@@ -114,10 +115,11 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     public CancelledBy? ActingStaff { get; set; }
     public string? MySub { get; private set; }
     public string Locale { get; private set; } = "en";
-    /// <summary>Whether the session may write (its token is accepted); null until checked.</summary>
-    public bool? WriterTrusted { get; private set; }
+    /// <summary>Whether the storage takes this person's writes; null until known.</summary>
+    public WriterTrust? WriterTrust { get; private set; }
 
     public event Action<OrdersUi>? OrdersChanged;
+    public event Action<WriterTrust?>? WriterTrustChanged;
     public event Action<OrderAlert>? OrderAlertRaised;
     public event Action<IReadOnlyList<UnconfirmedNotice>>? NoticesChanged;
 
@@ -141,7 +143,7 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     {
         Locale = locale;
         var ct = _life.Token;
-        try { WriterTrusted = await _writerTrust(false, ct).ConfigureAwait(false); }
+        try { WriterTrust = await _writerTrust(false, ct).ConfigureAwait(false); WriterTrustChanged?.Invoke(WriterTrust); }
         catch (Exception e) when (e is not OperationCanceledException) { _log?.Warn("orders", "writer trust not read", e); }
         await RefreshAsync().ConfigureAwait(false);
         var live = _feed is not null && _wsEnabled() ? RunFeedAsync(_feed, ct) : Task.CompletedTask;

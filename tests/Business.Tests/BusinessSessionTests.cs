@@ -129,6 +129,40 @@ public sealed class BusinessSessionTests(BackendFixture backend)
         Assert.Equal(Garvora.Core.Staff.StaffLocationsEmpty.ReadFailed, o.LocationsEmptyReason);
     }
 
+    [Fact]
+    public async Task AChangeMadeOfflineWaitsInTheQueueAndIsAppliedOnceTheNetworkIsBack()
+    {
+        var (auth, layout, _) = await OwnerAsync();
+        var owner = await auth.Sessions.CurrentOwnerIdAsync();
+        var offlineLayout = new AppDataLayout(Directory.CreateTempSubdirectory("garvora-offline-").FullName);
+        void PointAt(string apiBase) => File.WriteAllText(Path.Combine(offlineLayout.Root, "settings.json"),
+            new JsonObject { ["apiBase"] = apiBase }.ToJsonString());
+        PointAt("http://127.0.0.1:9");
+        CopyDir(Path.Combine(layout.Root, "secrets"), Path.Combine(offlineLayout.Root, "secrets"));
+        var offline = backend.NewAuth(offlineLayout);
+        await offline.Sessions.RestoreAsync();
+        await using (var o = Session(offline, offlineLayout))
+        {
+            var result = await o.LocationsRepo.SaveLocationAsync("hall", new JsonObject { ["displayName"] = "Upstairs" }, o.Life);
+            Assert.True(result.Success);
+            Assert.False(SignalResults.IsConfirmed(result));
+            Assert.Equal(1, o.SyncStatus.Status.Waiting);
+            Assert.Equal(Garvora.Sync.SyncBannerTone.Warning, o.SyncStatus.Banner?.Tone);
+        }
+
+        // The next run finds the network: the queued change reaches the stored profile.
+        PointAt(backend.Address);
+        var online = backend.NewAuth(offlineLayout);
+        await online.Sessions.RestoreAsync();
+        await using var s = Session(online, offlineLayout);
+        var sent = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        s.Sync.Changed += () => { if (s.Sync.Items.Count == 0) sent.TrySetResult(); };
+        await s.StartAsync();
+        await sent.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var stored = JsonNode.Parse(await auth.Storage.DownloadTextAsync(auth.Sessions.Brand.DataBucket, $"users/{owner}/locations/hall.json"))!;
+        Assert.Equal(("Upstairs", "EUR"), ((string?)stored["displayName"], (string?)stored["currency"]));
+    }
+
     private static void CopyDir(string from, string to)
     {
         Directory.CreateDirectory(to);

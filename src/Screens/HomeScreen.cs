@@ -22,6 +22,9 @@ using Garvora.UI.Theme;
 
 namespace BrareTec.Screens;
 
+using Orders = Garvora.Orders;
+using Sync = Garvora.Sync;
+
 /// <summary>
 /// Главный экран: вкладки разделов, общая панель действий и баннеры синхронизации.
 /// Действия не пропадают: переполненная строка сворачивается в «ещё».

@@ -15,7 +15,7 @@ public static class OrdersRoutes
 {
     public static void Map(WebApplication app, Store store)
     {
-        var live = new ConcurrentDictionary<string, ConcurrentDictionary<WebSocket, byte>>();
+        var live = new ConcurrentDictionary<string, ConcurrentDictionary<WebSocket, SemaphoreSlim>>();
 
         app.MapPost("/public/orders", async (JsonObject body) =>
         {
@@ -47,20 +47,26 @@ public static class OrdersRoutes
                 ["qrCodeName"] = (string?)body["qrCodeName"], ["sessionStart"] = now, ["updatedAt"] = now,
                 ["itemsCount"] = count, ["totalAmount"] = total,
             };
-            var key = $"users/{owner}/orders.user.json";
-            // The aggregate is rewritten only over the version read, so two orders never lose each other.
-            while (true)
-            {
-                var current = store.Get(data, key);
-                var aggregate = current is null ? new JsonObject() : JsonNode.Parse(current.Bytes) as JsonObject ?? [];
-                if (aggregate["orders"] is not JsonArray rows) aggregate["orders"] = rows = [];
-                rows.Add(row.DeepClone());
-                aggregate["updatedAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                if (store.Put(data, key, Encoding.UTF8.GetBytes(aggregate.ToJsonString()), "application/json",
-                        current?.ETag, current is null ? "*" : null) is not null) break;
-            }
+            UpdateAggregate(store, owner, rows => { rows.Add(row.DeepClone()); return true; });
             await NotifyAsync(live, owner);
             return Results.Ok(new JsonObject { ["orderId"] = id, ["orderNumber"] = number.ToString() });
+        });
+
+        // A guest at the table calls the waiter: the order's row shows the call and its reason.
+        app.MapPost("/public/orders/{owner}/{orderId}/waiter-call", async (string owner, string orderId, JsonObject body) =>
+        {
+            if (owner.Contains('/') || owner.Contains("..")) return Results.BadRequest();
+            var found = UpdateAggregate(store, owner, rows =>
+            {
+                if (rows.OfType<JsonObject>().FirstOrDefault(r => (string?)r["orderId"] == orderId) is not { } row) return false;
+                row["waiterCallActive"] = true;
+                row["waiterCallReason"] = (string?)body["reason"] ?? "other";
+                row["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
+                return true;
+            });
+            if (!found) return Results.NotFound();
+            await NotifyAsync(live, owner);
+            return Results.NoContent();
         });
 
         app.Map("/ws", async (HttpContext c) =>
@@ -70,7 +76,7 @@ public static class OrdersRoutes
             var owner = (string)caller["owner"]!;
             using var socket = await c.WebSockets.AcceptWebSocketAsync();
             var set = live.GetOrAdd(owner, _ => new());
-            set[socket] = 0;
+            set[socket] = new SemaphoreSlim(1, 1);
             try
             {
                 var buffer = new byte[1024];
@@ -86,14 +92,35 @@ public static class OrdersRoutes
         });
     }
 
-    private static async Task NotifyAsync(ConcurrentDictionary<string, ConcurrentDictionary<WebSocket, byte>> live, string owner)
+    /// <summary>Changes the owner's aggregate; it is rewritten only over the version read, so two
+    /// changes never lose each other.</summary>
+    private static bool UpdateAggregate(Store store, string owner, Func<JsonArray, bool> change)
+    {
+        var data = StorageRoutes.DataBucket(store);
+        var key = $"users/{owner}/orders.user.json";
+        while (true)
+        {
+            var current = store.Get(data, key);
+            var aggregate = current is null ? new JsonObject() : JsonNode.Parse(current.Bytes) as JsonObject ?? [];
+            if (aggregate["orders"] is not JsonArray rows) aggregate["orders"] = rows = [];
+            if (!change(rows)) return false;
+            aggregate["updatedAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            if (store.Put(data, key, System.Text.Encoding.UTF8.GetBytes(aggregate.ToJsonString()), "application/json",
+                    current?.ETag, current is null ? "*" : null) is not null) return true;
+        }
+    }
+
+    private static async Task NotifyAsync(ConcurrentDictionary<string, ConcurrentDictionary<WebSocket, SemaphoreSlim>> live, string owner)
     {
         if (!live.TryGetValue(owner, out var set)) return;
         var message = Encoding.UTF8.GetBytes("{\"type\":\"orders.changed\"}");
-        foreach (var socket in set.Keys)
+        // One message at a time per socket: two orders placed together must not send at once.
+        foreach (var (socket, gate) in set)
         {
+            await gate.WaitAsync();
             try { await socket.SendAsync(message, WebSocketMessageType.Text, true, CancellationToken.None); }
             catch (Exception e) when (e is WebSocketException or ObjectDisposedException) { set.TryRemove(socket, out _); }
+            finally { gate.Release(); }
         }
     }
 }

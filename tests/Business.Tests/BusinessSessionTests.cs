@@ -66,8 +66,8 @@ public sealed class BusinessSessionTests(BackendFixture backend)
     {
         var (auth, layout, _) = await OwnerAsync();
         await using var s = Session(auth, layout);
-        var alert = new TaskCompletionSource<OrderAlert>(TaskCreationOptions.RunContinuationsAsynchronously);
-        s.Monitor.OrderAlertRaised += a => alert.TrySetResult(a);
+        var alerts = new System.Collections.Concurrent.BlockingCollection<OrderAlert>();
+        s.Monitor.OrderAlertRaised += alerts.Add;
         await s.StartAsync();
         s.Monitor.SetForeground(false);   // background polling is slow: the websocket brings it
         await Task.Delay(500);            // let the live channel connect
@@ -81,11 +81,18 @@ public sealed class BusinessSessionTests(BackendFixture backend)
         r.EnsureSuccessStatusCode();
         var placed = (string?)(await r.Content.ReadFromJsonAsync<JsonObject>())?["orderId"];
 
-        var a = await alert.Task.WaitAsync(TimeSpan.FromSeconds(15));
-        Assert.Equal(OrderAlert.AlertKind.None, a.Kind);
-        Assert.Equal(placed, a.OrderId);
+        Assert.True(alerts.TryTake(out var a, TimeSpan.FromSeconds(15)));
+        Assert.Equal((OrderAlert.AlertKind.None, placed), (a.Kind, a.OrderId));
         var row = Assert.Single(s.Monitor.Orders.Orders);
         Assert.Equal((2, 15m, "hall"), (row.ItemsCount, row.TotalAmount, row.LocationId));
+
+        // The guest calls the waiter: one alert with the call's reason, none for the order again.
+        using var call = await http.PostAsJsonAsync($"{backend.Address}/public/orders/{s.OwnerSub}/{placed}/waiter-call", new JsonObject { ["reason"] = "bill" });
+        call.EnsureSuccessStatusCode();
+        Assert.True(alerts.TryTake(out var c, TimeSpan.FromSeconds(15)));
+        Assert.Equal((OrderAlert.AlertKind.WaiterCall, placed, "bill"), (c.Kind, c.OrderId, c.Reason));
+        await s.Monitor.RefreshAsync();
+        Assert.False(alerts.TryTake(out _, TimeSpan.FromMilliseconds(300)));
     }
 
     [Fact]

@@ -262,7 +262,6 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     {
         await _life.CancelAsync().ConfigureAwait(false);
         try { await _loops.ConfigureAwait(false); }
-        catch (Exception e) when (e is OperationCanceledException) { }
-        _life.Dispose();
+        catch (OperationCanceledException) { }
     }
 }

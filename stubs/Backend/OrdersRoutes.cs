@@ -1,0 +1,126 @@
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+
+namespace Backend;
+
+/// <summary>Customer orders and the live channel: a placed order is stored in the orders bucket
+/// ({owner}/{location}/{id}.json), its row is added to the owner's aggregate
+/// (users/{owner}/orders.user.json in the data bucket), and every websocket of that owner (/ws,
+/// bearer token) is told "orders.changed".</summary>
+public static class OrdersRoutes
+{
+    public static void Map(WebApplication app, Store store)
+    {
+        var live = new ConcurrentDictionary<string, ConcurrentDictionary<WebSocket, SemaphoreSlim>>();
+
+        app.MapPost("/public/orders", async (JsonObject body) =>
+        {
+            var owner = (string?)body["owner"];
+            var location = (string?)body["locationId"];
+            if (owner is not { Length: > 0 } || location is not { Length: > 0 } || owner.Contains('/') || location.Contains('/')
+                || body["items"] is not JsonArray { Count: > 0 } items)
+                return Results.BadRequest(new { error = "invalid_input" });
+            var data = StorageRoutes.DataBucket(store);
+            if (store.Get(data, $"users/{owner}/locations/{location}.json") is null) return Results.NotFound(new { error = "no_location" });
+            var now = DateTimeOffset.UtcNow.ToString("O");
+            var id = Guid.NewGuid().ToString("N")[..12];
+            int count = items.Sum(i => (int?)i?["qty"] ?? 1);
+            decimal total = items.Sum(i => ((int?)i?["qty"] ?? 1) * ((decimal?)i?["price"] ?? 0));
+            var number = store.Update("order-numbers", d => (int)(d[owner] = ((int?)d[owner] ?? 0) + 1)!);
+            var order = new JsonObject
+            {
+                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = "new",
+                ["orderType"] = (string?)body["orderType"] ?? "dine_in", ["source"] = "guest",
+                ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"], ["qrCodeName"] = (string?)body["qrCodeName"],
+                ["items"] = items.DeepClone(), ["createdAt"] = now, ["updatedAt"] = now,
+            };
+            store.Put(StorageRoutes.OrdersBucket(store), $"{owner}/{location}/{id}.json",
+                Encoding.UTF8.GetBytes(order.ToJsonString()), "application/json", null, null);
+            var row = new JsonObject
+            {
+                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = "new", ["orderType"] = order["orderType"]!.DeepClone(),
+                ["source"] = "guest", ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"],
+                ["qrCodeName"] = (string?)body["qrCodeName"], ["sessionStart"] = now, ["updatedAt"] = now,
+                ["itemsCount"] = count, ["totalAmount"] = total,
+            };
+            UpdateAggregate(store, owner, rows => { rows.Add(row.DeepClone()); return true; });
+            await NotifyAsync(live, owner);
+            return Results.Ok(new JsonObject { ["orderId"] = id, ["orderNumber"] = number.ToString() });
+        });
+
+        // A guest at the table calls the waiter: the order's row shows the call and its reason.
+        app.MapPost("/public/orders/{owner}/{orderId}/waiter-call", async (string owner, string orderId, JsonObject body) =>
+        {
+            if (owner.Contains('/') || owner.Contains("..")) return Results.BadRequest();
+            var found = UpdateAggregate(store, owner, rows =>
+            {
+                if (rows.OfType<JsonObject>().FirstOrDefault(r => (string?)r["orderId"] == orderId) is not { } row) return false;
+                row["waiterCallActive"] = true;
+                row["waiterCallReason"] = (string?)body["reason"] ?? "other";
+                row["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
+                return true;
+            });
+            if (!found) return Results.NotFound();
+            await NotifyAsync(live, owner);
+            return Results.NoContent();
+        });
+
+        app.Map("/ws", async (HttpContext c) =>
+        {
+            if (!c.WebSockets.IsWebSocketRequest) return Results.BadRequest();
+            if (Tokens.Caller(store, c.Request) is not { } caller) return Results.StatusCode(401);
+            var owner = (string)caller["owner"]!;
+            using var socket = await c.WebSockets.AcceptWebSocketAsync();
+            var set = live.GetOrAdd(owner, _ => new());
+            set[socket] = new SemaphoreSlim(1, 1);
+            try
+            {
+                var buffer = new byte[1024];
+                while (socket.State == WebSocketState.Open)
+                {
+                    var r = await socket.ReceiveAsync(buffer, c.RequestAborted);
+                    if (r.MessageType == WebSocketMessageType.Close) break;
+                }
+            }
+            catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
+            finally { set.TryRemove(socket, out _); }
+            return Results.Empty;
+        });
+    }
+
+    /// <summary>Changes the owner's aggregate; it is rewritten only over the version read, so two
+    /// changes never lose each other.</summary>
+    private static bool UpdateAggregate(Store store, string owner, Func<JsonArray, bool> change)
+    {
+        var data = StorageRoutes.DataBucket(store);
+        var key = $"users/{owner}/orders.user.json";
+        while (true)
+        {
+            var current = store.Get(data, key);
+            var aggregate = current is null ? new JsonObject() : JsonNode.Parse(current.Bytes) as JsonObject ?? [];
+            if (aggregate["orders"] is not JsonArray rows) aggregate["orders"] = rows = [];
+            if (!change(rows)) return false;
+            aggregate["updatedAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            if (store.Put(data, key, System.Text.Encoding.UTF8.GetBytes(aggregate.ToJsonString()), "application/json",
+                    current?.ETag, current is null ? "*" : null) is not null) return true;
+        }
+    }
+
+    private static async Task NotifyAsync(ConcurrentDictionary<string, ConcurrentDictionary<WebSocket, SemaphoreSlim>> live, string owner)
+    {
+        if (!live.TryGetValue(owner, out var set)) return;
+        var message = Encoding.UTF8.GetBytes("{\"type\":\"orders.changed\"}");
+        // One message at a time per socket: two orders placed together must not send at once.
+        foreach (var (socket, gate) in set)
+        {
+            await gate.WaitAsync();
+            try { await socket.SendAsync(message, WebSocketMessageType.Text, true, CancellationToken.None); }
+            catch (Exception e) when (e is WebSocketException or ObjectDisposedException) { set.TryRemove(socket, out _); }
+            finally { gate.Release(); }
+        }
+    }
+}

@@ -9,7 +9,6 @@ using BrareTec.Account;
 using BrareTec.Locations;
 using BrareTec.Session;
 using BrareTec.Ui;
-using Garvora.Pos.UI;
 using Garvora.UI.Strings;
 
 namespace BrareTec.Screens;

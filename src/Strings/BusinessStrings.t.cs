@@ -465,6 +465,8 @@ public static class BusinessStrings
     public static string LocTabContacts => Table.Get("LocTabContacts");
     public static string LocTabOrdering => Table.Get("LocTabOrdering");
     public static string LocTabWeb => Table.Get("LocTabWeb");
+    public static string LocFloorPlanHall => Table.Get("LocFloorPlanHall");
+    public static string LocFloorPlanHotel => Table.Get("LocFloorPlanHotel");
     public static string LocTabHours => Table.Get("LocTabHours");
     public static string LocTabMarketing => Table.Get("LocTabMarketing");
     public static string LocTabIntegrations => Table.Get("LocTabIntegrations");
@@ -950,7 +952,7 @@ public static class BusinessStrings
         "CodesServiceFee", "CodesServiceFeeValue", "CodesFeeFixed", "CodesFeePercent",
         "CodesMenuLanguages", "CodesMenuLanguagesHint", "CodesBadgeCustomMenu",
         "CodesBadgeDelivery", "CodesInactive", "CodesCopyLink", "CodesShare", "CodesLinkCopied",
-        "CodesWebOnlyNote", "LocTabGeneral", "LocTabContacts", "LocTabOrdering", "LocTabWeb",
+        "CodesWebOnlyNote", "LocTabGeneral", "LocTabContacts", "LocTabOrdering", "LocTabWeb", "LocFloorPlanHall", "LocFloorPlanHotel",
         "LocTabHours", "LocTabMarketing", "LocTabIntegrations", "LocDisplayName", "LocRegional",
         "LocLatitude", "LocLongitude", "LocSocialLinks", "LocAddLink", "LocTrackingCodes",
         "LocAddCode", "LocDomainName", "LocDomainHint", "LocPageTitle", "LocVisibility",
@@ -1279,6 +1281,8 @@ public static class BusinessStrings
         public const string LocTabContacts = "LocTabContacts";
         public const string LocTabOrdering = "LocTabOrdering";
         public const string LocTabWeb = "LocTabWeb";
+        public const string LocFloorPlanHall = "LocFloorPlanHall";
+        public const string LocFloorPlanHotel = "LocFloorPlanHotel";
         public const string LocTabHours = "LocTabHours";
         public const string LocTabMarketing = "LocTabMarketing";
         public const string LocTabIntegrations = "LocTabIntegrations";

@@ -22,6 +22,9 @@ public static class BackendApp
         TelemetryRoutes.Map(app, store);
         VoiceRoutes.Map(app, store);
         TalkRoutes.Map(app, store);
+        LocationsRoutes.Map(app, store);
+        AdminAccountRoutes.Map(app, store);
+        OrdersRoutes.Map(app, store);
         return app;
     }
 

@@ -32,6 +32,7 @@ using Garvora.UI.Controls;
 using Garvora.Voice;
 using Garvora.Voice.Windows;
 using Garvora.Voice.Windows.Ui;
+using LocationInfo = BrareTec.Locations.LocationInfo;
 
 namespace BrareTec.VoiceUi;
 

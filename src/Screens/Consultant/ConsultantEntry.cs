@@ -5,6 +5,7 @@ using BrareTec.Strings;
 using BrareTec.Ui;
 using Garvora.Talk.Session;
 using Garvora.UI.Controls;
+using Trigger = Garvora.Talk.Session.Trigger;
 
 namespace BrareTec.Screens.Consultant;
 

@@ -48,4 +48,44 @@ public sealed class LocationsRepository(BusinessEnv env, StaffScope scope)
         var owner = await env.OwnerIdAsync(ct).ConfigureAwait(false);
         return await env.Signals.SendAsync(SyncQueueKind.Locations, LocProfileKey(owner, id), patch, ct).ConfigureAwait(false);
     }
+    /// <summary>Creates a location with a new id: its profile goes out as a sync signal.</summary>
+    public async Task<(string Id, SignalResult Result)> CreateLocationAsync(string name, string currency, string country, CancellationToken ct)
+    {
+        var id = Guid.NewGuid().ToString("N")[..12];
+        var profile = new JsonObject
+        {
+            ["name"] = name, ["displayName"] = name,
+            ["currency"] = currency.Length > 0 ? currency : "GEL", ["country"] = country,
+            ["active"] = true, ["createdAt"] = env.NowIso(),
+        };
+        return (id, await SaveLocationAsync(id, profile, ct).ConfigureAwait(false));
+    }
+
+    public Task<SignalResult> ArchiveLocationAsync(string id, CancellationToken ct) =>
+        SaveLocationAsync(id, new JsonObject { ["active"] = false }, ct);
+
+    public Task<SignalResult> RestoreLocationAsync(string id, CancellationToken ct) =>
+        SaveLocationAsync(id, new JsonObject { ["active"] = true }, ct);
+
+    /// <summary>Calls back with the last profile read (if any), then with the stored one (null: none).</summary>
+    public async Task LoadProfileRawAsync(string id, Action<Snapshot<JsonObject?>> onSnap, CancellationToken ct)
+    {
+        var owner = await env.OwnerIdAsync(ct).ConfigureAwait(false);
+        var key = LocProfileKey(owner, id);
+        await env.Cache.LoadAsync<JsonObject?>(key,
+            async c => BusinessEnv.ParseObject(await env.ReadOrNullAsync(key, c).ConfigureAwait(false)),
+            null, onSnap, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>Connects an online-payment provider on the server with its credentials; throws when refused.</summary>
+    public Task ConnectPaymentAsync(string id, string providerId, IReadOnlyDictionary<string, string> values, string mode, CancellationToken ct)
+    {
+        var creds = new JsonObject();
+        foreach (var (k, v) in values) creds[k] = v;
+        return env.ApiOkAsync(HttpMethod.Post, $"/locations/{Uri.EscapeDataString(id)}/payments/{Uri.EscapeDataString(providerId)}",
+            new JsonObject { ["values"] = creds, ["mode"] = mode }, ct);
+    }
+
+    public Task DisconnectPaymentAsync(string id, string providerId, CancellationToken ct) =>
+        env.ApiOkAsync(HttpMethod.Delete, $"/locations/{Uri.EscapeDataString(id)}/payments/{Uri.EscapeDataString(providerId)}", null, ct);
 }

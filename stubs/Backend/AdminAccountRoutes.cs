@@ -6,7 +6,7 @@ namespace Backend;
 
 /// <summary>The account as the admin app reads it: the person from users.json, the company from
 /// companies.json, the plan and content settings from accounts.json (free plan until paid). The
-/// payment stand-in never takes money: its checkout page answers "unpaid".</summary>
+/// payment stand-in never takes money: its checkout page answers "unpaid". Also the owner's support code.</summary>
 public static class AdminAccountRoutes
 {
     public static void Map(WebApplication app, Store store)
@@ -51,5 +51,12 @@ public static class AdminAccountRoutes
 
         app.MapGet("/billing/checkout", () =>
             Results.Content("<!doctype html><title>Payment</title><p>Payments are not taken here: unpaid.</p>", "text/html"));
+
+        // The owner's support code, which the web admin takes to open the owner's pages; the same
+        // code for the same owner (signed with the stand-in's secret).
+        app.MapGet("/admin/account/support-code", (HttpRequest r) =>
+            Tokens.Caller(store, r) is { } caller
+                ? Results.Ok(new JsonObject { ["code"] = store.Sign("support:" + (string)caller["owner"]!)[..8].ToUpperInvariant() })
+                : Results.StatusCode(401));
     }
 }

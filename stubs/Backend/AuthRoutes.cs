@@ -146,7 +146,7 @@ public static class AuthRoutes
     private static string? Email(JsonObject body) =>
         ((string?)body["email"])?.Trim().ToLowerInvariant() is { } e && e.Contains('@') ? e : null;
 
-    private static string Hash(string password, byte[] salt) =>
+    internal static string Hash(string password, byte[] salt) =>
         Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, salt, 10_000, HashAlgorithmName.SHA256, 32));
 
     /// <summary>New id and access tokens; a new refresh token unless one is being reused.</summary>

@@ -5,11 +5,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using BrareTec.Locations;
 using BrareTec.Ui;
-using Garvora.Core.Localization.Locales;
 using Garvora.Orders;
 using Garvora.Orders.Abstractions;
 using Garvora.UI;
 using Garvora.UI.Controls;
+// The texts are written as Business.Strings.BusinessStrings.X; the class is BrareTec.Strings.BusinessStrings.
+using Business = BrareTec;
 
 namespace BrareTec.Screens.Locations;
 

@@ -101,7 +101,7 @@ public sealed class LocationEditor
 
     /// <summary>Shows the dialog and resolves to the outcome: on save the pair
     /// (<see cref="LocationEditorResult.Original"/> is the snapshot the edit was made against,
-    /// <see cref="LocationEditorResult.Edited"/> the edit); on archive/restore only the action. The result
+    /// <see cref="LocationEditorResult.Draft"/> the edit); on archive/restore only the action. The result
     /// carries nothing on cancel or for an editor that never loaded.</summary>
     public static async Task<LocationEditorResult> OpenAsync(HomeScreen home, FrameworkElement anchor, LocationInfo loc,
         LocationDraft? resumeOriginal = null, LocationDraft? resumeDraft = null)
@@ -252,6 +252,7 @@ public sealed class LocationEditor
             {
                 "hero" => d with { HeroImageVersion = ver },
                 "logo" => d with { LogoImageVersion = ver },
+                "background" => d with { BackgroundImageVersion = ver },
                 _ => d,
             });
         }
@@ -341,7 +342,7 @@ public sealed class LocationEditor
     {
         var d = D;
         p.Children.Add(LocWidgets.Field(BusinessStrings.LocationName, d.Name,
-            v => Edit(x => x with { Name = v }), actionsPrefix: "location-name"));
+            v => Edit(x => x with { Name = v }), testId: "location-name"));
         p.Children.Add(Translatable(BusinessStrings.LocDisplayName, d.DisplayName, d.DisplayNameTranslations,
             (b, t) => Edit(x => x with { DisplayName = b, DisplayNameTranslations = t, DisplayNameLanguage = x.DisplayNameLanguage ?? S.Locale }),
             baseLanguage: d.DisplayNameLanguage));
@@ -361,7 +362,7 @@ public sealed class LocationEditor
             Ux.Chip(BusinessStrings.ModeTable, d.PosServiceMode == "table", null, () => Toggle(x => x with { PosServiceMode = "table" })),
             Ux.Chip(BusinessStrings.ModeBar, d.PosServiceMode == "bar", null, () => Toggle(x => x with { PosServiceMode = "bar" }))));
         p.Children.Add(LocWidgets.Field(BusinessStrings.ServiceCharge, d.ServiceCharge,
-            v => Edit(x => x with { ServiceCharge = v }), number: true));
+            v => Edit(x => x with { ServiceCharge = v }), numeric: true));
         p.Children.Add(Ux.Caption(BusinessStrings.ChargeType));
         p.Children.Add(Ux.Wrap(
             Ux.Chip(BusinessStrings.ChargePercentage, d.ServiceChargeType == "percentage", null, () => Toggle(x => x with { ServiceChargeType = "percentage" })),
@@ -378,9 +379,10 @@ public sealed class LocationEditor
         }
 
         p.Children.Add(Ux.Divider());
+        // The domain field holds the menu's name under the brand's domain (letters, digits, '-').
         if (_loc.DomainName is { } domain)
         {
-            var open = Ux.Button(BusinessStrings.OpenWebMenu, onClick: () => External.Open($"https://{domain}"));
+            var open = Ux.Button(BusinessStrings.OpenWebMenu, onClick: () => External.Open($"https://{(domain.Contains('.') ? domain : $"{domain.ToLowerInvariant()}.{S.Brand.Domain}")}"));
             open.Margin = new(0, 0, 0, 8);
             p.Children.Add(open);
         }
@@ -406,9 +408,9 @@ public sealed class LocationEditor
         coords.ColumnDefinitions.Add(new() { Width = new(8) });
         coords.ColumnDefinitions.Add(new());
         var lat = LocWidgets.Field(BusinessStrings.LocLatitude, d.Latitude,
-            v => Edit(x => x with { Latitude = v }), number: true);
+            v => Edit(x => x with { Latitude = v }), numeric: true);
         var lon = LocWidgets.Field(BusinessStrings.LocLongitude, d.Longitude,
-            v => Edit(x => x with { Longitude = v }), number: true);
+            v => Edit(x => x with { Longitude = v }), numeric: true);
         Grid.SetColumn(lon, 2);
         coords.Children.Add(lat);
         coords.Children.Add(lon);
@@ -430,8 +432,12 @@ public sealed class LocationEditor
         p.Children.Add(LocWidgets.ToggleRow(BusinessStrings.Delivery, d.Delivery, on => Toggle(x => x with { Delivery = on })));
         if (d.Delivery)
         {
+            var delivery = Ux.Button(BrareTec.Delivery.DeliverySettingsText.ForLocale(S.Locale).Title, "location-delivery-settings",
+                () => _ = DeliverySettingsDialog.OpenAsync(_scroll, S, _loc));
+            delivery.Margin = new(0, 0, 0, 8);
+            p.Children.Add(delivery);
             p.Children.Add(LocWidgets.Field(BusinessStrings.EtaMinutes, d.DeliveryEta,
-                v => Edit(x => x with { DeliveryEta = v }), number: true));
+                v => Edit(x => x with { DeliveryEta = v }), numeric: true));
             p.Children.Add(LocWidgets.ToggleRow(BusinessStrings.AllowScheduled, d.DeliveryScheduled,
                 on => Toggle(x => x with { DeliveryScheduled = on })));
         }
@@ -440,7 +446,7 @@ public sealed class LocationEditor
         if (d.Pickup)
         {
             p.Children.Add(LocWidgets.Field(BusinessStrings.EtaMinutes, d.PickupEta,
-                v => Edit(x => x with { PickupEta = v }), number: true));
+                v => Edit(x => x with { PickupEta = v }), numeric: true));
             p.Children.Add(LocWidgets.ToggleRow(BusinessStrings.AllowScheduled, d.PickupScheduled,
                 on => Toggle(x => x with { PickupScheduled = on })));
         }
@@ -515,7 +521,7 @@ public sealed class LocationEditor
         p.Children.Add(LocWidgets.SectionHeader(BusinessStrings.LocImages));
         p.Children.Add(ImageBlock("hero", BusinessStrings.LocHeroImage, d.HeroImageVersion));
         p.Children.Add(ImageBlock("logo", BusinessStrings.LocLogoImage, d.LogoImageVersion));
-        p.Children.Add(ImageBlock("background", BusinessStrings.LocBackgroundImage, null));
+        p.Children.Add(ImageBlock("background", BusinessStrings.LocBackgroundImage, d.BackgroundImageVersion));
         p.Children.Add(LocWidgets.Select(BusinessStrings.LocBackgroundDisplayMode, d.BackgroundDisplayMode,
             LocationDraft.BgDisplayModes.Select(m => (m, LocWidgets.BgModeLabel(m))).ToList(),
             v => Edit(x => x with { BackgroundDisplayMode = v }), null));
@@ -636,7 +642,7 @@ public sealed class LocationEditor
             p.Children.Add(LocWidgets.ToggleRow(BusinessStrings.LocKioskTipPrompt, d.Kiosk.TipPrompt,
                 on => Toggle(x => x with { Kiosk = x.Kiosk with { TipPrompt = on } })));
             p.Children.Add(LocWidgets.Field(BusinessStrings.LocKioskIdleTimeout, d.Kiosk.IdleTimeoutSec,
-                v => Edit(x => x with { Kiosk = x.Kiosk with { IdleTimeoutSec = v } }), number: true));
+                v => Edit(x => x with { Kiosk = x.Kiosk with { IdleTimeoutSec = v } }), numeric: true));
             p.Children.Add(LocWidgets.Field(BusinessStrings.LocKioskExitPin, d.Kiosk.ExitPin,
                 v => Edit(x => x with { Kiosk = x.Kiosk with { ExitPin = v } })));
         }

@@ -18,6 +18,7 @@ using BrareTec.Delivery;
 using BrareTec.Locations;
 using BrareTec.Session;
 using BrareTec.Ui;
+using Garvora.Core.Support;
 using Garvora.Orders.Logic;
 using Garvora.UI.Controls;
 using static BrareTec.Ui.Ux;

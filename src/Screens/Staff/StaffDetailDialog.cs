@@ -55,7 +55,7 @@ internal static class StaffDetailDialog
 		body.Children.Add(head);
 
 		var pills = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
-		foreach (UIElement pill in StaffScreen.Pills(employee, onShift))
+		foreach (UIElement pill in StaffScreen.Pills(employee, onShift, showOffShift: true))
 		{
 			pills.Children.Add(pill);
 		}

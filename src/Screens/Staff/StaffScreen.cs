@@ -25,7 +25,7 @@ public sealed class StaffScreen : SectionScreen
 
     private readonly StaffController _c;
 
-    public StaffScreen()
+    public StaffScreen(HomeScreen home) : base(home, BusinessStrings.StaffTitle)
     {
         _c = Controllers.GetValue(
             Session,
@@ -36,6 +36,48 @@ public sealed class StaffScreen : SectionScreen
                     () => s.Env.NowMs()
                 )
         );
+        // Layout: the manager note and progress over two tabs, the list (search, filter chips) and
+        // the timesheet (month switcher).
+        _managerNote = Ux.Caption(BusinessStrings.StaffManagerNote);
+        _managerNote.Margin = new Thickness(16, 4, 16, 4);
+        _progress = new ProgressBar { IsIndeterminate = true, Height = 2 };
+        _search = new SearchBox(BusinessStrings.StaffSearch) { Margin = new Thickness(16, 8, 16, 4) }.TestId("staff-search");
+        var searchText = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(SearchBox.TextProperty, typeof(SearchBox));
+        _chips = Ux.Wrap();
+        _chips.Margin = new Thickness(16, 0, 16, 4);
+        _listHost = new ContentControl();
+        var listPanel = new DockPanel();
+        DockPanel.SetDock(_search, Dock.Top);
+        DockPanel.SetDock(_chips, Dock.Top);
+        listPanel.Children.Add(_search);
+        listPanel.Children.Add(_chips);
+        listPanel.Children.Add(_listHost);
+        _month = Ux.Text("", "Garvora.Text.Body", null, true);
+        _month.VerticalAlignment = VerticalAlignment.Center;
+        _month.Margin = new Thickness(8, 0, 8, 0);
+        var monthRow = Ux.Row(Ux.IconButton("\uE76B", "←", "staff-month-prev", OnPrevMonth), _month,
+            Ux.IconButton("\uE76C", "→", "staff-month-next", OnNextMonth));
+        monthRow.Margin = new Thickness(16, 8, 16, 4);
+        _sheetHost = new ContentControl();
+        var sheetPanel = new DockPanel();
+        DockPanel.SetDock(monthRow, Dock.Top);
+        sheetPanel.Children.Add(monthRow);
+        sheetPanel.Children.Add(_sheetHost);
+        _tabList = new TabItem { Header = BusinessStrings.StaffTabList, Content = listPanel }.TestId("staff-tab-list");
+        _tabSheet = new TabItem { Header = BusinessStrings.StaffTabTimesheet, Content = sheetPanel }.TestId("staff-tab-sheet");
+        _tabs = new TabControl { Items = { _tabList, _tabSheet } };
+        _tabs.SelectionChanged += OnTabChanged;
+        var body = new DockPanel();
+        DockPanel.SetDock(_progress, Dock.Top);
+        DockPanel.SetDock(_managerNote, Dock.Top);
+        body.Children.Add(_progress);
+        body.Children.Add(_managerNote);
+        body.Children.Add(_tabs);
+        Body = body;
+        Loaded += OnLoaded;
+        Loaded += (_, _) => searchText.AddValueChanged(_search, OnSearchChanged);
+        Unloaded += OnUnloaded;
+        Unloaded += (_, _) => searchText.RemoveValueChanged(_search, OnSearchChanged);
     }
 
     private readonly TabControl _tabs;
@@ -326,9 +368,9 @@ public sealed class StaffScreen : SectionScreen
             e,
             RoleLabelOf(e),
             onShift: _c.OnShift(now).Contains(e.Sub),
-            today: StaffLogic.ShiftsOf(_c.Shifts, e.Sub, StaffLogic.TodayInZone(zone, now)),
+            todayShifts: StaffLogic.ShiftsOf(_c.Shifts, e.Sub, StaffLogic.TodayInZone(zone, now)),
             planFact: _c.PlanFact(now).GetValueOrDefault(e.Sub),
-            isOwner: IsOwner
+            canManage: IsOwner
         );
     }
 

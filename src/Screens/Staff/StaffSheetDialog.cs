@@ -15,8 +15,8 @@ namespace BrareTec.Screens.Staff;
 internal sealed class StaffSheetDialog : GarvoraDialog
 {
     /// <summary>Кнопка действия, собранная вызывающим: подпись, тег и
-    /// обработчик задаёт он.</summary>
-    public required LoadingButton Action { get; init; }
+    /// обработчик задаёт он; без неё — только вторичная кнопка.</summary>
+    public LoadingButton? Action { get; init; }
 
     public override void OnApplyTemplate()
     {

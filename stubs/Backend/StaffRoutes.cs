@@ -79,10 +79,11 @@ public static class StaffRoutes
             var temp = Store.Base64Url(RandomNumberGenerator.GetBytes(9));
             store.Update("users", users =>
             {
-                if (users[email] is not JsonObject u) return;
+                if (users[email] is not JsonObject u) return false;
                 var salt = RandomNumberGenerator.GetBytes(16);
                 u["salt"] = Convert.ToBase64String(salt);
                 u["hash"] = AuthRoutes.Hash(temp, salt);
+                return true;
             });
             return Results.Ok(new JsonObject { ["manual"] = true, ["tempPassword"] = temp, ["sentTo"] = "" });
         });
@@ -107,7 +108,9 @@ public static class StaffRoutes
             if ((string?)e["email"] is { } email)
                 store.Update("users", users =>
                 {
-                    if (users[email] is JsonObject u && (string?)u["sub"] == sub) u["deleted"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                    if (users[email] is not JsonObject u || (string?)u["sub"] != sub) return false;
+                    u["deleted"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                    return true;
                 });
             return Results.NoContent();
         });

@@ -117,7 +117,7 @@ namespace BrareTec.Screens.Staff
 				}
 				busy = true;
 				SetBusy();
-				var r = await c.CreateAsync(name.Text, email.Text.Trim(), role, password.Text, hasLogin, attachExisting, life);
+				var r = await c.CreateAsync(name.Text.Trim(), email.Text.Trim(), role, password.Text, hasLogin, attachExisting, life);
 				switch (r)
 				{
 					case StaffResult<StaffEmployee>.Ok ok:

@@ -17,7 +17,12 @@ public static class LocationCodec
         var known = ToJson(draft);
         var fit = new JsonObject();
         foreach (var (name, value) in profile)
-            if (value is not null && known.ContainsKey(name)) fit[name] = value.DeepClone();
+        {
+            if (value is null || !known.TryGetPropertyValue(name, out var slot)) continue;
+            // A number where the draft holds text (coordinates, charges) is kept as its text.
+            fit[name] = slot?.GetValueKind() == JsonValueKind.String && value.GetValueKind() == JsonValueKind.Number
+                ? value.ToJsonString() : value.DeepClone();
+        }
         try { return fit.Deserialize<LocationDraft>(Web) ?? draft; }
         catch (JsonException) { }
         // A field of another shape: keep the fields that read, so one does not lose the profile.

@@ -35,7 +35,7 @@ public sealed class StaffController(StaffRepository repo, Func<TimeZoneInfo> zon
             Shifts = await repo.ShiftsAsync(Month, ct).ConfigureAwait(false);
             (Employees, Roles, Error) = (employees, roles, null);
         }
-        catch (HttpRequestException e) { Error = e.StatusCode is null ? "network" : $"http_{(int)e.StatusCode}"; }
+        catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested) { Error = CodeOf(e); }
         finally
         {
             Loading = false;
@@ -51,9 +51,17 @@ public sealed class StaffController(StaffRepository repo, Func<TimeZoneInfo> zon
         Shifts = [];
         Changed?.Invoke();
         try { Shifts = await repo.ShiftsAsync(Month, ct).ConfigureAwait(false); Error = null; }
-        catch (HttpRequestException e) { Error = e.StatusCode is null ? "network" : $"http_{(int)e.StatusCode}"; }
+        catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested) { Error = CodeOf(e); }
         Changed?.Invoke();
     }
+
+    /// <summary>A failed read as an error code: "network" when the function was not reached.</summary>
+    private static string CodeOf(Exception e) => e switch
+    {
+        HttpRequestException { StatusCode: null } or OperationCanceledException => "network",
+        HttpRequestException h => $"http_{(int)h.StatusCode!}",
+        _ => "generic",
+    };
 
     private string MonthOf(long ms) =>
         TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(ms), Zone).ToString("yyyy-MM", CultureInfo.InvariantCulture);

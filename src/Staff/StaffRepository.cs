@@ -54,7 +54,10 @@ public sealed class StaffRepository(BusinessEnv env)
     {
         ApiResponse r;
         try { r = await env.ApiAsync(method, path, body, ct).ConfigureAwait(false); }
-        catch (HttpRequestException) { return new StaffResult<T>.Err("network"); }
+        catch (Exception e) when (e is HttpRequestException || (e is OperationCanceledException && !ct.IsCancellationRequested))
+        {
+            return new StaffResult<T>.Err("network");
+        }
         var o = BusinessEnv.ParseObject(r.Body) ?? [];
         return r.Ok ? new StaffResult<T>.Ok(read(o))
             : new StaffResult<T>.Err((string?)o["error"] ?? $"http_{r.Status}", (bool?)o["attachable"] ?? false);

@@ -5,7 +5,7 @@ using BrareTec.Locations;
 using BrareTec.Session;
 using BrareTec.Staff;
 using Garvora.Auth;
-using Garvora.Core.Platform;
+using Garvora.Orders.Abstractions;
 
 namespace Business.Tests;
 
@@ -49,7 +49,9 @@ public sealed class LocationsStaffTests(BackendFixture backend)
         await s.LocationsRepo.SaveLocationAsync(id, LocationCodec.Diff(LocationCodec.FromProfile(null), original), s.Life);
         var edited = LocationCodec.FromProfile(await ProfileAsync(s, id)) with
         {
-            DisplayName = "Harbour Bar", SocialLinks = new Dictionary<string, string>(), TipsEnabled = true,
+            DisplayName = "Harbour Bar", SocialLinks = new Dictionary<string, string>(), TipsEnabled = true, HoursEnabled = true,
+            WorkingHours = new Dictionary<string, WorkingDay> { ["monday"] = new([new WorkingPeriod("09:00", "18:00")], false) },
+            ScheduleExceptions = [new ScheduleException("2026-12-31", "", "", "", true)],
         };
         var saved = await s.LocationsRepo.SaveLocationAsync(id, LocationCodec.Diff(original, edited), s.Life);
         Assert.True(saved.Success, saved.Reason);

@@ -432,10 +432,6 @@ public sealed class LocationEditor
         p.Children.Add(LocWidgets.ToggleRow(BusinessStrings.Delivery, d.Delivery, on => Toggle(x => x with { Delivery = on })));
         if (d.Delivery)
         {
-            var delivery = Ux.Button(BrareTec.Delivery.DeliverySettingsText.ForLocale(S.Locale).Title, "location-delivery-settings",
-                () => _ = DeliverySettingsDialog.OpenAsync(_scroll, S, _loc));
-            delivery.Margin = new(0, 0, 0, 8);
-            p.Children.Add(delivery);
             p.Children.Add(LocWidgets.Field(BusinessStrings.EtaMinutes, d.DeliveryEta,
                 v => Edit(x => x with { DeliveryEta = v }), numeric: true));
             p.Children.Add(LocWidgets.ToggleRow(BusinessStrings.AllowScheduled, d.DeliveryScheduled,

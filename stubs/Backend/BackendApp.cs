@@ -25,6 +25,7 @@ public static class BackendApp
         LocationsRoutes.Map(app, store);
         AdminAccountRoutes.Map(app, store);
         OrdersRoutes.Map(app, store);
+        StaffRoutes.Map(app, store);
         return app;
     }
 

@@ -20,7 +20,7 @@ public static class TalkRoutes
         app.MapGet("/talk/collections", (HttpRequest r) =>
         {
             if (Tokens.Caller(store, r) is not { } caller) return Results.StatusCode(401);
-            var groups = Records(store, r, (string)caller["owner"]!, null).GroupBy(x => x.Source.Split('/')[0]);
+            var groups = Records(store, r, (string)caller["owner"]!, null).GroupBy(x => CollectionOf(x.Source));
             return Results.Ok(new JsonObject
             {
                 ["collections"] = new JsonArray([.. groups.Select(g => (JsonNode)new JsonObject { ["id"] = g.Key, ["name"] = g.Key, ["count"] = g.Count() })]),
@@ -69,7 +69,7 @@ public static class TalkRoutes
         {
             if (file.EndsWith(".type", StringComparison.Ordinal)) continue;
             var source = Path.GetRelativePath(root, file).Replace('\\', '/');
-            if (!string.IsNullOrEmpty(collection) && !source.StartsWith(collection + "/", StringComparison.Ordinal)) continue;
+            if (!string.IsNullOrEmpty(collection) && CollectionOf(source) != collection) continue;
             JsonNode? doc;
             try { doc = JsonNode.Parse(File.ReadAllText(file)); }
             catch (Exception ex) when (ex is JsonException or IOException or System.Text.DecoderFallbackException) { continue; }
@@ -84,6 +84,10 @@ public static class TalkRoutes
             }
         }
     }
+
+    /// <summary>The top folder of a source, or a top file's name up to its first dot
+    /// ("orders.user.json" is in "orders").</summary>
+    private static string CollectionOf(string source) => source.Split('/')[0].Split('.')[0];
 
     private static IEnumerable<JsonObject> Objects(JsonNode? n) => n switch
     {

@@ -24,6 +24,8 @@ public static class BackendApp
         AdminAccountRoutes.Map(app, store);
         OrdersRoutes.Map(app, store);
         StaffRoutes.Map(app, store);
+        ShiftTasksRoutes.Map(app, store);
+        SalonRoutes.Map(app, store);
         return app;
     }
 

@@ -38,6 +38,29 @@ namespace BrareTec.Screens.Analytics
         private readonly Button _location;
         private readonly AnalyticsLabels _labels;
 
+        public AnalyticsScreen(HomeScreen home) : base(home, BusinessStrings.AnalyticsTitle)
+        {
+            _c = States.GetValue(Session, Create);
+            _labels = new AnalyticsLabels(BusinessStrings.AnalyticsRevenue, BusinessStrings.AnalyticsOrders, BusinessStrings.AnalyticsAvgCheck, BusinessStrings.AnalyticsCancelled,
+                new Dictionary<string, string>
+                {
+                    ["dine_in"] = BusinessStrings.AnalyticsChannelDineIn, ["delivery"] = BusinessStrings.AnalyticsChannelDelivery,
+                    ["pickup"] = BusinessStrings.AnalyticsChannelPickup, ["takeaway"] = BusinessStrings.AnalyticsChannelPickup,
+                    ["glovo"] = BusinessStrings.AnalyticsChannelGlovo, ["wolt"] = BusinessStrings.AnalyticsChannelWolt,
+                },
+                BusinessStrings.AnalyticsChannelOther,
+                new Dictionary<string, string> { ["cash"] = BusinessStrings.AnalyticsPayCash, ["card"] = BusinessStrings.AnalyticsPayCard, ["online"] = BusinessStrings.AnalyticsPayOnline },
+                BusinessStrings.AnalyticsPayUnknown);
+            _content = new ContentControl();
+            _location = Ux.Button("", "analytics-location", OpenLocationMenu);
+            _refresh = Ux.IconButton("\uE72C", BusinessStrings.TasksRefresh, "analytics-refresh", Refresh);
+            Actions.Children.Add(_location);
+            Actions.Children.Add(_refresh);
+            Body = _content;
+            Loaded += OnLoaded;
+            Unloaded += OnUnloaded;
+        }
+
         private static AnalyticsController Create(BusinessSession s)
         {
             FinanceRepository repo = new(s.Env, new DbObjectReader((bucket, key, ct) => s.Auth.Sessions.Storage().GetBytesAsync(bucket, key, ct)), s.Layout.Root);

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using Garvora.Auth.Session;
 using BrareTec.Locations;
 using BrareTec.Notify;
-using BrareTec.Requests;
 using BrareTec.Salon;
 using BrareTec.Screens.Chat;
 using BrareTec.Session;
@@ -375,9 +374,9 @@ public sealed class SalonScreen : UserControl
 /// </summary>
 internal sealed class SwrSalonCache : ISalonLocalCache
 {
-    private readonly SwrCache _cache;
+    private readonly CacheStore _cache;
 
-    public SwrSalonCache(SwrCache cache) => _cache = cache;
-    public string? Peek(string key) => _cache.Peek(key);
-    public void Put(string key, string value) => _cache.Put(key, value);
+    public SwrSalonCache(CacheStore cache) => _cache = cache;
+    public string? Peek(string key) => _cache.Read(key)?.Text;
+    public void Put(string key, string value) => _cache.Write(key, value);
 }

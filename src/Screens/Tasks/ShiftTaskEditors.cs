@@ -89,7 +89,7 @@ internal static class ShiftTaskEditors
                     RenderTags();
                 });
                 // Colour swatch + (translated) name inside the chip.
-                var dot = ShiftTasksScreen.Dot(tag.Color);
+                var dot = ShiftTasksScreen.Dot(tag.Color, 12);
                 var text = Ux.Text(label, "Garvora.Text.Body", null, false, false);
                 text.Margin = new Thickness(6, 0, 0, 0);
                 // Replaces the label content that Ux.Chip was given with a row of colour dot and

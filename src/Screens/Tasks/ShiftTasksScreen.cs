@@ -26,6 +26,52 @@ public sealed class ShiftTasksScreen : Sections.SectionScreen
 	private readonly Dictionary<string, bool> _collapsed = new();
 	private bool _queued;
 
+	/// <summary>Texts of the task translation panel.</summary>
+	internal static readonly ShiftTrText TrText = new();
+
+	public ShiftTasksScreen(HomeScreen home) : base(home, BusinessStrings.TasksTitle)
+	{
+		_c = new ShiftTasksController(Session.Env);
+		_location = Ux.Button(BusinessStrings.ChooseLocation, "shift-location", OpenLocationMenu);
+		_location.HorizontalAlignment = HorizontalAlignment.Left;
+		_chips = new WrapPanel { Margin = new Thickness(0, 8, 0, 4) };
+		_quickAdd = new TextBox { MinHeight = 40, Padding = new Thickness(6), VerticalContentAlignment = VerticalAlignment.Center };
+		_quickAdd.TestId("shift-quick-add");
+		AutomationProperties.SetName(_quickAdd, BusinessStrings.TasksQuickAddHint);
+		_quickAddBtn = Ux.Button("＋", "shift-quick-add-btn", SubmitQuickAdd, ButtonKind.Primary, false);
+		_quickAddBtn.Margin = new Thickness(8, 0, 0, 0);
+		_progress = new ProgressBar { IsIndeterminate = true, Height = 3, Visibility = Visibility.Collapsed };
+		_content = new ContentControl();
+		_quickAdd.KeyDown += OnQuickAddKeyDown;
+		_quickAdd.TextChanged += OnQuickAddTextChanged;
+
+		var top = new StackPanel { Margin = new Thickness(12, 8, 12, 0) };
+		top.Children.Add(_location);
+		top.Children.Add(_chips);
+		top.Children.Add(_progress);
+		var add = new DockPanel { Margin = new Thickness(12, 8, 12, 12) };
+		DockPanel.SetDock(_quickAddBtn, Dock.Right);
+		add.Children.Add(_quickAddBtn);
+		add.Children.Add(WithPlaceholder(_quickAdd, BusinessStrings.TasksQuickAddHint));
+		var dock = new DockPanel();
+		DockPanel.SetDock(top, Dock.Top);
+		DockPanel.SetDock(add, Dock.Bottom);
+		dock.Children.Add(top);
+		dock.Children.Add(add);
+		dock.Children.Add(_content);
+		Body = dock;
+
+		_c.Changed += QueueRender;
+		_c.Notice += OnNotice;
+		_c.SetLocations(Session.Locations);
+		Loaded += (_, _) => Session.LocationsChanged += OnLocations;
+		Loaded += OnLoaded;
+		Unloaded += OnUnloaded;
+	}
+
+	/// <summary>The mark of a machine-translated text.</summary>
+	internal static UIElement TrBadge() => Ux.Pill("文A", 0xFF64748B);
+
 	private async void OnLoaded(object sender, RoutedEventArgs e)
 	{
 		TagBackButton();
@@ -127,7 +173,7 @@ public sealed class ShiftTasksScreen : Sections.SectionScreen
 		});
 	}
 
-	private static string NoticeText(ShiftNotice n, Sync.SyncStrings strings) => n.Failure switch
+	private static string NoticeText(ShiftNotice n, Garvora.Sync.SyncStrings strings) => n.Failure switch
 	{
 		ShiftFailure.Offline => BusinessStrings.NoNetwork,
 		ShiftFailure.AuthRequired => strings.AuthRequired,
@@ -242,7 +288,6 @@ public sealed class ShiftTasksScreen : Sections.SectionScreen
 		var menu = RowMenu(task);
 		var more = Ux.IconButton("\uE712", task.Title, "task-menu-" + task.Id, () =>
 		{
-			menu.PlacementTarget = null;
 			menu.Placement = PlacementMode.Bottom;
 			menu.IsOpen = true;
 		});

@@ -38,7 +38,7 @@ public sealed record OrderAlert(OrderAlert.AlertKind Kind, string OrderId, strin
 }
 
 /// <summary>The websocket's "your orders changed" messages.</summary>
-public sealed class WebSocketLiveFeed(GarvoraWebSocketClient client)
+public sealed class WebSocketLiveFeed(GarvoraWebSocketClient client) : IOrdersLiveFeed
 {
     public event Action? Changed;
     public event Action<bool>? ConnectedChanged;

@@ -14,6 +14,7 @@ using BrareTec.Screens.Sections;
 using BrareTec.Session;
 using BrareTec.Strings;
 using BrareTec.Ui;
+using Garvora.Core.Storage;
 using Garvora.Core.Support;
 using Garvora.UI.Controls;
 

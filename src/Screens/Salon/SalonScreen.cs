@@ -17,6 +17,7 @@ using BrareTec.Ui;
 using Garvora.Core.Cache;
 using Garvora.Core.Models;
 using Garvora.Core.Net;
+using Garvora.Core.Support;
 using Garvora.Orders.State;
 using Garvora.Sync;
 using Garvora.UI.Controls;

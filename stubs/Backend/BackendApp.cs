@@ -20,6 +20,8 @@ public static class BackendApp
         StorageRoutes.Map(app, store);
         AccountRoutes.Map(app, store);
         TelemetryRoutes.Map(app, store);
+        PushRoutes.Map(app, store);
+        GuestChatRoutes.Map(app, store);
         return app;
     }
 

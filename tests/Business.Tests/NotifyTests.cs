@@ -1,0 +1,123 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using System.Xml.Linq;
+using BrareTec.Common;
+using BrareTec.Notify;
+using Garvora.Auth;
+using Garvora.Platform.Notifications;
+
+namespace Business.Tests;
+
+[Collection("backend")]
+public sealed class NotifyTests(BackendFixture backend)
+{
+    [Fact]
+    public void DeepLinksParseAndOpenInTheConsoleThatShowsThemElseOnTheWeb()
+    {
+        var order = BusinessDeepLink.Parse("braretec://order/42")!;
+        var booking = BusinessDeepLink.Parse("BRARETEC://booking/r%207")!;
+        Assert.Equal(new BusinessDeepLink.Target(BusinessDeepLink.Kind.Order, "42"), order);
+        Assert.Equal(new BusinessDeepLink.Target(BusinessDeepLink.Kind.Reservation, "r 7"), booking);
+        Assert.Null(BusinessDeepLink.Parse("braretec://auth/callback?code=x"));
+        Assert.Null(BusinessDeepLink.Parse("braretec://order/"));
+
+        Assert.IsType<BusinessDeepLink.Route.InApp>(BusinessDeepLink.RouteTo(order, AdminMode.Restaurant, "en"));
+        Assert.Equal(new BusinessDeepLink.Route.Web("/en/orders/42"), BusinessDeepLink.RouteTo(order, AdminMode.Salon, "en"));
+        Assert.IsType<BusinessDeepLink.Route.InApp>(BusinessDeepLink.RouteTo(booking, AdminMode.Salon, "en"));
+        Assert.Equal(new BusinessDeepLink.Route.Web("/ru/reservations/r%207"), BusinessDeepLink.RouteTo(booking, null, "ru"));
+    }
+
+    [Fact]
+    public async Task TheInstallationRegistersAndTheInboxReturnsAnEventQueuedForTheOwner()
+    {
+        var auth = backend.NewAuth();
+        await auth.Gateway.SignUpAsync(BackendFixture.NewEmail(), "secret-1", "Ann");
+        var statePath = Path.Combine(auth.Layout.Root, "push", "state.json");
+        var push = Installations(auth, statePath);
+
+        Assert.Equal(PushSyncResult.Registered, await push.SyncAsync(force: false));
+        Assert.Equal(PushSyncResult.Unchanged, await push.SyncAsync(force: false));
+        Assert.Empty(await push.RefreshInboxAsync(5));
+
+        var owner = await auth.Sessions.CurrentOwnerIdAsync();
+        using var http = new HttpClient();
+        using var sent = await http.PostAsJsonAsync($"{backend.Address}/guest-chat/widget/{owner}/messages",
+            new JsonObject { ["visitor"] = "Bob", ["text"] = "Is the terrace open?" });
+        sent.EnsureSuccessStatusCode();
+
+        var e = Assert.Single(await push.RefreshInboxAsync(5));
+        var notice = GuestChatPush.Present(AppNotification.FromInbox(e).Data, "Guest waiting");
+        Assert.Equal("Bob: Is the terrace open?", notice?.Body);
+        Assert.Empty(await push.RefreshInboxAsync(5));
+
+        var signedOut = false;
+        push.SignedOut += () => signedOut = true;
+        await push.SignOutAsync(() => auth.Gateway.SignOutAsync());
+        Assert.True(signedOut);
+        Assert.False(File.Exists(statePath));
+        Assert.Equal(PushSyncResult.NotSignedIn, await push.SyncAsync(force: true));
+    }
+
+    [Fact]
+    public void AClickOnAPostedNotificationGivesBackItsPayload()
+    {
+        var presenter = new RecordingPresenter();
+        var center = new NotificationCenter("business", presenter);
+        NotificationActivation? clicked = null;
+        center.Activated += a => clicked = a;
+        var data = new Dictionary<string, string> { ["type"] = "order:new", ["orderId"] = "a&b=c d" };
+
+        center.PostAsync(AppNotification.FromData(data) with { Title = "New order" });
+        center.PostAsync(AppNotification.FromData(data));
+
+        var toast = Assert.Single(presenter.Shown);
+        var launch = XElement.Parse(toast).Attribute("launch")!.Value;
+        Assert.False(center.Activate("braretec://order/1"));
+        Assert.True(center.Activate(launch));
+        Assert.Equal("order:new", clicked?.Type);
+        Assert.Equal(data, clicked?.Data);
+    }
+
+    [Fact]
+    public void AdminPathsFromPayloadsStayOnTheAdminSite()
+    {
+        Assert.Equal("/telephony/lines?x=1", LineAlertPush.SafeAdminPath("/telephony/lines?x=1"));
+        Assert.Equal("/", LineAlertPush.SafeAdminPath("//evil.example/x"));
+        Assert.Equal("/", LineAlertPush.SafeAdminPath("javascript:alert(1)"));
+        Assert.Null(LineAlertPush.WebUrl("https://admin.example/", "en", "https://evil.example"));
+        Assert.Equal("https://admin.example/en/leads/5", LineAlertPush.WebUrl("https://admin.example/", "en", "/leads/5"));
+    }
+
+    [Fact]
+    public void ALeadPushOpensItsLeadAndOtherPathsAreNotLeadLinks()
+    {
+        var data = new Dictionary<string, string> { ["type"] = "lead:callback", ["leadId"] = "l 5", ["locationId"] = "loc1" };
+        var path = BrareTec.Leads.Leads.PushPath(data, PushPresenter.LeadAdminPath(data));
+        Assert.Equal(new BrareTec.Leads.LeadTarget("l 5", "loc1"), BrareTec.Leads.Leads.ParseLink(path));
+        Assert.Equal(new BrareTec.Leads.LeadTarget("9", null), BrareTec.Leads.Leads.ParseLink("/en/leads/9"));
+        Assert.Null(BrareTec.Leads.Leads.ParseLink("/orders/9"));
+        Assert.Null(BrareTec.Leads.Leads.ParseLink("/leads"));
+    }
+
+    private static PushApi Api(AuthServices auth) =>
+        new(async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+
+    private static PushInstallations Installations(AuthServices auth, string statePath, string? id = null)
+    {
+        id ??= Guid.NewGuid().ToString("N");
+        return new PushInstallations(new JsonFilePushStateStore(statePath), Api(auth),
+            _ => Task.FromResult<IReadOnlyList<IPushProvider>>([]),
+            async ct => await auth.Sessions.IsSignedInAsync(ct)
+                ? PushIdentity.Of("aws", auth.Sessions.Brand.Domain, (await auth.Sessions.CurrentOwnerIdAsync(ct))!,
+                    (await auth.Sessions.CurrentUserSubAsync(ct))!)
+                : null,
+            () => id, "business", "BrareTec", "1.0");
+    }
+
+    private sealed class RecordingPresenter : INotificationPresenter
+    {
+        public List<string> Shown { get; } = [];
+        public void Show(string toastXml, string tag, string group, DateTimeOffset? expiresAt) => Shown.Add(toastXml);
+        public void Remove(string tag, string group) { }
+    }
+}

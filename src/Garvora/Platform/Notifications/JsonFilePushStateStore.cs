@@ -31,6 +31,7 @@ public sealed class JsonFilePushStateStore(string path)
 
     public void Clear()
     {
-        lock (_gate) File.Delete(path);
+        lock (_gate)
+            if (File.Exists(path)) File.Delete(path);
     }
 }

@@ -44,7 +44,7 @@ public sealed class PushApi(Func<CancellationToken, Task<string>> apiBase, Func<
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, JsonObject? body, CancellationToken ct)
     {
         var token = await idToken(ct) ?? throw new HttpRequestException("push: not signed in", null, HttpStatusCode.Unauthorized);
-        var request = new HttpRequestMessage(method, (await apiBase(ct)).TrimEnd('/') + path);
+        using var request = new HttpRequestMessage(method, (await apiBase(ct)).TrimEnd('/') + path);
         request.Headers.Authorization = new("Bearer", token);
         if (body is not null) request.Content = JsonContent.Create(body);
         return await Http.SendAsync(request, ct);

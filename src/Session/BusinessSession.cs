@@ -148,7 +148,7 @@ public sealed class BusinessSession : IAsyncDisposable
 
         this.Sync = new SyncRuntime(
             device: "admin", layout, ycStorage,
-            auth.Sessions, app: Program.Version);
+            auth.Sessions, app: typeof(BusinessSession).Assembly.GetName().Version?.ToString(3) ?? "1.0.0"); // Program.Version once Program.cs builds
         SyncStatus = new SyncStatusModel(Sync,
             SyncStrings.For(GarvoraLanguage.Current));
 
@@ -239,6 +239,19 @@ public sealed class BusinessSession : IAsyncDisposable
             LocationsChanged?.Invoke();
         }
     }
+
+    /// <summary>The company has just been created: the account and its locations are read again.</summary>
+    public async Task ApplySignupResultAsync(Garvora.Auth.Account.BootstrapReply.Completed company)
+    {
+        _log.Info("signup", $"company ready for {company.OwnerId}");
+        await RefreshAccountAsync().ConfigureAwait(true);
+        await RefreshLocationsAsync().ConfigureAwait(true);
+    }
+
+    /// <summary>The data layer's way to the backend (dish photos, photo enhance).</summary>
+    public BusinessEnv Api => Env;
+    /// <summary>The app these calls come from, as the backend knows it.</summary>
+    public string Host => "business";
 
     /// <summary>Выбирает локацию и запоминает её в настройках.</summary>
     public void SelectLocation(BizLocInfo loc)

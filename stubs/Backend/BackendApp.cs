@@ -26,6 +26,8 @@ public static class BackendApp
         StaffRoutes.Map(app, store);
         ShiftTasksRoutes.Map(app, store);
         SalonRoutes.Map(app, store);
+        PushRoutes.Map(app, store);
+        GuestChatRoutes.Map(app, store);
         return app;
     }
 

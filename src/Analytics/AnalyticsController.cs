@@ -12,8 +12,8 @@ public sealed class AnalyticsController(Func<List<string>, CancellationToken, Ta
     public event Action? Changed;
 
     public bool Loading { get; private set; }
-    /// <summary>Loaded, and there is no order at all.</summary>
-    public bool Empty => _orders is { Count: 0 };
+    /// <summary>Loaded, and the chosen location has no order at all.</summary>
+    public bool Empty => Orders() is { Count: 0 };
     public string LocationId { get; private set; } = "";
     public FinanceMath.Period Period { get; private set; } = FinanceMath.Period.Week;
     public TimeZoneInfo Zone { get; init; } = TimeZoneInfo.Local;

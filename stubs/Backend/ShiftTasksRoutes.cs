@@ -41,7 +41,7 @@ public static class ShiftTasksRoutes
             return store.Update("shift-tasks", d =>
                 ((JsonArray)Board(d, caller, loc)["tasks"]!).OfType<JsonObject>().FirstOrDefault(t => (string?)t["id"] == id) is not { } task
                     ? Results.NotFound(new { error = "not_found" })
-                    : Apply(task, body) ?? Results.Ok(task.DeepClone()));
+                    : Patch(task, body));
         });
 
         app.MapDelete("/shift-tasks/{loc}/{id}", (string loc, string id, HttpRequest r) =>
@@ -77,6 +77,15 @@ public static class ShiftTasksRoutes
         var key = (string)caller["owner"]! + "/" + loc;
         if (doc[key] is not JsonObject board) doc[key] = board = new JsonObject { ["tasks"] = new JsonArray(), ["tags"] = new JsonArray() };
         return board;
+    }
+
+    /// <summary>The sent fields, all or none: a refused value leaves the task as it was.</summary>
+    private static IResult Patch(JsonObject task, JsonObject body)
+    {
+        var copy = (JsonObject)task.DeepClone();
+        if (Apply(copy, body) is { } refused) return refused;
+        foreach (var (key, value) in copy.ToList()) task[key] = value?.DeepClone();
+        return Results.Ok(copy);
     }
 
     /// <summary>Writes the sent fields into the task; an invalid value is refused (the reply).</summary>

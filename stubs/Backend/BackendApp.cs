@@ -23,6 +23,8 @@ public static class BackendApp
         LocationsRoutes.Map(app, store);
         AdminAccountRoutes.Map(app, store);
         OrdersRoutes.Map(app, store);
+        ImageRoutes.Map(app, store);
+        PhotoEnhanceRoutes.Map(app, store);
         return app;
     }
 

@@ -17,21 +17,25 @@ public static class ImageRoutes
 
     public static void Map(WebApplication app, Store store)
     {
-        app.MapPost("/images/items/{itemId}/original", (string itemId, JsonObject body, HttpRequest r) =>
+        // scope: "items", "categories", or "location-{kind}" (id: the location).
+        app.MapPost("/images/{scope}/{id}/original", (string scope, string id, JsonObject body, HttpRequest r) =>
         {
             if (Tokens.Caller(store, r) is not { } caller) return Results.StatusCode(401);
             byte[] bytes;
             try { bytes = Convert.FromBase64String((string?)body["data"] ?? ""); }
             catch (FormatException) { return Results.BadRequest(new { error = "bad_data" }); }
             var ext = ((string?)body["ext"] ?? "jpg").Trim('.').ToLowerInvariant();
-            var saved = SaveOriginal(store, (string)caller["owner"]!, itemId, bytes, ext);
+            if (scope is not ("items" or "categories") && !scope.StartsWith("location-")) return Results.NotFound();
+            var saved = SaveOriginal(store, (string)caller["owner"]!, $"{scope}/{id}", bytes, ext);
             return saved is null ? Results.BadRequest(new { error = "not_an_image" }) : Results.Ok(saved);
         });
 
-        app.MapGet("/images/{prefix}/items/{itemId}/{size}", (string prefix, string itemId, string size) =>
+        // A location's own pictures need no id: its prefix names it ("_" stands in).
+        app.MapGet("/images/{prefix}/{scope}/{id}/{size}", (string prefix, string scope, string id, string size) =>
         {
-            if (store.Doc("image-prefixes")[prefix] is not JsonValue ownerNode || !Sizes.ContainsKey(size)) return Results.NotFound();
-            var o = store.Get(StorageRoutes.DataBucket(store), $"users/{(string)ownerNode!}/images/items/{itemId}/{size}.jpg");
+            if (store.Doc("image-prefixes")[prefix] is not JsonObject at || !Sizes.ContainsKey(size)) return Results.NotFound();
+            if (scope.StartsWith("location-")) id = (string)at["location"]!;
+            var o = store.Get(StorageRoutes.DataBucket(store), $"users/{(string)at["owner"]!}/images/{scope}/{id}/{size}.jpg");
             return o is null ? Results.NotFound() : Results.Bytes(o.Bytes, "image/jpeg");
         });
 
@@ -67,13 +71,13 @@ public static class ImageRoutes
             if (!url.Contains($"/images/generated/{owner}/")
                 || store.Get(StorageRoutes.DataBucket(store), $"users/{owner}/images/generated/{token}.png") is not { } o)
                 return Results.BadRequest(new { error = "unknown_image" });
-            return SaveOriginal(store, owner, itemId, o.Bytes, "png") is { } saved ? Results.Ok(saved) : Results.BadRequest(new { error = "not_an_image" });
+            return SaveOriginal(store, owner, $"items/{itemId}", o.Bytes, "png") is { } saved ? Results.Ok(saved) : Results.BadRequest(new { error = "not_an_image" });
         });
     }
 
-    /// <summary>Stores the bytes as the item's new original and renders its sizes; null when they
-    /// are no image.</summary>
-    public static JsonObject? SaveOriginal(Store store, string owner, string itemId, byte[] bytes, string ext)
+    /// <summary>Stores the bytes as the new original of a picture ("items/{id}", …) and renders its
+    /// sizes; null when they are no image.</summary>
+    public static JsonObject? SaveOriginal(Store store, string owner, string folder, byte[] bytes, string ext)
     {
         var bucket = StorageRoutes.DataBucket(store);
         var rendered = new Dictionary<string, byte[]>();
@@ -90,27 +94,31 @@ public static class ImageRoutes
         }
         catch (MagickException) { return null; }
         var version = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        var path = $"users/{owner}/images/items/{itemId}/original-{version}.{ext}";
+        var path = $"users/{owner}/images/{folder}/original-{version}.{ext}";
         store.Put(bucket, path, bytes, "image/" + (ext == "jpg" ? "jpeg" : ext), null, null);
         foreach (var (size, b) in rendered)
-            store.Put(bucket, $"users/{owner}/images/items/{itemId}/{size}.jpg", b, "image/jpeg", null, null);
+            store.Put(bucket, $"users/{owner}/images/{folder}/{size}.jpg", b, "image/jpeg", null, null);
         RememberPrefixes(store, owner);
-        store.Update("image-originals", d => d[$"{owner}/{itemId}"] = path);
+        store.Update("image-originals", d => d[$"{owner}/{folder}"] = path);
         return new JsonObject { ["path"] = path, ["version"] = version };
     }
 
     /// <summary>The public image URLs carry a location's s3Prefix: each of the owner's prefixes
-    /// leads to the owner's folder.</summary>
+    /// leads to the owner's folder and that location.</summary>
     private static void RememberPrefixes(Store store, string owner)
     {
         var dir = Path.Combine(store.Dir, "objects", StorageRoutes.DataBucket(store), "users", owner, "locations");
         var prefixes = !Directory.Exists(dir) ? [] : Directory.GetFiles(dir, "*.json").Select(f =>
         {
             var id = Path.GetFileNameWithoutExtension(f);
-            try { return (string?)JsonNode.Parse(File.ReadAllText(f))?["s3Prefix"] ?? id.ToUpperInvariant(); }
-            catch (System.Text.Json.JsonException) { return id.ToUpperInvariant(); }
+            try { return (Id: id, Prefix: (string?)JsonNode.Parse(File.ReadAllText(f))?["s3Prefix"] ?? id.ToUpperInvariant()); }
+            catch (System.Text.Json.JsonException) { return (Id: id, Prefix: id.ToUpperInvariant()); }
         }).ToList();
-        store.Update("image-prefixes", d => { foreach (var p in prefixes) d[p] = owner; return 0; });
+        store.Update("image-prefixes", d =>
+        {
+            foreach (var (id, prefix) in prefixes) d[prefix] = new JsonObject { ["owner"] = owner, ["location"] = id };
+            return 0;
+        });
     }
 
     private static MagickColor ColorOf(string text)

@@ -36,8 +36,10 @@ public static class PhotoEnhanceRoutes
         app.MapPost("/photo-enhance/quote", (JsonObject body, HttpRequest r) =>
         {
             if (Tokens.Caller(store, r) is not { } caller) return Results.StatusCode(401);
-            var price = PriceOf(store, (string)caller["owner"]!, body["draft"] as JsonObject);
-            return Results.Ok(new JsonObject { ["price"] = new JsonObject { ["shown"] = Money(price) } });
+            var owner = (string)caller["owner"]!;
+            var draft = body["draft"] as JsonObject;
+            var freeBackground = ((draft?["ops"] as JsonArray) ?? []).Any(n => (string?)n == "background_white") && FreeLeft(store, owner) > 0;
+            return Results.Ok(new JsonObject { ["price"] = new JsonObject { ["shown"] = Money(PriceOf(store, owner, draft)), ["freeBackground"] = freeBackground } });
         });
 
         app.MapPost("/photo-enhance/jobs", (JsonObject body, HttpRequest r) =>
@@ -46,7 +48,7 @@ public static class PhotoEnhanceRoutes
             var owner = (string)caller["owner"]!;
             var itemId = (string?)body["photo"]?["id"] ?? "";
             var draft = body["draft"] as JsonObject ?? [];
-            if (store.Doc("image-originals")[$"{owner}/{itemId}"] is not JsonValue path
+            if (store.Doc("image-originals")[$"{owner}/items/{itemId}"] is not JsonValue path
                 || store.Get(StorageRoutes.DataBucket(store), (string)path!) is not { } source)
                 return Results.BadRequest(new JsonObject { ["code"] = "no_photo" });
             var price = PriceOf(store, owner, draft);
@@ -67,7 +69,7 @@ public static class PhotoEnhanceRoutes
             var job = new JsonObject
             {
                 ["jobId"] = jobId, ["owner"] = owner, ["itemId"] = itemId, ["state"] = "running",
-                ["createdAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                ["createdAt"] = DateTimeOffset.UtcNow.ToString("O"),
                 ["operations"] = new JsonArray([.. ops.Select(o => (JsonNode)new JsonObject { ["id"] = o })]),
                 ["price"] = new JsonObject { ["shown"] = Money(price), ["charged"] = Money(price) },
             };
@@ -91,6 +93,32 @@ public static class PhotoEnhanceRoutes
             return Results.Ok(Public(JobOf(store, jobId, caller)!));
         });
 
+        // The result is not wanted: the job is set aside, the photo stays as it is.
+        app.MapPost("/photo-enhance/jobs/{jobId}/dismiss", (string jobId, HttpRequest r) =>
+        {
+            if (Tokens.Caller(store, r) is not { } caller) return Results.StatusCode(401);
+            if (JobOf(store, jobId, caller) is null) return Results.NotFound();
+            store.Update("photo-enhance", d => d[jobId]!["state"] = "dismissed");
+            return Results.Ok(Public(JobOf(store, jobId, caller)!));
+        });
+
+        // Undoing an apply brings back the original the dish had before.
+        app.MapPost("/photo-enhance/undo", (JsonObject body, HttpRequest r) =>
+        {
+            if (Tokens.Caller(store, r) is not { } caller) return Results.StatusCode(401);
+            var owner = (string)caller["owner"]!;
+            var job = store.Doc("photo-enhance").Select(p => p.Value as JsonObject)
+                .FirstOrDefault(j => j is not null && (string?)j["owner"] == owner && (string?)j["result"]?["versionId"] == (string?)body["versionId"]);
+            if (job is null || (string?)job["previousOriginal"] is not { } previous
+                || store.Get(StorageRoutes.DataBucket(store), previous) is not { } o)
+                return Results.NotFound(new JsonObject { ["code"] = "nothing_to_undo" });
+            var itemId = (string)job["itemId"]!;
+            if (ImageRoutes.SaveOriginal(store, owner, $"items/{itemId}", o.Bytes, Path.GetExtension(previous).TrimStart('.')) is not { } saved)
+                return Results.StatusCode(500);
+            store.Update("photo-enhance", d => d[(string)job["jobId"]!]!["state"] = "needs_review");
+            return Results.Ok(new JsonObject { ["imagePath"] = saved["path"]!.DeepClone(), ["imageVersion"] = saved["version"]!.DeepClone() });
+        });
+
         app.MapPost("/photo-enhance/jobs/{jobId}/rate", (string jobId, JsonObject body, HttpRequest r) =>
         {
             if (Tokens.Caller(store, r) is not { } caller) return Results.StatusCode(401);
@@ -106,9 +134,9 @@ public static class PhotoEnhanceRoutes
             var itemId = r.Query["id"].ToString();
             var versions = store.Doc("photo-enhance").Select(p => p.Value as JsonObject)
                 .Where(j => j is not null && (string?)j["owner"] == owner && (string?)j["itemId"] == itemId && j["result"] is not null)
-                .OrderByDescending(j => (long?)j!["createdAt"])
+                .OrderByDescending(j => (string?)j!["createdAt"], StringComparer.Ordinal)
                 .Select(j => j!["result"]!.DeepClone()).ToArray();
-            var hasOriginal = store.Doc("image-originals")[$"{owner}/{itemId}"] is not null;
+            var hasOriginal = store.Doc("image-originals")[$"{owner}/items/{itemId}"] is not null;
             return Results.Ok(new JsonObject
             {
                 ["original"] = hasOriginal ? new JsonObject
@@ -140,8 +168,9 @@ public static class PhotoEnhanceRoutes
             if (job is null) return Results.NotFound(new JsonObject { ["code"] = "version_not_found" });
             var itemId = (string)job["itemId"]!;
             var bytes = store.Get(StorageRoutes.DataBucket(store), $"users/{owner}/photo-enhance/{(string)job["jobId"]!}/result.jpg")!.Bytes;
-            if (ImageRoutes.SaveOriginal(store, owner, itemId, bytes, "jpg") is not { } saved) return Results.StatusCode(500);
-            store.Update("photo-enhance", d => d[(string)job["jobId"]!]!["state"] = "applied");
+            var before = (string?)store.Doc("image-originals")[$"{owner}/items/{itemId}"];
+            if (ImageRoutes.SaveOriginal(store, owner, $"items/{itemId}", bytes, "jpg") is not { } saved) return Results.StatusCode(500);
+            store.Update("photo-enhance", d => { d[(string)job["jobId"]!]!["state"] = "applied"; d[(string)job["jobId"]!]!["previousOriginal"] = before; return 0; });
             // The stored dish takes the new photo at once.
             var itemKey = $"users/{owner}/menu/items/{itemId}.json";
             if (store.Get(StorageRoutes.DataBucket(store), itemKey) is { } item && JsonNode.Parse(item.Bytes) is JsonObject dish)
@@ -198,8 +227,8 @@ public static class PhotoEnhanceRoutes
                     ["versionId"] = "v_" + jobId[4..],
                     ["url"] = $"{baseUrl}/photo-enhance/files/{jobId}/result.jpg",
                     ["previewUrl"] = $"{baseUrl}/photo-enhance/files/{jobId}/preview.jpg",
-                    ["createdAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                    ["operations"] = j["operations"]!.DeepClone(),
+                    ["createdAt"] = DateTimeOffset.UtcNow.ToString("O"),
+                    ["operations"] = new JsonArray([.. ops.Select(o => (JsonNode?)o)]),
                     ["price"] = j["price"]!.DeepClone(),
                     ["width"] = width, ["height"] = height, ["model"] = "standin",
                 };

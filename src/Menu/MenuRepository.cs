@@ -3,7 +3,7 @@ using BrareTec.Data;
 namespace BrareTec.Menu;
 
 /// <summary>The menu (categories and dishes per language), read and changed through the data layer.</summary>
-public sealed class MenuRepository(BusinessEnv env)
+public sealed partial class MenuRepository(BusinessEnv env)
 {
     public BusinessEnv Env { get; } = env;
 }

@@ -23,6 +23,7 @@ public static class BackendApp
         LocationsRoutes.Map(app, store);
         AdminAccountRoutes.Map(app, store);
         OrdersRoutes.Map(app, store);
+        MenuRoutes.Map(app, store);
         return app;
     }
 

@@ -1,0 +1,123 @@
+using System.Text;
+using System.Text.Json.Nodes;
+using BrareTec.Data;
+using BrareTec.Menu;
+using BrareTec.Session;
+using Garvora.Auth;
+using Garvora.Core.Platform;
+
+namespace Business.Tests;
+
+/// <summary>The menu jobs through the menu repository and the quick-edit arithmetic the menu
+/// controller runs, against the stand-in.</summary>
+[Collection("backend")]
+public sealed class MenuTests(BackendFixture backend)
+{
+    /// <summary>A started session of a new owner with the locations hall and terrace.</summary>
+    internal static async Task<BusinessSession> OwnerSessionAsync(BackendFixture backend)
+    {
+        var layout = backend.NewLayout();
+        var auth = backend.NewAuth(layout);
+        await auth.Gateway.SignUpAsync(BackendFixture.NewEmail(), "secret-1", "Ann Owner");
+        var owner = await auth.Sessions.CurrentOwnerIdAsync();
+        foreach (var id in new[] { "hall", "terrace" })
+            await auth.Storage.PutBytesAsync(auth.Sessions.Brand.DataBucket, $"users/{owner}/locations/{id}.json",
+                Encoding.UTF8.GetBytes(new JsonObject { ["displayName"] = id, ["currency"] = "EUR", ["timezone"] = "UTC" }.ToJsonString()),
+                "application/json");
+        var s = new BusinessSession(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);
+        await s.StartAsync();
+        return s;
+    }
+
+    private static async Task<IReadOnlyList<CategorySummary>> LoadAsync(MenuRepository menu)
+    {
+        Snapshot<IReadOnlyList<CategorySummary>>? last = null;
+        await menu.LoadCategoriesAsync(snap => last = snap, default);
+        Assert.Null(last!.Failure);
+        return last.Value;
+    }
+
+    private static async Task<DishSummary> DishAsync(MenuRepository menu, string id) =>
+        (await LoadAsync(menu)).SelectMany(c => c.Items).Single(d => d.Id == id);
+
+    private static async Task<DishSummary> SoupAsync(BusinessSession s)
+    {
+        Assert.True((await s.Menu.CreateCategoryAsync("soups", "Soups", new Dictionary<string, string>(), 1, default)).Success);
+        Assert.True((await s.Menu.UpdateDishDeltaAsync("soups", "borscht", new JsonObject
+        {
+            ["name"] = "Borscht", ["price"] = 12.0, ["locationPrices"] = new JsonObject { ["hall"] = 12.0, ["terrace"] = 14.0 },
+        }, default)).Success);
+        return await DishAsync(s.Menu, "borscht");
+    }
+
+    [Fact]
+    public async Task ADishStoppedHereUntilEndOfDayIsStoppedOnlyHereAndUndoBringsItBack()
+    {
+        await using var s = await OwnerSessionAsync(backend);
+        var dish = await SoupAsync(s);
+        var now = s.Env.NowMs();
+        var until = MenuQuick.UntilFor(StopTerm.EndOfDay, "UTC", now);
+        var edit = MenuQuick.StopEdit(dish, "hall", StopScope.Here, until, now);
+        Assert.True((await s.Menu.UpdateDishDeltaAsync("soups", dish.Id, MenuQuick.UpdatesOf(edit, dish.LocationPrices), default)).Success);
+
+        var stopped = await DishAsync(s.Menu, dish.Id);
+        Assert.Equal(new StopState(StopScope.Here, until), MenuQuick.StopStateOf(stopped, "hall", now));
+        Assert.Null(MenuQuick.StopStateOf(stopped, "terrace", now));
+        Assert.Equal(StopTerm.EndOfDay, MenuQuick.TermOf(until, "UTC", now));
+        Assert.Equal(new DateTimeOffset(DateTimeOffset.FromUnixTimeMilliseconds(now).UtcDateTime.Date.AddDays(1), TimeSpan.Zero),
+            DateTimeOffset.Parse(until!));
+
+        var inverse = MenuQuick.Inverse(dish, edit, now);
+        Assert.True((await s.Menu.UpdateDishDeltaAsync("soups", dish.Id, MenuQuick.UpdatesOf(inverse, dish.LocationPrices), default)).Success);
+        var back = await DishAsync(s.Menu, dish.Id);
+        Assert.Null(MenuQuick.StopStateOf(back, "hall", now));
+        Assert.Empty(back.StoplistByLocation);
+    }
+
+    [Fact]
+    public async Task AQuickPriceOfALocationWithItsOwnPricePersistsThereAndLeavesTheBasePrice()
+    {
+        await using var s = await OwnerSessionAsync(backend);
+        var dish = await SoupAsync(s);
+        var now = s.Env.NowMs();
+        var edit = MenuQuick.PriceEdit(dish, "terrace", 15.5, now);
+        Assert.True((await s.Menu.UpdateDishDeltaAsync("soups", dish.Id, MenuQuick.UpdatesOf(edit, dish.LocationPrices), default)).Success);
+
+        var saved = await DishAsync(s.Menu, dish.Id);
+        Assert.Equal(15.5, MenuQuick.EffectivePrice(saved, "terrace"));
+        Assert.Equal(12.0, saved.Price);
+        Assert.Equal(12.0, MenuQuick.EffectivePrice(saved, "hall"));
+        // The loaded data shows the edit, so the overlay lets it go.
+        var (_, kept) = MenuQuick.Overlay(await LoadAsync(s.Menu), new() { [dish.Id] = edit }, now);
+        Assert.Empty(kept);
+    }
+
+    [Fact]
+    public async Task ACategoryIsAddedRenamedAndDeletedAndItsDishesBecomeUncategorized()
+    {
+        await using var s = await OwnerSessionAsync(backend);
+        await SoupAsync(s);
+        Assert.True((await s.Menu.CreateCategoryAsync("drinks", "Drinks", new Dictionary<string, string> { ["ru"] = "Напитки" }, 2, default)).Success);
+        Assert.Equal(["soups", "drinks"], (await LoadAsync(s.Menu)).Select(c => c.Id));
+
+        Assert.True((await s.Menu.RenameCategoryAsync("soups", "Hot soups", new Dictionary<string, string> { ["ka"] = "სუპები" }, default)).Success);
+        var renamed = (await LoadAsync(s.Menu)).Single(c => c.Id == "soups");
+        Assert.Equal("Hot soups", renamed.Name);
+        Assert.Equal(["ka"], renamed.NameTranslations.Keys);
+
+        Assert.True((await s.Menu.DeleteCategoryAsync("soups", default)).Success);
+        var after = await LoadAsync(s.Menu);
+        Assert.Equal(["drinks", CategorySummary.UncategorizedId], after.Select(c => c.Id));
+        Assert.Equal(["borscht"], after.Last().Items.Select(d => d.Id));
+    }
+
+    [Fact]
+    public void AStopWhoseTermHasPassedNoLongerCounts()
+    {
+        var now = DateTimeOffset.Parse("2026-03-10T12:00:00Z").ToUnixTimeMilliseconds();
+        var dish = new DishSummary("d", "D", new Dictionary<string, string>(), 5, "active", 0, "c", 0, null,
+            true, "2026-03-10T00:00:00.000Z", null, new Dictionary<string, string> { ["hall"] = "2026-03-09T00:00:00.000Z" }, null);
+        Assert.Null(MenuQuick.StopStateOf(dish, "hall", now));
+        Assert.Equal(0, MenuQuick.OtherLocalStops(dish, "terrace", now));
+    }
+}

@@ -24,7 +24,7 @@ public sealed class ImageRepository(BusinessEnv env)
 
     /// <summary>The URL of a location's picture in a size, at a version.</summary>
     public string LocationImageUrl(string s3Prefix, string kind, long version, string sizeKey = "large") =>
-        $"{Env.Sessions.Brand.ApiBase.TrimEnd('/')}/images/{Uri.EscapeDataString(s3Prefix)}/location-{Uri.EscapeDataString(kind)}/_/{sizeKey}?v={version}";
+        $"{Env.Sessions.Brand.StorageBase.TrimEnd('/')}/{Env.Sessions.Brand.DataBucket}/images/{s3Prefix}/location/{kind}/{sizeKey}.jpg?v={version}";
 
     private async Task<(string path, long version)> UploadAsync(string scope, string id, byte[] bytes, string ext, CancellationToken ct)
     {

@@ -25,6 +25,7 @@ public static class BackendApp
         OrdersRoutes.Map(app, store);
         ImageRoutes.Map(app, store);
         PhotoEnhanceRoutes.Map(app, store);
+        MenuRoutes.Map(app, store);
         return app;
     }
 

@@ -6,14 +6,14 @@ using Microsoft.AspNetCore.Http;
 
 namespace Backend;
 
-/// <summary>The image service: uploaded originals (dishes) kept in the owner's data-bucket folder
-/// (users/{owner}/images/…), each upload a new version, rendered to the public sizes that the
-/// menu shows (GET /images/{s3Prefix}/items/{id}/{size}); the picture generator, which draws a
+/// <summary>The image service: uploaded originals (dishes, categories, locations) kept in the
+/// owner's data-bucket folder (users/{owner}/images/…), each upload a new version, rendered to the
+/// sizes the app shows under images/… in the data bucket (which anyone may read); the picture generator, which draws a
 /// picture for a dish (no model here: a plain card of the dish's name, in a colour of its own);
 /// and taking such a picture over as a dish's original.</summary>
 public static class ImageRoutes
 {
-    private static readonly Dictionary<string, uint> Sizes = new() { ["small"] = 256, ["large"] = 1024 };
+    private static readonly Dictionary<string, uint> Sizes = new() { ["small"] = 256, ["medium"] = 512, ["large"] = 1024 };
 
     public static void Map(WebApplication app, Store store)
     {
@@ -25,18 +25,17 @@ public static class ImageRoutes
             try { bytes = Convert.FromBase64String((string?)body["data"] ?? ""); }
             catch (FormatException) { return Results.BadRequest(new { error = "bad_data" }); }
             var ext = ((string?)body["ext"] ?? "jpg").Trim('.').ToLowerInvariant();
-            if (scope is not ("items" or "categories") && !scope.StartsWith("location-")) return Results.NotFound();
-            var saved = SaveOriginal(store, (string)caller["owner"]!, $"{scope}/{id}", bytes, ext);
+            var owner = (string)caller["owner"]!;
+            string[] shown = scope switch
+            {
+                "items" => [.. Prefixes(store, owner).Select(p => $"images/{p.Prefix}/dishes/{id}")],
+                "categories" => [$"images/categories/{owner}/{id}"],
+                _ when scope.StartsWith("location-") => [.. Prefixes(store, owner).Where(p => p.Id == id).Select(p => $"images/{p.Prefix}/location/{scope[9..]}")],
+                _ => [],
+            };
+            if (shown.Length == 0) return Results.NotFound();
+            var saved = SaveOriginal(store, owner, $"{scope}/{id}", bytes, ext, shown);
             return saved is null ? Results.BadRequest(new { error = "not_an_image" }) : Results.Ok(saved);
-        });
-
-        // A location's own pictures need no id: its prefix names it ("_" stands in).
-        app.MapGet("/images/{prefix}/{scope}/{id}/{size}", (string prefix, string scope, string id, string size) =>
-        {
-            if (store.Doc("image-prefixes")[prefix] is not JsonObject at || !Sizes.ContainsKey(size)) return Results.NotFound();
-            if (scope.StartsWith("location-")) id = (string)at["location"]!;
-            var o = store.Get(StorageRoutes.DataBucket(store), $"users/{(string)at["owner"]!}/images/{scope}/{id}/{size}.jpg");
-            return o is null ? Results.NotFound() : Results.Bytes(o.Bytes, "image/jpeg");
         });
 
         app.MapPost("/images/generate", (JsonObject body, HttpRequest r) =>
@@ -71,13 +70,17 @@ public static class ImageRoutes
             if (!url.Contains($"/images/generated/{owner}/")
                 || store.Get(StorageRoutes.DataBucket(store), $"users/{owner}/images/generated/{token}.png") is not { } o)
                 return Results.BadRequest(new { error = "unknown_image" });
-            return SaveOriginal(store, owner, $"items/{itemId}", o.Bytes, "png") is { } saved ? Results.Ok(saved) : Results.BadRequest(new { error = "not_an_image" });
+            return SaveOriginal(store, owner, $"items/{itemId}", o.Bytes, "png", DishFolders(store, owner, itemId)) is { } saved ? Results.Ok(saved) : Results.BadRequest(new { error = "not_an_image" });
         });
     }
 
+    /// <summary>Where a dish photo is shown: one folder per location prefix of the owner.</summary>
+    public static string[] DishFolders(Store store, string owner, string itemId) =>
+        [.. Prefixes(store, owner).Select(p => $"images/{p.Prefix}/dishes/{itemId}")];
+
     /// <summary>Stores the bytes as the new original of a picture ("items/{id}", …) and renders its
-    /// sizes; null when they are no image.</summary>
-    public static JsonObject? SaveOriginal(Store store, string owner, string folder, byte[] bytes, string ext)
+    /// sizes into the public folders <paramref name="shown"/>; null when they are no image.</summary>
+    public static JsonObject? SaveOriginal(Store store, string owner, string folder, byte[] bytes, string ext, string[] shown)
     {
         var bucket = StorageRoutes.DataBucket(store);
         var rendered = new Dictionary<string, byte[]>();
@@ -96,29 +99,23 @@ public static class ImageRoutes
         var version = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var path = $"users/{owner}/images/{folder}/original-{version}.{ext}";
         store.Put(bucket, path, bytes, "image/" + (ext == "jpg" ? "jpeg" : ext), null, null);
-        foreach (var (size, b) in rendered)
-            store.Put(bucket, $"users/{owner}/images/{folder}/{size}.jpg", b, "image/jpeg", null, null);
-        RememberPrefixes(store, owner);
+        foreach (var dir in shown)
+            foreach (var (size, b) in rendered)
+                store.Put(bucket, $"{dir}/{size}.jpg", b, "image/jpeg", null, null);
         store.Update("image-originals", d => d[$"{owner}/{folder}"] = path);
         return new JsonObject { ["path"] = path, ["version"] = version };
     }
 
-    /// <summary>The public image URLs carry a location's s3Prefix: each of the owner's prefixes
-    /// leads to the owner's folder and that location.</summary>
-    private static void RememberPrefixes(Store store, string owner)
+    /// <summary>The owner's locations with their image prefix (s3Prefix, else the id in capitals).</summary>
+    private static List<(string Id, string Prefix)> Prefixes(Store store, string owner)
     {
         var dir = Path.Combine(store.Dir, "objects", StorageRoutes.DataBucket(store), "users", owner, "locations");
-        var prefixes = !Directory.Exists(dir) ? [] : Directory.GetFiles(dir, "*.json").Select(f =>
+        return !Directory.Exists(dir) ? [] : Directory.GetFiles(dir, "*.json").Select(f =>
         {
             var id = Path.GetFileNameWithoutExtension(f);
-            try { return (Id: id, Prefix: (string?)JsonNode.Parse(File.ReadAllText(f))?["s3Prefix"] ?? id.ToUpperInvariant()); }
-            catch (System.Text.Json.JsonException) { return (Id: id, Prefix: id.ToUpperInvariant()); }
+            try { return (id, (string?)JsonNode.Parse(File.ReadAllText(f))?["s3Prefix"] ?? id.ToUpperInvariant()); }
+            catch (System.Text.Json.JsonException) { return (id, id.ToUpperInvariant()); }
         }).ToList();
-        store.Update("image-prefixes", d =>
-        {
-            foreach (var (id, prefix) in prefixes) d[prefix] = new JsonObject { ["owner"] = owner, ["location"] = id };
-            return 0;
-        });
     }
 
     private static MagickColor ColorOf(string text)

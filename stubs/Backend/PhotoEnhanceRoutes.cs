@@ -113,7 +113,7 @@ public static class PhotoEnhanceRoutes
                 || store.Get(StorageRoutes.DataBucket(store), previous) is not { } o)
                 return Results.NotFound(new JsonObject { ["code"] = "nothing_to_undo" });
             var itemId = (string)job["itemId"]!;
-            if (ImageRoutes.SaveOriginal(store, owner, $"items/{itemId}", o.Bytes, Path.GetExtension(previous).TrimStart('.')) is not { } saved)
+            if (ImageRoutes.SaveOriginal(store, owner, $"items/{itemId}", o.Bytes, Path.GetExtension(previous).TrimStart('.'), ImageRoutes.DishFolders(store, owner, itemId)) is not { } saved)
                 return Results.StatusCode(500);
             store.Update("photo-enhance", d => d[(string)job["jobId"]!]!["state"] = "needs_review");
             return Results.Ok(new JsonObject { ["imagePath"] = saved["path"]!.DeepClone(), ["imageVersion"] = saved["version"]!.DeepClone() });
@@ -150,8 +150,9 @@ public static class PhotoEnhanceRoutes
         });
 
         app.MapGet("/photo-enhance/original/{owner}/{itemId}", (string owner, string itemId) =>
-            store.Get(StorageRoutes.DataBucket(store), $"users/{owner}/images/items/{itemId}/large.jpg") is { } o
-                ? Results.Bytes(o.Bytes, "image/jpeg") : Results.NotFound());
+            store.Doc("image-originals")[$"{owner}/items/{itemId}"] is JsonValue path
+            && store.Get(StorageRoutes.DataBucket(store), (string)path!) is { } o
+                ? Results.Bytes(o.Bytes, o.ContentType) : Results.NotFound());
 
         app.MapGet("/photo-enhance/files/{jobId}/{file}", (string jobId, string file) =>
             store.Doc("photo-enhance")[jobId] is JsonObject job
@@ -169,7 +170,7 @@ public static class PhotoEnhanceRoutes
             var itemId = (string)job["itemId"]!;
             var bytes = store.Get(StorageRoutes.DataBucket(store), $"users/{owner}/photo-enhance/{(string)job["jobId"]!}/result.jpg")!.Bytes;
             var before = (string?)store.Doc("image-originals")[$"{owner}/items/{itemId}"];
-            if (ImageRoutes.SaveOriginal(store, owner, $"items/{itemId}", bytes, "jpg") is not { } saved) return Results.StatusCode(500);
+            if (ImageRoutes.SaveOriginal(store, owner, $"items/{itemId}", bytes, "jpg", ImageRoutes.DishFolders(store, owner, itemId)) is not { } saved) return Results.StatusCode(500);
             store.Update("photo-enhance", d => { d[(string)job["jobId"]!]!["state"] = "applied"; d[(string)job["jobId"]!]!["previousOriginal"] = before; return 0; });
             // The stored dish takes the new photo at once.
             var itemKey = $"users/{owner}/menu/items/{itemId}.json";

@@ -15,7 +15,7 @@ public static class StorageRoutes
     {
         app.MapGet("/s3/{bucket}/{**key}", (string bucket, string key, HttpContext c) =>
         {
-            var publicRead = bucket == OrdersBucket(store);
+            var publicRead = bucket == OrdersBucket(store) || (bucket == DataBucket(store) && key.StartsWith("images/"));
             if (!publicRead && Refusal(store, c.Request, "get", bucket, key) is { } no) return Results.StatusCode(no);
             var o = store.Get(bucket, key);
             if (o is null) return Results.NotFound();

@@ -1,0 +1,78 @@
+using BrareTec.Menu;
+using BrareTec.PhotoEnhance;
+using ImageMagick;
+
+namespace Business.Tests;
+
+/// <summary>The photo tab's jobs: an uploaded dish photo enhanced at the stand-in and the result
+/// applied; the tile's face for each state of a job.</summary>
+[Collection("backend")]
+public sealed class PhotoEnhanceTests(BackendFixture backend)
+{
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public async Task AnUploadedPhotoIsTurnedByAJobAndTheResultBecomesTheDishPhoto()
+    {
+        await using var s = await MenuTests.OwnerSessionAsync(backend);
+        var dish = new EditableDish { Id = "item_cake", CategoryId = "desserts", Name = "Cake" };
+        Assert.True((await s.Menu.CreateDishAsync("desserts", "Desserts", DishCodec.ToMenuItemJson(dish, s.Env.NowIso()), default)).Success);
+        using var picked = new MagickImage(MagickColors.OrangeRed, 64, 48);
+        var (_, uploaded) = await s.Images.UploadDishOriginalAsync("item_cake", picked.ToByteArray(MagickFormat.Png), "png", default);
+
+        PhotoEnhanceApplyResult? applied = null;
+        var jobs = await s.Images.PhotoEnhanceAsync(Path.Combine(s.Layout.Root, "photo-enhance"), default);
+        var session = new PhotoEnhanceSession(jobs, PhotoEnhanceWire.Photo("catalog_item", "item_cake", "main", null),
+            "en", null, true, TimeSpan.FromMilliseconds(50), r => applied = r);
+        await session.OpenAsync();
+        Assert.Equal(PhotoEnhanceTileState.Strip, PhotoEnhanceTileModel.State(session.Ui, false));
+        Assert.True(session.Ui.Quote!.Price.Shown!.AmountMicros > 0);
+
+        // The account has no money: the paid enhancement is refused.
+        await session.RunAsync();
+        Assert.Equal(PhotoEnhanceTileState.Denied, PhotoEnhanceTileModel.State(session.Ui, false));
+
+        // Turning the photo alone is free.
+        session.ToggleOp("light");
+        session.ToggleOp("color");
+        session.Rotate();
+        await Until(() => session.Ui is { Quoting: false, Quote.Price.Shown.AmountMicros: 0 });
+        await session.RunAsync();
+        Assert.Equal(PhotoEnhanceTileState.Ready, PhotoEnhanceTileModel.State(session.Ui, false));
+        var result = PhotoEnhanceJobFacts.LatestResult(session.Ui.Job)!;
+        Assert.Equal((48, 64), (result.Width, result.Height));
+
+        await session.ApplyAsync();
+        Assert.Equal(result.VersionId, applied?.VersionId);
+        Assert.True(applied!.ImageVersion > uploaded);
+        var saved = await s.Menu.LoadDishAsync("item_cake", null, default);
+        Assert.Equal(applied.ImageVersion, saved.ImageVersion);
+
+        using var http = new HttpClient();
+        var url = s.Menu.ImageUrl(s.Locations[0].S3Prefix, "item_cake", saved.ImageVersion, "large");
+        using var shown = new MagickImage(await http.GetByteArrayAsync(url));
+        Assert.Equal((48u, 64u), (shown.Width, shown.Height));
+        session.Close();
+    }
+
+    [Fact]
+    public void TheTileShowsTheFaceOfTheJobState()
+    {
+        var price = new PhotoEnhancePrice(null, null);
+        PhotoEnhanceJob Job(string state, bool result = false) => new("j", state, "", [], price,
+            result ? new PhotoEnhanceVersion("v", "u", null, "", null, [], null, null, null, null, false) : null, null);
+        PhotoEnhanceTileState Of(PhotoEnhanceUi ui, bool isNew = false) => PhotoEnhanceTileModel.State(ui, isNew);
+
+        Assert.Equal(PhotoEnhanceTileState.SaveFirst, Of(new() { Job = Job("running") }, isNew: true));
+        Assert.Equal(PhotoEnhanceTileState.Running, Of(new() { Job = Job("running") }));
+        Assert.Equal(PhotoEnhanceTileState.Ready, Of(new() { Job = Job("needs_review", result: true) }));
+        Assert.Equal(PhotoEnhanceTileState.Failed, Of(new() { Job = Job("failed") }));
+        Assert.Equal(PhotoEnhanceTileState.Strip, Of(new() { Job = Job("applied", result: true) }));
+        Assert.Equal(PhotoEnhanceTileState.Denied, Of(new() { Problem = new("insufficient_balance") }));
+        Assert.Equal(PhotoEnhanceTileState.Strip, Of(new()));
+    }
+}

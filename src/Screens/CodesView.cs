@@ -92,7 +92,7 @@ public sealed class CodesView : UserControl, IRefreshable
                     Concept = "codes",
                     Title = _notice == StaffLocationsEmpty.NoLocations ? UiStrings.StaffNoLocations : UiStrings.StaffLocationsFailed,
                 });
-            if (_notice == StaffLocationsEmpty.Failed)
+            if (_notice == StaffLocationsEmpty.ReadFailed)
             {
                 var retry = Ux.Button(UiStrings.Retry, "codes-retry", Refresh);
                 retry.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;

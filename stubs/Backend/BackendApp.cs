@@ -24,6 +24,7 @@ public static class BackendApp
         AdminAccountRoutes.Map(app, store);
         OrdersRoutes.Map(app, store);
         MenuRoutes.Map(app, store);
+        CodesRoutes.Map(app, store);
         return app;
     }
 

@@ -15,7 +15,7 @@ public static class StorageRoutes
     {
         app.MapGet("/s3/{bucket}/{**key}", (string bucket, string key, HttpContext c) =>
         {
-            var publicRead = bucket == OrdersBucket(store);
+            var publicRead = bucket == OrdersBucket(store) || IsPublicImage(key);
             if (!publicRead && Refusal(store, c.Request, "get", bucket, key) is { } no) return Results.StatusCode(no);
             var o = store.Get(bucket, key);
             if (o is null) return Results.NotFound();
@@ -82,6 +82,9 @@ public static class StorageRoutes
     /// <summary>Null when the request may go on: a presigned URL (unexpired, signed for this method,
     /// key and condition) or a bearer token whose owner owns the key. Else 403, or 401 for a
     /// missing or refused token.</summary>
+    /// <summary>Images (users/{owner}/images/…) are read by anyone, as from a picture host.</summary>
+    private static bool IsPublicImage(string key) => key.Split('/') is ["users", _, "images", ..];
+
     private static int? Refusal(Store store, HttpRequest r, string method, string bucket, string key)
     {
         var q = r.Query;

@@ -26,6 +26,7 @@ public static class BackendApp
         ImageRoutes.Map(app, store);
         PhotoEnhanceRoutes.Map(app, store);
         MenuRoutes.Map(app, store);
+        CodesRoutes.Map(app, store);
         return app;
     }
 

@@ -97,7 +97,7 @@ public static class ImageRoutes
         }
         catch (MagickException) { return null; }
         var version = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        var path = $"users/{owner}/images/{folder}/original-{version}.{ext}";
+        var path = $"users/{owner}/image-originals/{folder}/original-{version}.{ext}";
         store.Put(bucket, path, bytes, "image/" + (ext == "jpg" ? "jpeg" : ext), null, null);
         foreach (var dir in shown)
             foreach (var (size, b) in rendered)

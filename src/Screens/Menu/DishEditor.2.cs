@@ -30,10 +30,7 @@ internal sealed partial class DishEditor
     /// </summary>
     private void RecipeTab(StackPanel p, EditableDish d)
     {
-        // Only this edit passes persistIfNew: false to Set; every other edit in the card uses
-        // Set's default.
-        p.Children.Add(Switch(BusinessStrings.TrackStock, d.TrackStock, "track-stock", v => Set(x => x with { TrackStock = v },
-            persistIfNew: false)));
+        p.Children.Add(Switch(BusinessStrings.TrackStock, d.TrackStock, "track-stock", v => Set(x => x with { TrackStock = v })));
         p.Children.Add(new Border { Height = 12 });
 
         p.Children.Add(Heading(BusinessStrings.TechCard));
@@ -57,19 +54,19 @@ internal sealed partial class DishEditor
             })), Qty(c.Quantity, v => Set(x => x with
             {
                 Components = [.. x.Components.Select((q, j) => j == index ? q with { Quantity = v } : q)],
-            })), DeleteButton(() => Set(x => x with { Components = RemoveAt(x.Components, index) }))));
+            })), DeleteButton(() => Set(x => x with { Components = RemoveAt(x.Components, index) }, true))));
         }
         // A new component starts with the first product and quantity 0, which Qty shows as an
         // empty field.
         p.Children.Add(Link(BusinessStrings.AddComponent, () => Set(x => x with
         {
             Components = [.. x.Components, new DishComponent(products[0].Id, 0)],
-        }), enabled: products.Count > 0));
+        }, true), enabled: products.Count > 0));
 
         p.Children.Add(Ux.Divider());
         p.Children.Add(Heading(BusinessStrings.ComboSet));
         // Combo options are every dish from every category as (Id, Name) pairs, in category order.
-        var dishes = _menu.Categories.SelectMany(c => c.Dishes)
+        var dishes = _menu.Categories.SelectMany(c => c.Items)
             .Select(x => (x.Id, x.Name)).ToList();
         for (int i = 0; i < d.ComboItems.Count; i++)
         {
@@ -81,14 +78,14 @@ internal sealed partial class DishEditor
             })), Qty(c.Quantity, v => Set(x => x with
             {
                 ComboItems = [.. x.ComboItems.Select((q, j) => j == index ? q with { Quantity = v } : q)],
-            })), DeleteButton(() => Set(x => x with { ComboItems = RemoveAt(x.ComboItems, index) }))));
+            })), DeleteButton(() => Set(x => x with { ComboItems = RemoveAt(x.ComboItems, index) }, true))));
         }
         // A new combo line starts with the first dish and quantity 1. A new recipe component
         // starts at 0 instead.
         p.Children.Add(Link(BusinessStrings.AddComboItem, () => Set(x => x with
         {
             ComboItems = [.. x.ComboItems, new DishComboItem(dishes[0].Id, 1)],
-        }), enabled: dishes.Count > 0));
+        }, true), enabled: dishes.Count > 0));
     }
 
     /// <summary>Выбор из заранее известных опций.</summary>
@@ -154,8 +151,8 @@ internal sealed partial class DishEditor
                 media.RemoveAt(index);
                 media.Insert(0, cover);
                 return x with { Media = media };
-            })));
-            actions.Add(DeleteButton(() => Set(x => x with { Media = RemoveAt(x.Media, index) })));
+            }, true)));
+            actions.Add(DeleteButton(() => Set(x => x with { Media = RemoveAt(x.Media, index) }, true)));
             p.Children.Add(Card(Line(text, actions.ToArray())));
         }
         var add = Ux.Button(BusinessStrings.AddVideoLink, null, () => AddVideoLinkAsync());
@@ -170,8 +167,8 @@ internal sealed partial class DishEditor
     /// </summary>
     private async Task AddVideoLinkAsync()
     {
-        var url = await MenuDialogs.PromptAsync(_host, BusinessStrings.AddVideoLink, BusinessStrings.VideoUrl);
-        if (url is { Length: > 0 }) Set(x => x with { Media = [.. x.Media, new DishMedia(url, "video")] });
+        var url = await MenuDialogs.PromptAsync(_host, BusinessStrings.AddVideoLink, BusinessStrings.VideoUrl, "");
+        if (url is { Length: > 0 }) Set(x => x with { Media = [.. x.Media, new DishMedia(url, "video")] }, true);
     }
 
     /// <summary>
@@ -190,7 +187,7 @@ internal sealed partial class DishEditor
         p.Children.Add(Ux.Muted(BusinessStrings.PerLocationHint));
         p.Children.Add(new Border { Height = 8 });
         var labels = CardAvailabilityText.ForLocale(S.Locale);
-        var activeIds = S.Locations.Where(l => l.IsActive).Select(l => l.Id).ToList();
+        var activeIds = S.Locations.Where(l => l.Active).Select(l => l.Id).ToList();
         foreach (var location in S.Locations)
         {
             string id = location.Id;
@@ -206,9 +203,7 @@ internal sealed partial class DishEditor
                 if (MenuTransitions.PriceChange(d.ScopeMode, price) is { } t2)
                     Set(x => x with
                     {
-                        LocationPrices = x.LocationPrices.Any(lp => lp.ItemId == id)
-                            ? MenuMembership.WithOwnPrice(x.LocationPrices, id, price)
-                            : [.. x.LocationPrices, new DishLocationPrice(id, price, true)],
+                        LocationPrices = MenuMembership.WithOwnPrice(x.LocationPrices, id, price),
                         ScopeMode = t2.Mode,
                         OwnExplicit = t2.OwnExplicit,
                         AutoScopeKnown = t2.AutoScopeKnown,
@@ -304,7 +299,7 @@ internal sealed partial class DishEditor
         // While the dish is on stop, its actual scope wins. Otherwise the card's earlier choice is
         // used, then Location when a location is selected in multi-location mode, else All.
         StopScope scope = state is null
-            ? _cardScope ?? (here ? StopScope.Location : StopScope.All)
+            ? _cardScope ?? (here ? StopScope.Here : StopScope.Everywhere)
             : state.Scope;
         // The scope is written back so that it survives redraws, including the one after the dish
         // leaves the stop.
@@ -331,13 +326,13 @@ internal sealed partial class DishEditor
             // redraw; the stop itself is not changed.
             if (S.Selected is { } current)
                 scopes.Children.Add(ChipAt(Ux.Chip(MenuLabels.Fill(labels.ScopeHereOption,
-                    ("loc", current.DisplayName)), scope == StopScope.Location,
-                    "dish-stop-scope-here", () => { _cardScope = StopScope.Location; RefreshAvailability?.Invoke(); })));
+                    ("loc", current.DisplayName)), scope == StopScope.Here,
+                    "dish-stop-scope-here", () => { _cardScope = StopScope.Here; RefreshAvailability?.Invoke(); })));
             scopes.Children.Add(ChipAt(Ux.Chip(MenuLabels.Fill(labels.ScopeEverywhereOption,
-                ("n", _menu.ActiveLocationCount)), scope == StopScope.All,
-                "dish-stop-scope-everywhere", () => { _cardScope = StopScope.All; RefreshAvailability?.Invoke(); })));
+                ("n", _menu.ActiveLocationCount)), scope == StopScope.Everywhere,
+                "dish-stop-scope-everywhere", () => { _cardScope = StopScope.Everywhere; RefreshAvailability?.Invoke(); })));
             p.Children.Add(scopes);
-            if (scope == StopScope.All)
+            if (scope == StopScope.Everywhere)
                 p.Children.Add(Ux.Text(labels.ScopeEverywhereWarn, "Garvora.Text.Caption", AvAmber, bold: true));
         }
         p.Children.Add(Ux.Caption(labels.TermTitle));
@@ -373,7 +368,7 @@ internal sealed partial class DishEditor
         // Undo is offered only for the last action, and only when it belongs to this dish and is a
         // stop or unstop action.
         if (offer is not null && offer.ItemId == dish.Id
-            && offer.Kind is UndoKind.RestoreStop or UndoKind.TakeOutOfStop)
+            && offer.Kind is UndoKind.Restore or UndoKind.Stop)
         {
             var row = new DockPanel { Margin = new Thickness(0, 4, 0, 0) };
             row.Children.Add(Ux.Button(labels.Undo, "dish-stop-undo",

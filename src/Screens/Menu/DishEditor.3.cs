@@ -238,7 +238,7 @@ internal sealed partial class DishEditor
         var all = edit.Locs.TryGetValue("*", out var star) && star.Stop;
         var until = edit.Locs.Values.FirstOrDefault(v => v.Stop).Until;
         return OptionStopText.Fill(t.Stopped, ("name", r.Label),
-            ("term", _menu.StopLine(all ? StopScope.All : StopScope.Here, until)));
+            ("term", _menu.StopLine(all ? StopScope.Everywhere : StopScope.Here, until)));
     }
 
     private void OptionTap(EditableDish d, OptionRef r)

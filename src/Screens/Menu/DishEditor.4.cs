@@ -68,7 +68,7 @@ internal sealed partial class DishEditor
             ("archived", BusinessStrings.Archived),
         })
             statuses.Children.Add(Ux.Chip(label, d.Status == key, $"dish-status-{key}", () =>
-                Set(x => x with { Status = key })));
+                Set(x => x with { Status = key }, true)));
         p.Children.Add(statuses);
 
         p.Children.Add(new Border { Height = 12 });
@@ -85,14 +85,14 @@ internal sealed partial class DishEditor
                 {
                     Tags = on ? x.Tags.Where(t => t != flag.Code).ToArray()
                               : x.Tags.Concat([flag.Code]).Distinct().ToArray(),
-                }, announce: true)));
+                }, rerender: true)));
         }
         p.Children.Add(flags);
 
         p.Children.Add(new Border { Height = 12 });
         // The nutrition fields sit behind this toggle, and the early return below stops the method
         // before they are built while it is collapsed.
-        p.Children.Add(Link(BusinessStrings.Nutrition, () => _showNut = !_showNut, muted: true));
+        p.Children.Add(Link(BusinessStrings.Nutrition, () => { _showNut = !_showNut; RenderTab(); }, muted: true));
         if (!_showNut) return;
         // Display uses the invariant culture, but parsing accepts only whole numbers; "12.5" or an
         // empty box stores null.
@@ -139,10 +139,10 @@ internal sealed partial class DishEditor
         // The local and applied previews win over the saved URL even after a save, until an upload
         // or apply resets them.
         FrameworkElement card = _peAppliedUrl is { } applied
-            ? MenuPictures.Frame(applied)
+            ? MenuPictures.Frame(applied, null, 220)
             : _localPhoto is { } local
-                ? MenuPictures.Frame(local)
-                : MenuPictures.Frame(savedUrl);
+                ? MenuPictures.Frame(local, null, 220)
+                : MenuPictures.Frame(savedUrl, null, 220);
         // A file dropped on the preview goes through the same UploadAsync as the button. Pick and
         // drop errors go to PhotoError, which records the message and rebuilds the tab.
         PhotoPicker.AcceptDrop(card, picked => UploadAsync(picked), PhotoError);
@@ -372,8 +372,17 @@ internal sealed partial class DishEditor
         _genWorking = true;
         _genError = null;
         RenderTab();
-        var result = await S.Images.GenerateDishPhotoAsync(d.Id, d.CategoryId, d.Name, d.Description,
-            _genPrompt, Locale, null, null, S.Life);
+        AiImageResult result;
+        // A failed call reads as a failed generation, so the button does not stay on "Generating".
+        try
+        {
+            result = await S.Images.GenerateDishPhotoAsync(d.Id, d.CategoryId, d.Name, d.Description,
+                _genPrompt, Locale, null, null, S.Life);
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            result = new AiImageResult.Failed("network", ReadFailures.Text(error));
+        }
         // Only Done and Failed set anything. Any other result leaves _genError null and simply
         // ends the working state.
         switch (result)
@@ -407,7 +416,7 @@ internal sealed partial class DishEditor
                 ImagePath = path,
                 ImageVersion = version,
                 ImageCount = 1,
-            }, announce: true);
+            }, rerender: true);
             return true;
         }
         catch (Exception error) when (error is not OperationCanceledException)
@@ -437,7 +446,7 @@ internal sealed partial class DishEditor
                 {
                     Stoplist = on,
                     StoplistUntil = on ? x.StoplistUntil : null,
-                }));
+                }, true));
             p.Children.Add(stoplist);
             // The shortcut links follow the stored Stoplist flag, not the computed live state used
             // for the switch label.
@@ -445,7 +454,7 @@ internal sealed partial class DishEditor
             {
                 var stops = Ux.Wrap(
                     Link(BusinessStrings.Sold86Now, () => StopFor(null, 0)),
-                    Link(BusinessStrings.Sold86Eod, () => StopFor(_menu.EodIso(), 0)),
+                    Link(BusinessStrings.Sold86Eod, () => StopFor(_menu.StoplistEod(), 0)),
                     Link(BusinessStrings.Sold86Tomorrow, () => StopFor(null, 1)));
                 foreach (FrameworkElement child in stops.Children) child.Margin = new Thickness(0, 4, 6, 4);
                 p.Children.Add(stops);
@@ -460,19 +469,19 @@ internal sealed partial class DishEditor
         var schedule = d.Availability?.Schedule ?? [];
         var always = !schedule.Any(day => day.IsOpen);
         // Switching on drops the schedule entirely. Switching off rebuilds one entry per day in
-        // Weekdays.Order, keeping each day's open flag and periods and defaulting to a single
-        // 09:00–22:00 period.
+        // Weekdays.Order, keeping each day's open flag and periods and defaulting to an open day
+        // with a single 09:00–22:00 period.
         p.Children.Add(Switch(BusinessStrings.ScheduleAlways, always, null, on => Set(x => x with
         {
-            Availability = on ? null : new Availability([.. Weekdays.Order.Select(day => new DaySchedule(
+            Availability = on ? null : new DishAvailability([.. Weekdays.Order.Select(day => new DaySchedule(
                 Weekdays.Wire(day),
-                x.Availability?.Schedule.FirstOrDefault(s => s.Day == Weekdays.Wire(day))?.IsOpen ?? false,
-                x.Availability?.Schedule.FirstOrDefault(s => s.Day == Weekdays.Wire(day))?.Periods
+                x.Availability?.Schedule.FirstOrDefault(s => s.Weekday == Weekdays.Wire(day))?.IsOpen ?? true,
+                x.Availability?.Schedule.FirstOrDefault(s => s.Weekday == Weekdays.Wire(day))?.Periods
                     is { Count: > 0 } v ? v : [new DayPeriod("p", "09:00", "22:00", false)]))])
-        })));
+        }, true)));
         if (!always) foreach (var day in Weekdays.Order)
         {
-            var entry = schedule.FirstOrDefault(s => s.Day == Weekdays.Wire(day))
+            var entry = schedule.FirstOrDefault(s => s.Weekday == Weekdays.Wire(day))
                 ?? new DaySchedule(Weekdays.Wire(day), false, []);
             // Only the first period of a day is shown and edited here. A day with none gets the
             // 09:00–22:00 default.
@@ -521,7 +530,7 @@ internal sealed partial class DishEditor
                 Link(BusinessStrings.Delete, () => Set(x => x with
                 {
                     Pricing = x.Pricing.Where((_, k) => k != index).ToArray(),
-                })));
+                }, true)));
             // Only the field for the current mode is editable. Switching mode keeps the other
             // field's value inside the rule.
             var grid = rule.Mode == "percent"
@@ -536,6 +545,6 @@ internal sealed partial class DishEditor
         p.Children.Add(Link(BusinessStrings.AddRule, () => Set(x => x with
         {
             Pricing = x.Pricing.Concat([new PricingRule("percent", null, null)]).ToArray(),
-        })));
+        }, true)));
     }
 }

@@ -71,7 +71,7 @@ internal sealed partial class DishEditor
     private void AddAddon() => Set(WithNewAddon, true);
 
     private EditableDish WithNewAddon(EditableDish x) => x with
-    {Addons = [..x.Addons, new AddOn(MenuFormat.NewId("a", S.Env.NowMs()), "", null, 0, null, null, null, null)]};
+    {Addons = [..x.Addons, new AddOn(MenuFormat.NewId("a", S.Env.NowMs()), "", 0)]};
 
     private void StockTab(StackPanel p, EditableDish d)
     {

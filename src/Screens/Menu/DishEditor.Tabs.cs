@@ -7,16 +7,12 @@
  */
 using System.Buffers;
 using BrareTec.Common;
-using BrareTec.Screens.Voice;
-using BrareTec.Log;
 using BrareTec.Menu;
-using BrareTec.Products;
 using BrareTec.Screens.PhotoEnhance;
 using BrareTec.Session;
 using BrareTec.Strings;
 using BrareTec.Ui;
 using Garvora.Core.Models;
-using Garvora.Pos.Sync;
 using Garvora.Platform.Notifications;
 using Garvora.Sync;
 using Garvora.UI.Controls;
@@ -63,7 +59,7 @@ partial class DishEditor
                     MenuFields.Labeled(BusinessStrings.PriceDelta, var.Price == 0 ? "" : MenuFormat.TrimNum(var.Price),
                         val => Set(x => x with { VariantGroups = SetAt(x.VariantGroups, g, x.VariantGroups[g] with
                         {
-                            Variants = SetAt(x.VariantGroups[g].Variants, v, x.VariantGroups[g].Variants[v] with { Price = val.ParseNum() }),
+                            Variants = SetAt(x.VariantGroups[g].Variants, v, x.VariantGroups[g].Variants[v] with { Price = MenuFormat.ParseNum(val) ?? 0 }),
                         }) }), width: 110),
                     DeleteButton(() => Set(x => x with { VariantGroups = SetAt(x.VariantGroups, g, x.VariantGroups[g] with
                     {
@@ -102,7 +98,7 @@ partial class DishEditor
                 MenuFields.Labeled(BusinessStrings.VariantName, ao.Name, v =>
                     Set(x => x with { Addons = SetAt(x.Addons, a, x.Addons[a] with { Name = v }) })),
                 MenuFields.Labeled(BusinessStrings.Price, ao.Price == 0 ? "" : MenuFormat.TrimNum(ao.Price), v =>
-                    Set(x => x with { Addons = SetAt(x.Addons, a, x.Addons[a] with { Price = v.ParseNum() }) }), width: 110),
+                    Set(x => x with { Addons = SetAt(x.Addons, a, x.Addons[a] with { Price = MenuFormat.ParseNum(v) ?? 0 }) }), width: 110),
                 DeleteButton(() => Set(x => x with { Addons = RemoveAt(x.Addons, a) }, rerender: true))));
         }
         p.Children.Add(Link(BusinessStrings.AddAddon, () => Set(x => x with

@@ -111,7 +111,7 @@ internal sealed partial class DishEditor
     private bool? _memberOptimistic;
     private bool _memberBusy;
     private string? _memberError;
-    private (long Token, bool Saved)? _memberDone;
+    private (long At, bool Added)? _memberDone;
     private readonly Dictionary<string, double> _memberRestore = [];
     private System.Windows.Threading.DispatcherTimer? _memberDoneTimer;
     // The state the recipe tab last queued.
@@ -122,7 +122,7 @@ internal sealed partial class DishEditor
     private IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>>? _optCanon;
     private string? _optCanonFor;
     private readonly Dictionary<string, OptionStopEdit> _optPending = [];
-    private (long Token, string Saved, OptionRef Ref, OptionStopEdit Edit)? _optUndo;
+    private (long Token, string Message, OptionRef Ref, OptionStopEdit Inverse)? _optUndo;
     private string? _optError;
     private System.Windows.Threading.DispatcherTimer? _optUndoTimer;
     private string? _optFlushedFor;
@@ -471,6 +471,7 @@ internal sealed partial class DishEditor
     {
         _attrs = attrs;
         _dirty = true;
+        UpdateChrome();
         if (rerender) RenderTab();
     }
 

@@ -40,7 +40,8 @@ public sealed record PhotoEnhanceVersion(string VersionId, string? Url, string? 
 public sealed record PhotoEnhanceJob(string JobId, string State, string CreatedAt, IReadOnlyList<PhotoEnhanceOperation> Operations,
     PhotoEnhancePrice Price, PhotoEnhanceVersion? Result, string? ErrorCode);
 
-public sealed record PhotoEnhanceHistory(PhotoEnhanceVersion? Original, IReadOnlyList<PhotoEnhanceVersion> Versions, bool HasMore);
+/// <summary>The photo's versions; <see cref="NextCursor"/> is set while older ones remain.</summary>
+public sealed record PhotoEnhanceHistory(PhotoEnhanceVersion? Original, IReadOnlyList<PhotoEnhanceVersion> Versions, string? NextCursor);
 
 public sealed record PhotoEnhanceProblem(string Code);
 
@@ -123,5 +124,5 @@ public static class PhotoEnhanceWire
         Price(o["price"]), Version(o["result"]), (string?)o["errorCode"]);
 
     public static PhotoEnhanceHistory History(JsonObject o) => new(Version(o["original"]),
-        (o["versions"] as JsonArray ?? []).Select(Version).OfType<PhotoEnhanceVersion>().ToList(), (bool?)o["hasMore"] ?? false);
+        (o["versions"] as JsonArray ?? []).Select(Version).OfType<PhotoEnhanceVersion>().ToList(), (string?)o["nextCursor"]);
 }

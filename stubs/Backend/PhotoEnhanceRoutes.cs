@@ -145,7 +145,7 @@ public static class PhotoEnhanceRoutes
                     ["url"] = $"{Store.BaseOf(r)}/photo-enhance/original/{owner}/{itemId}",
                 } : null,
                 ["versions"] = new JsonArray(versions),
-                ["hasMore"] = false,
+                ["nextCursor"] = null,
             });
         });
 
@@ -171,7 +171,18 @@ public static class PhotoEnhanceRoutes
             var bytes = store.Get(StorageRoutes.DataBucket(store), $"users/{owner}/photo-enhance/{(string)job["jobId"]!}/result.jpg")!.Bytes;
             var before = (string?)store.Doc("image-originals")[$"{owner}/items/{itemId}"];
             if (ImageRoutes.SaveOriginal(store, owner, $"items/{itemId}", bytes, "jpg", ImageRoutes.DishFolders(store, owner, itemId)) is not { } saved) return Results.StatusCode(500);
-            store.Update("photo-enhance", d => { d[(string)job["jobId"]!]!["state"] = "applied"; d[(string)job["jobId"]!]!["previousOriginal"] = before; return 0; });
+            store.Update("photo-enhance", d =>
+            {
+                // The applied version is the one in the menu card now.
+                foreach (var (_, other) in d)
+                    if ((string?)other?["owner"] == owner && (string?)other?["itemId"] == itemId && other?["result"] is JsonObject res)
+                        res["mark"] = null;
+                var j = d[(string)job["jobId"]!]!;
+                j["state"] = "applied";
+                j["previousOriginal"] = before;
+                j["result"]!["mark"] = "in_card";
+                return 0;
+            });
             // The stored dish takes the new photo at once.
             var itemKey = $"users/{owner}/menu/items/{itemId}.json";
             if (store.Get(StorageRoutes.DataBucket(store), itemKey) is { } item && JsonNode.Parse(item.Bytes) is JsonObject dish)

@@ -290,7 +290,7 @@ internal sealed partial class PhotoEnhanceScreen
 
     // ----------------------------------------------------------------------- render
 
-    void OnChanged(PhotoEnhanceUi _)
+    void OnChanged(PhotoEnhanceUi ui)
     {
         // Events that arrive after close are dropped.
         if (_closed)

@@ -75,4 +75,21 @@ public sealed class PhotoEnhanceTests(BackendFixture backend)
         Assert.Equal(PhotoEnhanceTileState.Denied, Of(new() { Problem = new("insufficient_balance") }));
         Assert.Equal(PhotoEnhanceTileState.Strip, Of(new()));
     }
+
+    [Fact]
+    public void TheWindowOffersTheActionTheStateCallsFor()
+    {
+        var draft = PhotoEnhanceDraft.Default;
+        var result = new PhotoEnhanceVersion("v1", "u", null, "", null, [], null, null, null, null, false);
+        var job = new PhotoEnhanceJob("j", "needs_review", "", [], new(null, null), result, null);
+        PhotoEnhancePrimary? Primary(PhotoEnhanceUi ui, bool reviewed = false, string? picked = null) =>
+            PhotoEnhanceScreenModel.Model(ui.View(0), ui.Draft, ui.Job, ui.History, ui.Quote is not null, picked, reviewed).Primary;
+
+        Assert.Equal("topup", Primary(new() { Problem = new("insufficient_balance") })?.Action);
+        Assert.Equal("check_differences", Primary(new() { Job = job })?.Action);
+        Assert.Equal(("apply", "v1"), (Primary(new() { Job = job }, reviewed: true)?.Action, Primary(new() { Job = job }, reviewed: true)?.VersionId));
+        Assert.True(Primary(new() { Draft = draft })?.Disabled);   // no quote yet
+        Assert.Equal("frame_only", PhotoEnhanceScreenModel.Model(new("ready", null), draft with { Ops = [], Geo = new(90, "original") },
+            null, null, true, null, false).State);
+    }
 }

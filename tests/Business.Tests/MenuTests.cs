@@ -120,4 +120,27 @@ public sealed class MenuTests(BackendFixture backend)
         Assert.Null(MenuQuick.StopStateOf(dish, "hall", now));
         Assert.Equal(0, MenuQuick.OtherLocalStops(dish, "terrace", now));
     }
+
+    [Fact]
+    public void AnOfflineStopKeptInTheOutboxIsWrittenOnlyOverTheValuesItReplacedAndGoesWhenUndone()
+    {
+        var now = DateTimeOffset.Parse("2026-03-10T12:00:00Z").ToUnixTimeMilliseconds();
+        var dish = new DishSummary("d", "Soup", new Dictionary<string, string>(), 5, "active", 0, "c", 0, null, false, null, null, null, null);
+        var stop = MenuQuick.StopEdit(dish, "hall", StopScope.Here, null, now);
+        var undo = MenuQuick.Inverse(dish, stop, now);
+        var store = new MenuOutboxStore(Path.Combine(Directory.CreateTempSubdirectory().FullName, "menu-outbox.json"));
+        store.Save(MenuOutbox.Enqueue([], MenuOutbox.Of(dish, stop, undo, "owner-1", "Soup", now)));
+        var q = Assert.Single(store.Load());
+
+        var none = new Dictionary<string, double>();
+        Assert.Equal(MenuOutbox.Verdict.Write, MenuOutbox.VerdictOf(q, 5, none, false, null, new Dictionary<string, string>(), now));
+        Assert.Equal(MenuOutbox.Verdict.Landed, MenuOutbox.VerdictOf(q, 5, none, false, null, new Dictionary<string, string> { ["hall"] = "" }, now));
+        Assert.Equal(MenuOutbox.Verdict.Overtaken, MenuOutbox.VerdictOf(q, 5, none, false, null,
+            new Dictionary<string, string> { ["hall"] = "2026-03-11T00:00:00.000Z" }, now));
+
+        var stopped = MenuQuick.Apply(dish, stop);
+        var back = MenuOutbox.Of(stopped, MenuQuick.RestoreEdit(stopped, "hall", MenuQuick.StopStateOf(stopped, "hall", now)!, now),
+            MenuQuick.Inverse(stopped, MenuQuick.RestoreEdit(stopped, "hall", MenuQuick.StopStateOf(stopped, "hall", now)!, now), now), "owner-1", "Soup", now);
+        Assert.Empty(MenuOutbox.Enqueue(store.Load(), back));
+    }
 }

@@ -157,6 +157,21 @@ public sealed class CatalogPatchText(string language) : MenuTextTable(language, 
     public string NotSaved => T();
 }
 
+/// <summary>The portion counter texts.</summary>
+public sealed class PortionsText(string language) : MenuTextTable(language, "Portions_")
+{
+    public static PortionsText ForLocale(string locale) => new(locale);
+
+    public string Title => T();
+    public string None => T();
+    public string Action => T();
+    public string Count => T();
+    public string Clear => T();
+
+    /// <summary>"3 of 10" for a counter.</summary>
+    public string Row(PortionCounter c) => Fill(T("Row"), ("left", c.Left), ("set", c.Set));
+}
+
 /// <summary>A text table over MenuLabels.resx: a key per property (after a prefix per table),
 /// with {name} placeholders filled by <see cref="Fill"/>.</summary>
 public abstract class MenuTextTable(string language, string prefix)

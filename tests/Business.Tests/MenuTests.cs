@@ -143,4 +143,19 @@ public sealed class MenuTests(BackendFixture backend)
             MenuQuick.Inverse(stopped, MenuQuick.RestoreEdit(stopped, "hall", MenuQuick.StopStateOf(stopped, "hall", now)!, now), now), "owner-1", "Soup", now);
         Assert.Empty(MenuOutbox.Enqueue(store.Load(), back));
     }
+
+    [Theory]
+    [InlineData(typeof(MenuLabels), "")]
+    [InlineData(typeof(CardAvailabilityText), "Card_")]
+    [InlineData(typeof(OptionStopText), "Option_")]
+    [InlineData(typeof(CatalogPatchText), "Patch_")]
+    [InlineData(typeof(PortionsText), "Portions_")]
+    public void EveryTextOfAMenuTableHasAText(Type table, string prefix)
+    {
+        var resources = new System.Resources.ResourceManager("BrareTec.Menu.MenuLabels", table.Assembly);
+        var missing = table.GetProperties().Where(p => p.PropertyType == typeof(string))
+            .Where(p => string.IsNullOrWhiteSpace(resources.GetString(prefix + p.Name, System.Globalization.CultureInfo.InvariantCulture)))
+            .Select(p => p.Name).ToArray();
+        Assert.Empty(missing);
+    }
 }

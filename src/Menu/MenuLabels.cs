@@ -172,6 +172,43 @@ public sealed class PortionsText(string language) : MenuTextTable(language, "Por
     public string Row(PortionCounter c) => Fill(T("Row"), ("left", c.Left), ("set", c.Set));
 }
 
+/// <summary>The sales channel texts.</summary>
+public sealed class ChannelText(string language) : MenuTextTable(language, "Channel_")
+{
+    public static ChannelText ForLocale(string locale) => new(locale);
+
+    public string Title => T();
+    public string CategoryTitle => T();
+    public string HallNote => T();
+    public string Loading => T();
+    public string Partial => T();
+    public string HideWeb => T();
+    public string HideOn => T();
+    public string OnlinePrice => T();
+    public string NoRights => T();
+    public string OwnerOnly => T();
+    public string NoPlatforms => T();
+    public string HideOnPlatform => T();
+    public string PlatformPrice => T();
+    public string PriceHint => T();
+    public string Clear => T();
+    public string Save => T();
+    public string Saving => T();
+    public string Retry => T();
+    public string Dismiss => T();
+    public string NotSaved => T();
+    public string FilterChip => T();
+    public string CategoryAction => T();
+    public string Action => T();
+
+    public string Mode(WebHideMode m) => T("Mode_" + m);
+    public string ChannelName(SalesChannel c) => T("Channel_" + c);
+    /// <summary>A failed write's reason as shown.</summary>
+    public string Failure(string reason) => reason;
+    /// <summary>The row badge: set when a channel hides the dish.</summary>
+    public string? Badge(ChannelSummary s) => s.AnyHidden ? T("BadgeHidden") : null;
+}
+
 /// <summary>A text table over MenuLabels.resx: a key per property (after a prefix per table),
 /// with {name} placeholders filled by <see cref="Fill"/>.</summary>
 public abstract class MenuTextTable(string language, string prefix)

@@ -144,12 +144,34 @@ public sealed class MenuTests(BackendFixture backend)
         Assert.Empty(MenuOutbox.Enqueue(store.Load(), back));
     }
 
+    [Fact]
+    public async Task ADishHiddenFromWebDeliveryWithItsOwnOnlinePriceIsReadBackHiddenOnline()
+    {
+        await using var s = await OwnerSessionAsync(backend);
+        var channels = new ChannelController(new ChannelsRepository(s.Env, s.LocationsRepo));
+        await channels.RefreshAsync("hall", true, default);
+        Assert.Equal([SalesChannel.Web], channels.EntryOf("hall").Data.Channels);
+        await channels.SetAsync("hall", SalesChannel.Web, "borscht", "soups",
+            new ChannelState(false, new HashSet<WebHideMode> { WebHideMode.Delivery }, 13.5), default);
+        await channels.SetAsync("hall", SalesChannel.Web, null, "drinks", ChannelState.Default with { Hidden = true }, default);
+        Assert.Empty(channels.EntryOf("hall").WritesMap);
+
+        var again = new ChannelController(new ChannelsRepository(s.Env, s.LocationsRepo));
+        await again.RefreshAsync("hall", true, default);
+        var data = again.EntryOf("hall").Data;
+        Assert.Equal([WebHideMode.Delivery], data.Item(SalesChannel.Web, "borscht").Modes);
+        Assert.Equal(13.5, data.Item(SalesChannel.Web, "borscht").Price);
+        Assert.False(data.Summary("borscht", "soups").AnyHidden);
+        Assert.True(data.Summary("cola", "drinks").AnyHidden);
+    }
+
     [Theory]
     [InlineData(typeof(MenuLabels), "")]
     [InlineData(typeof(CardAvailabilityText), "Card_")]
     [InlineData(typeof(OptionStopText), "Option_")]
     [InlineData(typeof(CatalogPatchText), "Patch_")]
     [InlineData(typeof(PortionsText), "Portions_")]
+    [InlineData(typeof(ChannelText), "Channel_")]
     public void EveryTextOfAMenuTableHasAText(Type table, string prefix)
     {
         var resources = new System.Resources.ResourceManager("BrareTec.Menu.MenuLabels", table.Assembly);

@@ -245,7 +245,7 @@ internal static class ChannelSheets
         var row = new DockPanel();
         // The ✕ button dismisses this failure at the currently selected location and does nothing
         // when there is none.
-        var retry = Ux.IconButton("✕", t.Retry, null, () => // dismiss
+        var retry = Ux.IconButton("✕", t.Dismiss, null, () => // dismiss
         {
             var location = menu.SelectedChannelsLocation;
             if (location != null) menu.Channels.Dismiss(location, key);

@@ -83,7 +83,7 @@ public static class StorageRoutes
     /// key and condition) or a bearer token whose owner owns the key. Else 403, or 401 for a
     /// missing or refused token.</summary>
     /// <summary>Images (users/{owner}/images/…) are read by anyone, as from a picture host.</summary>
-    private static bool IsPublicImage(string key) => key.Split('/') is ["users", _, "images", ..];
+    private static bool IsPublicImage(string key) => key.Split('/') is ["users", _, "images", ..] or ["images", ..];
 
     private static int? Refusal(Store store, HttpRequest r, string method, string bucket, string key)
     {

@@ -1,0 +1,97 @@
+using System.Text.Json.Nodes;
+using Garvora.Core.Models;
+
+namespace BrareTec.Menu;
+
+/// <summary>The dish editor's part: one stored dish (<see cref="DishKey"/>) read as an
+/// <see cref="EditableDish"/>, a new dish written, and the dish's stock attributes.</summary>
+public sealed partial class MenuRepository
+{
+    private static string ProductKey(string ownerId, string itemId) => $"users/{ownerId}/products/{itemId}.json";
+
+    /// <summary>Calls back with the dish read last (if any), then with the one read now. A dish
+    /// not stored yet comes from <paramref name="hint"/>; one that cannot be read is marked
+    /// <see cref="EditableDish.CanonUnknown"/> when a hint stands in, else the failure throws.</summary>
+    public async Task LoadDishAsync(string itemId, DishSummary? hint, Action<EditableDish> onDish, CancellationToken ct)
+    {
+        var owner = await Env.OwnerIdAsync(ct).ConfigureAwait(false);
+        Exception? failed = null;
+        var delivered = false;
+        await Env.Cache.LoadAsync<EditableDish?>($"dish/{owner}/{itemId}", async c =>
+        {
+            try { return Read(itemId, await Env.ReadOrNullAsync(DishKey(owner, itemId), c).ConfigureAwait(false), hint); }
+            catch (Exception e) when (e is not OperationCanceledException && hint is not null)
+            {
+                return FromSummary(hint) with { CanonUnknown = true };
+            }
+            catch (Exception e) when (e is not OperationCanceledException) { failed = e; throw; }
+        }, null, snap =>
+        {
+            if (snap.Value is not { } d) return;
+            delivered = true;
+            onDish(d);
+        }, ct).ConfigureAwait(false);
+        if (!delivered) throw failed ?? new KeyNotFoundException("dish " + itemId + " not found");
+    }
+
+    /// <summary>The dish as stored now (see the callback form).</summary>
+    public async Task<EditableDish> LoadDishAsync(string itemId, DishSummary? hint, CancellationToken ct)
+    {
+        EditableDish? last = null;
+        await LoadDishAsync(itemId, hint, d => last = d, ct).ConfigureAwait(false);
+        return last!;
+    }
+
+    private static EditableDish? Read(string itemId, string? text, DishSummary? hint) =>
+        BrareTec.Data.BusinessEnv.ParseObject(text) is { } o ? DishCodec.FromJson(itemId, o)
+        : hint is null ? null : FromSummary(hint);
+
+    private static EditableDish FromSummary(DishSummary s) => new()
+    {
+        Id = s.Id, Name = s.Name, NameTranslations = s.NameTranslations, Price = s.Price, Status = s.Status,
+        SortOrder = s.SortOrder, CategoryId = s.CategoryId, ImageCount = s.ImageCount, ImageVersion = s.ImageVersion,
+        Stoplist = s.Stoplist, StoplistUntil = s.StoplistUntil, LocationPrices = s.LocationPrices,
+    };
+
+    /// <summary>Stores a new dish in a category.</summary>
+    public async Task<SignalResult> CreateDishAsync(string categoryId, string? categoryName, JsonObject item, CancellationToken ct)
+    {
+        var owner = await Env.OwnerIdAsync(ct).ConfigureAwait(false);
+        var id = (string?)item["id"] ?? throw new ArgumentException("item without id");
+        var full = item.DeepClone().AsObject();
+        full["categoryId"] = categoryId;
+        full["categoryName"] = categoryName;
+        full["updatedAt"] = Env.NowIso();
+        return await SendAsync(DishKey(owner, id), full, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>Stores the dish as a stock product with its attributes.</summary>
+    public async Task SaveDishProductAsync(string itemId, string name, IReadOnlyDictionary<string, string> translations,
+        DishProductAttrs attrs, bool trackStock, CancellationToken ct)
+    {
+        var owner = await Env.OwnerIdAsync(ct).ConfigureAwait(false);
+        var r = await SendAsync(ProductKey(owner, itemId), new JsonObject
+        {
+            ["name"] = name,
+            ["nameTranslations"] = new JsonObject(translations.Select(p => new KeyValuePair<string, JsonNode?>(p.Key, p.Value))),
+            ["trackStock"] = trackStock,
+            ["unit"] = attrs.Unit,
+            ["minQty"] = attrs.MinQty,
+            ["parLevel"] = attrs.ParLevel,
+            ["barcode"] = attrs.Barcode,
+            ["shelfLifeDays"] = attrs.ShelfLifeDays,
+            ["storageCondition"] = attrs.StorageCondition,
+        }, ct).ConfigureAwait(false);
+        if (!r.Success) throw new HttpRequestException(r.Error ?? r.Reason ?? "product not saved");
+    }
+
+    /// <summary>The dish's stock attributes; null when it is no product yet.</summary>
+    public async Task<DishProductAttrs?> LoadDishProductAttrsAsync(string itemId, CancellationToken ct)
+    {
+        var owner = await Env.OwnerIdAsync(ct).ConfigureAwait(false);
+        if (BrareTec.Data.BusinessEnv.ParseObject(await Env.ReadOrNullAsync(ProductKey(owner, itemId), ct).ConfigureAwait(false)) is not { } o)
+            return null;
+        return new DishProductAttrs((string?)o["unit"] ?? "pcs", (double?)o["minQty"], (double?)o["parLevel"],
+            (string?)o["barcode"], (int?)o["shelfLifeDays"], (string?)o["storageCondition"]);
+    }
+}

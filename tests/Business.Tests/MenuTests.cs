@@ -120,4 +120,64 @@ public sealed class MenuTests(BackendFixture backend)
         Assert.Null(MenuQuick.StopStateOf(dish, "hall", now));
         Assert.Equal(0, MenuQuick.OtherLocalStops(dish, "terrace", now));
     }
+
+    [Fact]
+    public void AnOfflineStopKeptInTheOutboxIsWrittenOnlyOverTheValuesItReplacedAndGoesWhenUndone()
+    {
+        var now = DateTimeOffset.Parse("2026-03-10T12:00:00Z").ToUnixTimeMilliseconds();
+        var dish = new DishSummary("d", "Soup", new Dictionary<string, string>(), 5, "active", 0, "c", 0, null, false, null, null, null, null);
+        var stop = MenuQuick.StopEdit(dish, "hall", StopScope.Here, null, now);
+        var undo = MenuQuick.Inverse(dish, stop, now);
+        var store = new MenuOutboxStore(Path.Combine(Directory.CreateTempSubdirectory().FullName, "menu-outbox.json"));
+        store.Save(MenuOutbox.Enqueue([], MenuOutbox.Of(dish, stop, undo, "owner-1", "Soup", now)));
+        var q = Assert.Single(store.Load());
+
+        var none = new Dictionary<string, double>();
+        Assert.Equal(MenuOutbox.Verdict.Write, MenuOutbox.VerdictOf(q, 5, none, false, null, new Dictionary<string, string>(), now));
+        Assert.Equal(MenuOutbox.Verdict.Landed, MenuOutbox.VerdictOf(q, 5, none, false, null, new Dictionary<string, string> { ["hall"] = "" }, now));
+        Assert.Equal(MenuOutbox.Verdict.Overtaken, MenuOutbox.VerdictOf(q, 5, none, false, null,
+            new Dictionary<string, string> { ["hall"] = "2026-03-11T00:00:00.000Z" }, now));
+
+        var stopped = MenuQuick.Apply(dish, stop);
+        var back = MenuOutbox.Of(stopped, MenuQuick.RestoreEdit(stopped, "hall", MenuQuick.StopStateOf(stopped, "hall", now)!, now),
+            MenuQuick.Inverse(stopped, MenuQuick.RestoreEdit(stopped, "hall", MenuQuick.StopStateOf(stopped, "hall", now)!, now), now), "owner-1", "Soup", now);
+        Assert.Empty(MenuOutbox.Enqueue(store.Load(), back));
+    }
+
+    [Fact]
+    public async Task ADishHiddenFromWebDeliveryWithItsOwnOnlinePriceIsReadBackHiddenOnline()
+    {
+        await using var s = await OwnerSessionAsync(backend);
+        var channels = new ChannelController(new ChannelsRepository(s.Env, s.LocationsRepo));
+        await channels.RefreshAsync("hall", true, default);
+        Assert.Equal([SalesChannel.Web], channels.EntryOf("hall").Data.Channels);
+        await channels.SetAsync("hall", SalesChannel.Web, "borscht", "soups",
+            new ChannelState(false, new HashSet<WebHideMode> { WebHideMode.Delivery }, 13.5), default);
+        await channels.SetAsync("hall", SalesChannel.Web, null, "drinks", ChannelState.Default with { Hidden = true }, default);
+        Assert.Empty(channels.EntryOf("hall").WritesMap);
+
+        var again = new ChannelController(new ChannelsRepository(s.Env, s.LocationsRepo));
+        await again.RefreshAsync("hall", true, default);
+        var data = again.EntryOf("hall").Data;
+        Assert.Equal([WebHideMode.Delivery], data.Item(SalesChannel.Web, "borscht").Modes);
+        Assert.Equal(13.5, data.Item(SalesChannel.Web, "borscht").Price);
+        Assert.False(data.Summary("borscht", "soups").AnyHidden);
+        Assert.True(data.Summary("cola", "drinks").AnyHidden);
+    }
+
+    [Theory]
+    [InlineData(typeof(MenuLabels), "")]
+    [InlineData(typeof(CardAvailabilityText), "Card_")]
+    [InlineData(typeof(OptionStopText), "Option_")]
+    [InlineData(typeof(CatalogPatchText), "Patch_")]
+    [InlineData(typeof(PortionsText), "Portions_")]
+    [InlineData(typeof(ChannelText), "Channel_")]
+    public void EveryTextOfAMenuTableHasAText(Type table, string prefix)
+    {
+        var resources = new System.Resources.ResourceManager("BrareTec.Menu.MenuLabels", table.Assembly);
+        var missing = table.GetProperties().Where(p => p.PropertyType == typeof(string))
+            .Where(p => string.IsNullOrWhiteSpace(resources.GetString(prefix + p.Name, System.Globalization.CultureInfo.InvariantCulture)))
+            .Select(p => p.Name).ToArray();
+        Assert.Empty(missing);
+    }
 }

@@ -10,8 +10,8 @@ public sealed partial class MenuRepository
     private static string ProductKey(string ownerId, string itemId) => $"users/{ownerId}/products/{itemId}.json";
 
     /// <summary>Calls back with the dish read last (if any), then with the one read now. A dish
-    /// not stored yet comes from <paramref name="hint"/>; one that cannot be read is marked
-    /// <see cref="EditableDish.CanonUnknown"/> when a hint stands in, else the failure throws.</summary>
+    /// not stored yet comes from <paramref name="hint"/>. When the read fails, the last dish read or
+    /// the hint stands in, marked <see cref="EditableDish.CanonUnknown"/>; with neither it throws.</summary>
     public async Task LoadDishAsync(string itemId, DishSummary? hint, Action<EditableDish> onDish, CancellationToken ct)
     {
         var owner = await Env.OwnerIdAsync(ct).ConfigureAwait(false);
@@ -29,7 +29,8 @@ public sealed partial class MenuRepository
         {
             if (snap.Value is not { } d) return;
             delivered = true;
-            onDish(d);
+            // The last dish read stands in when this read failed: what is stored now is unknown.
+            onDish(snap.Failure is null ? d : d with { CanonUnknown = true });
         }, ct).ConfigureAwait(false);
         if (!delivered) throw failed ?? new KeyNotFoundException("dish " + itemId + " not found");
     }

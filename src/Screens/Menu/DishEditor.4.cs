@@ -29,17 +29,16 @@ internal sealed partial class DishEditor
 {
     private void BasicsTab(StackPanel p, EditableDish d)
     {
-        // Each translatable field writes only its Authored text back into the draft on Changed.
-        // The translations it was built with are passed in, but its handler never writes them to
-        // the draft.
+        // Each translatable field writes its Authored text and its translations back into the
+        // draft on Changed.
         var name = new TranslatableField(
             BusinessStrings.DishName, d.Name, d.NameTranslations, S.ContentLanguages,
             Locale, "dish-name", 1, d.NameLanguage);
-        name.Changed += () => Set(x => x with { Name = name.Authored });
+        name.Changed += () => Set(x => x with { Name = name.Authored, NameTranslations = new Dictionary<string, string>(name.Translations) });
         var desc = new TranslatableField(
             BusinessStrings.DishDescription, d.Description, d.DescriptionTranslations,
             S.ContentLanguages, Locale, "dish-description", 2, d.NameLanguage);
-        desc.Changed += () => Set(x => x with { Description = desc.Authored });
+        desc.Changed += () => Set(x => x with { Description = desc.Authored, DescriptionTranslations = new Dictionary<string, string>(desc.Translations) });
         // The description field is created alongside the name, but it is added after the price
         // row, so the price sits between name and description.
         p.Children.Add(name);

@@ -5,7 +5,7 @@ using ImageMagick;
 namespace Business.Tests;
 
 /// <summary>The photo tab's jobs: an uploaded dish photo enhanced at the stand-in and the result
-/// applied; the tile's face for each state of a job.</summary>
+/// applied; a generated picture taken as the original; the tile's and window's face for each state.</summary>
 [Collection("backend")]
 public sealed class PhotoEnhanceTests(BackendFixture backend)
 {
@@ -57,6 +57,21 @@ public sealed class PhotoEnhanceTests(BackendFixture backend)
         using var shown = new MagickImage(await http.GetByteArrayAsync(url));
         Assert.Equal((48u, 64u), (shown.Width, shown.Height));
         session.Close();
+    }
+
+    [Fact]
+    public async Task AGeneratedPictureBecomesTheDishOriginal()
+    {
+        await using var s = await MenuTests.OwnerSessionAsync(backend);
+        var done = Assert.IsType<BrareTec.Images.AiImageResult.Done>(
+            await s.Images.GenerateDishPhotoAsync("item_tea", null, "Green tea", null, "", "en", null, null, default));
+        var (path, version) = await s.Images.ApplyImageUrlAsOriginalAsync("item_tea", done.ImageUrl, default);
+        Assert.EndsWith(".png", path);
+        using var http = new HttpClient();
+        using var shown = new MagickImage(await http.GetByteArrayAsync(s.Menu.ImageUrl(s.Locations[0].S3Prefix, "item_tea", version, "small")));
+        Assert.Equal(256u, shown.Width);
+        Assert.IsType<BrareTec.Images.AiImageResult.Failed>(
+            await s.Images.GenerateDishPhotoAsync("item_tea", null, " ", null, "", "en", null, null, default));
     }
 
     [Fact]

@@ -56,6 +56,20 @@ public sealed partial class MenuRepository(BusinessEnv env)
         }, [], onSnap, ct).ConfigureAwait(false);
     }
 
+    /// <summary>The account's stock products (id and name), for a dish's tech card.</summary>
+    public async Task LoadProductsAsync(Action<Snapshot<IReadOnlyList<(string Id, string Name)>>> onSnap, CancellationToken ct)
+    {
+        var owner = await Env.OwnerIdAsync(ct).ConfigureAwait(false);
+        await Env.Cache.LoadAsync<IReadOnlyList<(string Id, string Name)>>("products/" + owner, async c =>
+        {
+            var body = await Env.ApiOkAsync(HttpMethod.Get, "/products", null, c).ConfigureAwait(false);
+            return (BusinessEnv.ParseObject(body)?["products"] as JsonArray ?? []).OfType<JsonObject>()
+                .Where(o => (string?)o["id"] is { Length: > 0 })
+                .Select(o => ((string)o["id"]!, Common.Localize.Localized((string?)o["name"] ?? "", Strings(o["nameTranslations"]), Locale())))
+                .OrderBy(p => p.Item2, StringComparer.CurrentCulture).ToList();
+        }, [], onSnap, ct).ConfigureAwait(false);
+    }
+
     /// <summary>The menu function's reply <c>{categories:[…], items:[…]}</c> as the list shows it.</summary>
     public static IReadOnlyList<CategorySummary> ParseMenu(JsonObject menu)
     {

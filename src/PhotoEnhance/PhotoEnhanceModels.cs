@@ -9,7 +9,7 @@ public sealed record PhotoEnhancePhotoRef(string Kind, string Id, string Slot, s
 public sealed record PhotoEnhanceMoney(long AmountMicros, string Currency, long? UsdMicros);
 
 /// <summary><see cref="FreeBackground"/>: the background comes from the free allowance.</summary>
-public sealed record PhotoEnhancePrice(PhotoEnhanceMoney? Shown, PhotoEnhanceMoney? Charged, bool FreeBackground = false);
+public sealed record PhotoEnhancePrice(PhotoEnhanceMoney Shown, PhotoEnhanceMoney? Charged, bool FreeBackground = false);
 
 public sealed record PhotoEnhanceQuote(PhotoEnhancePrice Price);
 
@@ -105,7 +105,8 @@ public static class PhotoEnhanceWire
     public static PhotoEnhanceMoney? Money(JsonNode? n) =>
         n is JsonObject o && (long?)o["amountMicros"] is { } a ? new(a, (string?)o["currency"] ?? "", (long?)o["usdMicros"]) : null;
 
-    public static PhotoEnhancePrice Price(JsonNode? n) => new(Money(n?["shown"]), Money(n?["charged"]), (bool?)n?["freeBackground"] ?? false);
+    public static PhotoEnhancePrice Price(JsonNode? n) =>
+        new(Money(n?["shown"]) ?? new(0, "", null), Money(n?["charged"]), (bool?)n?["freeBackground"] ?? false);
 
     public static PhotoEnhanceCaps Caps(JsonObject o) => new((string?)o["photoKind"], Money(o["balance"]),
         (bool?)o["peopleConsentRequired"] ?? false,

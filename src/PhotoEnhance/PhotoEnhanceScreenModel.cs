@@ -68,7 +68,7 @@ public static class PhotoEnhanceDrafts
 }
 
 /// <summary>A parameter of an operation and the values it takes.</summary>
-public sealed record PhotoEnhanceParamSpec(IReadOnlyList<object?> Values);
+public sealed record PhotoEnhanceParamSpec(IReadOnlyList<object> Values);
 
 /// <summary>An operation: its parameters and how it is billed ("free", "paid", "free_quota").</summary>
 public sealed record PhotoEnhanceOperationSpec(IReadOnlyDictionary<string, PhotoEnhanceParamSpec> Params, string Billing);

@@ -30,7 +30,7 @@ public sealed class PhotoEnhanceTests(BackendFixture backend)
             "en", null, true, TimeSpan.FromMilliseconds(50), r => applied = r);
         await session.OpenAsync();
         Assert.Equal(PhotoEnhanceTileState.Strip, PhotoEnhanceTileModel.State(session.Ui, false));
-        Assert.True(session.Ui.Quote!.Price.Shown!.AmountMicros > 0);
+        Assert.True(session.Ui.Quote!.Price.Shown.AmountMicros > 0);
 
         // The account has no money: the paid enhancement is refused.
         await session.RunAsync();
@@ -77,7 +77,7 @@ public sealed class PhotoEnhanceTests(BackendFixture backend)
     [Fact]
     public void TheTileShowsTheFaceOfTheJobState()
     {
-        var price = new PhotoEnhancePrice(null, null);
+        var price = new PhotoEnhancePrice(new(0, "USD", 0), null);
         PhotoEnhanceJob Job(string state, bool result = false) => new("j", state, "", [], price,
             result ? new PhotoEnhanceVersion("v", "u", null, "", null, [], null, null, null, null, false) : null, null);
         PhotoEnhanceTileState Of(PhotoEnhanceUi ui, bool isNew = false) => PhotoEnhanceTileModel.State(ui, isNew);
@@ -96,7 +96,7 @@ public sealed class PhotoEnhanceTests(BackendFixture backend)
     {
         var draft = PhotoEnhanceDraft.Default;
         var result = new PhotoEnhanceVersion("v1", "u", null, "", null, [], null, null, null, null, false);
-        var job = new PhotoEnhanceJob("j", "needs_review", "", [], new(null, null), result, null);
+        var job = new PhotoEnhanceJob("j", "needs_review", "", [], new(new(0, "USD", 0), null), result, null);
         PhotoEnhancePrimary? Primary(PhotoEnhanceUi ui, bool reviewed = false, string? picked = null) =>
             PhotoEnhanceScreenModel.Model(ui.View(0), ui.Draft, ui.Job, ui.History, ui.Quote is not null, picked, reviewed).Primary;
 

@@ -28,6 +28,10 @@ public static class BackendApp
         SalonRoutes.Map(app, store);
         PushRoutes.Map(app, store);
         GuestChatRoutes.Map(app, store);
+        ImageRoutes.Map(app, store);
+        PhotoEnhanceRoutes.Map(app, store);
+        MenuRoutes.Map(app, store);
+        CodesRoutes.Map(app, store);
         return app;
     }
 

@@ -28,3 +28,47 @@ public sealed record LocationInfo(string Id, string DisplayName, string Currency
 
 /// <summary>Who cancels an order (the acting staff member).</summary>
 public sealed record CancelledBy(string Sub, string Name);
+
+/// <summary>A person on an order (waiter, courier): sub and name.</summary>
+public sealed record OrderPerson(string Sub, string? Name);
+
+/// <summary>A waiter call on an order and its reason.</summary>
+public sealed record OrderWaiterCall(bool Active, string? Reason);
+
+/// <summary>The guest who placed the order.</summary>
+public sealed record OrderCustomer(string? Name, string? Phone);
+
+/// <summary>One line of an order as its stored file holds it.</summary>
+public sealed record OrderItem
+{
+    public string LineId { get; init; } = "";
+    public string ItemId { get; init; } = "";
+    public string? ItemName { get; init; }
+    public decimal Quantity { get; init; } = 1;
+    public bool? SoldByWeight { get; init; }
+    public decimal TotalPrice { get; init; }
+    public string? Note { get; init; }
+    public int? GuestNo { get; init; }
+    /// <summary>The line's own workflow status (new, accepted, preparing, served, cancelled).</summary>
+    public string? Status { get; init; }
+    public IReadOnlyDictionary<string, string>? Variants { get; init; }
+    public IReadOnlyList<string>? Addons { get; init; }
+}
+
+/// <summary>An order's stored file ({owner}/{location}/{id}.json in the orders bucket), as the
+/// order card shows it; <see cref="Raw"/> keeps the whole document for the custody logic.</summary>
+public sealed record OrderFile
+{
+    public string? OrderId { get; init; }
+    public string? OrderNumber { get; init; }
+    public string Status { get; init; } = "new";
+    public IReadOnlyList<OrderItem> Items { get; init; } = [];
+    public int? Guests { get; init; }
+    public OrderPerson? Waiter { get; init; }
+    public OrderWaiterCall? WaiterCall { get; init; }
+    public OrderCustomer? Customer { get; init; }
+    public string? Notes { get; init; }
+    public decimal UnconfirmedAmount { get; init; }
+    public OrderPerson? Courier { get; init; }
+    public System.Text.Json.Nodes.JsonObject Raw { get; init; } = [];
+}

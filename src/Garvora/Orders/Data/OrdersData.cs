@@ -75,6 +75,43 @@ public sealed class OrdersRepository(IS3Storing storage, SessionManager sessions
         }
     }
 
+    /// <summary>An order's stored file ({folder}/{id}.json in the orders bucket); null when there is none.</summary>
+    public async Task<OrderFile?> FetchOrderDetailsAsync(string folder, string orderId, CancellationToken ct)
+    {
+        var bucket = (await Sessions.BrandAsync(ct).ConfigureAwait(false)).OrdersBucket;
+        try { return ParseFile(await Storage.DownloadTextAsync(bucket, $"{folder}/{orderId}.json", ct).ConfigureAwait(false)); }
+        catch (HttpRequestException e) when (e.StatusCode == System.Net.HttpStatusCode.NotFound) { return null; }
+    }
+
+    /// <summary>Reads an order file; lines may carry qty/price (as placed) or quantity/totalPrice.</summary>
+    public static OrderFile? ParseFile(string text)
+    {
+        if (JsonNode.Parse(text) is not JsonObject o) return null;
+        static OrderPerson? Person(JsonNode? n) => (string?)n?["sub"] is { Length: > 0 } sub ? new OrderPerson(sub, (string?)n["name"]) : null;
+        var items = (o["items"] as JsonArray ?? []).OfType<JsonObject>().Select((i, n) =>
+        {
+            var qty = (decimal?)i["quantity"] ?? (decimal?)i["qty"] ?? 1;
+            return new OrderItem
+            {
+                LineId = (string?)i["lineId"] ?? $"L{n + 1}", ItemId = (string?)i["itemId"] ?? "",
+                ItemName = (string?)i["itemName"] ?? (string?)i["name"], Quantity = qty,
+                SoldByWeight = (bool?)i["soldByWeight"], TotalPrice = (decimal?)i["totalPrice"] ?? qty * ((decimal?)i["price"] ?? 0),
+                Note = (string?)i["note"], GuestNo = (int?)i["guestNo"], Status = (string?)i["status"],
+                Variants = (i["variants"] as JsonObject)?.ToDictionary(p => p.Key, p => (string?)p.Value ?? ""),
+                Addons = (i["addons"] as JsonArray)?.Select(a => (string?)a ?? "").ToList(),
+            };
+        }).ToList();
+        return new OrderFile
+        {
+            OrderId = (string?)o["orderId"], OrderNumber = (string?)o["orderNumber"], Status = (string?)o["status"] ?? "new",
+            Items = items, Guests = (int?)o["guests"], Waiter = Person(o["waiter"]),
+            WaiterCall = o["waiterCall"] is JsonObject c ? new OrderWaiterCall((bool?)c["active"] ?? false, (string?)c["reason"]) : null,
+            Customer = o["customer"] is JsonObject g ? new OrderCustomer((string?)g["name"], (string?)g["phone"]) : null,
+            Notes = (string?)o["notes"], UnconfirmedAmount = (decimal?)o["unconfirmedAmount"] ?? 0,
+            Courier = Person(o["courier"]), Raw = o,
+        };
+    }
+
     public static IReadOnlyList<OrderSummary> Parse(string text) =>
         (JsonNode.Parse(text) as JsonObject)?["orders"] is JsonArray a
             ? a.OfType<JsonObject>().Select(o => o.Deserialize<OrderSummary>(Web)).OfType<OrderSummary>().ToList()

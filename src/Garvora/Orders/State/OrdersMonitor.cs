@@ -6,6 +6,7 @@ using Garvora.Core.Support;
 using Garvora.Orders.Confirm;
 using Garvora.Orders.Data;
 using Garvora.Orders.Signals;
+using Garvora.Core.Signal;
 
 namespace Garvora.Orders.State;
 
@@ -23,6 +24,39 @@ public sealed record OrdersUi
     public bool PollingMode { get; init; } = true;
     /// <summary>When the shown list was read, if it is a kept copy.</summary>
     public long? SyncedAtMs { get; init; }
+    public string? LocationFilter { get; init; }
+    /// <summary>A normalized status the list is narrowed to (the list view applies it).</summary>
+    public string? StatusFilter { get; init; }
+    /// <summary>Only the orders whose waiter is the signed-in person.</summary>
+    public bool MineOnly { get; init; }
+    /// <summary>New orders not opened yet.</summary>
+    public IReadOnlySet<string> HighlightedOrders { get; init; } = new HashSet<string>();
+    /// <summary>Waiter calls dismissed here, until the row stops calling.</summary>
+    public IReadOnlySet<string> AcknowledgedWaiterCalls { get; init; } = new HashSet<string>();
+    public MenuNames MenuNames { get; init; } = MenuNames.Empty;
+    /// <summary>The orders after the location and "mine" filters.</summary>
+    public IReadOnlyList<OrderSummary> VisibleOrders { get; init; } = [];
+}
+
+/// <summary>Names of menu items and options by id, for order lines.</summary>
+public sealed record MenuNames(IReadOnlyDictionary<string, string> Items, IReadOnlyDictionary<string, string> Options)
+{
+    public static readonly MenuNames Empty = new(new Dictionary<string, string>(), new Dictionary<string, string>());
+}
+
+/// <summary>The open order card: its loaded file, the actions under way and the last notice.</summary>
+public sealed record DetailUi
+{
+    public OrderSummary? Summary { get; init; }
+    public OrderFile? Order { get; init; }
+    public bool Loading { get; init; }
+    public string? Error { get; init; }
+    /// <summary>A short notice about the last action (a failure or a queued change).</summary>
+    public string? Flash { get; init; }
+    /// <summary>The card should close (its order left the live list).</summary>
+    public bool CloseRequested { get; init; }
+    public bool PendingOrderAction { get; init; }
+    public IReadOnlySet<string> PendingItemActions { get; init; } = new HashSet<string>();
 }
 
 /// <summary>A new order or a waiter call, raised once per event.</summary>
@@ -86,6 +120,7 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     private readonly Lock _gate = new();
     private HashSet<string>? _seenOrders;
     private HashSet<string> _calling = [];
+    private readonly HashSet<string> _highlighted = [];
     private List<UnconfirmedNotice> _notices = [];
     private bool _foreground = true;
     private Task _loops = Task.CompletedTask;
@@ -118,7 +153,14 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     /// <summary>Whether the storage takes this person's writes; null until known.</summary>
     public WriterTrust? WriterTrust { get; private set; }
 
+    public DetailUi Detail { get; private set; } = new();
+    public WsState FeedState { get; private set; } = WsState.Disconnected;
+    /// <summary>The owner whose orders these are (after <see cref="StartAsync"/>).</summary>
+    public string OwnerId { get; private set; } = "";
+
     public event Action<OrdersUi>? OrdersChanged;
+    public event Action<DetailUi>? DetailChanged;
+    public event Action<WsState>? FeedStateChanged;
     public event Action<WriterTrust?>? WriterTrustChanged;
     public event Action<OrderAlert>? OrderAlertRaised;
     public event Action<IReadOnlyList<UnconfirmedNotice>>? NoticesChanged;
@@ -143,6 +185,8 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     {
         Locale = locale;
         var ct = _life.Token;
+        try { OwnerId = await _orders.Sessions.CurrentOwnerIdAsync(ct).ConfigureAwait(false) ?? ""; }
+        catch (Exception e) when (e is not OperationCanceledException) { _log?.Warn("orders", "owner not read", e); }
         try { WriterTrust = await _writerTrust(false, ct).ConfigureAwait(false); WriterTrustChanged?.Invoke(WriterTrust); }
         catch (Exception e) when (e is not OperationCanceledException) { _log?.Warn("orders", "writer trust not read", e); }
         await RefreshAsync().ConfigureAwait(false);
@@ -163,11 +207,13 @@ public sealed class OrdersMonitorController : IAsyncDisposable
             catch (Exception e) when (e is not OperationCanceledException) { _log?.Warn("orders", "feed locations not read", e); }
             var feed = await _orders.LoadAsync(ct).ConfigureAwait(false);
             var shown = feed.Orders.Where(o => Options.AllLocations || locations.Any(l => l.Id == o.LocationId)).ToList();
-            Orders = Orders with
+            Orders = Filtered(Orders with
             {
                 Orders = shown, Locations = locations, Loading = false, Error = null, SyncedAtMs = feed.SyncedAtMs,
                 PollingMode = _feed is not { Connected: true },
-            };
+                AcknowledgedWaiterCalls = Orders.AcknowledgedWaiterCalls
+                    .Where(id => shown.Any(o => o.OrderId == id && o.WaiterCallActive)).ToHashSet(),
+            });
             Alert(shown);
         }
         catch (OperationCanceledException) { return; }
@@ -190,12 +236,17 @@ public sealed class OrdersMonitorController : IAsyncDisposable
             _seenOrders ??= [];
             foreach (var o in orders)
                 if (_seenOrders.Add(o.OrderId) && !first && o.Status == "new")
+                {
+                    _highlighted.Add(o.OrderId);
                     alerts.Add(new OrderAlert(OrderAlert.AlertKind.None, o.OrderId, o.OrderNumber, o.QrCode, o.QrCodeName, null));
+                }
             var calling = orders.Where(o => o.WaiterCallActive).Select(o => o.OrderId).ToHashSet();
             foreach (var o in orders)
                 if (o.WaiterCallActive && !_calling.Contains(o.OrderId) && !first)
                     alerts.Add(new OrderAlert(OrderAlert.AlertKind.WaiterCall, o.OrderId, o.OrderNumber, o.QrCode, o.QrCodeName, o.WaiterCallReason));
             _calling = calling;
+            _highlighted.IntersectWith(orders.Where(o => o.Status == "new").Select(o => o.OrderId));
+            Orders = Orders with { HighlightedOrders = _highlighted.ToHashSet() };
         }
         foreach (var a in alerts) OrderAlertRaised?.Invoke(a);
     }
@@ -238,6 +289,8 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     /// <summary>A live channel that comes back may have missed changes: read at once.</summary>
     private void OnFeedConnected(bool on)
     {
+        FeedState = on ? WsState.Connected : WsState.Disconnected;
+        FeedStateChanged?.Invoke(FeedState);
         if (on) _ = RefreshAsync();
         else Wake();
     }
@@ -256,6 +309,152 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     private void Wake()
     {
         try { _wake.Release(); } catch (SemaphoreFullException) { }
+    }
+
+    // ===== Filters =====
+
+    public void SetLocationFilter(string? locationId) => ChangeFilters(Orders with { LocationFilter = locationId });
+    public void SetStatusFilter(string? status) => ChangeFilters(Orders with { StatusFilter = status });
+    public void SetMineOnly(bool mineOnly) => ChangeFilters(Orders with { MineOnly = mineOnly });
+
+    private void ChangeFilters(OrdersUi ui)
+    {
+        Orders = Filtered(ui);
+        OrdersChanged?.Invoke(Orders);
+    }
+
+    private OrdersUi Filtered(OrdersUi ui) => ui with
+    {
+        VisibleOrders = ui.Orders
+            .Where(o => ui.LocationFilter is null || o.LocationId == ui.LocationFilter)
+            .Where(o => !ui.MineOnly || (MySub is { Length: > 0 } me && o.WaiterSub == me))
+            .ToList(),
+    };
+
+    // ===== The order card =====
+
+    /// <summary>The orders-bucket folder of a location's orders: {owner}/{location}.</summary>
+    public string OrderFolder(string locationId) => $"{OwnerId}/{locationId}";
+
+    /// <summary>Opens the card of an order and loads its file.</summary>
+    public void OpenOrder(OrderSummary order)
+    {
+        lock (_gate) _highlighted.Remove(order.OrderId);
+        Orders = Orders with { HighlightedOrders = _highlighted.ToHashSet() };
+        SetDetail(new DetailUi { Summary = order, Loading = true });
+        _ = LoadDetailAsync(order.OrderId);
+    }
+
+    public void CloseDetail() => SetDetail(new DetailUi());
+
+    public void ClearFlash() => SetDetail(Detail with { Flash = null });
+
+    private void SetDetail(DetailUi detail)
+    {
+        Detail = detail;
+        DetailChanged?.Invoke(detail);
+    }
+
+    private async Task LoadDetailAsync(string orderId)
+    {
+        if (Detail.Summary is not { } open || open.OrderId != orderId) return;
+        try
+        {
+            var file = await _orders.FetchOrderDetailsAsync(OrderFolder(open.LocationId), orderId, _life.Token).ConfigureAwait(false);
+            if (Detail.Summary?.OrderId == orderId)
+                SetDetail(Detail with { Order = file ?? Detail.Order, Loading = false, Error = null });
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception e)
+        {
+            _log?.Warn("orders", $"order {orderId} not read", e);
+            if (Detail.Summary?.OrderId == orderId) SetDetail(Detail with { Loading = false, Error = e.Message });
+        }
+    }
+
+    // ===== Order actions (sync signals; the backend applies them to the order) =====
+
+    public Task AcceptOrderAsync(OrderSummary o) => ActAsync(o, "accept");
+
+    public Task RejectOrderAsync(OrderSummary o, string? reason) =>
+        ActAsync(o, "reject", new JsonObject { ["reason"] = reason });
+
+    public Task CancelOrderAsync(OrderSummary o, string? reason, CancelledBy? by) =>
+        ActAsync(o, "cancel", new JsonObject
+        {
+            ["reason"] = reason,
+            ["cancelledBy"] = by is null ? null : new JsonObject { ["sub"] = by.Sub, ["name"] = by.Name },
+        });
+
+    /// <summary>Marks the call as seen here and tells the order the waiter is coming.</summary>
+    public Task DismissWaiterAsync(OrderSummary o)
+    {
+        Orders = Orders with { AcknowledgedWaiterCalls = Orders.AcknowledgedWaiterCalls.Append(o.OrderId).ToHashSet() };
+        OrdersChanged?.Invoke(Orders);
+        return ActAsync(o, "dismiss_waiter");
+    }
+
+    public Task TakeOrderAsync(OrderSummary o, string sub, string name) =>
+        ActAsync(o, "take", new JsonObject { ["waiter"] = new JsonObject { ["sub"] = sub, ["name"] = name } });
+
+    public Task ChangeItemStatusAsync(OrderSummary o, string lineId, string status) =>
+        ChangeItemsStatusAsync(o, [lineId], status);
+
+    public Task ChangeItemsStatusAsync(OrderSummary o, IReadOnlyList<string> lineIds, string status) =>
+        ActAsync(o, "item_status", new JsonObject { ["lineIds"] = Ids(lineIds), ["status"] = status }, lineIds);
+
+    /// <summary>Sends a held course to the kitchen.</summary>
+    public Task FireCourseAsync(OrderSummary o, IReadOnlyList<string> lineIds) =>
+        ActAsync(o, "fire_course", new JsonObject { ["lineIds"] = Ids(lineIds) }, lineIds);
+
+    /// <summary>Lets the kitchen start held lines ahead of their course.</summary>
+    public Task PrepAheadAsync(OrderSummary o, string[] lineIds) =>
+        ActAsync(o, "prep_ahead", new JsonObject { ["lineIds"] = Ids(lineIds) }, lineIds);
+
+    public Task MarkAwaitingPickupAsync(OrderSummary o) => ActAsync(o, "awaiting_pickup");
+
+    /// <summary>An order may wait for pickup unless it is paid or closed already.</summary>
+    public static bool AwaitingPickupAllowed(OrderFile? order) =>
+        order is not null && order.Status is not ("paid" or "completed" or "cancelled" or "rejected" or "awaiting_pickup");
+
+    /// <summary>Asks the backend to give the delivery to this courier; without
+    /// <paramref name="override"/> a courier already holding it keeps it.</summary>
+    public Task AssignCourierAsync(OrderSummary o, string sub, string name, bool @override) =>
+        ActAsync(o, "courier_assign", new JsonObject
+        {
+            ["courier"] = new JsonObject { ["sub"] = sub, ["name"] = name }, ["override"] = @override,
+        }, throwOnFailure: true);
+
+    public Task UnassignCourierAsync(OrderSummary o) => ActAsync(o, "courier_unassign");
+
+    private static JsonArray Ids(IEnumerable<string> ids) => new(ids.Select(i => (JsonNode?)i).ToArray());
+
+    /// <summary>Sends one action: the card shows it under way, a failure or a queued send flashes,
+    /// and the list and the card are read again.</summary>
+    private async Task ActAsync(OrderSummary o, string action, JsonObject? fields = null,
+        IReadOnlyList<string>? lines = null, bool throwOnFailure = false)
+    {
+        bool mine = Detail.Summary?.OrderId == o.OrderId;
+        if (mine) SetDetail(lines is null ? Detail with { PendingOrderAction = true }
+            : Detail with { PendingItemActions = Detail.PendingItemActions.Union(lines).ToHashSet() });
+        SignalResult result;
+        try { result = await Actions.SendAsync(OwnerId, o, action, fields ?? [], _life.Token).ConfigureAwait(false); }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            result = new SignalResult(false, SignalResults.Failed, Error: e.Message);
+        }
+        if (!result.Success) _log?.Warn("orders", $"{action} {o.OrderId}: {result.Error}");
+        if (Detail.Summary?.OrderId == o.OrderId)
+            SetDetail(Detail with
+            {
+                PendingOrderAction = lines is null ? false : Detail.PendingOrderAction,
+                PendingItemActions = lines is null ? Detail.PendingItemActions : Detail.PendingItemActions.Except(lines).ToHashSet(),
+                Flash = result.Success ? SignalResults.IsConfirmed(result) ? null : Strings["FlashPending"]
+                    : Strings["FlashActionFailed"],
+            });
+        await RefreshAsync().ConfigureAwait(false);
+        await LoadDetailAsync(o.OrderId).ConfigureAwait(false);
+        if (throwOnFailure && !result.Success) throw new InvalidOperationException(result.Error ?? action);
     }
 
     public async ValueTask DisposeAsync()

@@ -36,7 +36,13 @@ public static class OrdersRoutes
                 ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = "new",
                 ["orderType"] = (string?)body["orderType"] ?? "dine_in", ["source"] = "guest",
                 ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"], ["qrCodeName"] = (string?)body["qrCodeName"],
-                ["items"] = items.DeepClone(), ["createdAt"] = now, ["updatedAt"] = now,
+                ["items"] = new JsonArray(items.Select((i, n) =>
+                {
+                    var line = i!.DeepClone();
+                    line["lineId"] ??= $"L{n + 1}";
+                    return line;
+                }).ToArray()),
+                ["customer"] = body["customer"]?.DeepClone(), ["createdAt"] = now, ["updatedAt"] = now,
             };
             store.Put(StorageRoutes.OrdersBucket(store), $"{owner}/{location}/{id}.json",
                 Encoding.UTF8.GetBytes(order.ToJsonString()), "application/json", null, null);
@@ -69,6 +75,8 @@ public static class OrdersRoutes
             return Results.NoContent();
         });
 
+        OrderActionsRoutes.Map(app, store, owner => NotifyAsync(live, owner));
+
         app.Map("/ws", async (HttpContext c) =>
         {
             if (!c.WebSockets.IsWebSocketRequest) return Results.BadRequest();
@@ -94,7 +102,7 @@ public static class OrdersRoutes
 
     /// <summary>Changes the owner's aggregate; it is rewritten only over the version read, so two
     /// changes never lose each other.</summary>
-    private static bool UpdateAggregate(Store store, string owner, Func<JsonArray, bool> change)
+    public static bool UpdateAggregate(Store store, string owner, Func<JsonArray, bool> change)
     {
         var data = StorageRoutes.DataBucket(store);
         var key = $"users/{owner}/orders.user.json";

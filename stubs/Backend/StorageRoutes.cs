@@ -34,6 +34,7 @@ public static class StorageRoutes
             var etag = store.Put(bucket, key, ms.ToArray(), c.Request.ContentType,
                 ifMatch.Length > 0 ? ifMatch : null, ifNone.Length > 0 ? ifNone : null);
             if (etag is null) return Results.StatusCode(412);
+            store.OnWritten(bucket, key);
             c.Response.Headers.ETag = etag;
             return Results.Ok();
         });

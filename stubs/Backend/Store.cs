@@ -86,6 +86,11 @@ public sealed class Store
         }
     }
 
+    /// <summary>An object was written through the storage routes (the backend's object triggers).</summary>
+    public event Action<string, string>? Written;
+
+    public void OnWritten(string bucket, string key) => Written?.Invoke(bucket, key);
+
     public bool Delete(string bucket, string key)
     {
         lock (_gate)

@@ -1,0 +1,75 @@
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json.Nodes;
+using BrareTec.Session;
+using Garvora.Auth;
+using Garvora.Core.Models;
+using Garvora.Core.Platform;
+
+namespace Business.Tests;
+
+/// <summary>Signed-in owners with stored locations and orders placed at the stand-in.</summary>
+public abstract class OrdersTestBase(BackendFixture backend)
+{
+    protected readonly BackendFixture Backend = backend;
+
+    protected async Task<BusinessSession> StartedSessionAsync()
+    {
+        var layout = Backend.NewLayout();
+        var auth = Backend.NewAuth(layout);
+        await auth.Gateway.SignUpAsync(BackendFixture.NewEmail(), "secret-1", "Ann Owner");
+        var owner = await auth.Sessions.CurrentOwnerIdAsync();
+        foreach (var (id, currency) in new[] { ("hall", "EUR"), ("bar", "GEL") })
+            await auth.Storage.PutBytesAsync(auth.Sessions.Brand.DataBucket, $"users/{owner}/locations/{id}.json",
+                Encoding.UTF8.GetBytes(new JsonObject { ["displayName"] = id, ["currency"] = currency }.ToJsonString()), "application/json");
+        var s = new BusinessSession(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);
+        await s.StartAsync();
+        return s;
+    }
+
+    protected async Task<string> PlaceAsync(BusinessSession s, string location, decimal price, int qty = 1, string? phone = null, string? name = null)
+    {
+        using var http = new HttpClient();
+        using var r = await http.PostAsJsonAsync(Backend.Address + "/public/orders", new JsonObject
+        {
+            ["owner"] = s.OwnerSub, ["locationId"] = location, ["orderType"] = "delivery",
+            ["items"] = new JsonArray(new JsonObject { ["name"] = "Soup", ["qty"] = qty, ["price"] = price }),
+            ["customer"] = phone is null ? null : new JsonObject { ["phone"] = phone, ["name"] = name },
+        });
+        r.EnsureSuccessStatusCode();
+        return (string)(await r.Content.ReadFromJsonAsync<JsonObject>())!["orderId"]!;
+    }
+
+    protected static OrderSummary Row(BusinessSession s, string id) => s.Monitor.Orders.Orders.Single(o => o.OrderId == id);
+}
+
+[Collection("backend")]
+public sealed class OrdersMonitorActionsTests(BackendFixture backend) : OrdersTestBase(backend)
+{
+    [Fact]
+    public async Task AcceptRejectAndCancelWithAReasonChangeTheStoredOrders()
+    {
+        await using var s = await StartedSessionAsync();
+        var m = s.Monitor;
+        var first = await PlaceAsync(s, "hall", 5);
+        var second = await PlaceAsync(s, "hall", 6);
+        await m.RefreshAsync();
+
+        m.OpenOrder(Row(s, first));
+        await m.AcceptOrderAsync(Row(s, first));
+        Assert.Equal("accepted", Row(s, first).Status);
+        Assert.Equal(("accepted", "accepted"), (m.Detail.Order?.Status, m.Detail.Order?.Items[0].Status));
+        Assert.False(m.Detail.PendingOrderAction);
+
+        await m.RejectOrderAsync(Row(s, second), "Out of soup");
+        await m.CancelOrderAsync(Row(s, first), "Guest left", m.ActingStaff);
+        Assert.Empty(m.Orders.Orders);   // closed orders leave the live list
+
+        var rejected = await m.OrdersRepository.FetchOrderDetailsAsync(m.OrderFolder("hall"), second, s.Life);
+        var cancelled = await m.OrdersRepository.FetchOrderDetailsAsync(m.OrderFolder("hall"), first, s.Life);
+        Assert.Equal(("rejected", "Out of soup"), (rejected!.Status, (string?)rejected.Raw["rejectReason"]));
+        Assert.Equal(("cancelled", "Guest left", s.MySub), (cancelled!.Status, (string?)cancelled.Raw["cancelReason"],
+            (string?)cancelled.Raw["cancelledBy"]?["sub"]));
+        Assert.Empty(s.Sync.Items);
+    }
+}

@@ -73,3 +73,38 @@ public sealed class OrdersMonitorActionsTests(BackendFixture backend) : OrdersTe
         Assert.Empty(s.Sync.Items);
     }
 }
+
+[Collection("backend")]
+public sealed class OrdersHistoryTests(BackendFixture backend) : OrdersTestBase(backend)
+{
+    [Fact]
+    public async Task HistoryPagesThroughThePeriodAndTotalsOnlyWhenComplete()
+    {
+        await using var s = await StartedSessionAsync();
+        for (int i = 0; i < 51; i++) await PlaceAsync(s, "hall", 2);
+        await PlaceAsync(s, "bar", 5, qty: 2);
+        await s.Monitor.RefreshAsync();
+        await s.Monitor.CancelOrderAsync(s.Monitor.Orders.Orders.First(o => o.LocationId == "hall"), "test", null);
+        var repo = new BrareTec.Orders.OrdersHistoryRepository(new Garvora.Auth.Orders.SessionOrdersListAuth(s.Auth.Sessions),
+            new Garvora.Orders.Data.SwrOrdersStore(s.Auth.Cache), s.Auth.Http);
+        string Currency(string id) => s.Monitor.Orders.Locations.First(l => l.Id == id).Currency;
+        var q = new BrareTec.Orders.HistoryQuery(BrareTec.Orders.HistoryRange.Last24Hours, null, BrareTec.Orders.HistoryStatusGroup.All);
+        var window = repo.WindowFor(q);
+
+        var first = await repo.LoadAsync(q, window, null, s.Life);
+        Assert.Equal(50, first.Page.Rows.Count);
+        Assert.NotNull(first.Page.NextCursor);
+        Assert.Null(BrareTec.Orders.OrdersHistoryCodec.Total(first.Page.Rows, complete: false, Currency));
+
+        var next = await repo.LoadAsync(q, window, first.Page.NextCursor, s.Life);
+        var rows = BrareTec.Orders.OrdersHistoryCodec.Merge(first.Page.Rows, next.Page.Rows);
+        Assert.Null(next.Page.NextCursor);
+        Assert.Equal(52, rows.Select(r => r.OrderId).Distinct().Count());
+        var total = BrareTec.Orders.OrdersHistoryCodec.Total(rows, complete: true, Currency)!;
+        Assert.Equal(51, total.Count);   // the cancelled order brings nothing
+        Assert.Equal(new Dictionary<string, decimal> { ["EUR"] = 100m, ["GEL"] = 10m }, total.ByCurrency);
+
+        var cancelled = await repo.LoadAsync(q with { Status = BrareTec.Orders.HistoryStatusGroup.Cancelled }, window, null, s.Life);
+        Assert.Equal("cancelled", Assert.Single(cancelled.Page.Rows).Status);
+    }
+}

@@ -16,11 +16,16 @@ public sealed class SwrOrdersStore(CacheStore cache)
 {
     private const string Key = "orders.user.json";
 
-    public void Save(string text) => cache.Write(Key, text);
+    public void Save(string text) => Save(Key, text);
 
     /// <summary>The last text and how old it is.</summary>
-    public (string Text, long AgeMs)? Peek() =>
-        cache.Read(Key) is { } c ? (c.Text, (long)(DateTimeOffset.UtcNow - c.SavedAt).TotalMilliseconds) : null;
+    public (string Text, long AgeMs)? Peek() => Peek(Key);
+
+    /// <summary>Another orders text kept under its own key (a history page).</summary>
+    public void Save(string key, string text) => cache.Write(key, text);
+
+    public (string Text, long AgeMs)? Peek(string key) =>
+        cache.Read(key) is { } c ? (c.Text, (long)(DateTimeOffset.UtcNow - c.SavedAt).TotalMilliseconds) : null;
 }
 
 /// <summary>The live orders list: the owner's aggregate read now (and kept), or the kept one.</summary>

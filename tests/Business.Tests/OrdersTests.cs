@@ -108,3 +108,30 @@ public sealed class OrdersHistoryTests(BackendFixture backend) : OrdersTestBase(
         Assert.Equal("cancelled", Assert.Single(cancelled.Page.Rows).Status);
     }
 }
+
+[Collection("backend")]
+public sealed class CourierClaimTests(BackendFixture backend) : OrdersTestBase(backend)
+{
+    [Fact]
+    public async Task AnAssignmentThatTookHoldLeavesNoNoticeAndOneThatLostNamesTheHolder()
+    {
+        await using var s = await StartedSessionAsync();
+        var id = await PlaceAsync(s, "hall", 9);
+        await s.Monitor.RefreshAsync();
+
+        await BrareTec.Screens.Couriers.CourierClaimWatch.AssignAsync(s, Row(s, id), "c-1", "Nino", false);
+        Assert.Empty(s.Monitor.Notices);
+        var held = await s.Monitor.OrdersRepository.FetchOrderDetailsAsync(s.Monitor.OrderFolder("hall"), id, s.Life);
+        Assert.Equal("c-1", held?.Courier?.Sub);
+
+        // Another dispatcher's assignment without override does not take the order from Nino.
+        await BrareTec.Screens.Couriers.CourierClaimWatch.AssignAsync(s, Row(s, id), "c-2", "Giorgi", false);
+        var notice = Assert.Single(s.Monitor.Notices);
+        Assert.Equal((BrareTec.Delivery.CourierClaimConfirm.NoticeId(id), id), (notice.Id, notice.OrderId));
+        Assert.Contains("Nino", notice.Message);
+
+        // With override it does, and the old notice goes.
+        await BrareTec.Screens.Couriers.CourierClaimWatch.AssignAsync(s, Row(s, id), "c-2", "Giorgi", true);
+        Assert.Empty(s.Monitor.Notices);
+    }
+}

@@ -135,3 +135,33 @@ public sealed class CourierClaimTests(BackendFixture backend) : OrdersTestBase(b
         Assert.Empty(s.Monitor.Notices);
     }
 }
+
+[Collection("backend")]
+public sealed class CustomersDirectoryTests(BackendFixture backend) : OrdersTestBase(backend)
+{
+    [Fact]
+    public async Task TheDirectoryComesFromTheOrdersAndIsSearchedByNameOrPhone()
+    {
+        await using var s = await StartedSessionAsync();
+        await PlaceAsync(s, "hall", 10, phone: "+995 555 123 456", name: "Nino");
+        await PlaceAsync(s, "bar", 4, phone: "+995555123456");
+        await PlaceAsync(s, "hall", 7, phone: "+995 599 000 111", name: "Giorgi");
+        var repo = new BrareTec.Customers.CustomersRepository(s.Env,
+            new BrareTec.Analytics.DbObjectReader((b, k, ct) => Garvora.Core.Storage.SessionStorageExtensions.Storage(s.Auth.Sessions).GetBytesAsync(b, k, ct)),
+            s.Layout.Root);
+        var c = new BrareTec.Customers.CustomersController(repo.LoadAsync, e => throw e);
+
+        await c.RefreshAsync(false, s.Life);
+        Assert.Equal(2, c.Shown?.Count);
+        var nino = c.Shown!.Single(e => e.DisplayName == "Nino");
+        Assert.Equal((2, 14m), (nino.OrdersCount, nino.TotalSpent));
+
+        c.SetQuery("giorgi");
+        Assert.Equal("Giorgi", Assert.Single(c.Shown!).DisplayName);
+        c.SetQuery("555-123");
+        Assert.Equal("Nino", Assert.Single(c.Shown!).DisplayName);
+        c.SetQuery("Lasha");
+        Assert.True(c.NothingFound);
+        Assert.False(c.Empty);
+    }
+}

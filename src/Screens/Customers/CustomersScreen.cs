@@ -53,11 +53,12 @@ public sealed class CustomersScreen : SectionScreen
     }
 
     readonly CustomersController _c;
-    readonly SearchBox _search = new(BusinessStrings.CustomersSearchPlaceholder);
+    readonly SearchBox _search = new(BusinessStrings.CustomersSearch);
     readonly ContentControl _content = new();
     readonly VirtualList _list = new() { Factory = () => new CustomerRowHost() };
-    readonly Button _refresh = Ux.IconButton(Ux.Icon.Refresh, BrareTec.Strings.BusinessStrings.UpdatesRefresh);
-    readonly CustomersLabels _labels;
+    readonly Button _refresh = Ux.IconButton(Ux.Icon.Refresh, BrareTec.Strings.BusinessStrings.TasksRefresh);
+    readonly CustomersLabels _labels = new(BusinessStrings.CustomersOrders, BusinessStrings.CustomersSpent,
+        BusinessStrings.CustomersLastOrder);
 
     private void RefreshNow()
     {
@@ -69,6 +70,13 @@ public sealed class CustomersScreen : SectionScreen
     public CustomersScreen(BusinessSession session) : base(session)
     {
         _c = States.GetValue(session, Create);
+        var layout = new DockPanel();
+        DockPanel.SetDock(_search, Dock.Top);
+        layout.Children.Add(_search);
+        layout.Children.Add(_content);
+        Body = layout;
+        Actions.Children.Add(_refresh);
+        _refresh.Click += (_, _) => RefreshNow();
         // Search text is observed through the property descriptor. The registration keeps this
         // screen reachable from the box until it is removed in Unloaded.
         DependencyPropertyDescriptor text = DependencyPropertyDescriptor.FromProperty(

@@ -83,6 +83,13 @@ public static class OrderActionsRoutes
         });
     }
 
+    /// <summary>The lines of an order as its aggregate row lists them.</summary>
+    public static JsonArray ItemIds(JsonObject order) => new(Lines(order).Select(i => (JsonNode?)new JsonObject
+    {
+        ["id"] = (string?)i["itemId"] ?? (string?)i["name"], ["qty"] = (decimal?)i["qty"] ?? (decimal?)i["quantity"] ?? 1,
+        ["s"] = (string?)i["status"],
+    }).ToArray());
+
     private static string Digits(string? s) => new((s ?? "").Where(char.IsDigit).ToArray());
 
     private static IEnumerable<JsonObject> Lines(JsonObject o) => (o["items"] as JsonArray ?? []).OfType<JsonObject>();
@@ -137,6 +144,7 @@ public static class OrderActionsRoutes
             row["waiterName"] = (string?)order["waiter"]?["name"];
             row["waiterCallActive"] = (bool?)order["waiterCall"]?["active"] ?? (bool?)row["waiterCallActive"] ?? false;
             row["updatedAt"] = order["updatedAt"]!.DeepClone();
+            row["itemIds"] = ItemIds(order);
             return true;
         });
         return true;

@@ -51,7 +51,7 @@ public static class OrdersRoutes
                 ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = "new", ["orderType"] = order["orderType"]!.DeepClone(),
                 ["source"] = "guest", ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"],
                 ["qrCodeName"] = (string?)body["qrCodeName"], ["sessionStart"] = now, ["updatedAt"] = now,
-                ["itemsCount"] = count, ["totalAmount"] = total,
+                ["itemsCount"] = count, ["totalAmount"] = total, ["itemIds"] = OrderActionsRoutes.ItemIds(order),
             };
             UpdateAggregate(store, owner, rows => { rows.Add(row.DeepClone()); return true; });
             await NotifyAsync(live, owner);

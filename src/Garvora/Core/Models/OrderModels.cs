@@ -21,7 +21,20 @@ public sealed record OrderSummary
     public int ItemsCount { get; init; }
     public decimal TotalAmount { get; init; }
     public decimal UnconfirmedAmount { get; init; }
+    /// <summary>The lines in short: item id, quantity and line status.</summary>
+    public IReadOnlyList<ItemIdRef> ItemIds { get; init; } = [];
+    /// <summary>The first held course of the order and since when it waits (ISO).</summary>
+    public int? HeldCourse { get; init; }
+    public string? HeldSince { get; init; }
+    /// <summary>Who holds a delivery on its way back to the venue.</summary>
+    public OrderCustody? Custody { get; init; }
 }
+
+/// <summary>A line of the list row: item id, quantity and status ("s").</summary>
+public sealed record ItemIdRef(string Id, decimal Qty, string? S);
+
+/// <summary>The courier holding a delivery (while it is returned).</summary>
+public sealed record OrderCustody(string HolderSub, string? HolderName, string? State);
 
 /// <summary>A location as the orders feed knows it.</summary>
 public sealed record LocationInfo(string Id, string DisplayName, string Currency);
@@ -53,7 +66,19 @@ public sealed record OrderItem
     public string? Status { get; init; }
     public IReadOnlyDictionary<string, string>? Variants { get; init; }
     public IReadOnlyList<string>? Addons { get; init; }
+    public IReadOnlyDictionary<string, IReadOnlyList<string>>? Modifiers { get; init; }
+    public IReadOnlyList<OrderInputValue>? InputValues { get; init; }
+    /// <summary>The course the line is served with (1 when not set).</summary>
+    public int? Course { get; init; }
+    /// <summary>The line waits for its course to be fired; <see cref="HeldAt"/> since when.</summary>
+    public bool Held { get; init; }
+    public string? HeldAt { get; init; }
+    /// <summary>A held line the kitchen may start ahead of its course.</summary>
+    public bool PrepAhead { get; init; }
 }
+
+/// <summary>A guest's answer to an item's input field: typed text or an uploaded file.</summary>
+public sealed record OrderInputValue(string FieldId, string? Label, string? Value, string? FileKey);
 
 /// <summary>An order's stored file ({owner}/{location}/{id}.json in the orders bucket), as the
 /// order card shows it; <see cref="Raw"/> keeps the whole document for the custody logic.</summary>

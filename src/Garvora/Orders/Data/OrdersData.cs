@@ -104,6 +104,12 @@ public sealed class OrdersRepository(IS3Storing storage, SessionManager sessions
                 Note = (string?)i["note"], GuestNo = (int?)i["guestNo"], Status = (string?)i["status"],
                 Variants = (i["variants"] as JsonObject)?.ToDictionary(p => p.Key, p => (string?)p.Value ?? ""),
                 Addons = (i["addons"] as JsonArray)?.Select(a => (string?)a ?? "").ToList(),
+                Modifiers = (i["modifiers"] as JsonObject)?.ToDictionary(p => p.Key,
+                    p => (IReadOnlyList<string>)(p.Value as JsonArray ?? []).Select(v => (string?)v ?? "").ToList()),
+                InputValues = (i["inputValues"] as JsonArray)?.OfType<JsonObject>().Select(v => new OrderInputValue(
+                    (string?)v["fieldId"] ?? "", (string?)v["label"], (string?)v["value"], (string?)v["fileKey"])).ToList(),
+                Course = (int?)i["course"], Held = (bool?)i["held"] ?? false, HeldAt = (string?)i["heldAt"],
+                PrepAhead = (bool?)i["prepAhead"] ?? false,
             };
         }).ToList();
         return new OrderFile

@@ -878,7 +878,7 @@ public sealed class OrderDetailView : UserControl
         if (OrdersStrings.RetryBanner(
                 retry, OwnerRetry.Parse(OwnerLifecycle.AutoDispatchRetryRaw(order)), ClockOf) is { } banner)
         {
-            if (retry == OwnerRetry.View.Pending)
+            if (retry == OwnerRetry.View.Awaiting)
                 Block("order-retry-pending", "🔁 " + banner, style: "Garvora.Text.Caption");
             else
                 Block("order-retry-attention", "⚠\uFE0F " + banner,

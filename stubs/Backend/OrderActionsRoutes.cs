@@ -90,6 +90,14 @@ public static class OrderActionsRoutes
         ["s"] = (string?)i["status"],
     }).ToArray());
 
+    /// <summary>The order's delivery attempts or returns (made when missing).</summary>
+    private static List<JsonObject> Custody(JsonObject order, string name)
+    {
+        if (order["delivery"] is not JsonObject d) order["delivery"] = d = [];
+        if (d[name] is not JsonArray list) d[name] = list = [];
+        return list.OfType<JsonObject>().ToList();
+    }
+
     private static string Digits(string? s) => new((s ?? "").Where(char.IsDigit).ToArray());
 
     private static IEnumerable<JsonObject> Lines(JsonObject o) => (o["items"] as JsonArray ?? []).OfType<JsonObject>();
@@ -145,6 +153,11 @@ public static class OrderActionsRoutes
             row["waiterCallActive"] = (bool?)order["waiterCall"]?["active"] ?? (bool?)row["waiterCallActive"] ?? false;
             row["updatedAt"] = order["updatedAt"]!.DeepClone();
             row["itemIds"] = ItemIds(order);
+            var back = (order["delivery"]?["returns"] as JsonArray ?? []).OfType<JsonObject>().LastOrDefault(t => (string?)t["state"] == "open");
+            row["custody"] = back is null ? null : new JsonObject
+            {
+                ["holderSub"] = (string?)back["holder"]?["sub"] ?? "", ["holderName"] = (string?)back["holder"]?["name"], ["state"] = "returning",
+            };
             return true;
         });
         return true;
@@ -195,6 +208,23 @@ public static class OrderActionsRoutes
             case "courier_assign" when open:
                 var holder = (string?)order["courier"]?["sub"];
                 if (holder is null || (bool?)a["override"] == true) order["courier"] = a["courier"]?.DeepClone();
+                break;
+            // Delivery custody: a retry closes the failed attempt; a call-back opens a return that
+            // the venue receives.
+            case "delivery_retry" when open:
+                foreach (var t in Custody(order, "attempts").Where(t => (string?)t["state"] == "unavailable")) t["state"] = "retried";
+                break;
+            case "return_to_venue":
+                Custody(order, "attempts").ForEach(t => t["state"] = "returned");
+                Custody(order, "returns");
+                ((JsonArray)((JsonObject)order["delivery"]!)["returns"]!).Add(new JsonObject
+                {
+                    ["id"] = Guid.NewGuid().ToString("N")[..8], ["state"] = "open", ["reason"] = (string?)a["reason"],
+                    ["note"] = (string?)a["note"], ["holder"] = order["courier"]?.DeepClone(),
+                });
+                break;
+            case "receive_return":
+                foreach (var t in Custody(order, "returns").Where(t => (string?)t["id"] == (string?)a["returnId"])) t["state"] = "received";
                 break;
             case "courier_unassign":
                 order.Remove("courier");

@@ -4,6 +4,7 @@ using Garvora.Core.Models;
 using Garvora.Core.Net;
 using Garvora.Core.Support;
 using Garvora.Orders.Confirm;
+using Garvora.Orders.Courier;
 using Garvora.Orders.Data;
 using Garvora.Orders.Signals;
 using Garvora.Core.Signal;
@@ -455,6 +456,46 @@ public sealed class OrdersMonitorController : IAsyncDisposable
         await RefreshAsync().ConfigureAwait(false);
         await LoadDetailAsync(o.OrderId).ConfigureAwait(false);
         if (throwOnFailure && !result.Success) throw new InvalidOperationException(result.Error ?? action);
+    }
+
+    // ===== Delivery custody (the card's retry / return / receive) =====
+
+    public VenueLifecycleCommands Lifecycle { get; } = new();
+
+    public Task RetryDeliveryAsync(OrderSummary o, OrderFile order) =>
+        LifecycleAsync(o, "delivery_retry", new JsonObject { ["attemptId"] = OwnerLifecycle.CanonOf(order).OpenAttempt?.Id });
+
+    public Task ReturnToVenueAsync(OrderSummary o, OrderFile order, string reason, string note) =>
+        LifecycleAsync(o, "return_to_venue", new JsonObject
+        {
+            ["reason"] = reason, ["note"] = note.Length > 280 ? note[..280] : note,
+            ["by"] = ActingStaff is { } me ? new JsonObject { ["sub"] = me.Sub, ["name"] = me.Name } : null,
+        });
+
+    public Task ReceiveReturnAsync(OrderSummary o, OrderFile order) =>
+        LifecycleAsync(o, "receive_return", new JsonObject { ["returnId"] = OwnerLifecycle.CanonOf(order).OpenReturn?.Id });
+
+    /// <summary>Reads the order again; the action's line goes once it is no longer waiting.</summary>
+    public async Task RecheckLifecycleAsync(OrderSummary o)
+    {
+        await RefreshAsync().ConfigureAwait(false);
+        await LoadDetailAsync(o.OrderId).ConfigureAwait(false);
+        if (Lifecycle.EntryFor(o.OrderId)?.State.Phase is OwnerLifecycle.ActionPhase.Committed) Lifecycle.Remove(o.OrderId);
+    }
+
+    public void DismissLifecycle(OrderSummary o) => Lifecycle.Remove(o.OrderId);
+
+    private async Task LifecycleAsync(OrderSummary o, string action, JsonObject fields)
+    {
+        Lifecycle.Set(o.OrderId, new OwnerLifecycle.ActionState(action, OwnerLifecycle.ActionPhase.Sending));
+        SignalResult r;
+        try { r = await Actions.SendAsync(OwnerId, o, action, fields, _life.Token).ConfigureAwait(false); }
+        catch (Exception e) when (e is not OperationCanceledException) { r = new SignalResult(false, SignalResults.Failed, Error: e.Message); }
+        Lifecycle.Set(o.OrderId, new OwnerLifecycle.ActionState(action,
+            !r.Success ? OwnerLifecycle.ActionPhase.Failed
+            : SignalResults.IsConfirmed(r) ? OwnerLifecycle.ActionPhase.Committed : OwnerLifecycle.ActionPhase.Submitting, r.Error));
+        await RefreshAsync().ConfigureAwait(false);
+        await LoadDetailAsync(o.OrderId).ConfigureAwait(false);
     }
 
     public async ValueTask DisposeAsync()

@@ -220,9 +220,9 @@ internal sealed class StorePauseHost : ContentControl
     private FrameworkElement Paused(string locationId, string? name, PauseEntry e, bool can)
     {
         var st = e.State;
-        // BusyExtend is drawn amber with an hourglass and the extra prep minutes, and any other
+        // Busy is drawn amber with an hourglass and the extra prep minutes, and any other
         // mode is drawn red as closed. The "NoTime" texts are used when UntilAt is null.
-        var busy = st.Mode == PauseMode.BusyExtend;
+        var busy = st.Mode == PauseMode.Busy;
         var time = st.UntilAt is { } until ? StorePauseCodec.LocalTime(until) : null;
         var what = busy
             ? StorePauseText.Fill(time == null ? _t.BarBusyNoTime : _t.BarBusy, ("time", time ?? ""), ("min", st.ExtraPrepMinutes))

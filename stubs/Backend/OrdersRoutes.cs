@@ -25,7 +25,13 @@ public static class OrdersRoutes
                 || body["items"] is not JsonArray { Count: > 0 } items)
                 return Results.BadRequest(new { error = "invalid_input" });
             var data = StorageRoutes.DataBucket(store);
-            if (store.Get(data, $"users/{owner}/locations/{location}.json") is null) return Results.NotFound(new { error = "no_location" });
+            if (store.Get(data, $"users/{owner}/locations/{location}.json") is not { } profile) return Results.NotFound(new { error = "no_location" });
+            // A location closed by its owner (for this channel, until its time) takes no orders.
+            var channel = (string?)body["channel"] ?? "qr";
+            if (JsonNode.Parse(profile.Bytes)?["pause"] is JsonObject pause && (string?)pause["mode"] == "closed"
+                && (!DateTimeOffset.TryParse((string?)pause["untilAt"], out var until) || until > DateTimeOffset.UtcNow)
+                && (pause["channels"] is not JsonArray { Count: > 0 } paused || paused.Any(c => (string?)c == channel)))
+                return Results.Conflict(new { error = "store_paused" });
             var now = DateTimeOffset.UtcNow.ToString("O");
             var id = Guid.NewGuid().ToString("N")[..12];
             int count = items.Sum(i => (int?)i?["qty"] ?? 1);

@@ -165,3 +165,31 @@ public sealed class CustomersDirectoryTests(BackendFixture backend) : OrdersTest
         Assert.False(c.Empty);
     }
 }
+
+[Collection("backend")]
+public sealed class StorePauseTests(BackendFixture backend) : OrdersTestBase(backend)
+{
+    [Fact]
+    public async Task AClosedLocationTakesNoGuestOrdersUntilResumedAndTheResumeCanBeUndone()
+    {
+        await using var s = await StartedSessionAsync();
+        var pause = new BrareTec.Orders.StorePauseController(new BrareTec.Orders.StorePauseRepository(s.Env));
+        var request = BrareTec.Orders.StorePauseCodec.RequestFor("hall", BrareTec.Orders.PauseMode.Closed,
+            new BrareTec.Orders.PauseTermForMinutes(30), new HashSet<BrareTec.Orders.PauseChannel>(), 15, "Kitchen fire drill", DateTimeOffset.UtcNow);
+
+        await pause.ApplyAsync(request, s.Life);
+        await Assert.ThrowsAsync<HttpRequestException>(() => PlaceAsync(s, "hall", 5));
+        await PlaceAsync(s, "bar", 5);   // the other location still takes orders
+
+        await pause.ResumeAsync("hall", s.Life);
+        await PlaceAsync(s, "hall", 5);
+        await pause.RefreshAsync(["hall"], s.Life);
+        var entry = pause.Entries["hall"];
+        Assert.False(BrareTec.Orders.StorePauseCodec.Active(entry.State, DateTimeOffset.UtcNow));
+        Assert.Equal("Kitchen fire drill", entry.Undo?.Reason);
+
+        await pause.UndoAsync("hall", s.Life);
+        await pause.RefreshAsync(["hall"], s.Life);
+        Assert.True(BrareTec.Orders.StorePauseCodec.Active(pause.Entries["hall"].State, DateTimeOffset.UtcNow));
+    }
+}

@@ -19,6 +19,7 @@ using BrareTec.Ui;
 using Garvora.Core.Models;
 using Garvora.Core.Support;
 using Garvora.UI.Controls;
+using LocationInfo = Garvora.Core.Models.LocationInfo;
 
 /// <summary>
 /// Settings sheet of the Orders tab: sound modes with a test button, the
@@ -85,6 +86,7 @@ internal static class OrdersSettingsSheet
         // Holds the settings the Undo button writes back; it is cleared when the timer fires or
         // when a new write starts.
         AcceptanceSettings? undoTo = null; // previous settings while the 8 s undo window is open
+        string undoWhat = ""; // which setting the undo window would put back
         // Each load or write takes a new number, and a continuation whose number is no longer the
         // latest returns without changing anything.
         int writeSeq = 0, loadSeq = 0;
@@ -194,7 +196,7 @@ internal static class OrdersSettingsSheet
 
             state = AcceptanceSaveKind.Sent;
             // An undo write opens no new undo window, so Undo cannot toggle back and forth.
-            if (!isUndo) { undoTo = prev; undoTimer.Start(); }
+            if (!isUndo) { undoTo = prev; undoWhat = what; undoTimer.Start(); }
             Render();
 
             // Delayed verification: re-read the profile until it holds the saved value.
@@ -373,7 +375,7 @@ internal static class OrdersSettingsSheet
                 else if (undoTo is { } u)
                 {
                     var undoBtn = Ux.Button(t.Undo, "orders-settings-undo",
-                        () => _ = WriteAsync(u, t.WhatAuto, isUndo: true), ButtonKind.Normal, wide: true);
+                        () => _ = WriteAsync(u, undoWhat, isUndo: true), ButtonKind.Normal, wide: true);
                     System.Windows.Controls.DockPanel.SetDock(undoBtn, System.Windows.Controls.Dock.Right);
                     statusRow.Children.Add(undoBtn);
                 }

@@ -32,6 +32,8 @@ public static class OrdersRoutes
                 && (!DateTimeOffset.TryParse((string?)pause["untilAt"], out var until) || until > DateTimeOffset.UtcNow)
                 && (pause["channels"] is not JsonArray { Count: > 0 } paused || paused.Any(c => (string?)c == channel)))
                 return Results.Conflict(new { error = "store_paused" });
+            // A location that accepts automatically takes the order at once.
+            var status = (bool?)JsonNode.Parse(profile.Bytes)?["acceptance"]?["autoAccept"] == true ? "accepted" : "new";
             var now = DateTimeOffset.UtcNow.ToString("O");
             var id = Guid.NewGuid().ToString("N")[..12];
             int count = items.Sum(i => (int?)i?["qty"] ?? 1);
@@ -39,7 +41,7 @@ public static class OrdersRoutes
             var number = store.Update("order-numbers", d => (int)(d[owner] = ((int?)d[owner] ?? 0) + 1)!);
             var order = new JsonObject
             {
-                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = "new",
+                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = status,
                 ["orderType"] = (string?)body["orderType"] ?? "dine_in", ["source"] = "guest",
                 ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"], ["qrCodeName"] = (string?)body["qrCodeName"],
                 ["items"] = new JsonArray(items.Select((i, n) =>
@@ -54,7 +56,7 @@ public static class OrdersRoutes
                 Encoding.UTF8.GetBytes(order.ToJsonString()), "application/json", null, null);
             var row = new JsonObject
             {
-                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = "new", ["orderType"] = order["orderType"]!.DeepClone(),
+                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = status, ["orderType"] = order["orderType"]!.DeepClone(),
                 ["source"] = "guest", ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"],
                 ["qrCodeName"] = (string?)body["qrCodeName"], ["sessionStart"] = now, ["updatedAt"] = now,
                 ["itemsCount"] = count, ["totalAmount"] = total, ["itemIds"] = OrderActionsRoutes.ItemIds(order),

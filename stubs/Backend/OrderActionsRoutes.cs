@@ -56,6 +56,56 @@ public static class OrderActionsRoutes
             });
         });
 
+        // A courier's device reports its state and position.
+        app.MapPost("/courier/state", (JsonObject body, HttpRequest r) =>
+        {
+            if (Tokens.Caller(store, r) is not { } caller) return Results.StatusCode(401);
+            if ((string?)caller["role"] != "courier") return Results.StatusCode(403);
+            store.Update("courier-states", d => d[(string)caller["sub"]!] = new JsonObject
+            {
+                ["online"] = (bool?)body["online"] ?? false, ["available"] = (bool?)body["available"] ?? true,
+                ["sos"] = (bool?)body["sos"] ?? false, ["lat"] = (double?)body["lat"], ["lng"] = (double?)body["lng"],
+                ["at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            });
+            return Results.NoContent();
+        });
+
+        // The couriers of a location: the owner's courier staff with their last state, and the
+        // open orders each carries (here: this location's; activeOrders: all).
+        app.MapGet("/couriers", (string locationId, HttpRequest r) =>
+        {
+            if (Tokens.Caller(store, r) is not { } caller) return Results.StatusCode(401);
+            var owner = (string)caller["owner"]!;
+            var states = store.Doc("courier-states");
+            var staff = store.Doc("staff");
+            var open = StoredOrders(store, owner).Where(o => !ClosedStatuses.Contains((string?)o["status"])).ToList();
+            var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var list = new JsonArray(store.Doc("users").Select(u => u.Value).OfType<JsonObject>()
+                .Where(u => (string?)u["owner"] == owner && (string?)u["role"] == "courier" && u["deleted"] is null)
+                .Where(u => staff[(string)u["sub"]!]?["locations"] is not JsonArray locs || locs.Any(l => (string?)l == locationId))
+                .Select(u =>
+                {
+                    var sub = (string)u["sub"]!;
+                    var st = states[sub] as JsonObject;
+                    var mine = open.Where(o => (string?)o["courier"]?["sub"] == sub).ToList();
+                    return (JsonNode?)new JsonObject
+                    {
+                        ["sub"] = sub, ["name"] = (string?)u["name"], ["online"] = (bool?)st?["online"] ?? false,
+                        ["available"] = (bool?)st?["available"] ?? false, ["sos"] = (bool?)st?["sos"] ?? false,
+                        ["state"] = (bool?)st?["online"] == true ? "on_shift" : "offline",
+                        ["lat"] = (double?)st?["lat"], ["lng"] = (double?)st?["lng"],
+                        ["positionAgeSec"] = st?["at"] is { } at ? (now - (long)at) / 1000 : null,
+                        ["activeOrders"] = mine.Count,
+                        ["orders"] = new JsonArray(mine.Where(o => (string?)o["locationId"] == locationId).Select(o => (JsonNode?)new JsonObject
+                        {
+                            ["orderId"] = (string?)o["orderId"], ["inTransit"] = (string?)o["status"] == "delivering",
+                            ["domain"] = $"{owner}/{locationId}",
+                        }).ToArray()),
+                    };
+                }).ToArray());
+            return Results.Ok(new JsonObject { ["couriers"] = list });
+        });
+
         // The directory is built from the orders' customers and kept as an object the app reads.
         app.MapPost("/customers/export", (HttpRequest r) =>
         {

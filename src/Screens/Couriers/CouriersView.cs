@@ -409,7 +409,7 @@ namespace BrareTec.Screens.Couriers
             else if (c.Online)
             {
                 body.Children.Add(Ux.Group("couriers-row-nopos-" + c.Sub,
-                    Ux.Text("📍 " + _t.NoPosition, "Garvora.Text.Caption", Ux.Rgb(0xB45309, 1), false, true), _t.NoPosition));
+                    Ux.Text("📍 " + _t.StalePosition, "Garvora.Text.Caption", Ux.Rgb(0xB45309, 1), false, true), _t.StalePosition));
             }
 
             // Загрузка по заказам этой точки.

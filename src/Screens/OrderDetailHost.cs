@@ -23,6 +23,7 @@ public sealed record CourierOption(string Sub, string Name);
 /// Supplies the couriers selectable as the delivery target; null when there
 /// are none.
 /// </param>
+/// <param name="Note">A line shown on top of the card (a past order opened from history).</param>
 public sealed record OrderDetailHost(
     Action OnClose,
     Action<OrderSummary>? OnAddItems = null,
@@ -30,4 +31,5 @@ public sealed record OrderDetailHost(
     Action<OrderSummary>? OnAccept = null,
     Action<OrderSummary>? OnReject = null,
     bool ServeFlow = false,
-    Func<IReadOnlyList<CourierOption>>? Couriers = null);
+    Func<IReadOnlyList<CourierOption>>? Couriers = null,
+    string? Note = null);

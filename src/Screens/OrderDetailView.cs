@@ -131,6 +131,7 @@ public sealed class OrderDetailView : UserControl
         if (!string.IsNullOrWhiteSpace(order.QrCodeName))
             title.Children.Add(Ux.Muted($"  ({order.QrCodeName})"));
         body.Children.Add(Ux.Split(Ux.Column(0, title, Ux.Caption(order.OrderId)), head));
+        if (_host.Note is { } hostNote) body.Children.Add(Ux.Muted(hostNote));
 
         // Waiter call (active calls only).
         if (order.WaiterCallActive)

@@ -118,12 +118,9 @@ namespace BrareTec.Screens
             left.Children.Add(_pause);
             DockPanel.SetDock(_returns, Dock.Top);
             left.Children.Add(_returns);
-            // The list's callbacks discard the returned tasks, so accept and reject run
-            // fire-and-forget; reject asks for a reason first.
+            // Accept and reject are on the order card (reject asks for a reason first).
             _live = new OrdersListView(home.Session, false, true,
-                OpenOrder,
-                x => _ = M.AcceptOrderAsync(x),
-                x => _ = RejectAsync(x));
+                OpenOrder);
             _feed.Content = _live;
             left.Children.Add(_feed);
             Grid.SetColumn(_detail, 1);
@@ -230,12 +227,11 @@ namespace BrareTec.Screens
             // Only live cards get action and courier callbacks; history cards are built in
             // OpenReadOnly with just close and a note.
             _detail.Content = new OrderDetailView(S, o, new OrderDetailHost(
-                close: CloseOrder,
-                cancel: x => _ = CancelAsync(x),
-                accept: x => _ = M.AcceptOrderAsync(x),
-                reject: x => _ = RejectAsync(x),
-                courierRoster: () => _couriers,
-                courierLoad: RefreshCouriersIfStale));
+                OnClose: CloseOrder,
+                OnCancel: x => _ = CancelAsync(x),
+                OnAccept: x => _ = M.AcceptOrderAsync(x),
+                OnReject: x => _ = RejectAsync(x),
+                Couriers: () => { RefreshCouriersIfStale(); return _couriers; }));
             // The card takes 42% of the pane with a 420 floor: at 1200 wide it gets 504, while at
             // 800 wide 0.42 gives 336, so 420 is used.
             _body.ColumnDefinitions[1].Width = new GridLength(Math.Max(420, ActualWidth * 0.42));
@@ -315,7 +311,7 @@ namespace BrareTec.Screens
         {
             var o = OrdersHistoryCodec.ToSummary(row);
             M.OpenOrder(o);
-            _detail.Content = new OrderDetailView(S, o, new OrderDetailHost(close: CloseOrder, note: note));
+            _detail.Content = new OrderDetailView(S, o, new OrderDetailHost(OnClose: CloseOrder, Note: note));
             _body.ColumnDefinitions[1].Width = new GridLength(Math.Max(420, ActualWidth * 0.42));
         }
 

@@ -288,12 +288,12 @@ public sealed class OrderDetailView : UserControl
         body.Children.Add(Actions(order, status, detail));
 
         // The non-failure action notice.
-        if (detail.Flash is { } note)
+        if (detail.Flash is { } flash)
             body.Children.Add(new Border
             {
                 Margin = new Thickness(0, 12, 0, 0), Padding = new Thickness(10),
                 CornerRadius = new CornerRadius(8), Background = Ux.Rgb(0x2563EB, 0.12),
-                Child = Ux.Text(note, "Garvora.Text.Body")
+                Child = Ux.Text(flash, "Garvora.Text.Body")
             });
 
         if (_undo is { } u)

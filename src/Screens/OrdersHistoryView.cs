@@ -8,6 +8,7 @@
  * bumped `_gen` or `_phoneGen`.
  */
 using Garvora.Auth.Orders;
+using Garvora.Orders.Data;
 using BrareTec.Orders;
 using BrareTec.Session;
 using BrareTec.Strings;

@@ -64,6 +64,7 @@ public sealed class OrdersMonitorActionsTests(BackendFixture backend) : OrdersTe
         await m.RejectOrderAsync(Row(s, second), "Out of soup");
         await m.CancelOrderAsync(Row(s, first), "Guest left", m.ActingStaff);
         Assert.Empty(m.Orders.Orders);   // closed orders leave the live list
+        Assert.True(m.Detail.CloseRequested);   // and the open card is asked to close
 
         var rejected = await m.OrdersRepository.FetchOrderDetailsAsync(m.OrderFolder("hall"), second, s.Life);
         var cancelled = await m.OrdersRepository.FetchOrderDetailsAsync(m.OrderFolder("hall"), first, s.Life);

@@ -201,6 +201,7 @@ public sealed class OrdersMonitorController : IAsyncDisposable
         var ct = _life.Token;
         try { await _refresh.WaitAsync(ct).ConfigureAwait(false); }
         catch (OperationCanceledException) { return; }
+        bool closeCard = false;
         try
         {
             var locations = Orders.Locations;
@@ -208,6 +209,9 @@ public sealed class OrdersMonitorController : IAsyncDisposable
             catch (Exception e) when (e is not OperationCanceledException) { _log?.Warn("orders", "feed locations not read", e); }
             var feed = await _orders.LoadAsync(ct).ConfigureAwait(false);
             var shown = feed.Orders.Where(o => Options.AllLocations || locations.Any(l => l.Id == o.LocationId)).ToList();
+            // A live card whose order left the list (closed here or elsewhere) is asked to close.
+            var left = Detail.Summary is { } open && Orders.Orders.Any(o => o.OrderId == open.OrderId)
+                && !shown.Any(o => o.OrderId == open.OrderId);
             Orders = Filtered(Orders with
             {
                 Orders = shown, Locations = locations, Loading = false, Error = null, SyncedAtMs = feed.SyncedAtMs,
@@ -216,6 +220,7 @@ public sealed class OrdersMonitorController : IAsyncDisposable
                     .Where(id => shown.Any(o => o.OrderId == id && o.WaiterCallActive)).ToHashSet(),
             });
             Alert(shown);
+            closeCard = left;
         }
         catch (OperationCanceledException) { return; }
         catch (Exception e)
@@ -225,6 +230,7 @@ public sealed class OrdersMonitorController : IAsyncDisposable
         }
         finally { _refresh.Release(); }
         OrdersChanged?.Invoke(Orders);
+        if (closeCard) SetDetail(Detail with { CloseRequested = true });
     }
 
     /// <summary>New orders (after the first read) and newly active waiter calls.</summary>
@@ -428,6 +434,14 @@ public sealed class OrdersMonitorController : IAsyncDisposable
 
     public Task UnassignCourierAsync(OrderSummary o) => ActAsync(o, "courier_unassign");
 
+    /// <summary>The notice an action shows once it reached the order.</summary>
+    private static readonly Dictionary<string, string> DoneFlash = new()
+    {
+        ["accept"] = "FlashSentToKitchen", ["cancel"] = "FlashOrderCancelled", ["take"] = "FlashOrderTaken",
+        ["fire_course"] = "FlashCourseFired", ["prep_ahead"] = "PrepAheadSent", ["awaiting_pickup"] = "FlashAwaitingPickup",
+        ["courier_assign"] = "FlashCourierAssigned", ["courier_unassign"] = "FlashCourierUnassigned",
+    };
+
     private static JsonArray Ids(IEnumerable<string> ids) => new(ids.Select(i => (JsonNode?)i).ToArray());
 
     /// <summary>Sends one action: the card shows it under way, a failure or a queued send flashes,
@@ -450,8 +464,9 @@ public sealed class OrdersMonitorController : IAsyncDisposable
             {
                 PendingOrderAction = lines is null ? false : Detail.PendingOrderAction,
                 PendingItemActions = lines is null ? Detail.PendingItemActions : Detail.PendingItemActions.Except(lines).ToHashSet(),
-                Flash = result.Success ? SignalResults.IsConfirmed(result) ? null : Strings["FlashPending"]
-                    : Strings["FlashActionFailed"],
+                Flash = !result.Success ? Strings["FlashActionFailed"]
+                    : !SignalResults.IsConfirmed(result) ? Strings["FlashPending"]
+                    : DoneFlash.TryGetValue(action, out var done) ? Strings[done] : null,
             });
         await RefreshAsync().ConfigureAwait(false);
         await LoadDetailAsync(o.OrderId).ConfigureAwait(false);

@@ -187,11 +187,16 @@ public static class OrderActionsRoutes
         });
         var bucket = StorageRoutes.OrdersBucket(store);
         var key = $"{owner}/{location}/{orderId}.json";
-        if (pending.Count == 0 || store.Get(bucket, key) is not { } file || JsonNode.Parse(file.Bytes) is not JsonObject order)
-            return false;
-        foreach (var a in pending) ApplyOne(order, a);
-        order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
-        store.Put(bucket, key, Encoding.UTF8.GetBytes(order.ToJsonString()), "application/json", null, null);
+        JsonObject order;
+        while (true)   // written only over the version read, so a guest's change meanwhile is kept
+        {
+            if (pending.Count == 0 || store.Get(bucket, key) is not { } file || JsonNode.Parse(file.Bytes) is not JsonObject read)
+                return false;
+            order = read;
+            foreach (var a in pending) ApplyOne(order, a);
+            order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
+            if (store.Put(bucket, key, Encoding.UTF8.GetBytes(order.ToJsonString()), "application/json", file.ETag, null) is not null) break;
+        }
         var status = (string?)order["status"];
         OrdersRoutes.UpdateAggregate(store, owner, rows =>
         {

@@ -194,3 +194,23 @@ public sealed class StorePauseTests(BackendFixture backend) : OrdersTestBase(bac
         Assert.True(BrareTec.Orders.StorePauseCodec.Active(pause.Entries["hall"].State, DateTimeOffset.UtcNow));
     }
 }
+
+public sealed class OrderArrivalTrackerTests
+{
+    [Fact]
+    public void TheBellRingsOnceForANewOrderWaitsWhileHiddenAndRepeatsUntilOpened()
+    {
+        var t = new BrareTec.Orders.OrderArrivalTracker(10_000);
+        var repeat = BrareTec.Orders.ArrivalSoundMode.Repeat;
+        BrareTec.Orders.ArrivalEntry New(string id, int items = 1) => new(id, "new", items, 5);
+
+        Assert.False(t.OnFeed([New("a")], repeat, 0, true).Ring);              // the first feed only primes
+        Assert.False(t.OnFeed([New("a"), New("b", 0)], repeat, 1_000, true).Ring);   // an empty session is no order
+        Assert.False(t.OnFeed([New("a"), New("b")], repeat, 2_000, false).Ring);     // hidden: the ring waits
+        Assert.True(t.OnTick(repeat, 3_000, true));
+        Assert.False(t.OnTick(repeat, 5_000, true));
+        Assert.True(t.OnTick(repeat, 13_000, true));
+        t.Acknowledge("b");
+        Assert.False(t.OnTick(repeat, 30_000, true));
+    }
+}

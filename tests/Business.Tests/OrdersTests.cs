@@ -108,6 +108,24 @@ public sealed class OrdersHistoryTests(BackendFixture backend) : OrdersTestBase(
         var cancelled = await repo.LoadAsync(q with { Status = BrareTec.Orders.HistoryStatusGroup.Cancelled }, window, null, s.Life);
         Assert.Equal("cancelled", Assert.Single(cancelled.Page.Rows).Status);
     }
+
+    [Fact]
+    public async Task APhoneSearchFindsTheGuestsOrdersOfThePeriod()
+    {
+        await using var s = await StartedSessionAsync();
+        var mine = await PlaceAsync(s, "hall", 3, phone: "+995 555 12 34 56");
+        await PlaceAsync(s, "hall", 4, phone: "+995 599 00 01 11");
+        var repo = new BrareTec.Orders.OrdersHistoryRepository(new Garvora.Auth.Orders.SessionOrdersListAuth(s.Auth.Sessions),
+            new Garvora.Orders.Data.SwrOrdersStore(s.Auth.Cache), s.Auth.Http);
+        var q = new BrareTec.Orders.HistoryQuery(BrareTec.Orders.HistoryRange.Today, "hall", BrareTec.Orders.HistoryStatusGroup.All);
+        var asked = BrareTec.Orders.OrdersPhoneSearch.Normalize("555-123456")!;
+
+        var outcome = await BrareTec.Orders.OrdersPhoneSearch.RunAsync(repo, q, asked, repo.WindowFor(q), null, s.Life);
+
+        var found = Assert.IsType<BrareTec.Orders.PhoneSearchOutcome.Found>(outcome);
+        Assert.Equal(mine, Assert.Single(found.Rows).OrderId);
+        Assert.True(BrareTec.Orders.OrdersPhoneSearch.Complete(found));
+    }
 }
 
 [Collection("backend")]

@@ -4,12 +4,6 @@ using BrareTec.Data;
 
 namespace BrareTec.Analytics;
 
-/// <summary>Reads one stored object by bucket and key.</summary>
-public sealed class DbObjectReader(Func<string, string, CancellationToken, Task<byte[]>> read)
-{
-    public Task<byte[]> ReadAsync(string bucket, string key, CancellationToken ct) => read(bucket, key, ct);
-}
-
 /// <summary>The stored orders of the chosen locations: the owner's orders list (the data bucket's
 /// users/{owner}/orders.user.json) names them, each is read from the orders bucket
 /// ({owner}/{location}/{id}.json). A finished order does not change any more, so it is kept on

@@ -386,7 +386,7 @@ public sealed class HomeScreen : UserControl
         yield return Leads.LeadsHub.Entry(Window, Session);
         yield return Reservations.ReservationsHub.Entry(Window, Session);
         yield return Enrollments.EnrollmentsHub.Entry(Window, Session);
-        yield return Ux.IconButton("\uE716", BusinessStrings.CustomersTitle, "nav-customers", () => Window.Push(new Screens.Customers.CustomersScreen(this), "customers"));
+        yield return Ux.IconButton("\uE716", BusinessStrings.CustomersTitle, "nav-customers", () => Window.Push(new Screens.Customers.CustomersScreen(Session), "customers"));
         yield return Ux.IconButton("\uE779", BusinessStrings.StaffTitle, "nav-staff", () => Window.Push(new Screens.Staff.StaffScreen(this), "staff"));
         yield return Ux.IconButton("\uE9D2", BusinessStrings.AnalyticsTitle, "nav-analytics", () => Window.Push(new Screens.Analytics.AnalyticsScreen(this), "analytics"));
         yield return Ux.IconButton("\uE9D5", BusinessStrings.TasksTitle, "nav-shift-tasks", () => Window.Push(new Screens.Tasks.ShiftTasksScreen(this), "shift-tasks"));

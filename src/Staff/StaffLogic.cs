@@ -35,6 +35,10 @@ public static class StaffLogic
     }
 
     /// <summary>"7 h 30 min", "8 h", "45 min".</summary>
+    /// <summary>The active employees with the courier role, by name.</summary>
+    public static IReadOnlyList<StaffEmployee> Couriers(IReadOnlyList<StaffEmployee> employees) =>
+        employees.Where(e => e.IsActive && e.Role == "courier").OrderBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+
     public static string FormatMinutes(int minutes, string hUnit, string mUnit)
     {
         var (h, m) = (minutes / 60, minutes % 60);

@@ -26,6 +26,11 @@ public sealed class StaffRepository(BusinessEnv env)
                 (long?)s["clockIn"], (long?)s["clockOut"])).ToList();
     }
 
+    /// <summary>The account's employees; an error code when the staff function can't answer.</summary>
+    public Task<StaffResult<IReadOnlyList<StaffEmployee>>> ListAsync(CancellationToken ct) =>
+        CallAsync<IReadOnlyList<StaffEmployee>>(HttpMethod.Get, "/staff", null,
+            o => (o["employees"] as JsonArray ?? []).OfType<JsonObject>().Select(EmployeeOf).ToList(), ct);
+
     public Task<StaffResult<StaffEmployee>> CreateAsync(string name, string email, string role, string password, bool hasLogin,
         bool attachExisting, CancellationToken ct) =>
         CallAsync(HttpMethod.Post, "/staff", new JsonObject

@@ -18,6 +18,7 @@ using BrareTec.Screens.Phone;
 using BrareTec.Screens.Sections;
 using BrareTec.Session;
 using BrareTec.Ui;
+using Garvora.Core.Storage;
 using Garvora.Core.Support;
 using Garvora.UI.Controls;
 

@@ -37,6 +37,8 @@ public static class OrderDisplay
         _ => 0xFF6B7280,
     };
 
+    public static string FormatPrice(double amount, string currency) => FormatPrice((decimal)amount, currency);
+
     public static string FormatPrice(decimal amount, string currency) =>
         amount.ToString("0.00", CultureInfo.InvariantCulture) + (string.IsNullOrEmpty(currency) ? "" : " " + currency);
 

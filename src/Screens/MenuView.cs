@@ -474,7 +474,7 @@ public sealed class MenuView : UserControl, IRefreshable
         var actions = Ux.Row();
         actions.VerticalAlignment = VerticalAlignment.Center;
         // A stopped dish also offers changing the stop's term in one tap.
-        if (offer.Kind == MenuUndo.DishStopped
+        if (offer.Kind == UndoKind.Stop
             && _menu.FindDish(offer.ItemId) is { } dish)
             actions.Children.Add(BarButton(L.ChangeTerm, "undo-term", () =>
             {

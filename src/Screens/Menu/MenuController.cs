@@ -1593,13 +1593,13 @@ public sealed class MenuController : IMembershipApi, IOptionStopApi
             if (!w.Success)
             {
                 S.Log.Warn("menu",
-                    $"быстрая правка не записана: {dish.Id} ({w.Error ?? w.DeliveryStatus})");
+                    $"быстрая правка не записана: {dish.Id} ({w.Error ?? w.Reason ?? w.DeliveryStatus})");
                 // Сдвиг не лёг — на экран возвращается прежнее значение.
                 if (_itemEditSeq.GetValueOrDefault(dish.Id) == seq)
                     ShowEdit(dish.Id, inverse, keep: false);
                 // Only the offer created by this edit is withdrawn; a newer offer stays open.
                 if (offerId is { } oid) DismissUndo(oid);
-                NoteNotSaved(dish, w.Error);
+                NoteNotSaved(dish, w.Error ?? w.Reason);
                 return;
             }
             // Only the globally newest edit reloads now; the later price check may reload again.

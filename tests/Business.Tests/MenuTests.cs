@@ -165,6 +165,23 @@ public sealed class MenuTests(BackendFixture backend)
         Assert.True(data.Summary("cola", "drinks").AnyHidden);
     }
 
+    [Fact]
+    public void ABulkPriceRiseIsRoundedToTheStepThePricesUseAndSkipsDishesWithoutAPrice()
+    {
+        DishSummary Dish(string id, double? price, IReadOnlyDictionary<string, double>? here = null) =>
+            new(id, id, new Dictionary<string, string>(), price, "active", 0, "c", 0, null, false, null, here, null, null);
+        var dishes = new[] { Dish("a", 10), Dish("b", 25), Dish("c", null), Dish("d", 12, new Dictionary<string, double> { ["hall"] = 15 }), Dish("e", 1) };
+        var rounding = MenuBulk.DefaultRounding([10, 25, 15, 1]);
+        Assert.Equal(PriceRounding.One, rounding);
+
+        var plan = MenuBulk.PricePlan(dishes, "hall", 12, rounding);
+        Assert.Equal(1, plan.SkippedNoPrice);
+        // 11.2 → 11, 28 → 28, 16.8 → 17 (the location's own price), 1.12 → 1 (unchanged, left out).
+        Assert.Equal([("a", 10.0, 11.0), ("b", 25.0, 28.0), ("d", 15.0, 17.0)], plan.Lines.Select(l => (l.Dish.Id, l.Old, l.New)));
+        Assert.Null(MenuBulk.ParsePercent("0"));
+        Assert.Equal(-15, MenuBulk.ParsePercent("−15%"));
+    }
+
     [Theory]
     [InlineData(typeof(MenuLabels), "")]
     [InlineData(typeof(CardAvailabilityText), "Card_")]

@@ -10,14 +10,17 @@ namespace Business.Tests;
 public sealed class LabelsCodesTests(BackendFixture backend)
 {
     [Fact]
-    public async Task ALabelCreatedWithItsIconIsInTheCatalogueBesideTheStandardOnes()
+    public async Task ALabelCreatedWithAGeneratedIconIsInTheCatalogueBesideTheStandardOnes()
     {
         await using var s = await MenuTests.OwnerSessionAsync(backend);
         Snapshot<IReadOnlyList<Label>>? snap = null;
         await s.Labels.LoadAsync(x => snap = x, default);
         Assert.Contains(snap!.Value, l => l.Id == "gluten" && DefaultLabels.IsStandard(l.Id));
 
-        var url = await s.Labels.UploadLabelImageAsync("lbl_x1", [1, 2, 3], "png", default);
+        // The icon as the editor makes it: generated, fetched, stored among the account's images.
+        var generated = Assert.IsType<BrareTec.Images.AiImageResult.Done>(await s.Images.GenerateLabelIconAsync("Homemade", "made here", default));
+        var icon = await s.Images.ImageBytesAsync(generated.ImageUrl, default);
+        var url = await s.Labels.UploadLabelImageAsync("lbl_x1", icon, "png", default);
         var label = new Label
         {
             Id = "lbl_x1", Name = "Homemade", Category = "special", Image = url,
@@ -31,7 +34,7 @@ public sealed class LabelsCodesTests(BackendFixture backend)
         Assert.False(DefaultLabels.IsStandard(saved.Id));
         Assert.Equal(snap.Value.Count - 1, snap.Value.Count(l => DefaultLabels.IsStandard(l.Id)));
         using var http = new HttpClient();
-        Assert.Equal([1, 2, 3], await http.GetByteArrayAsync(saved.Image));
+        Assert.Equal(icon, await http.GetByteArrayAsync(saved.Image));
     }
 
     [Fact]

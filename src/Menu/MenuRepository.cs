@@ -28,7 +28,7 @@ public sealed partial class MenuRepository(BusinessEnv env)
         + (version is { } v ? "?v=" + v.ToString(CultureInfo.InvariantCulture) : "");
 
     public string CategoryImageUrl(string ownerSub, string categoryId, long? version, string size) =>
-        $"{Env.Sessions.Brand.StorageBase.TrimEnd('/')}/{Env.Sessions.Brand.DataBucket}/users/{ownerSub}/images/categories/{categoryId}/{size}.jpg"
+        $"{Env.Sessions.Brand.StorageBase.TrimEnd('/')}/{Env.Sessions.Brand.DataBucket}/images/categories/{ownerSub}/{categoryId}/{size}.jpg"
         + (version is { } v ? "?v=" + v.ToString(CultureInfo.InvariantCulture) : "");
 
     // ——— reads ———

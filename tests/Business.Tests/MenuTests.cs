@@ -93,7 +93,7 @@ public sealed class MenuTests(BackendFixture backend)
     }
 
     [Fact]
-    public async Task ACategoryIsAddedRenamedAndDeletedAndItsDishesBecomeUncategorized()
+    public async Task ACategoryIsAddedRenamedGivenAPhotoReorderedAndDeletedAndItsDishesBecomeUncategorized()
     {
         await using var s = await OwnerSessionAsync(backend);
         await SoupAsync(s);
@@ -104,6 +104,19 @@ public sealed class MenuTests(BackendFixture backend)
         var renamed = (await LoadAsync(s.Menu)).Single(c => c.Id == "soups");
         Assert.Equal("Hot soups", renamed.Name);
         Assert.Equal(["ka"], renamed.NameTranslations.Keys);
+
+        // A photo: the original uploaded, the category pointed at it, its medium size readable by anyone.
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        var (hash, _) = await s.Images.UploadCategoryOriginalAsync("drinks", png, "png", default);
+        Assert.True((await s.Menu.SetCategoryImageAsync("drinks", hash, default)).Success);
+        var drinks = (await LoadAsync(s.Menu)).Single(c => c.Id == "drinks");
+        Assert.Equal(1, drinks.ImageCount);
+        using (var http = new HttpClient())
+            Assert.NotEmpty(await http.GetByteArrayAsync(s.Menu.CategoryImageUrl(s.OwnerSub, "drinks", drinks.ImageVersion, "medium")));
+
+        // Order: drinks moved before soups.
+        Assert.True((await s.Menu.SetCategorySortOrderAsync("drinks", 0, default)).Success);
+        Assert.Equal(["drinks", "soups"], (await LoadAsync(s.Menu)).Select(c => c.Id));
 
         Assert.True((await s.Menu.DeleteCategoryAsync("soups", default)).Success);
         var after = await LoadAsync(s.Menu);

@@ -125,6 +125,30 @@ public sealed class MenuTests(BackendFixture backend)
     }
 
     [Fact]
+    public async Task ADishMovedToAnotherCategoryIsPickedIntoAnOwnMenuThenDeleted()
+    {
+        await using var s = await OwnerSessionAsync(backend);
+        await SoupAsync(s);
+        Assert.True((await s.Menu.CreateCategoryAsync("lunch", "Lunch", new Dictionary<string, string>(), 2, default)).Success);
+        Assert.True((await s.Menu.MoveDishToCategoryAsync("borscht", "soups", "lunch", "Lunch", null, default)).Success);
+        Assert.True((await s.Menu.SetSortOrderAsync("lunch", "borscht", 20, default)).Success);
+        var moved = await DishAsync(s.Menu, "borscht");
+        Assert.Equal(("lunch", 20), (moved.CategoryId, moved.SortOrder));
+
+        var own = new CustomMenu { Id = "cm1", Name = "Business lunch", ItemIds = ["borscht"], SortOrder = 1 };
+        own.IncludeInMarket = true;
+        Assert.True((await s.Menu.SaveCustomMenusAsync([own], default)).Success);
+        Snapshot<IReadOnlyList<CustomMenu>>? menus = null;
+        await s.Menu.LoadCustomMenusAsync(x => menus = x, default);
+        var read = Assert.Single(menus!.Value);
+        Assert.Equal(("Business lunch", true), (read.Name, read.IncludeInMarket == true));
+        Assert.Equal(["borscht"], read.ItemIds);
+
+        Assert.True((await s.Menu.DeleteDishAsync("lunch", "borscht", default)).Success);
+        Assert.Empty((await LoadAsync(s.Menu)).SelectMany(c => c.Items));
+    }
+
+    [Fact]
     public void AStopWhoseTermHasPassedNoLongerCounts()
     {
         var now = DateTimeOffset.Parse("2026-03-10T12:00:00Z").ToUnixTimeMilliseconds();

@@ -93,7 +93,7 @@ public sealed class MenuTests(BackendFixture backend)
     }
 
     [Fact]
-    public async Task ACategoryIsAddedRenamedAndDeletedAndItsDishesBecomeUncategorized()
+    public async Task ACategoryIsAddedRenamedGivenAPhotoReorderedAndDeletedAndItsDishesBecomeUncategorized()
     {
         await using var s = await OwnerSessionAsync(backend);
         await SoupAsync(s);
@@ -105,10 +105,47 @@ public sealed class MenuTests(BackendFixture backend)
         Assert.Equal("Hot soups", renamed.Name);
         Assert.Equal(["ka"], renamed.NameTranslations.Keys);
 
+        // A photo: the original uploaded, the category pointed at it, its medium size readable by anyone.
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        var (hash, _) = await s.Images.UploadCategoryOriginalAsync("drinks", png, "png", default);
+        Assert.True((await s.Menu.SetCategoryImageAsync("drinks", hash, default)).Success);
+        var drinks = (await LoadAsync(s.Menu)).Single(c => c.Id == "drinks");
+        Assert.Equal(1, drinks.ImageCount);
+        using (var http = new HttpClient())
+            Assert.NotEmpty(await http.GetByteArrayAsync(s.Menu.CategoryImageUrl(s.OwnerSub, "drinks", drinks.ImageVersion, "medium")));
+
+        // Order: drinks moved before soups.
+        Assert.True((await s.Menu.SetCategorySortOrderAsync("drinks", 0, default)).Success);
+        Assert.Equal(["drinks", "soups"], (await LoadAsync(s.Menu)).Select(c => c.Id));
+
         Assert.True((await s.Menu.DeleteCategoryAsync("soups", default)).Success);
         var after = await LoadAsync(s.Menu);
         Assert.Equal(["drinks", CategorySummary.UncategorizedId], after.Select(c => c.Id));
         Assert.Equal(["borscht"], after.Last().Items.Select(d => d.Id));
+    }
+
+    [Fact]
+    public async Task ADishMovedToAnotherCategoryIsPickedIntoAnOwnMenuThenDeleted()
+    {
+        await using var s = await OwnerSessionAsync(backend);
+        await SoupAsync(s);
+        Assert.True((await s.Menu.CreateCategoryAsync("lunch", "Lunch", new Dictionary<string, string>(), 2, default)).Success);
+        Assert.True((await s.Menu.MoveDishToCategoryAsync("borscht", "soups", "lunch", "Lunch", null, default)).Success);
+        Assert.True((await s.Menu.SetSortOrderAsync("lunch", "borscht", 20, default)).Success);
+        var moved = await DishAsync(s.Menu, "borscht");
+        Assert.Equal(("lunch", 20), (moved.CategoryId, moved.SortOrder));
+
+        var own = new CustomMenu { Id = "cm1", Name = "Business lunch", ItemIds = ["borscht"], SortOrder = 1 };
+        own.IncludeInMarket = true;
+        Assert.True((await s.Menu.SaveCustomMenusAsync([own], default)).Success);
+        Snapshot<IReadOnlyList<CustomMenu>>? menus = null;
+        await s.Menu.LoadCustomMenusAsync(x => menus = x, default);
+        var read = Assert.Single(menus!.Value);
+        Assert.Equal(("Business lunch", true), (read.Name, read.IncludeInMarket == true));
+        Assert.Equal(["borscht"], read.ItemIds);
+
+        Assert.True((await s.Menu.DeleteDishAsync("lunch", "borscht", default)).Success);
+        Assert.Empty((await LoadAsync(s.Menu)).SelectMany(c => c.Items));
     }
 
     [Fact]
@@ -163,6 +200,23 @@ public sealed class MenuTests(BackendFixture backend)
         Assert.Equal(13.5, data.Item(SalesChannel.Web, "borscht").Price);
         Assert.False(data.Summary("borscht", "soups").AnyHidden);
         Assert.True(data.Summary("cola", "drinks").AnyHidden);
+    }
+
+    [Fact]
+    public void ABulkPriceRiseIsRoundedToTheStepThePricesUseAndSkipsDishesWithoutAPrice()
+    {
+        DishSummary Dish(string id, double? price, IReadOnlyDictionary<string, double>? here = null) =>
+            new(id, id, new Dictionary<string, string>(), price, "active", 0, "c", 0, null, false, null, here, null, null);
+        var dishes = new[] { Dish("a", 10), Dish("b", 25), Dish("c", null), Dish("d", 12, new Dictionary<string, double> { ["hall"] = 15 }), Dish("e", 1) };
+        var rounding = MenuBulk.DefaultRounding([10, 25, 15, 1]);
+        Assert.Equal(PriceRounding.One, rounding);
+
+        var plan = MenuBulk.PricePlan(dishes, "hall", 12, rounding);
+        Assert.Equal(1, plan.SkippedNoPrice);
+        // 11.2 → 11, 28 → 28, 16.8 → 17 (the location's own price), 1.12 → 1 (unchanged, left out).
+        Assert.Equal([("a", 10.0, 11.0), ("b", 25.0, 28.0), ("d", 15.0, 17.0)], plan.Lines.Select(l => (l.Dish.Id, l.Old, l.New)));
+        Assert.Null(MenuBulk.ParsePercent("0"));
+        Assert.Equal(-15, MenuBulk.ParsePercent("−15%"));
     }
 
     [Theory]

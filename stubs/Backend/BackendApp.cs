@@ -26,6 +26,14 @@ public static class BackendApp
         AdminAccountRoutes.Map(app, store);
         OrdersRoutes.Map(app, store);
         StaffRoutes.Map(app, store);
+        ShiftTasksRoutes.Map(app, store);
+        SalonRoutes.Map(app, store);
+        PushRoutes.Map(app, store);
+        GuestChatRoutes.Map(app, store);
+        ImageRoutes.Map(app, store);
+        PhotoEnhanceRoutes.Map(app, store);
+        MenuRoutes.Map(app, store);
+        CodesRoutes.Map(app, store);
         return app;
     }
 

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Garvora.Auth.Aws;
-using BrareTec.Core;
 using BrareTec.Delivery;
 using BrareTec.Orders;
 using BrareTec.Session;

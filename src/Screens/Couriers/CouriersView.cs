@@ -7,7 +7,6 @@
  * several changes in one dispatcher turn cause only one redraw. The map control is created once
  * and moved into each new layout.
  */
-using BrareTec.Core;
 using BrareTec.Data;
 using BrareTec.Delivery;
 using BrareTec.Session;

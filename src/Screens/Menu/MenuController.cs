@@ -23,7 +23,6 @@ using BrareTec.Locations;
 using BrareTec.Menu;
 using BrareTec.Session;
 using BrareTec.Strings;
-using Garvora.Core.Data;
 using Garvora.Core.Models;
 using Garvora.Core.Storage;
 using Garvora.Core.Support;

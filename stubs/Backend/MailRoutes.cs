@@ -6,8 +6,8 @@ using Microsoft.AspNetCore.Http;
 
 namespace Backend;
 
-/// <summary>The venue's mail: the owner's mailboxes (a box may carry a password, sent by the app
-/// as <c>X-Mail-Password</c>), their messages, reading, marking read and replying. Mail lives in
+/// <summary>The venue's mail: the owner's mailboxes with their unread counts (a box may carry a
+/// password, which its messages need, sent by the app as <c>X-Mail-Password</c>), their messages, reading, marking read and replying. Mail lives in
 /// mail.json by owner. Creating a box stands in for the admin web, and <c>/mail/inbound</c> for
 /// the mail server that delivers a message to a box's address.</summary>
 public static class MailRoutes
@@ -55,17 +55,14 @@ public static class MailRoutes
             if (Tokens.Caller(store, r) is not { } caller) return Results.StatusCode(401);
             var list = new JsonArray();
             foreach (var (id, box) in Boxes(store.Doc("mail"), (string)caller["owner"]!))
-            {
-                var open = Opens(id, box!, r);
                 list.Add(new JsonObject
                 {
                     ["id"] = id,
                     ["address"] = box!["address"]?.DeepClone(),
                     ["name"] = box["name"]?.DeepClone(),
-                    ["locked"] = !open,
-                    ["unread"] = open ? box["messages"]!.AsArray().Count(m => m?["read"]?.GetValue<bool>() == false) : 0,
+                    ["protected"] = box["passwordHash"] is not null,
+                    ["unread"] = box["messages"]!.AsArray().Count(m => m?["read"]?.GetValue<bool>() == false),
                 });
-            }
             return Results.Ok(list);
         });
 
@@ -123,7 +120,7 @@ public static class MailRoutes
         return write ? store.Update("mail", Run) : Run(store.Doc("mail"));
     }
 
-    private static bool Opens(string id, JsonNode box, HttpRequest r) =>
+    private static bool Opens(string id, JsonObject box, HttpRequest r) =>
         (string?)box["passwordHash"] is not { } hash || hash == Hash(id, r.Headers["X-Mail-Password"].ToString());
 
     private static JsonObject? Find(JsonObject box, string id) =>

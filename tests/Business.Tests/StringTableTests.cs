@@ -58,5 +58,6 @@ public sealed class StringTableTests
         { typeof(Garvora.UI.Strings.RecoveryStrings), Garvora.UI.Strings.RecoveryStrings.AllKeys },
         { typeof(Garvora.Auth.UI.Strings.OwnerSignupStrings), Garvora.Auth.UI.Strings.OwnerSignupStrings.AllKeys },
         { typeof(Garvora.Auth.UI.Strings.AuthStrings), Garvora.Auth.UI.Strings.AuthStrings.AllKeys },
+        { typeof(Garvora.Mail.UI.CommonStrings), Garvora.Mail.UI.CommonStrings.AllKeys },
     };
 }

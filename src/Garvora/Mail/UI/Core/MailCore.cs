@@ -7,7 +7,8 @@ using Garvora.Core.Support;
 
 namespace Garvora.Mail.UI.Core;
 
-/// <summary>A mailbox of the venue. A locked box has a password this device does not hold yet.</summary>
+/// <summary>A mailbox of the venue. A locked box has a password this device does not hold yet;
+/// its messages are asked with <see cref="MailCore.UnlockAsync"/> first.</summary>
 public sealed record MailBox(string Id, string Address, string Name, int Unread, bool Locked);
 
 /// <summary>A message; in a list <see cref="Text"/> holds only its first lines.</summary>
@@ -38,8 +39,10 @@ public sealed class MailCore(MailSectionConfig config)
         try
         {
             var list = await SendAsync(HttpMethod.Get, "/mail/boxes", null, null, ct).ConfigureAwait(false);
+            var saved = Passwords();
             var boxes = list.AsArray().Select(b => new MailBox((string)b!["id"]!, (string?)b["address"] ?? "",
-                (string?)b["name"] ?? "", (int?)b["unread"] ?? 0, (bool?)b["locked"] ?? false)).ToList();
+                (string?)b["name"] ?? "", (int?)b["unread"] ?? 0,
+                (bool?)b["protected"] == true && !saved.ContainsKey((string)b["id"]!))).ToList();
             if (boxes.SequenceEqual(_boxes)) return;
             _boxes = boxes;
             SummaryChanged?.Invoke();

@@ -134,9 +134,10 @@ public sealed class MailScreen : UserControl
             if (message is not null) await OpenMessageAsync(box, message);
             else if (_open is null) HandleBack();
         }
-        catch (HttpRequestException)
+        catch (HttpRequestException e)
         {
-            if (_box == box) _list.Content = MailViews.Text(CommonStrings.LoadFailed);
+            // A kept password the box no longer takes asks for the password again.
+            if (_box == box) _list.Content = e.StatusCode == System.Net.HttpStatusCode.Forbidden ? UnlockPanel(box) : MailViews.Text(CommonStrings.LoadFailed);
         }
     }
 

@@ -23,6 +23,7 @@ using Garvora.Platform.Notifications;
 using Garvora.Sync;
 using CoreModels = Garvora.Core.Models;
 using OrderState = Garvora.Orders.State;
+using Mail = Garvora.Mail;
 
 namespace BrareTec.NotifyUi;
 

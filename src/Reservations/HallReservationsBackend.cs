@@ -1,0 +1,51 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Garvora.Core.Storage;
+using Garvora.Orders.Hall;
+
+namespace BrareTec.Reservations;
+
+/// <summary>The hall's bookings and tables of a location ("reservations.json" in its hall folder,
+/// beside the class sessions), read and changed under the booking rules.</summary>
+public sealed class HallReservationsBackend(HallRepository hall, Func<string, string> prefixOf, IS3Storing storage, string publicBase)
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private const string Doc = "reservations.json";
+
+    public HallRepository Hall { get; } = hall;
+    /// <summary>The public base of the orders bucket (where guests' booking pages read).</summary>
+    public string PublicBase { get; } = publicBase;
+    public IS3Storing Storage { get; } = storage;
+
+    public string FolderOf(string locationId) => prefixOf(locationId);
+
+    public async Task<(IReadOnlyList<HallTable> Tables, IReadOnlyList<Reservation> Bookings)> LoadAsync(string locationId, CancellationToken ct = default)
+    {
+        var doc = await Hall.ReadAsync(FolderOf(locationId), Doc, ct).ConfigureAwait(false);
+        return (doc?["tables"].Deserialize<List<HallTable>>(Json) ?? [], Bookings(doc, locationId));
+    }
+
+    /// <summary>Applies a change to one booking and stores it. The change returns the new booking or
+    /// a refusal code; a live booking that would share its table with another at the same time is
+    /// refused ("table_conflict").</summary>
+    public async Task<RsvWrite> ChangeAsync(string locationId, string id, Func<Reservation, (Reservation? Next, string? Refusal)> change, CancellationToken ct = default)
+    {
+        var folder = FolderOf(locationId);
+        var doc = await Hall.ReadAsync(folder, Doc, ct).ConfigureAwait(false) ?? new JsonObject();
+        var all = Bookings(doc, locationId);
+        if (all.FirstOrDefault(r => r.Id == id) is not { } current) return new RsvWrite(null, null, NotFound: true);
+        var (next, refusal) = change(current);
+        if (next is null) return new RsvWrite(null, refusal ?? "invalid_transition");
+        if (ReservationsBook.IsLive(next) && ReservationsBook.Clashes(next, next.CodeId, next.Start, ReservationsBook.Duration(next), all))
+            return new RsvWrite(null, "table_conflict");
+        doc["reservations"] = JsonSerializer.SerializeToNode(all.Select(r => r.Id == id ? next : r).ToList(), Json);
+        await Hall.WriteAsync(folder, Doc, doc, ct).ConfigureAwait(false);
+        return new RsvWrite(next, null);
+    }
+
+    private static List<Reservation> Bookings(JsonObject? doc, string locationId) =>
+        (doc?["reservations"].Deserialize<List<Reservation>>(Json) ?? []).Select(r => r with { LocationId = r.LocationId ?? locationId }).ToList();
+}
+
+/// <summary>The outcome of a change: the stored booking, or the refusal code, or not found.</summary>
+public sealed record RsvWrite(Reservation? Saved, string? Refusal, bool NotFound = false);

@@ -32,6 +32,7 @@ public static class BackendApp
         PhotoEnhanceRoutes.Map(app, store);
         MenuRoutes.Map(app, store);
         CodesRoutes.Map(app, store);
+        LeadsRoutes.Map(app, store);
         MailRoutes.Map(app, store);
         return app;
     }

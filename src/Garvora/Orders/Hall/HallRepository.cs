@@ -7,8 +7,8 @@ using Garvora.Sync;
 
 namespace Garvora.Orders.Hall;
 
-/// <summary>The hall's documents (bookings, tables, classes) in the orders bucket, under a
-/// location's folder ("{folder}/hall/{name}").</summary>
+/// <summary>The hall's documents (bookings, tables, classes) in the owner's part of the data
+/// bucket, under a location's folder ("users/{owner}/hall/{folder}/{name}").</summary>
 public sealed class HallRepository(IS3Storing storage, SessionManager sessions, SyncSignals signals)
 {
     public SyncSignals Signals { get; } = signals;
@@ -16,16 +16,20 @@ public sealed class HallRepository(IS3Storing storage, SessionManager sessions, 
     /// <summary>The document, or null when there is none yet.</summary>
     public async Task<JsonObject?> ReadAsync(string folder, string name, CancellationToken ct = default)
     {
-        var bucket = (await sessions.BrandAsync(ct).ConfigureAwait(false)).OrdersBucket;
-        try { return JsonNode.Parse(await storage.DownloadTextAsync(bucket, Key(folder, name), ct).ConfigureAwait(false)) as JsonObject; }
+        var (bucket, key) = await WhereAsync(folder, name, ct).ConfigureAwait(false);
+        try { return JsonNode.Parse(await storage.DownloadTextAsync(bucket, key, ct).ConfigureAwait(false)) as JsonObject; }
         catch (HttpRequestException e) when (e.StatusCode == HttpStatusCode.NotFound) { return null; }
     }
 
     public async Task WriteAsync(string folder, string name, JsonObject doc, CancellationToken ct = default)
     {
-        var bucket = (await sessions.BrandAsync(ct).ConfigureAwait(false)).OrdersBucket;
-        await storage.PutBytesAsync(bucket, Key(folder, name), Encoding.UTF8.GetBytes(doc.ToJsonString()), "application/json", ct).ConfigureAwait(false);
+        var (bucket, key) = await WhereAsync(folder, name, ct).ConfigureAwait(false);
+        await storage.PutBytesAsync(bucket, key, Encoding.UTF8.GetBytes(doc.ToJsonString()), "application/json", ct).ConfigureAwait(false);
     }
 
-    private static string Key(string folder, string name) => folder.TrimEnd('/') + "/hall/" + name;
+    private async Task<(string Bucket, string Key)> WhereAsync(string folder, string name, CancellationToken ct)
+    {
+        var owner = await sessions.CurrentOwnerIdAsync(ct).ConfigureAwait(false) ?? throw new InvalidOperationException("not signed in");
+        return ((await sessions.BrandAsync(ct).ConfigureAwait(false)).DataBucket, $"users/{owner}/hall/{folder.Trim('/')}/{name}");
+    }
 }

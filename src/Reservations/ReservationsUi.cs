@@ -23,9 +23,5 @@ public sealed record ReservationsUi
         r.CodeId is { Length: > 0 } id ? Tables.FirstOrDefault(t => t.Id == id)?.Name ?? id : null;
 }
 
-/// <summary>Tells the screens of one session that the hall's bookings were written.</summary>
-public sealed class ReservationsSync
-{
-    public event Action<string>? Written;
-    public void Wrote(string locationId) => Written?.Invoke(locationId);
-}
+/// <summary>The hall bookings' sync as the enrollments screen is handed it (it keeps no state yet).</summary>
+public sealed class ReservationsSync;

@@ -50,7 +50,7 @@ public static class EnrollmentsHub
         // second enrollments screen.
         if (window.Content is ScreenScaffold { Content: EnrollmentsScreen } ||
             window.Content is EnrollmentsScreen) return;
-        window.Push(new EnrollmentsScreen(window, session), "enrollments");
+        window.Push(new EnrollmentsScreen(For(session), session, new ReservationsSync()), "enrollments");
     }
 
     /// <summary>Abre a tela do alvo dado.</summary>

@@ -11,11 +11,9 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using BrareTec.Api;
 using BrareTec.Enrollments;
 using BrareTec.Locations;
 using BrareTec.Reservations;
-using BrareTec.Screens.Print;
 using BrareTec.Session;
 using BrareTec.Strings;
 using BrareTec.Ui;
@@ -56,16 +54,13 @@ public sealed class EnrollmentsScreen : Sections.SectionScreen
 	/// </summary>
 	private bool _queued;
 
-	public EnrollmentsScreen(ClassEnrollmentsController controller, BusinessSession session, ReservationsSync sync) : base(session,
-		BusinessTiles.Enrollments, 3, new ScreenScaffold
+	public EnrollmentsScreen(ClassEnrollmentsController controller, BusinessSession session, ReservationsSync sync) : base(session)
 	{
-		Title = EnrollmentsStrings.Title,
-		TestId = "enrollments-screen",
-		ActionLabel = CommonStrings.Refresh,
-		ActionAutomationId = "enrollments-refresh",
-		AddBackButton = true
-	})
-	{
+		Scaffold.Title = EnrollmentsStrings.Title;
+		AutomationProperties.SetAutomationId(this, "enrollments-screen");
+		Scaffold.Action.Content = CommonStrings.Refresh;
+		AutomationProperties.SetName(Scaffold.Action, CommonStrings.Refresh);
+		AutomationProperties.SetAutomationId(Scaffold.Action, "enrollments-refresh");
 		_c = controller;
 		_body = new ContentControl();
 		Scaffold.Body = _body;

@@ -50,6 +50,36 @@ public sealed class ReservationsScreen : SectionScreen
   /// </summary>
   private bool _queued;
 
+  /// <summary>
+  /// Wires the controller the hub keeps for the session: the refresh and web actions, the notice
+  /// timer, and the Changed subscription from Loaded to Unloaded. A first load picks the
+  /// session's selected location, or the first one.
+  /// </summary>
+  public ReservationsScreen(BusinessWindow window, BusinessSession session, ReservationsController controller)
+    : base(window, session, ReservationsStrings.Title)
+  {
+    _c = controller;
+    Body = _body;
+    AutomationProperties.SetAutomationId(this, "reservations-screen");
+    _refresh.Click += (_, _) => _ = _c.RefreshAsync();
+    Actions.Children.Add(_refresh);
+    Actions.Children.Add(Ux.Button(ReservationsStrings.OpenWeb, "reservations-open-web", OpenWeb));
+    _noticeTimer.Tick += (_, _) => { _noticeTimer.Stop(); _c.DismissNotice(); };
+    Loaded += (_, _) =>
+    {
+      _c.Changed -= OnChanged;
+      _c.Changed += OnChanged;
+      TagBackButton();
+      Render();
+      if (_c.Ui.LocationId == null)
+      {
+        if ((Session.Selected ?? Session.Locations.FirstOrDefault()) is { } loc) _ = _c.SelectAsync(loc.Id);
+      }
+      else _ = _c.RefreshAsync();
+    };
+    Unloaded += (_, _) => { _c.Changed -= OnChanged; _noticeTimer.Stop(); };
+  }
+
   private void TagBackButton()
   {
     Scaffold.ApplyTemplate();
@@ -442,8 +472,8 @@ public sealed class ReservationsScreen : SectionScreen
   private void Call(Garvora.Orders.Hall.Reservation r)
   {
     var sub = Session.OwnerSub.Length > 0 ? Session.OwnerSub : null;
-    if (PhoneHandoff.Dial(r.Phone, r.Name, reference: "booking:" + r.Id,
-          locationId: r.LocationId ?? _c.Ui.LocationId, sub: sub))
+    if (PhoneHandoff.Dial(r.Phone, r.Name, sourceRef: "booking:" + r.Id,
+          locationId: r.LocationId ?? _c.Ui.LocationId, ownerId: sub))
       return;
     try { System.Windows.Clipboard.SetText(r.Phone); } catch (Exception) { }
     Toast(r.Phone);

@@ -42,13 +42,8 @@ public sealed class StorageEnrollmentsBackend(BusinessEnv env, HallReservationsB
             Reason = action == SeatAction.Cancel && !string.IsNullOrWhiteSpace(reason) ? reason.Trim()[..Math.Min(200, reason.Trim().Length)] : seat.Reason,
         };
         all[at] = Counted(ss.Session, ss.Seats.Select(x => x.Id == seatId ? changed : x).ToList());
-        doc["sessions"] = new JsonArray([.. all.Select(s =>
-        {
-            var o = JsonSerializer.SerializeToNode(s.Session, Json)!.AsObject();
-            o.Remove("reserved");
-            o["seats"] = JsonSerializer.SerializeToNode(s.Seats, Json);
-            return (JsonNode)o;
-        })]);
+        ((JsonArray)doc["sessions"]!).OfType<JsonObject>().First(o => (string?)o["id"] == sessionId)["seats"] =
+            JsonSerializer.SerializeToNode(all[at].Seats, Json);
         await bridge.Hall.WriteAsync(folder, Doc, doc, ct).ConfigureAwait(false);
         return new EnrollWrite(all[at], null);
     }

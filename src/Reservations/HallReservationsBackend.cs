@@ -13,9 +13,6 @@ public sealed class HallReservationsBackend(HallRepository hall, Func<string, st
     private const string Doc = "reservations.json";
 
     public HallRepository Hall { get; } = hall;
-    /// <summary>The public base of the orders bucket (where guests' booking pages read).</summary>
-    public string PublicBase { get; } = publicBase;
-    public IS3Storing Storage { get; } = storage;
 
     public string FolderOf(string locationId) => prefixOf(locationId);
 
@@ -38,7 +35,9 @@ public sealed class HallReservationsBackend(HallRepository hall, Func<string, st
         if (next is null) return new RsvWrite(null, refusal ?? "invalid_transition");
         if (ReservationsBook.IsLive(next) && ReservationsBook.Clashes(next, next.CodeId, next.Start, ReservationsBook.Duration(next), all))
             return new RsvWrite(null, "table_conflict");
-        doc["reservations"] = JsonSerializer.SerializeToNode(all.Select(r => r.Id == id ? next : r).ToList(), Json);
+        var list = (JsonArray)doc["reservations"]!;
+        var at = list.Select((n, i) => (n, i)).First(x => (string?)x.n?["id"] == id).i;
+        list[at] = JsonSerializer.SerializeToNode(next, Json);
         await Hall.WriteAsync(folder, Doc, doc, ct).ConfigureAwait(false);
         return new RsvWrite(next, null);
     }

@@ -11,8 +11,6 @@ namespace Garvora.Orders.Hall;
 /// bucket, under a location's folder ("users/{owner}/hall/{folder}/{name}").</summary>
 public sealed class HallRepository(IS3Storing storage, SessionManager sessions, SyncSignals signals)
 {
-    public SyncSignals Signals { get; } = signals;
-
     /// <summary>The document, or null when there is none yet.</summary>
     public async Task<JsonObject?> ReadAsync(string folder, string name, CancellationToken ct = default)
     {

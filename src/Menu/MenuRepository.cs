@@ -153,6 +153,16 @@ public sealed partial class MenuRepository(BusinessEnv env)
         return await SendAsync(key, full, ct).ConfigureAwait(false);
     }
 
+    public Task<SignalResult> SetPriceAsync(string categoryId, string itemId, double price, CancellationToken ct) =>
+        UpdateDishDeltaAsync(categoryId, itemId, new JsonObject { ["price"] = price }, ct);
+
+    /// <summary>Puts a dish on the stop list (until the given instant, or with no end) or takes it off.</summary>
+    public Task<SignalResult> Set86Async(string categoryId, string itemId, bool stoplist, string? until, CancellationToken ct) =>
+        UpdateDishDeltaAsync(categoryId, itemId, new JsonObject { ["stoplist"] = stoplist, ["stoplistUntil"] = stoplist ? until : null }, ct);
+
+    public Task<SignalResult> SetStatusAsync(string categoryId, string itemId, string status, CancellationToken ct) =>
+        UpdateDishDeltaAsync(categoryId, itemId, new JsonObject { ["status"] = status }, ct);
+
     public async Task<SignalResult> DeleteDishAsync(string categoryId, string itemId, CancellationToken ct) =>
         await SendAsync(DishKey(await OwnerAsync(ct), itemId), null, ct).ConfigureAwait(false);
 

@@ -25,6 +25,7 @@ public static class BackendApp
         OrdersRoutes.Map(app, store);
         PushRoutes.Map(app, store);
         GuestChatRoutes.Map(app, store);
+        StaffRoutes.Map(app, store);
         return app;
     }
 

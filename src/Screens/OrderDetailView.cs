@@ -131,6 +131,7 @@ public sealed class OrderDetailView : UserControl
         if (!string.IsNullOrWhiteSpace(order.QrCodeName))
             title.Children.Add(Ux.Muted($"  ({order.QrCodeName})"));
         body.Children.Add(Ux.Split(Ux.Column(0, title, Ux.Caption(order.OrderId)), head));
+        if (_host.Note is { } hostNote) body.Children.Add(Ux.Muted(hostNote));
 
         // Waiter call (active calls only).
         if (order.WaiterCallActive)
@@ -287,12 +288,12 @@ public sealed class OrderDetailView : UserControl
         body.Children.Add(Actions(order, status, detail));
 
         // The non-failure action notice.
-        if (detail.Flash is { } note)
+        if (detail.Flash is { } flash)
             body.Children.Add(new Border
             {
                 Margin = new Thickness(0, 12, 0, 0), Padding = new Thickness(10),
                 CornerRadius = new CornerRadius(8), Background = Ux.Rgb(0x2563EB, 0.12),
-                Child = Ux.Text(note, "Garvora.Text.Body")
+                Child = Ux.Text(flash, "Garvora.Text.Body")
             });
 
         if (_undo is { } u)
@@ -878,7 +879,7 @@ public sealed class OrderDetailView : UserControl
         if (OrdersStrings.RetryBanner(
                 retry, OwnerRetry.Parse(OwnerLifecycle.AutoDispatchRetryRaw(order)), ClockOf) is { } banner)
         {
-            if (retry == OwnerRetry.View.Pending)
+            if (retry == OwnerRetry.View.Awaiting)
                 Block("order-retry-pending", "🔁 " + banner, style: "Garvora.Text.Caption");
             else
                 Block("order-retry-attention", "⚠\uFE0F " + banner,

@@ -23,9 +23,17 @@ public static class BackendApp
         LocationsRoutes.Map(app, store);
         AdminAccountRoutes.Map(app, store);
         OrdersRoutes.Map(app, store);
+        StaffRoutes.Map(app, store);
+        ShiftTasksRoutes.Map(app, store);
+        SalonRoutes.Map(app, store);
         PushRoutes.Map(app, store);
         GuestChatRoutes.Map(app, store);
-        StaffRoutes.Map(app, store);
+        ImageRoutes.Map(app, store);
+        PhotoEnhanceRoutes.Map(app, store);
+        MenuRoutes.Map(app, store);
+        CodesRoutes.Map(app, store);
+        LeadsRoutes.Map(app, store);
+        MailRoutes.Map(app, store);
         return app;
     }
 

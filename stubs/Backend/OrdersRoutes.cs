@@ -25,7 +25,15 @@ public static class OrdersRoutes
                 || body["items"] is not JsonArray { Count: > 0 } items)
                 return Results.BadRequest(new { error = "invalid_input" });
             var data = StorageRoutes.DataBucket(store);
-            if (store.Get(data, $"users/{owner}/locations/{location}.json") is null) return Results.NotFound(new { error = "no_location" });
+            if (store.Get(data, $"users/{owner}/locations/{location}.json") is not { } profile) return Results.NotFound(new { error = "no_location" });
+            // A location closed by its owner (for this channel, until its time) takes no orders.
+            var channel = (string?)body["channel"] ?? "qr";
+            if (JsonNode.Parse(profile.Bytes)?["pause"] is JsonObject pause && (string?)pause["mode"] == "closed"
+                && (!DateTimeOffset.TryParse((string?)pause["untilAt"], out var until) || until > DateTimeOffset.UtcNow)
+                && (pause["channels"] is not JsonArray { Count: > 0 } paused || paused.Any(c => (string?)c == channel)))
+                return Results.Conflict(new { error = "store_paused" });
+            // A location that accepts automatically takes the order at once.
+            var status = (bool?)JsonNode.Parse(profile.Bytes)?["acceptance"]?["autoAccept"] == true ? "accepted" : "new";
             var now = DateTimeOffset.UtcNow.ToString("O");
             var id = Guid.NewGuid().ToString("N")[..12];
             int count = items.Sum(i => (int?)i?["qty"] ?? 1);
@@ -33,19 +41,25 @@ public static class OrdersRoutes
             var number = store.Update("order-numbers", d => (int)(d[owner] = ((int?)d[owner] ?? 0) + 1)!);
             var order = new JsonObject
             {
-                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = "new",
+                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = status,
                 ["orderType"] = (string?)body["orderType"] ?? "dine_in", ["source"] = "guest",
                 ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"], ["qrCodeName"] = (string?)body["qrCodeName"],
-                ["items"] = items.DeepClone(), ["createdAt"] = now, ["updatedAt"] = now,
+                ["items"] = new JsonArray(items.Select((i, n) =>
+                {
+                    var line = i!.DeepClone();
+                    line["lineId"] ??= $"L{n + 1}";
+                    return line;
+                }).ToArray()),
+                ["customer"] = body["customer"]?.DeepClone(), ["createdAt"] = now, ["updatedAt"] = now,
             };
             store.Put(StorageRoutes.OrdersBucket(store), $"{owner}/{location}/{id}.json",
                 Encoding.UTF8.GetBytes(order.ToJsonString()), "application/json", null, null);
             var row = new JsonObject
             {
-                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = "new", ["orderType"] = order["orderType"]!.DeepClone(),
+                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = status, ["orderType"] = order["orderType"]!.DeepClone(),
                 ["source"] = "guest", ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"],
                 ["qrCodeName"] = (string?)body["qrCodeName"], ["sessionStart"] = now, ["updatedAt"] = now,
-                ["itemsCount"] = count, ["totalAmount"] = total,
+                ["itemsCount"] = count, ["totalAmount"] = total, ["itemIds"] = OrderActionsRoutes.ItemIds(order),
             };
             UpdateAggregate(store, owner, rows => { rows.Add(row.DeepClone()); return true; });
             await NotifyAsync(live, owner);
@@ -68,6 +82,8 @@ public static class OrdersRoutes
             await NotifyAsync(live, owner);
             return Results.NoContent();
         });
+
+        OrderActionsRoutes.Map(app, store, owner => NotifyAsync(live, owner));
 
         app.Map("/ws", async (HttpContext c) =>
         {
@@ -94,7 +110,7 @@ public static class OrdersRoutes
 
     /// <summary>Changes the owner's aggregate; it is rewritten only over the version read, so two
     /// changes never lose each other.</summary>
-    private static bool UpdateAggregate(Store store, string owner, Func<JsonArray, bool> change)
+    public static bool UpdateAggregate(Store store, string owner, Func<JsonArray, bool> change)
     {
         var data = StorageRoutes.DataBucket(store);
         var key = $"users/{owner}/orders.user.json";

@@ -16,11 +16,16 @@ public sealed class SwrOrdersStore(CacheStore cache)
 {
     private const string Key = "orders.user.json";
 
-    public void Save(string text) => cache.Write(Key, text);
+    public void Save(string text) => Save(Key, text);
 
     /// <summary>The last text and how old it is.</summary>
-    public (string Text, long AgeMs)? Peek() =>
-        cache.Read(Key) is { } c ? (c.Text, (long)(DateTimeOffset.UtcNow - c.SavedAt).TotalMilliseconds) : null;
+    public (string Text, long AgeMs)? Peek() => Peek(Key);
+
+    /// <summary>Another orders text kept under its own key (a history page).</summary>
+    public void Save(string key, string text) => cache.Write(key, text);
+
+    public (string Text, long AgeMs)? Peek(string key) =>
+        cache.Read(key) is { } c ? (c.Text, (long)(DateTimeOffset.UtcNow - c.SavedAt).TotalMilliseconds) : null;
 }
 
 /// <summary>The live orders list: the owner's aggregate read now (and kept), or the kept one.</summary>
@@ -73,6 +78,49 @@ public sealed class OrdersRepository(IS3Storing storage, SessionManager sessions
             if (await peek(ct).ConfigureAwait(false) is not { } kept) throw;
             return new OrdersFeed(Parse(kept.Text), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - kept.AgeMs);
         }
+    }
+
+    /// <summary>An order's stored file ({folder}/{id}.json in the orders bucket); null when there is none.</summary>
+    public async Task<OrderFile?> FetchOrderDetailsAsync(string folder, string orderId, CancellationToken ct)
+    {
+        var bucket = (await Sessions.BrandAsync(ct).ConfigureAwait(false)).OrdersBucket;
+        try { return ParseFile(await Storage.DownloadTextAsync(bucket, $"{folder}/{orderId}.json", ct).ConfigureAwait(false)); }
+        catch (HttpRequestException e) when (e.StatusCode == System.Net.HttpStatusCode.NotFound) { return null; }
+    }
+
+    /// <summary>Reads an order file; lines may carry qty/price (as placed) or quantity/totalPrice.</summary>
+    public static OrderFile? ParseFile(string text)
+    {
+        if (JsonNode.Parse(text) is not JsonObject o) return null;
+        static OrderPerson? Person(JsonNode? n) => (string?)n?["sub"] is { Length: > 0 } sub ? new OrderPerson(sub, (string?)n["name"]) : null;
+        var items = (o["items"] as JsonArray ?? []).OfType<JsonObject>().Select((i, n) =>
+        {
+            var qty = (decimal?)i["quantity"] ?? (decimal?)i["qty"] ?? 1;
+            return new OrderItem
+            {
+                LineId = (string?)i["lineId"] ?? $"L{n + 1}", ItemId = (string?)i["itemId"] ?? "",
+                ItemName = (string?)i["itemName"] ?? (string?)i["name"], Quantity = qty,
+                SoldByWeight = (bool?)i["soldByWeight"], TotalPrice = (decimal?)i["totalPrice"] ?? qty * ((decimal?)i["price"] ?? 0),
+                Note = (string?)i["note"], GuestNo = (int?)i["guestNo"], Status = (string?)i["status"],
+                Variants = (i["variants"] as JsonObject)?.ToDictionary(p => p.Key, p => (string?)p.Value ?? ""),
+                Addons = (i["addons"] as JsonArray)?.Select(a => (string?)a ?? "").ToList(),
+                Modifiers = (i["modifiers"] as JsonObject)?.ToDictionary(p => p.Key,
+                    p => (IReadOnlyList<string>)(p.Value as JsonArray ?? []).Select(v => (string?)v ?? "").ToList()),
+                InputValues = (i["inputValues"] as JsonArray)?.OfType<JsonObject>().Select(v => new OrderInputValue(
+                    (string?)v["fieldId"] ?? "", (string?)v["label"], (string?)v["value"], (string?)v["fileKey"])).ToList(),
+                Course = (int?)i["course"], Held = (bool?)i["held"] ?? false, HeldAt = (string?)i["heldAt"],
+                PrepAhead = (bool?)i["prepAhead"] ?? false,
+            };
+        }).ToList();
+        return new OrderFile
+        {
+            OrderId = (string?)o["orderId"], OrderNumber = (string?)o["orderNumber"], Status = (string?)o["status"] ?? "new",
+            Items = items, Guests = (int?)o["guests"], Waiter = Person(o["waiter"]),
+            WaiterCall = o["waiterCall"] is JsonObject c ? new OrderWaiterCall((bool?)c["active"] ?? false, (string?)c["reason"]) : null,
+            Customer = o["customer"] is JsonObject g ? new OrderCustomer((string?)g["name"], (string?)g["phone"]) : null,
+            Notes = (string?)o["notes"], UnconfirmedAmount = (decimal?)o["unconfirmedAmount"] ?? 0,
+            Courier = Person(o["courier"]), Raw = o,
+        };
     }
 
     public static IReadOnlyList<OrderSummary> Parse(string text) =>

@@ -18,7 +18,6 @@ using Garvora.Core.Config;
 using Garvora.Core.Platform;
 using Garvora.Core.Support;
 using Garvora.Mail.UI.Core;
-using Mail = Garvora.Mail;
 using Garvora.Platform;
 using Garvora.Platform.Notifications;
 using Garvora.Sync;

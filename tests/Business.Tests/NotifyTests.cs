@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using BrareTec.Common;
 using BrareTec.Notify;
+using BrareTec.NotifyUi;
 using Garvora.Auth;
 using Garvora.Platform.Notifications;
 
@@ -56,6 +57,24 @@ public sealed class NotifyTests(BackendFixture backend)
         Assert.True(signedOut);
         Assert.False(File.Exists(statePath));
         Assert.Equal(PushSyncResult.NotSignedIn, await push.SyncAsync(force: true));
+    }
+
+    [Fact]
+    public async Task TheAppsNotificationsRegisterThisDeviceAndSignOutRemovesIt()
+    {
+        var layout = backend.NewLayout();
+        var auth = backend.NewAuth(layout);
+        await auth.Gateway.SignUpAsync(BackendFixture.NewEmail(), "secret-1", null);
+        using var notifications = new BusinessNotifications(auth, layout, "1.0", NullLog.Instance);
+        var state = Path.Combine(layout.Root, "push", "state.json");
+
+        notifications.Start();
+        for (var i = 0; i < 100 && !File.Exists(state); i++) await Task.Delay(50);
+        Assert.True(File.Exists(state));
+
+        await notifications.SignOutAsync(() => auth.Gateway.SignOutAsync());
+        Assert.False(File.Exists(state));
+        Assert.False(await auth.Sessions.IsSignedInAsync());
     }
 
     [Fact]

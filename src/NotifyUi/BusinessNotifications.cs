@@ -18,12 +18,12 @@ using Garvora.Core.Config;
 using Garvora.Core.Platform;
 using Garvora.Core.Support;
 using Garvora.Mail.UI.Core;
-using Mail = Garvora.Mail;
 using Garvora.Platform;
 using Garvora.Platform.Notifications;
 using Garvora.Sync;
 using CoreModels = Garvora.Core.Models;
 using OrderState = Garvora.Orders.State;
+using Mail = Garvora.Mail;
 
 namespace BrareTec.NotifyUi;
 

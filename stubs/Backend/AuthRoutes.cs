@@ -150,7 +150,7 @@ public static class AuthRoutes
         Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, salt, 10_000, HashAlgorithmName.SHA256, 32));
 
     /// <summary>New id and access tokens; a new refresh token unless one is being reused.</summary>
-    private static JsonObject Issue(Store store, JsonObject user, string? refresh = null)
+    internal static JsonObject Issue(Store store, JsonObject user, string? refresh = null)
     {
         var now = DateTimeOffset.UtcNow;
         string Jwt(string use) => Tokens.Make(store, new JsonObject

@@ -20,6 +20,7 @@ public static class BackendApp
         StorageRoutes.Map(app, store);
         AccountRoutes.Map(app, store);
         TelemetryRoutes.Map(app, store);
+        DeviceRoutes.Map(app, store);
         return app;
     }
 

@@ -58,5 +58,7 @@ public sealed class StringTableTests
         { typeof(Garvora.UI.Strings.RecoveryStrings), Garvora.UI.Strings.RecoveryStrings.AllKeys },
         { typeof(Garvora.Auth.UI.Strings.OwnerSignupStrings), Garvora.Auth.UI.Strings.OwnerSignupStrings.AllKeys },
         { typeof(Garvora.Auth.UI.Strings.AuthStrings), Garvora.Auth.UI.Strings.AuthStrings.AllKeys },
+        { typeof(Garvora.Scan.Strings.ScanStrings), Garvora.Scan.Strings.ScanStrings.AllKeys },
+        { typeof(Garvora.Tsd.Strings.TsdShellStrings), Garvora.Tsd.Strings.TsdShellStrings.AllKeys },
     };
 }

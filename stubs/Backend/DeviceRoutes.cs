@@ -203,9 +203,24 @@ public static class DeviceRoutes
         });
     }
 
-    /// <summary>The owner's locations as {id, name}: the "locations" document, by owner sub.</summary>
-    public static List<JsonNode?> Locations(Store store, string owner) =>
-        (store.Doc("locations")[owner] as JsonArray)?.ToList() ?? [];
+    /// <summary>The owner's locations as {id, name}, from their stored profiles
+    /// (users/{owner}/locations/{id}.json in the data bucket).</summary>
+    public static List<JsonNode?> Locations(Store store, string owner)
+    {
+        var bucket = StorageRoutes.DataBucket(store);
+        var dir = Path.Combine(store.Dir, "objects", bucket, "users", owner, "locations");
+        if (!Directory.Exists(dir)) return [];
+        return Directory.GetFiles(dir, "*.json").Order()
+            .Select(f => Path.GetFileNameWithoutExtension(f))
+            .Select(id => (id, o: store.Get(bucket, $"users/{owner}/locations/{id}.json")))
+            .Where(x => x.o is not null && JsonNode.Parse(x.o.Bytes) is JsonObject)
+            .Select(x => (JsonNode?)new JsonObject
+            {
+                ["id"] = x.id,
+                ["name"] = JsonNode.Parse(x.o!.Bytes) is JsonObject p ? (string?)p["displayName"] ?? (string?)p["name"] ?? x.id : x.id,
+            })
+            .ToList();
+    }
 
     private static IResult Fail(string code, int status = 400) => Results.Json(new { error = code }, statusCode: status);
 

@@ -20,10 +20,6 @@ public static class UserCode
 
     public static string Display(string code) =>
         Normalize(code) is { } c ? c[..4] + "-" + c[4..] : code;
-
-    /// <summary>A new random code (the backend's side of the flow).</summary>
-    public static string New() =>
-        new(Enumerable.Range(0, Length).Select(_ => Alphabet[Random.Shared.Next(Alphabet.Length)]).ToArray());
 }
 
 /// <summary>What a sign-in route answered: the status, the JSON body and a Retry-After in seconds.</summary>

@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
 using BrareTec.Locations;
 using BrareTec.Screens.Devices;
 using BrareTec.Session;

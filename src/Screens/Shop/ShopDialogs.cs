@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
 using BrareTec.Screens.Salon;
 using BrareTec.Shop;
 using BrareTec.Strings;

@@ -1,5 +1,7 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
 using Garvora.Core.Models;
 using Garvora.Core.Support;
 using Garvora.Orders.Signals;

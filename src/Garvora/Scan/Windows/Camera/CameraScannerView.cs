@@ -107,8 +107,9 @@ public sealed class CameraScannerView : UserControl
             if (await reader.StartAsync() != MediaFrameReaderStartStatus.Success) throw new InvalidOperationException("camera busy");
             if (!IsLoaded) await StopAsync();
         }
-        catch (Exception e) when (e is UnauthorizedAccessException or InvalidOperationException or COMException)
+        catch (Exception)
         {
+            // No camera, access refused, or the device is busy: say so instead of a picture.
             _status.Text = ScanStrings.CameraUnavailable;
             await StopAsync();
         }

@@ -6,17 +6,21 @@ namespace Garvora.Scan.Windows.Feedback;
 /// <summary>The scan sounds: one short high beep for a good scan, two low ones for a refused scan.</summary>
 public sealed class ScanFeedbackPlayer
 {
-    private static readonly Lazy<byte[]> SuccessWave = new(() => Wave((1800, 90)));
-    private static readonly Lazy<byte[]> ErrorWave = new(() => Wave((440, 140), (0, 60), (440, 140)));
+    // Kept for the life of the process: the sound plays from the player's buffer after Play returns.
+    private static readonly Lazy<SoundPlayer> Success = new(() => Player(Wave((1800, 90))));
+    private static readonly Lazy<SoundPlayer> Error = new(() => Player(Wave((440, 140), (0, 60), (440, 140))));
 
     public void Play(ScanEventClass kind)
     {
-        try
-        {
-            using var player = new SoundPlayer(new MemoryStream(kind == ScanEventClass.Success ? SuccessWave.Value : ErrorWave.Value));
-            player.Play();
-        }
+        try { (kind == ScanEventClass.Success ? Success : Error).Value.Play(); }
         catch (Exception e) when (e is InvalidOperationException or IOException or TimeoutException) { /* no sound device */ }
+    }
+
+    private static SoundPlayer Player(byte[] wave)
+    {
+        var player = new SoundPlayer(new MemoryStream(wave));
+        player.Load();
+        return player;
     }
 
     /// <summary>A 16-bit mono PCM WAV of tones (frequency 0 is silence), each (Hz, ms).</summary>

@@ -24,6 +24,7 @@ public static class BackendApp
         AdminAccountRoutes.Map(app, store);
         OrdersRoutes.Map(app, store);
         DeviceRoutes.Map(app, store);
+        StaffRoutes.Map(app, store);
         return app;
     }
 

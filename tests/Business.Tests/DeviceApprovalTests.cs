@@ -47,6 +47,29 @@ public sealed class DeviceApprovalTests(BackendFixture backend)
         Assert.Equal(System.Net.HttpStatusCode.Unauthorized, refresh.StatusCode);
     }
 
+    [Fact]
+    public async Task AnOwnerCreatesListsAndDeletesLoginCodes()
+    {
+        var auth = backend.NewAuth();
+        await auth.Gateway.SignUpAsync(BackendFixture.NewEmail(), "secret-1", null);
+        var repo = new LoginCodesRepository(new LoginApi(auth.Http, auth.Sessions.ApiBase, auth.Sessions.CurrentIdTokenAsync));
+        Assert.Equal(LoginCodesAccess.Allowed, await repo.AccessAsync(default));
+
+        var (id, created) = await repo.CreateDeviceAsync(new NewDeviceCode("Bar till", DeviceTarget.KitchenDisplay, ["hall"],
+            LoginCodesCodec.ExpiresAt(30, DateTimeOffset.UtcNow), "123456", ["viewOrders"]), [], default);
+        var (adminId, _) = await repo.CreateAdminAsync("Manager", null, [id], default);
+        Assert.True(created.Success);
+        var codes = (await repo.LoadAsync(default)).ToList();
+        var device = Assert.Single(codes, c => c.Kind == LoginCodeKind.Device);
+        Assert.Equal((id, "kitchen-display", true), (device.Id, device.TargetPage, device.HasPin));
+        Assert.Equal(["hall"], device.LocationIds);
+        Assert.False(Assert.Single(codes, c => c.Kind == LoginCodeKind.Admin).HasPin);
+
+        Assert.True((await repo.DeleteAsync(adminId, default)).Success);
+        Assert.False((await repo.DeleteAsync(adminId, default)).Success);
+        Assert.Equal([id], (await repo.LoadAsync(default)).Select(c => c.Id));
+    }
+
     private static string Pad(string s)
     {
         s = s.Replace('-', '+').Replace('_', '/');

@@ -25,6 +25,14 @@ public static class BackendApp
         OrdersRoutes.Map(app, store);
         DeviceRoutes.Map(app, store);
         StaffRoutes.Map(app, store);
+        ShiftTasksRoutes.Map(app, store);
+        SalonRoutes.Map(app, store);
+        PushRoutes.Map(app, store);
+        GuestChatRoutes.Map(app, store);
+        ImageRoutes.Map(app, store);
+        PhotoEnhanceRoutes.Map(app, store);
+        MenuRoutes.Map(app, store);
+        CodesRoutes.Map(app, store);
         return app;
     }
 

@@ -7,7 +7,6 @@
  * several changes in one dispatcher turn cause only one redraw. The map control is created once
  * and moved into each new layout.
  */
-using BrareTec.Core;
 using BrareTec.Data;
 using BrareTec.Delivery;
 using BrareTec.Session;
@@ -409,7 +408,7 @@ namespace BrareTec.Screens.Couriers
             else if (c.Online)
             {
                 body.Children.Add(Ux.Group("couriers-row-nopos-" + c.Sub,
-                    Ux.Text("📍 " + _t.NoPosition, "Garvora.Text.Caption", Ux.Rgb(0xB45309, 1), false, true), _t.NoPosition));
+                    Ux.Text("📍 " + _t.StalePosition, "Garvora.Text.Caption", Ux.Rgb(0xB45309, 1), false, true), _t.StalePosition));
             }
 
             // Загрузка по заказам этой точки.

@@ -1,3 +1,6 @@
+using System.Text;
+using System.Text.Json.Nodes;
+using BrareTec.Menu;
 using BrareTec.Session;
 using BrareTec.Shop;
 using Garvora.Orders.Signals;
@@ -13,11 +16,19 @@ public sealed class ShopControllerTests(BackendFixture backend)
         var layout = backend.NewLayout();
         var auth = backend.NewAuth(layout);
         await auth.Gateway.SignUpAsync(BackendFixture.NewEmail(), "secret-1", "Ann Owner");
+        var owner = (await auth.Sessions.CurrentOwnerIdAsync())!;
+        async Task PutAsync(string key, JsonObject doc) => await auth.Storage.PutBytesAsync(auth.Sessions.Brand.DataBucket, key,
+            Encoding.UTF8.GetBytes(doc.ToJsonString()), "application/json");
+        await PutAsync(MenuRepository.DishKey(owner, "pen"), new() { ["name"] = "Pen", ["price"] = 2.5, ["status"] = "active" });
+        await PutAsync(MenuRepository.DishKey(owner, "ink"), new() { ["name"] = "Ink", ["price"] = 4, ["status"] = "active" });
+        await PutAsync($"users/{owner}/products/pen.json", new() { ["name"] = "Pen", ["barcode"] = "4006381333931" });
+        await PutAsync($"users/{owner}/products/ink.json", new() { ["name"] = "Ink", ["barcode"] = "012345678905" });
+
         await using var s = new BusinessSession(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);
-        var repository = new OrderActionsRepository(s.Auth.Storage, () => s.Auth.Sessions.Brand.OrdersBucket, s.Sync.Signals);
-        var controller = new ShopController(repository,
-            (emit, _) => { emit(new Dictionary<string, string> { ["4006381333931"] = "pen", ["012345678905"] = "ink" }); return Task.CompletedTask; },
-            (emit, _) => { emit([new ShopItem("pen", "Pen", 2.5), new ShopItem("ink", "Ink", 4)]); return Task.CompletedTask; },
+        var controller = new ShopController(
+            new OrderActionsRepository(s.Auth.Storage, () => s.Auth.Sessions.Brand.OrdersBucket, s.Sync.Signals),
+            (emit, ct) => ShopCatalog.LoadBarcodeIndexAsync(s.Env, emit, ct),
+            (emit, ct) => ShopCatalog.LoadItemsAsync(s.Menu, emit, ct),
             () => "en");
         await controller.StartAsync("hall", "HALL");
 

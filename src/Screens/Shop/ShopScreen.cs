@@ -13,6 +13,7 @@ using Garvora.Scan.Windows.Camera;
 using Garvora.Scan.Windows.Feedback;
 using Garvora.Scan.Windows.Hid;
 using BrareTec.Locations;
+using LocationInfo = BrareTec.Locations.LocationInfo;
 using BrareTec.Screens.Chat;
 using BrareTec.Screens.Salon;
 using BrareTec.Session;

@@ -60,5 +60,6 @@ public sealed class StringTableTests
         { typeof(Garvora.Auth.UI.Strings.AuthStrings), Garvora.Auth.UI.Strings.AuthStrings.AllKeys },
         { typeof(Garvora.Scan.Strings.ScanStrings), Garvora.Scan.Strings.ScanStrings.AllKeys },
         { typeof(Garvora.Tsd.Strings.TsdShellStrings), Garvora.Tsd.Strings.TsdShellStrings.AllKeys },
+        { typeof(Garvora.Mail.UI.CommonStrings), Garvora.Mail.UI.CommonStrings.AllKeys },
     };
 }

@@ -1,5 +1,7 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
 using Garvora.Core.Models;
 using Garvora.Core.Support;
 using Garvora.Orders.Signals;
@@ -11,6 +13,7 @@ using Garvora.Scan.Windows.Camera;
 using Garvora.Scan.Windows.Feedback;
 using Garvora.Scan.Windows.Hid;
 using BrareTec.Locations;
+using LocationInfo = BrareTec.Locations.LocationInfo;
 using BrareTec.Screens.Chat;
 using BrareTec.Screens.Salon;
 using BrareTec.Session;

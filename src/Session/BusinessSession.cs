@@ -148,7 +148,7 @@ public sealed class BusinessSession : IAsyncDisposable
 
         this.Sync = new SyncRuntime(
             device: "admin", layout, ycStorage,
-            auth.Sessions, app: typeof(BusinessSession).Assembly.GetName().Version?.ToString(3) ?? "1.0.0"); // Program.Version once Program.cs builds
+            auth.Sessions, app: Program.Version);
         SyncStatus = new SyncStatusModel(Sync,
             SyncStrings.For(GarvoraLanguage.Current));
 

@@ -480,7 +480,7 @@ public sealed class BusinessVoice : IAdminVoiceHost
                 return true;
             case "customers":
                 if (_home is not { } homeCust) return false;
-                OnUi(() => win.Push(new BrareTec.Screens.Customers.CustomersScreen(homeCust),
+                OnUi(() => win.Push(new BrareTec.Screens.Customers.CustomersScreen(homeCust.Session),
                     "customers"));
                 return true;
             case "staff":

@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Backend;
+using BrareTec.Session;
 using Garvora.Auth;
 using Garvora.Auth.Social;
 using Garvora.Core.Platform;
@@ -46,6 +47,20 @@ public sealed class BackendFixture : IAsyncLifetime
     {
         layout ??= NewLayout();
         return new AuthServices(layout, Secrets(layout), new SocialAppConfig("win-business", "braretec"), NullLog.Instance);
+    }
+
+    /// <summary>A started session of a new owner with one location, created as the app creates it.</summary>
+    public async Task<(BusinessSession S, string Location)> OwnerWithLocationAsync()
+    {
+        var layout = NewLayout();
+        var auth = NewAuth(layout);
+        await auth.Gateway.SignUpAsync(NewEmail(), "secret-1", "Ann Owner");
+        var s = new BusinessSession(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);
+        await s.StartAsync();
+        var (id, created) = await s.LocationsRepo.CreateLocationAsync("Harbour", "EUR", "DE", s.Life);
+        Assert.True(created.Success, created.Reason);
+        await s.RefreshLocationsAsync();
+        return (s, id);
     }
 
     /// <summary>An e-mail no test has used yet.</summary>

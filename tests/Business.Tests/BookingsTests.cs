@@ -14,19 +14,6 @@ namespace Business.Tests;
 [Collection("backend")]
 public sealed class BookingsTests(BackendFixture backend)
 {
-    private async Task<(BusinessSession S, string Location)> OwnerWithLocationAsync()
-    {
-        var layout = backend.NewLayout();
-        var auth = backend.NewAuth(layout);
-        await auth.Gateway.SignUpAsync(BackendFixture.NewEmail(), "secret-1", "Ann Owner");
-        var s = new BusinessSession(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);
-        await s.StartAsync();
-        var (id, created) = await s.LocationsRepo.CreateLocationAsync("Harbour", "EUR", "DE", s.Life);
-        Assert.True(created.Success, created.Reason);
-        await s.RefreshLocationsAsync();
-        return (s, id);
-    }
-
     /// <summary>The hall bridge as the hubs build it.</summary>
     private static HallReservationsBackend Bridge(BusinessSession s) => new(
         new HallRepository(s.Auth.Storage, s.Auth.Sessions, s.Sync.Signals),
@@ -39,7 +26,7 @@ public sealed class BookingsTests(BackendFixture backend)
     [Fact]
     public async Task AHallBookingIsConfirmedATableClashRefusedAndSeated()
     {
-        var (s, loc) = await OwnerWithLocationAsync();
+        var (s, loc) = await backend.OwnerWithLocationAsync();
         var bridge = Bridge(s);
         var day = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(1);
         string At(int h) => ReservationsBook.IsoAt(day, new TimeOnly(h, 0), TimeZoneInfo.Utc);
@@ -77,7 +64,7 @@ public sealed class BookingsTests(BackendFixture backend)
     [Fact]
     public async Task AConfirmedSeatTakesAPlaceAndAFullClassRefusesTheNext()
     {
-        var (s, loc) = await OwnerWithLocationAsync();
+        var (s, loc) = await backend.OwnerWithLocationAsync();
         var bridge = Bridge(s);
         var start = DateTimeOffset.UtcNow.AddDays(2);
         await SeedAsync(s, bridge, loc, "classes.json", new JsonObject
@@ -114,7 +101,7 @@ public sealed class BookingsTests(BackendFixture backend)
     [Fact]
     public async Task ALeadIsTakenClosedOnlyByItsHolderAndReleased()
     {
-        var (s, loc) = await OwnerWithLocationAsync();
+        var (s, loc) = await backend.OwnerWithLocationAsync();
         using var http = new HttpClient();
         foreach (var (channel, name) in new[] { ("callback", "Ann"), ("form", "Bob") })
             (await http.PostAsJsonAsync($"{backend.Address}/public/leads/{s.OwnerSub}/{loc}",

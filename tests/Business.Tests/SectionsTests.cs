@@ -14,23 +14,10 @@ namespace Business.Tests;
 [Collection("backend")]
 public sealed class SectionsTests(BackendFixture backend)
 {
-    private async Task<(BusinessSession S, string Location)> OwnerWithLocationAsync()
-    {
-        var layout = backend.NewLayout();
-        var auth = backend.NewAuth(layout);
-        await auth.Gateway.SignUpAsync(BackendFixture.NewEmail(), "secret-1", "Ann Owner");
-        var s = new BusinessSession(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);
-        await s.StartAsync();
-        var (id, created) = await s.LocationsRepo.CreateLocationAsync("Harbour", "EUR", "DE", s.Life);
-        Assert.True(created.Success, created.Reason);
-        await s.RefreshLocationsAsync();
-        return (s, id);
-    }
-
     [Fact]
     public async Task AnalyticsPeriodsAreWorkedOutFromTheStoredOrders()
     {
-        var (s, loc) = await OwnerWithLocationAsync();
+        var (s, loc) = await backend.OwnerWithLocationAsync();
         await using var _s = s;
         using var http = new HttpClient();
         foreach (var items in new[]
@@ -68,7 +55,7 @@ public sealed class SectionsTests(BackendFixture backend)
     [Fact]
     public async Task AShiftTaskIsCreatedCompletedReopenedAndTagged()
     {
-        var (s, loc) = await OwnerWithLocationAsync();
+        var (s, loc) = await backend.OwnerWithLocationAsync();
         await using var _s = s;
         var notices = new List<ShiftNotice>();
         var c = new ShiftTasksController(s.Env);
@@ -107,7 +94,7 @@ public sealed class SectionsTests(BackendFixture backend)
     [Fact]
     public async Task ASalonBookingIsStoredAnOverlapRefusedAndAStatusApplied()
     {
-        var (s, loc) = await OwnerWithLocationAsync();
+        var (s, loc) = await backend.OwnerWithLocationAsync();
         await using var _s = s;
         var c = new SalonController(new AppointmentsRepository(s.Env, new MemoryCache()), (_, _) => Task.CompletedTask);
         var settled = new List<SignalResult>();

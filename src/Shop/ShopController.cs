@@ -10,7 +10,7 @@ namespace BrareTec.Shop;
 /// <summary>
 /// The shop till: the catalogue of the chosen location (barcode index and products, each loaded
 /// through its loader, which may report a cached copy first and the fresh one after), the cart,
-/// and the sale sent as an order signal at checkout. Scans arrive as raw codes: a known barcode adds
+/// and the sale sent as an order action at checkout. Scans arrive as raw codes: a known barcode adds
 /// its product, an in-store weighted code is refused (its price is inside the code), anything else
 /// is not found. Screens draw <see cref="Ui"/> and follow <see cref="Changed"/>.
 /// </summary>
@@ -27,13 +27,14 @@ public sealed class ShopController(
     private IReadOnlyList<ShopItem> _tiles = [];
     private bool _submitting;
     private CancellationTokenSource? _loading;
-    private string? _locationId, _prefix;
+    private string? _locationId;
 
     public ShopUi Ui { get; private set; } = ShopUi.Empty;
 
     public event Action<ShopUi>? Changed;
 
-    /// <summary>Loads the catalogue of a location (a new location starts with an empty cart).</summary>
+    /// <summary>Loads the catalogue of a location (a new location starts with an empty cart); its
+    /// storage prefix is not needed: a sale goes to the orders platform under the owner.</summary>
     public async Task StartAsync(string locationId, string prefix)
     {
         CancellationTokenSource cts;
@@ -42,7 +43,6 @@ public sealed class ShopController(
             _loading?.Cancel();
             _loading = cts = new CancellationTokenSource();
             _locationId = locationId;
-            _prefix = prefix;
             _barcodes = new Dictionary<string, string>();
             _items = [];
             _tiles = [];
@@ -108,13 +108,13 @@ public sealed class ShopController(
     public async Task<SignalResult> CheckoutAsync(string method)
     {
         List<CartLine> lines;
-        string? location, prefix;
+        string? location;
         lock (_gate)
         {
             if (_submitting || _lines.Count == 0 || _locationId is null) return new SignalResult(false, "failed", null, "nothing_to_sell");
             _submitting = true;
             lines = [.. _lines];
-            (location, prefix) = (_locationId, _prefix);
+            location = _locationId;
         }
         Publish();
         try
@@ -122,16 +122,20 @@ public sealed class ShopController(
             var id = Guid.NewGuid().ToString("N");
             var order = new JsonObject
             {
-                ["id"] = id, ["locationId"] = location, ["source"] = "shop", ["status"] = "completed",
+                ["orderId"] = id, ["locationId"] = location, ["source"] = "shop", ["status"] = "completed",
                 ["createdAt"] = DateTimeOffset.UtcNow.ToString("O"), ["language"] = locale(),
-                ["payment"] = new JsonObject { ["method"] = method, ["paid"] = true },
+                ["payment"] = new JsonObject { ["method"] = method, ["paid"] = true }, ["paymentMethod"] = method,
                 ["items"] = new JsonArray(lines.Select(l => (JsonNode)new JsonObject
                 {
-                    ["id"] = l.ItemId, ["name"] = l.Name, ["qty"] = l.Qty, ["price"] = l.UnitPrice,
+                    ["itemId"] = l.ItemId, ["name"] = l.Name, ["qty"] = l.Qty, ["price"] = l.UnitPrice,
                 }).ToArray()),
                 ["total"] = lines.Sum(l => l.LineTotal),
             };
-            var result = await orders.Signals.SendAsync(SyncQueueKind.Orders, $"{prefix?.TrimEnd('/')}/orders/{id}.json", order);
+            // The sale goes to the orders platform as an order action; the backend makes the order.
+            var owner = await orders.Signals.OwnerIdAsync();
+            if (owner is null) return new SignalResult(false, "failed", null, "signed_out");
+            var result = await orders.SendAsync(owner, new OrderSummary { OrderId = id, LocationId = location! }, "sale",
+                new JsonObject { ["order"] = order }, CancellationToken.None);
             if (result.Success)
                 lock (_gate) _lines.RemoveAll(lines.Contains);
             return result;

@@ -7,7 +7,7 @@ namespace Backend;
 
 /// <summary>What the backend does with stored orders: applies the order actions the app sends
 /// (users/{owner}/order-actions/{orderId}.json, merged by sync signals) to the order file and the
-/// live aggregate (a closed order leaves it), and answers the order history, the couriers of a
+/// live aggregate (a closed order leaves it; a till's "sale" makes the order), and answers the order history, the couriers of a
 /// location and the customers directory from the stored order files.</summary>
 public static class OrderActionsRoutes
 {
@@ -190,8 +190,16 @@ public static class OrderActionsRoutes
         JsonObject order;
         while (true)   // written only over the version read, so a guest's change meanwhile is kept
         {
-            if (pending.Count == 0 || store.Get(bucket, key) is not { } file || JsonNode.Parse(file.Bytes) is not JsonObject read)
-                return false;
+            var file = store.Get(bucket, key);
+            // A sale made at the till is a new order: stored as a guest order is.
+            if (pending.Count > 0 && file is null && pending.FirstOrDefault(a => (string?)a["action"] == "sale")?["order"] is JsonObject sale)
+            {
+                sale["orderId"] = orderId;
+                sale["locationId"] = location;
+                OrdersRoutes.Place(store, owner, sale);
+                return true;
+            }
+            if (pending.Count == 0 || file is null || JsonNode.Parse(file.Bytes) is not JsonObject read) return false;
             order = read;
             foreach (var a in pending) ApplyOne(order, a);
             order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");

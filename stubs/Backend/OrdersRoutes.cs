@@ -34,36 +34,17 @@ public static class OrdersRoutes
                 return Results.Conflict(new { error = "store_paused" });
             // A location that accepts automatically takes the order at once.
             var status = (bool?)JsonNode.Parse(profile.Bytes)?["acceptance"]?["autoAccept"] == true ? "accepted" : "new";
-            var now = DateTimeOffset.UtcNow.ToString("O");
             var id = Guid.NewGuid().ToString("N")[..12];
-            int count = items.Sum(i => (int?)i?["qty"] ?? 1);
-            decimal total = items.Sum(i => ((int?)i?["qty"] ?? 1) * ((decimal?)i?["price"] ?? 0));
-            var number = store.Update("order-numbers", d => (int)(d[owner] = ((int?)d[owner] ?? 0) + 1)!);
             var order = new JsonObject
             {
-                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = status,
+                ["orderId"] = id, ["status"] = status,
                 ["orderType"] = (string?)body["orderType"] ?? "dine_in", ["source"] = "guest",
                 ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"], ["qrCodeName"] = (string?)body["qrCodeName"],
-                ["items"] = new JsonArray(items.Select((i, n) =>
-                {
-                    var line = i!.DeepClone();
-                    line["lineId"] ??= $"L{n + 1}";
-                    return line;
-                }).ToArray()),
-                ["customer"] = body["customer"]?.DeepClone(), ["createdAt"] = now, ["updatedAt"] = now,
+                ["items"] = items.DeepClone(), ["customer"] = body["customer"]?.DeepClone(),
             };
-            store.Put(StorageRoutes.OrdersBucket(store), $"{owner}/{location}/{id}.json",
-                Encoding.UTF8.GetBytes(order.ToJsonString()), "application/json", null, null);
-            var row = new JsonObject
-            {
-                ["orderId"] = id, ["orderNumber"] = number.ToString(), ["status"] = status, ["orderType"] = order["orderType"]!.DeepClone(),
-                ["source"] = "guest", ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"],
-                ["qrCodeName"] = (string?)body["qrCodeName"], ["sessionStart"] = now, ["updatedAt"] = now,
-                ["itemsCount"] = count, ["totalAmount"] = total, ["itemIds"] = OrderActionsRoutes.ItemIds(order),
-            };
-            UpdateAggregate(store, owner, rows => { rows.Add(row.DeepClone()); return true; });
+            var number = Place(store, owner, order);
             await NotifyAsync(live, owner);
-            return Results.Ok(new JsonObject { ["orderId"] = id, ["orderNumber"] = number.ToString() });
+            return Results.Ok(new JsonObject { ["orderId"] = id, ["orderNumber"] = number });
         });
 
         // A guest at the table calls the waiter: the order's row shows the call and its reason.
@@ -106,6 +87,33 @@ public static class OrdersRoutes
             finally { set.TryRemove(socket, out _); }
             return Results.Empty;
         });
+    }
+
+    /// <summary>Stores a new order (orderId and locationId set): numbered, its lines given ids, the
+    /// file in the orders bucket and its row added to the owner's aggregate; returns its number.</summary>
+    public static string Place(Store store, string owner, JsonObject order)
+    {
+        var now = DateTimeOffset.UtcNow.ToString("O");
+        var (id, location) = ((string)order["orderId"]!, (string)order["locationId"]!);
+        var lines = (order["items"] as JsonArray ?? []).OfType<JsonObject>().ToList();
+        for (int n = 0; n < lines.Count; n++) lines[n]["lineId"] ??= $"L{n + 1}";
+        int count = lines.Sum(i => (int?)i["qty"] ?? 1);
+        decimal total = lines.Sum(i => ((int?)i["qty"] ?? 1) * ((decimal?)i["price"] ?? 0));
+        var number = store.Update("order-numbers", d => (int)(d[owner] = ((int?)d[owner] ?? 0) + 1)!).ToString();
+        order["orderNumber"] = number;
+        order["createdAt"] ??= now;
+        order["updatedAt"] = now;
+        store.Put(StorageRoutes.OrdersBucket(store), $"{owner}/{location}/{id}.json",
+            Encoding.UTF8.GetBytes(order.ToJsonString()), "application/json", null, null);
+        var row = new JsonObject
+        {
+            ["orderId"] = id, ["orderNumber"] = number, ["status"] = (string?)order["status"], ["orderType"] = order["orderType"]?.DeepClone(),
+            ["source"] = (string?)order["source"], ["locationId"] = location, ["qrCode"] = (string?)order["qrCode"],
+            ["qrCodeName"] = (string?)order["qrCodeName"], ["sessionStart"] = (string?)order["createdAt"], ["updatedAt"] = now,
+            ["itemsCount"] = count, ["totalAmount"] = total, ["itemIds"] = OrderActionsRoutes.ItemIds(order),
+        };
+        UpdateAggregate(store, owner, rows => { rows.Add(row.DeepClone()); return true; });
+        return number;
     }
 
     /// <summary>Changes the owner's aggregate; it is rewritten only over the version read, so two

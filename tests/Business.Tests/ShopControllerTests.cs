@@ -41,4 +41,27 @@ public sealed class ShopControllerTests(BackendFixture backend)
         Assert.Equal([("pen", 2), ("ink", 1)], controller.Ui.Lines.Select(l => (l.ItemId, l.Qty)));
         Assert.Equal(9, controller.Ui.Total);
     }
+
+    [Fact]
+    public async Task ASaleGoesThroughAndIsInTheOrderHistory()
+    {
+        var (s, location) = await backend.OwnerWithLocationAsync();
+        await using var _ = s;
+        var controller = new ShopController(
+            new OrderActionsRepository(s.Auth.Storage, () => s.Auth.Sessions.Brand.OrdersBucket, s.Sync.Signals),
+            (emit, ct) => Task.CompletedTask, (emit, ct) => Task.CompletedTask, () => "en");
+        await controller.StartAsync(location, location.ToUpperInvariant());
+        controller.AddTile(new ShopItem("pen", "Pen", 2.5));
+        controller.AddTile(new ShopItem("pen", "Pen", 2.5));
+
+        var result = await controller.CheckoutAsync("cash");
+
+        Assert.True(result.Success, result.Reason);
+        Assert.Empty(controller.Ui.Lines);
+        var repo = new BrareTec.Orders.OrdersHistoryRepository(new Garvora.Auth.Orders.SessionOrdersListAuth(s.Auth.Sessions),
+            new Garvora.Orders.Data.SwrOrdersStore(s.Auth.Cache), s.Auth.Http);
+        var q = new BrareTec.Orders.HistoryQuery(BrareTec.Orders.HistoryRange.Last24Hours, location, BrareTec.Orders.HistoryStatusGroup.Completed);
+        var sale = Assert.Single((await repo.LoadAsync(q, repo.WindowFor(q), null, s.Life)).Page.Rows);
+        Assert.Equal(("shop", 5m, 2), (sale.Source, sale.Total, sale.ItemsCount));
+    }
 }

@@ -41,6 +41,9 @@ public sealed class SyncSignals(SyncRuntime runtime)
     /// kept in the queue (sent later); refused → failed.</summary>
     public Task<SignalResult> SendAsync(SyncQueueKind kind, string key, JsonObject? patch, CancellationToken ct = default) =>
         runtime.SendAsync(kind, key, patch, ct);
+
+    /// <summary>The owner whose data the signals change (null when signed out).</summary>
+    public Task<string?> OwnerIdAsync(CancellationToken ct = default) => runtime.Sessions.CurrentOwnerIdAsync(ct);
 }
 
 /// <summary>
@@ -71,6 +74,7 @@ public sealed class SyncRuntime : IDisposable
         Signals = new SyncSignals(this);
     }
 
+    internal SessionManager Sessions => _sessions;
     public string App { get; }
     /// <summary>This app on this installation (e.g. "admin-3f2c…").</summary>
     public string DeviceId { get; }

@@ -753,22 +753,16 @@ public sealed class MenuController : IMembershipApi, IOptionStopApi
         Settle(await Guard(() => S.Menu.DeleteCategoryAsync(id, S.Life)), before);
     }
     /// <summary>
-    /// The category takes the new number, then the list is renumbered as index × 10 (the
-    /// uncategorized row stays last), so the view's ±15 always moves exactly one place. OrderBy is
-    /// stable and keeps tied rows in their previous order. Only changed numbers are written.
+    /// Only this category gets the new number, so ties with others are possible. OrderBy is stable
+    /// and keeps tied rows in their previous order.
     /// </summary>
     public async Task MoveCategoryAsync(string id, int newSortOrder) {
         var before = _categories;
         _categories = _categories
             .Select(c => c.Id != id ? c : c with { SortOrder = newSortOrder })
-            .OrderBy(c => c.SortOrder)
-            .Select((c, i) => c.Id == "__uncategorized__" ? c : c with { SortOrder = i * 10 }).ToList();
+            .OrderBy(c => c.SortOrder).ToList();
         Raise();
-        var results = new List<SignalResult>();
-        foreach (var c in _categories.ToList())
-            if (c.Id != "__uncategorized__" && before.FirstOrDefault(b => b.Id == c.Id)?.SortOrder != c.SortOrder)
-                results.Add(await Guard(() => S.Menu.SetCategorySortOrderAsync(c.Id, c.SortOrder, S.Life)));
-        if (results.Count > 0) Settle(SignalResults.Worst(results), before);
+        Settle(await Guard(() => S.Menu.SetCategorySortOrderAsync(id, newSortOrder, S.Life)), before);
     }
     /// <summary>
     /// The image is uploaded before anything changes on screen. An upload failure toasts and

@@ -82,7 +82,7 @@ public static class BusinessTsd
             // Сбой открытия оболочки пишется в лог сессии и в телеметрию;
             // подписка на активацию окна снимается.
             session.Log.Error("tsd", "оболочка ТСД не открылась", exception);
-            window.Telemetry.Capture(exception, "business.tsd-open", true);
+            window.Telemetry.Capture(exception, "business.tsd-open", true, "error", null);
             // Removing a handler that was never added has no effect, so this also covers failures
             // before the subscription.
             window.Activated -= OnWindowActivated;

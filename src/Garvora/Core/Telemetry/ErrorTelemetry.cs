@@ -58,7 +58,8 @@ public sealed class ErrorTelemetry(
         }
     }
 
-    public void Capture(Exception error, string source, bool handled = true)
+    /// <summary>Keeps a report of <paramref name="error"/> (with its level and any extra fields) for sending.</summary>
+    public void Capture(Exception error, string source, bool handled = true, string level = "error", JsonObject? extra = null)
     {
         try
         {
@@ -71,6 +72,7 @@ public sealed class ErrorTelemetry(
                 ["handled"] = handled, ["type"] = error.GetType().FullName, ["message"] = error.Message,
                 ["stack"] = error.ToString(), ["at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 ["os"] = Environment.OSVersion.VersionString, ["breadcrumbs"] = crumbs,
+                ["level"] = level, ["extra"] = extra?.DeepClone(),
             };
             Directory.CreateDirectory(options.PendingDirectory);
             File.WriteAllText(Path.Combine(options.PendingDirectory, id + ".json"), report.ToJsonString());

@@ -31,13 +31,6 @@ public sealed class ScanFeedbackPlayer
         foreach (var (hz, ms) in tones)
             for (var i = 0; i < rate * ms / 1000; i++)
                 samples.Add(hz == 0 ? (short)0 : (short)(Math.Sin(2 * Math.PI * hz * i / rate) * 9000));
-        using var stream = new MemoryStream();
-        using var w = new BinaryWriter(stream);
-        w.Write("RIFF"u8); w.Write(36 + samples.Count * 2); w.Write("WAVE"u8);
-        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
-        w.Write("data"u8); w.Write(samples.Count * 2);
-        foreach (var s in samples) w.Write(s);
-        w.Flush();
-        return stream.ToArray();
+        return Garvora.Talk.Audio.Wav.FromPcm(samples.ToArray(), rate);
     }
 }

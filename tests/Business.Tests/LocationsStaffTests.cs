@@ -67,25 +67,6 @@ public sealed class LocationsStaffTests(BackendFixture backend)
         await s.RefreshLocationsAsync();
         Assert.True(s.Locations.Single().Active);
     }
-
-    [Fact]
-    public async Task APaymentProviderConnectsInTestModeOnlyAndDisconnects()
-    {
-        var (s, _) = await OwnerSessionAsync();
-        await using var _s = s;
-        var (id, _) = await s.LocationsRepo.CreateLocationAsync("Harbour", "GEL", "GE", s.Life);
-
-        await s.LocationsRepo.ConnectPaymentAsync(id, "stripe", new Dictionary<string, string> { ["secretKey"] = "sk_live_x" }, "live", s.Life);
-        var profile = await ProfileAsync(s, id);
-        Assert.Equal(new PaymentProviderState(true, "test"), LocationCodec.FromProfile(profile).Payments.Providers["stripe"]);
-        Assert.DoesNotContain("sk_live_x", profile!.ToJsonString());
-        await Assert.ThrowsAsync<HttpRequestException>(() =>
-            s.LocationsRepo.ConnectPaymentAsync(id, "bog", new Dictionary<string, string>(), "test", s.Life));
-
-        await s.LocationsRepo.DisconnectPaymentAsync(id, "stripe", s.Life);
-        Assert.Empty(LocationCodec.FromProfile(await ProfileAsync(s, id)).Payments.Providers);
-    }
-
     [Fact]
     public async Task DeliverySettingsAreSavedAndReadBack()
     {

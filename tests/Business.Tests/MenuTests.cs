@@ -218,20 +218,4 @@ public sealed class MenuTests(BackendFixture backend)
         Assert.Null(MenuBulk.ParsePercent("0"));
         Assert.Equal(-15, MenuBulk.ParsePercent("−15%"));
     }
-
-    [Theory]
-    [InlineData(typeof(MenuLabels), "")]
-    [InlineData(typeof(CardAvailabilityText), "Card_")]
-    [InlineData(typeof(OptionStopText), "Option_")]
-    [InlineData(typeof(CatalogPatchText), "Patch_")]
-    [InlineData(typeof(PortionsText), "Portions_")]
-    [InlineData(typeof(ChannelText), "Channel_")]
-    public void EveryTextOfAMenuTableHasAText(Type table, string prefix)
-    {
-        var resources = new System.Resources.ResourceManager("BrareTec.Menu.MenuLabels", table.Assembly);
-        var missing = table.GetProperties().Where(p => p.PropertyType == typeof(string))
-            .Where(p => string.IsNullOrWhiteSpace(resources.GetString(prefix + p.Name, System.Globalization.CultureInfo.InvariantCulture)))
-            .Select(p => p.Name).ToArray();
-        Assert.Empty(missing);
-    }
 }

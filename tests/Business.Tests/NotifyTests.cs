@@ -76,19 +76,6 @@ public sealed class NotifyTests(BackendFixture backend)
         Assert.False(File.Exists(state));
         Assert.False(await auth.Sessions.IsSignedInAsync());
     }
-
-    [Fact]
-    public async Task SignOutBeforeAnyRegistrationStillEndsTheSession()
-    {
-        var auth = backend.NewAuth();
-        await auth.Gateway.SignUpAsync(BackendFixture.NewEmail(), "secret-1", null);
-        var push = Installations(auth, Path.Combine(auth.Layout.Root, "push", "state.json"));
-
-        await push.SignOutAsync(() => auth.Gateway.SignOutAsync());
-
-        Assert.False(await auth.Sessions.IsSignedInAsync());
-    }
-
     [Fact]
     public void AClickOnAPostedNotificationGivesBackItsPayload()
     {

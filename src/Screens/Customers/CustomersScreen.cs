@@ -71,6 +71,7 @@ public sealed class CustomersScreen : SectionScreen
     public CustomersScreen(BusinessSession session) : base(session)
     {
         _c = States.GetValue(session, Create);
+        Scaffold.Title = BusinessStrings.CustomersTitle;
         var layout = new DockPanel();
         DockPanel.SetDock(_search, Dock.Top);
         layout.Children.Add(_search);

@@ -96,6 +96,8 @@ public static class BusinessMail {
     /// mail screen already on the stack (a notification click must not stack boxes).</summary>
     public static void Open(BusinessWindow window, BusinessSession session, MailPushTarget? target = null) {
         var section = For(window, session);
+        // Mail settings lie over the mail screen: they are closed, so that screen is the one reused.
+        if (window.Content is ScreenScaffold { Content: MailSettingsView }) window.Pop();
         // When the mail screen already shows, nothing is pushed: a target is opened in it without
         // awaiting, and a plain open does nothing.
         if (window.Content is ScreenScaffold { Content: MailScreen }) {

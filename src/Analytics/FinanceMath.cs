@@ -8,7 +8,7 @@ public sealed record FinanceOrder(string Id, string LocationId, string Status, s
     IReadOnlyList<FinanceItem> Items, string? Payment, double Discount, double Service, string? StaffSub, string? StaffName)
 {
     public double Total => Items.Sum(i => i.Amount) - Discount + Service;
-    public bool Cancelled => Status is "cancelled" or "canceled";
+    public bool Cancelled => Status is "cancelled" or "canceled" or "rejected";
 }
 
 public sealed record FinanceItem(string Name, double Qty, double Amount);

@@ -41,7 +41,8 @@ public sealed class FinanceRepository(BusinessEnv env, DbObjectReader reader, st
     private static FinanceOrder? Parse(JsonObject o, string loc)
     {
         if (!DateTimeOffset.TryParse((string?)o["createdAt"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)) return null;
-        var items = (o["items"] as JsonArray ?? []).OfType<JsonObject>().Select(i =>
+        var items = (o["items"] as JsonArray ?? []).OfType<JsonObject>()
+            .Where(i => (string?)i["status"] is not ("cancelled" or "rejected")).Select(i =>
         {
             var qty = Number(i["qty"]) ?? 1;
             return new FinanceItem((string?)i["name"] ?? "", qty, qty * (Number(i["price"]) ?? 0));

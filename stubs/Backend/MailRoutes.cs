@@ -9,7 +9,7 @@ namespace Backend;
 /// <summary>The venue's mail: the owner's mailboxes with their unread counts (a box may carry a
 /// password, which its messages need, sent by the app as <c>X-Mail-Password</c>), their messages, reading, marking read and replying. Mail lives in
 /// mail.json by owner. Creating a box stands in for the admin web, and <c>/mail/inbound</c> for
-/// the mail server that delivers a message to a box's address.</summary>
+/// the mail server that delivers a message to a box's address (and queues its push).</summary>
 public static class MailRoutes
 {
     public static void Map(WebApplication app, Store store)
@@ -37,17 +37,23 @@ public static class MailRoutes
             var to = ((string?)body["to"])?.Trim().ToLowerInvariant();
             var delivered = store.Update("mail", d =>
             {
-                foreach (var (_, owner) in d)
-                foreach (var (_, box) in owner?["boxes"] as JsonObject ?? [])
+                foreach (var (ownerId, owner) in d)
+                foreach (var (boxId, box) in owner?["boxes"] as JsonObject ?? [])
                     if ((string?)box?["address"] == to)
                     {
                         var msg = Message((string?)body["from"] ?? "", to!, (string?)body["subject"] ?? "", (string?)body["text"] ?? "", false);
                         box!["messages"]!.AsArray().Add(msg);
-                        return (string?)msg["id"];
+                        return (Owner: ownerId, Box: boxId, Msg: msg);
                     }
-                return null;
+                return default;
             });
-            return delivered is null ? Results.NotFound() : Results.Ok(new JsonObject { ["id"] = delivered });
+            if (delivered.Msg is not { } m) return Results.NotFound();
+            // The owner's people are told by push, in the shape the app's mail section reads.
+            PushRoutes.Queue(store, delivered.Owner, null, new JsonObject
+            {
+                ["type"] = "mail", ["box"] = delivered.Box, ["msg"] = (string?)m["id"], ["from"] = (string?)m["from"], ["subject"] = (string?)m["subject"],
+            }, null, null, "mail:" + delivered.Box, false);
+            return Results.Ok(new JsonObject { ["id"] = (string?)m["id"] });
         });
 
         app.MapGet("/mail/boxes", (HttpRequest r) =>

@@ -7,7 +7,7 @@ namespace Backend;
 
 /// <summary>What the backend does with stored orders: applies the order actions the app sends
 /// (users/{owner}/order-actions/{orderId}.json, merged by sync signals) to the order file and the
-/// live aggregate (a closed order leaves it; a till's "sale" makes the order), and answers the order history, the couriers of a
+/// live aggregate (a closed order stays in it with its status; a till's "sale" makes the order), and answers the order history, the couriers of a
 /// location and the customers directory from the stored order files.</summary>
 public static class OrderActionsRoutes
 {
@@ -209,13 +209,15 @@ public static class OrderActionsRoutes
         OrdersRoutes.UpdateAggregate(store, owner, rows =>
         {
             if (rows.OfType<JsonObject>().FirstOrDefault(r => (string?)r["orderId"] == orderId) is not { } row) return false;
-            if (ClosedStatuses.Contains(status)) { rows.Remove(row); return true; }
             row["status"] = status;
             row["waiterSub"] = (string?)order["waiter"]?["sub"];
             row["waiterName"] = (string?)order["waiter"]?["name"];
             row["waiterCallActive"] = (bool?)order["waiterCall"]?["active"] ?? (bool?)row["waiterCallActive"] ?? false;
             row["updatedAt"] = order["updatedAt"]!.DeepClone();
             row["itemIds"] = ItemIds(order);
+            row["totalAmount"] = Total(order);
+            row["itemsCount"] = Lines(order).Where(i => (string?)i["status"] is not ("cancelled" or "rejected"))
+                .Sum(i => (int?)i["qty"] ?? (int?)i["quantity"] ?? 1);
             var back = (order["delivery"]?["returns"] as JsonArray ?? []).OfType<JsonObject>().LastOrDefault(t => (string?)t["state"] == "open");
             row["custody"] = back is null ? null : new JsonObject
             {

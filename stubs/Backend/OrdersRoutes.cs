@@ -10,7 +10,7 @@ namespace Backend;
 /// <summary>Customer orders and the live channel: a placed order is stored in the orders bucket
 /// ({owner}/{location}/{id}.json), its row is added to the owner's aggregate
 /// (users/{owner}/orders.user.json in the data bucket), and every websocket of that owner (/ws,
-/// bearer token) is told "orders.changed".</summary>
+/// bearer token) is told "orders.changed"; a guest's order is also queued as a push.</summary>
 public static class OrdersRoutes
 {
     public static void Map(WebApplication app, Store store)
@@ -41,8 +41,15 @@ public static class OrdersRoutes
                 ["orderType"] = (string?)body["orderType"] ?? "dine_in", ["source"] = "guest",
                 ["locationId"] = location, ["qrCode"] = (string?)body["qrCode"], ["qrCodeName"] = (string?)body["qrCodeName"],
                 ["items"] = items.DeepClone(), ["customer"] = body["customer"]?.DeepClone(),
+                ["channel"] = channel, ["guests"] = (int?)body["guests"], ["notes"] = (string?)body["notes"],
+                ["delivery"] = body["delivery"]?["address"] is JsonObject address ? new JsonObject { ["address"] = address.DeepClone() } : null,
             };
             var number = Place(store, owner, order);
+            // The owner's people are told by push, in the shape the app's order notices read.
+            PushRoutes.Queue(store, owner, null, new JsonObject
+            {
+                ["type"] = "order:new", ["orderId"] = id, ["orderNumber"] = number, ["locationId"] = location,
+            }, null, null, "order:" + id, true);
             await NotifyAsync(live, owner);
             return Results.Ok(new JsonObject { ["orderId"] = id, ["orderNumber"] = number });
         });

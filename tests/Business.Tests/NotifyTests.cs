@@ -51,6 +51,26 @@ public sealed class NotifyTests(BackendFixture backend)
         Assert.Equal("Bob: Is the terrace open?", notice?.Body);
         Assert.Empty(await push.RefreshInboxAsync(5));
 
+        // A guest order and a mail to the owner's box come as the order notice and the mail event the app shows.
+        await auth.Storage.PutBytesAsync(auth.Sessions.Brand.DataBucket, $"users/{owner}/locations/hall.json", "{}"u8.ToArray(), "application/json");
+        using var placed = await http.PostAsJsonAsync($"{backend.Address}/public/orders", new JsonObject
+        {
+            ["owner"] = owner, ["locationId"] = "hall", ["items"] = new JsonArray(new JsonObject { ["name"] = "Soup", ["qty"] = 1, ["price"] = 5 }),
+        });
+        var orderId = (string?)(await placed.Content.ReadFromJsonAsync<JsonObject>())?["orderId"];
+        var order = PushPresenter.Present(AppNotification.FromInbox(Assert.Single(await push.RefreshInboxAsync(5))).Data, BusinessNotifications.Labels());
+        Assert.Equal((PushKind.Order, orderId), (order?.Kind, order?.Id));
+        var address = $"hello-{Guid.NewGuid():N}@venue.test";
+        using var create = new HttpRequestMessage(HttpMethod.Post, backend.Address + "/mail/boxes")
+        {
+            Content = JsonContent.Create(new JsonObject { ["address"] = address }),
+        };
+        create.Headers.Authorization = new("Bearer", await auth.Sessions.CurrentIdTokenAsync());
+        var box = (string?)(await (await http.SendAsync(create)).Content.ReadFromJsonAsync<JsonObject>())?["id"];
+        (await http.PostAsJsonAsync(backend.Address + "/mail/inbound", new JsonObject { ["to"] = address, ["subject"] = "Booking" })).EnsureSuccessStatusCode();
+        var mail = Garvora.Mail.UI.Core.MailPushModel.Parse(AppNotification.FromInbox(Assert.Single(await push.RefreshInboxAsync(5))).Data);
+        Assert.Equal((box, "Booking"), (mail?.Box, mail?.Subject));
+
         var signedOut = false;
         push.SignedOut += () => signedOut = true;
         await push.SignOutAsync(() => auth.Gateway.SignOutAsync());

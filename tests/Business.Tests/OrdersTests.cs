@@ -22,6 +22,16 @@ public abstract class OrdersTestBase(BackendFixture backend)
         foreach (var (id, currency) in new[] { ("hall", "EUR"), ("bar", "GEL") })
             await auth.Storage.PutBytesAsync(auth.Sessions.Brand.DataBucket, $"users/{owner}/locations/{id}.json",
                 Encoding.UTF8.GetBytes(new JsonObject { ["displayName"] = id, ["currency"] = currency }.ToJsonString()), "application/json");
+        var soup = new JsonObject
+        {
+            ["name"] = "Soup", ["price"] = 5,
+            ["variantGroups"] = new JsonArray(new JsonObject
+            {
+                ["id"] = "size", ["name"] = "Size", ["variants"] = new JsonArray(new JsonObject { ["id"] = "big", ["name"] = "Big" }),
+            }),
+        };
+        await auth.Storage.PutBytesAsync(auth.Sessions.Brand.DataBucket, BrareTec.Menu.MenuRepository.DishKey(owner!, "soup"),
+            Encoding.UTF8.GetBytes(soup.ToJsonString()), "application/json");
         var s = new BusinessSession(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);
         await s.StartAsync();
         return s;
@@ -33,8 +43,9 @@ public abstract class OrdersTestBase(BackendFixture backend)
         using var r = await http.PostAsJsonAsync(Backend.Address + "/public/orders", new JsonObject
         {
             ["owner"] = s.OwnerSub, ["locationId"] = location, ["orderType"] = "delivery",
-            ["items"] = new JsonArray(new JsonObject { ["name"] = "Soup", ["qty"] = qty, ["price"] = price }),
+            ["items"] = new JsonArray(new JsonObject { ["itemId"] = "soup", ["name"] = "Soup", ["qty"] = qty, ["price"] = price }),
             ["customer"] = phone is null ? null : new JsonObject { ["phone"] = phone, ["name"] = name },
+            ["notes"] = "Ring twice", ["delivery"] = new JsonObject { ["address"] = new JsonObject { ["text"] = "Rustaveli 1", ["lat"] = 41.7, ["lng"] = 44.8 } },
         });
         r.EnsureSuccessStatusCode();
         return (string)(await r.Content.ReadFromJsonAsync<JsonObject>())!["orderId"]!;
@@ -51,20 +62,30 @@ public sealed class OrdersMonitorActionsTests(BackendFixture backend) : OrdersTe
     {
         await using var s = await StartedSessionAsync();
         var m = s.Monitor;
-        var first = await PlaceAsync(s, "hall", 5);
+        var first = await PlaceAsync(s, "hall", 5, qty: 2);
         var second = await PlaceAsync(s, "hall", 6);
         await m.RefreshAsync();
+        Assert.Equal(("Soup", "Big"), (m.Orders.MenuNames.Items["soup"], m.Orders.MenuNames.Options["big"]));   // the lines' names
 
         m.OpenOrder(Row(s, first));
         await m.AcceptOrderAsync(Row(s, first));
         Assert.Equal("accepted", Row(s, first).Status);
         Assert.Equal(("accepted", "accepted"), (m.Detail.Order?.Status, m.Detail.Order?.Items[0].Status));
         Assert.False(m.Detail.PendingOrderAction);
+        // The guest's notes and address reach the card and the couriers map.
+        Assert.Equal(("Ring twice", 41.7), (m.Detail.Order?.Notes, BrareTec.Delivery.CouriersCodec.DestinationOf(first, m.Detail.Order)?.Lat));
+        Assert.Equal((10m, 2), (Row(s, first).TotalAmount, Row(s, first).ItemsCount));
+        await m.ChangeItemStatusAsync(Row(s, first), "L1", "cancelled");
+        Assert.Equal((0m, 0), (Row(s, first).TotalAmount, Row(s, first).ItemsCount));   // the row follows its lines
+
+        await m.ReturnToVenueAsync(Row(s, first), m.Detail.Order!, "refused", "");
 
         await m.RejectOrderAsync(Row(s, second), "Out of soup");
         await m.CancelOrderAsync(Row(s, first), "Guest left", m.ActingStaff);
-        Assert.Empty(m.Orders.Orders);   // closed orders leave the live list
-        Assert.True(m.Detail.CloseRequested);   // and the open card is asked to close
+        // Closed orders stay in the live list with their status; a cancelled one on its way back
+        // stays in the returns strip.
+        Assert.Equal(("cancelled", "rejected"), (Row(s, first).Status, Row(s, second).Status));
+        Assert.Equal(first, Assert.Single(Garvora.Orders.Courier.OwnerLifecycle.ReturnsToReceive(m.Orders.Orders)).OrderId);
 
         var rejected = await m.OrdersRepository.FetchOrderDetailsAsync(m.OrderFolder("hall"), second, s.Life);
         var cancelled = await m.OrdersRepository.FetchOrderDetailsAsync(m.OrderFolder("hall"), first, s.Life);

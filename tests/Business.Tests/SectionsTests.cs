@@ -24,12 +24,16 @@ public sealed class SectionsTests(BackendFixture backend)
         {
             new JsonArray(new JsonObject { ["name"] = "Soup", ["qty"] = 2, ["price"] = 5 }),
             new JsonArray(new JsonObject { ["name"] = "Tea", ["qty"] = 1, ["price"] = 3 }, new JsonObject { ["name"] = "Soup", ["qty"] = 1, ["price"] = 5 }),
+            new JsonArray(new JsonObject { ["name"] = "Tea", ["qty"] = 1, ["price"] = 4 }),
         })
         {
             using var r = await http.PostAsJsonAsync(backend.Address + "/public/orders",
                 new JsonObject { ["owner"] = s.OwnerSub, ["locationId"] = loc, ["items"] = items });
             r.EnsureSuccessStatusCode();
         }
+        // The last one is cancelled on the Orders tab: counted as cancelled, not as revenue.
+        await s.Monitor.RefreshAsync();
+        await s.Monitor.CancelOrderAsync(s.Monitor.Orders.Orders.Single(o => o.TotalAmount == 4), "Guest left", null);
 
         // As the analytics screen builds its controller.
         FinanceRepository repo = new(s.Env, new DbObjectReader((bucket, key, ct) => s.Auth.Sessions.Storage().GetBytesAsync(bucket, key, ct)), s.Layout.Root);
@@ -38,7 +42,7 @@ public sealed class SectionsTests(BackendFixture backend)
         var today = DateOnly.FromDateTime(DateTime.UtcNow);
 
         var week = c.Summary(today, _ => "EUR")!;
-        Assert.Equal((18.0, 2, 9.0), (week.RevenueByCurrency["EUR"], week.Orders, week.AvgCheck));
+        Assert.Equal((18.0, 2, 9.0, 1), (week.RevenueByCurrency["EUR"], week.Orders, week.AvgCheck, week.Cancelled));
         Assert.Equal(3.0, week.TopDishes["Soup"]);
         Assert.Equal(18.0, week.Series[^1].Value);
 

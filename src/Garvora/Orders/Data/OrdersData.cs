@@ -148,9 +148,35 @@ public sealed class LocationsRepository(IS3Storing storage, SessionManager sessi
     }
 }
 
-/// <summary>Names of menu items and options for order lines.</summary>
+/// <summary>Names of menu items and options for order lines, read from the owner's menu (the menu
+/// function): dishes by id; variant groups, variants and add-ons by id.</summary>
 public sealed class MenuNamesRepository(IS3Storing storage, SessionManager sessions)
 {
     public IS3Storing Storage { get; } = storage;
     public SessionManager Sessions { get; } = sessions;
+
+    public async Task<State.MenuNames> LoadAsync(string locale, CancellationToken ct)
+    {
+        var brand = await Sessions.BrandAsync(ct).ConfigureAwait(false);
+        using var req = new HttpRequestMessage(HttpMethod.Get, brand.ApiBase.TrimEnd('/') + "/menu?locale=" + Uri.EscapeDataString(locale));
+        req.Headers.Authorization = new("Bearer", await Sessions.CurrentIdTokenAsync(ct).ConfigureAwait(false));
+        using var r = await Sessions.Http.SendAsync(req, ct).ConfigureAwait(false);
+        r.EnsureSuccessStatusCode();
+        var dishes = ((await r.Content.ReadFromJsonAsync<JsonObject>(ct).ConfigureAwait(false))?["items"] as JsonArray ?? []).OfType<JsonObject>().ToList();
+        static string? Name(JsonNode? n, string locale) => (string?)n?["nameTranslations"]?[locale] ?? (string?)n?["name"];
+        var items = new Dictionary<string, string>();
+        var options = new Dictionary<string, string>();
+        void Add(Dictionary<string, string> to, JsonNode? n) { if ((string?)n?["id"] is { Length: > 0 } id && Name(n, locale) is { Length: > 0 } name) to[id] = name; }
+        foreach (var d in dishes)
+        {
+            Add(items, d);
+            foreach (var g in (d["variantGroups"] as JsonArray ?? []).OfType<JsonObject>())
+            {
+                Add(options, g);
+                foreach (var v in g["variants"] as JsonArray ?? []) Add(options, v);
+            }
+            foreach (var a in d["addons"] as JsonArray ?? []) Add(options, a);
+        }
+        return new State.MenuNames(items, options);
+    }
 }

@@ -122,6 +122,7 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     private HashSet<string>? _seenOrders;
     private HashSet<string> _calling = [];
     private readonly HashSet<string> _highlighted = [];
+    private readonly HashSet<string> _askedNames = [];
     private List<UnconfirmedNotice> _notices = [];
     private bool _foreground = true;
     private Task _loops = Task.CompletedTask;
@@ -209,12 +210,17 @@ public sealed class OrdersMonitorController : IAsyncDisposable
             catch (Exception e) when (e is not OperationCanceledException) { _log?.Warn("orders", "feed locations not read", e); }
             var feed = await _orders.LoadAsync(ct).ConfigureAwait(false);
             var shown = feed.Orders.Where(o => Options.AllLocations || locations.Any(l => l.Id == o.LocationId)).ToList();
-            // A live card whose order left the list (closed here or elsewhere) is asked to close.
+            // The menu's names are read again when a line names an item not asked for yet.
+            var names = Orders.MenuNames;
+            if (shown.SelectMany(o => o.ItemIds).Count(i => i.Id is not null && !names.Items.ContainsKey(i.Id) && _askedNames.Add(i.Id)) > 0)
+                try { names = await MenuNames.LoadAsync(Locale, ct).ConfigureAwait(false); }
+                catch (Exception e) when (e is not OperationCanceledException) { _log?.Warn("orders", "menu names not read", e); }
+            // A live card whose order left the list is asked to close (a closed order stays in it).
             var left = Detail.Summary is { } open && Orders.Orders.Any(o => o.OrderId == open.OrderId)
                 && !shown.Any(o => o.OrderId == open.OrderId);
             Orders = Filtered(Orders with
             {
-                Orders = shown, Locations = locations, Loading = false, Error = null, SyncedAtMs = feed.SyncedAtMs,
+                Orders = shown, Locations = locations, Loading = false, Error = null, SyncedAtMs = feed.SyncedAtMs, MenuNames = names,
                 PollingMode = _feed is not { Connected: true },
                 AcknowledgedWaiterCalls = Orders.AcknowledgedWaiterCalls
                     .Where(id => shown.Any(o => o.OrderId == id && o.WaiterCallActive)).ToHashSet(),

@@ -23,4 +23,22 @@ public sealed class ContourTests(BackendFixture backend)
         Assert.Equal("admin.example.test", brand.Domain);
         Assert.Null(auth.Contour.Sticky);
     }
+
+    [Fact]
+    public async Task AWriteRightAfterAContourSwitchReachesTheDataBucket()
+    {
+        var (s, id) = await backend.OwnerWithLocationAsync();
+        await using var _s = s;
+        // As the Account tab switches: the mode, then the sticky contour and the brand domain cleared.
+        var contour = s.Auth.Contour;
+        contour.SetMode(ContourMode.International);
+        contour.ClearSticky();
+        contour.SetBrandDomain(null);
+
+        var saved = await s.LocationsRepo.SaveLocationAsync(id, new() { ["currency"] = "USD" }, s.Life);
+
+        Assert.True(saved.Success, saved.Reason);
+        await s.RefreshLocationsAsync();
+        Assert.Equal("USD", s.Locations.Single().Currency);
+    }
 }

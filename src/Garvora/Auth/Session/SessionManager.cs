@@ -29,6 +29,7 @@ public sealed class SessionManager
     private Tokens? _tokens;
     private BrandInfo? _brand;
     private bool _dormant;
+    private bool _reread;  // the brand was forgotten on a contour change
     private (string? Person, WriterTrust Trust)? _trust;
 
     public SessionManager(string apiBase, ISecretStore secrets, HttpClient http, ICoreLog? log = null, Func<string?>? brandQuery = null)
@@ -49,8 +50,9 @@ public sealed class SessionManager
     /// <summary>Raised when the backend refuses the session's token.</summary>
     public event Action? SessionDormant;
 
-    /// <summary>The last brand info read; before that, one that knows only the API base.</summary>
-    public BrandInfo Brand => _brand ?? BrandInfo.Unknown(ApiBase);
+    /// <summary>The last brand info read; before that, one that knows only the API base. After a
+    /// contour change the first read asks the backend again, so the buckets are known before use.</summary>
+    public BrandInfo Brand => _brand ?? (_reread && _tokens is not null ? Reread() : null) ?? BrandInfo.Unknown(ApiBase);
 
     public BrandCircuit CurrentCircuit => Brand.Circuit;
     public string WsUrl => Brand.WsUrl;
@@ -72,7 +74,22 @@ public sealed class SessionManager
     }
 
     /// <summary>Forgets the brand info, so the next read asks the backend again (contour change).</summary>
-    public void ResetBrand() => _brand = null;
+    public void ResetBrand()
+    {
+        _brand = null;
+        _reread = true;
+    }
+
+    private BrandInfo? Reread()
+    {
+        _reread = false;
+        try { return BrandAsync().GetAwaiter().GetResult(); }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            _log?.Warn("auth", "brand info not read after a contour change", e);
+            return null;
+        }
+    }
 
     /// <summary>Reads the stored sign-in, if any, and the brand info (quietly when offline).</summary>
     public async Task RestoreAsync(CancellationToken ct = default)

@@ -687,6 +687,10 @@ public sealed class BusinessWindow : Window
             else
             {
                 await EndSessionAsync();
+                // Another person: their company is checked again, as after a sign-out.
+                _companyChecked = false;
+                _companyCheck = null;
+                CompanyMissing = false;
                 await ShowCurrentAsync();
             }
         });

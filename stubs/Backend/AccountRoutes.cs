@@ -13,19 +13,7 @@ public static class AccountRoutes
     public static void Map(WebApplication app, Store store)
     {
         app.MapGet("/account/signup-options", () =>
-        {
-            // The plan table is kept in plans.json; the free plan is seeded on first use.
-            var plans = store.Update("plans", d =>
-            {
-                d["free"] ??= new JsonObject
-                {
-                    ["code"] = "free",
-                    ["limits"] = new JsonObject { ["locations"] = 1, ["dishes"] = 50, ["staff"] = 2, ["devices"] = 1 },
-                };
-                return d.DeepClone().AsObject();
-            });
-            return Results.Ok(new JsonObject { ["freePlan"] = plans["free"]!.DeepClone() });
-        });
+            Results.Ok(new JsonObject { ["freePlan"] = Plans(store)["free"]!.DeepClone() }));
 
         app.MapGet("/account/bootstrap", (HttpRequest r) =>
             Tokens.Caller(store, r) is { } caller ? Results.Ok(Reply(store, caller)) : Results.StatusCode(401));
@@ -78,12 +66,29 @@ public static class AccountRoutes
         });
     }
 
+    /// <summary>The plan table, kept in plans.json; the free plan is seeded on first use.</summary>
+    internal static JsonObject Plans(Store store) => store.Update("plans", d =>
+    {
+        d["free"] ??= new JsonObject
+        {
+            ["code"] = "free",
+            ["limits"] = new JsonObject { ["locations"] = 1, ["dishes"] = 50, ["staff"] = 2, ["devices"] = 1 },
+        };
+        return d.DeepClone().AsObject();
+    });
+
+    /// <summary>The owner's plan (accounts.json; free until paid).</summary>
+    internal static string PlanOf(Store store, string owner) => (string?)store.Doc("accounts")[owner]?["plan"] ?? "free";
+
+    /// <summary>The owner's plan's limit of a kind (staff, locations…); null when the plan sets none.</summary>
+    internal static int? Limit(Store store, string owner, string kind) => (int?)Plans(store)[PlanOf(store, owner)]?["limits"]?[kind];
+
     /// <summary>Where the caller's owner account stands: no company yet, or completed with it.</summary>
     private static JsonObject Reply(Store store, JsonObject caller)
     {
         var owner = (string)caller["owner"]!;
         if (store.Doc("companies")[owner] is not JsonObject company)
-            return new JsonObject { ["step"] = (string?)caller["role"] == "owner" ? "create_owner" : "no_company" };
+            return new JsonObject { ["step"] = "no_company" };
         return new JsonObject
         {
             ["step"] = "completed",

@@ -133,7 +133,7 @@ public sealed class SignInTests(BackendFixture backend)
         var flow = lifecycle.CreateOwnerSignup("business", "windows_direct");
 
         Assert.IsType<BootstrapReply.Pending>(await flow.CheckAfterSignInAsync());
-        Assert.Equal(OwnerSignupStep.CreateOwner, flow.Step);
+        Assert.Equal(OwnerSignupStep.NoCompany, flow.Step);
         flow.CompanyName = "Cafe Nord";
         flow.BusinessType = "salon";
         await flow.ContinueAsync();

@@ -33,7 +33,7 @@ public enum OwnerSignupStep
     Activation,
     Verification,
     Billing,
-    /// <summary>Signed in as someone who is no owner and has no company.</summary>
+    /// <summary>Signed in, and the account has no company yet: the owner creates it from the form.</summary>
     NoCompany,
     Completed,
 }
@@ -80,14 +80,14 @@ public sealed class OwnerSignupFlow(SessionManager sessions, string app, string 
     public async Task<BootstrapReply> CheckAfterSignInAsync(CancellationToken ct = default) =>
         Apply(await SendAsync(HttpMethod.Get, null, ct).ConfigureAwait(false));
 
-    /// <summary>Moves the setup on from its step: at <see cref="OwnerSignupStep.CreateOwner"/> it
-    /// creates the company from the form; at any other step it asks again.</summary>
+    /// <summary>Moves the setup on from its step: at <see cref="OwnerSignupStep.CreateOwner"/> or
+    /// <see cref="OwnerSignupStep.NoCompany"/> it creates the company from the form; at any other step it asks again.</summary>
     public async Task ContinueAsync(CancellationToken ct = default)
     {
         Error = null;
         try
         {
-            if (Step != OwnerSignupStep.CreateOwner || string.IsNullOrWhiteSpace(CompanyName))
+            if (Step is not (OwnerSignupStep.CreateOwner or OwnerSignupStep.NoCompany) || string.IsNullOrWhiteSpace(CompanyName))
             {
                 await CheckAfterSignInAsync(ct).ConfigureAwait(false);
                 return;

@@ -43,7 +43,7 @@ public sealed class OwnerSignupView : UserControl
         var error = Views.Error();
         Views.Show(error, _flow.Error is { } e ? OwnerSignupStrings.Failed(e) : null);
         var column = Views.Column(Views.Title(_brand ?? OwnerSignupStrings.CompanyTitle));
-        if (_flow.Step == OwnerSignupStep.CreateOwner)
+        if (_flow.Step is OwnerSignupStep.CreateOwner or OwnerSignupStep.NoCompany)
         {
             var name = new TextBox { Text = _flow.CompanyName };
             var type = new ComboBox { ItemsSource = Types.Select(t => t.Label()).ToList() };

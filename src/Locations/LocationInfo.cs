@@ -10,7 +10,7 @@ public sealed record LocationInfo(string Id, string DisplayName, string S3Prefix
 
     /// <summary>From a stored location profile (its id in "id").</summary>
     public static LocationInfo? FromProfile(JsonObject o) => (string?)o["id"] is { Length: > 0 } id
-        ? new LocationInfo(id, (string?)o["displayName"] ?? (string?)o["name"] ?? id,
+        ? new LocationInfo(id, (string?)o["name"] ?? (string?)o["displayName"] ?? id,
             (string?)o["s3Prefix"] ?? id.ToUpperInvariant(), (string?)o["currency"] ?? "GEL",
             (string?)o["timezone"], (bool?)o["active"] ?? true)
         {

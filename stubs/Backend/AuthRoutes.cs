@@ -84,7 +84,7 @@ public static class AuthRoutes
             var grant = store.Update("social-codes", d => d.Remove(code, out var g) ? g as JsonObject : null);
             if (grant is null || (string?)grant["appId"] != (string?)body["appId"] ||
                 (long?)grant["exp"] < DateTimeOffset.UtcNow.ToUnixTimeSeconds() ||
-                store.Doc("users")[(string?)grant["email"] ?? ""] is not JsonObject user || user["deleted"] is not null)
+                store.Doc("users")[(string?)grant["email"] ?? ""] is not JsonObject user || Barred(store, user))
                 return Results.Json(new { error = "not_authorized" }, statusCode: 401);
             return Results.Ok(Issue(store, user));
         });
@@ -94,7 +94,7 @@ public static class AuthRoutes
             var token = (string?)body["refreshToken"];
             var email = token is null ? null : (string?)store.Doc("refresh")[token];
             var user = email is null ? null : store.Doc("users")[email] as JsonObject;
-            if (user is null || user["deleted"] is not null)
+            if (user is null || Barred(store, user))
                 return Results.Json(new { error = "not_authorized" }, statusCode: 401);
             var tokens = Issue(store, user, token);
             return Results.Ok(tokens);
@@ -137,11 +137,15 @@ public static class AuthRoutes
     private static JsonObject? Check(Store store, string? email, string? password)
     {
         var user = email is null ? null : store.Doc("users")[email] as JsonObject;
-        if (user is null || user["deleted"] is not null || password is null) return null;
+        if (user is null || Barred(store, user) || password is null) return null;
         var hash = Hash(password, Convert.FromBase64String((string)user["salt"]!));
         return CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(hash), Encoding.ASCII.GetBytes((string)user["hash"]!))
             ? user : null;
     }
+
+    /// <summary>A removed user, or an employee the owner has blocked (staff.json "active": false).</summary>
+    internal static bool Barred(Store store, JsonObject user) =>
+        user["deleted"] is not null || (bool?)store.Doc("staff")[(string?)user["sub"] ?? ""]?["active"] == false;
 
     private static string? Email(JsonObject body) =>
         ((string?)body["email"])?.Trim().ToLowerInvariant() is { } e && e.Contains('@') ? e : null;
@@ -193,6 +197,6 @@ public static class Tokens
         var claims = JsonNode.Parse(Store.FromBase64Url(parts[1])) as JsonObject;
         if (claims is null || (long?)claims["exp"] < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return null;
         var user = store.Doc("users")[(string?)claims["email"] ?? ""] as JsonObject;
-        return user is null || user["deleted"] is not null || (string?)user["sub"] != (string?)claims["sub"] ? null : claims;
+        return user is null || AuthRoutes.Barred(store, user) || (string?)user["sub"] != (string?)claims["sub"] ? null : claims;
     }
 }

@@ -17,7 +17,7 @@ public static class CodesRoutes
             var owner = (string)caller["owner"]!;
             var bucket = StorageRoutes.DataBucket(store);
             var allowed = (string?)caller["role"] == "owner" ? null
-                : (store.Doc("staff")[(string)caller["sub"]!]?["locations"] as JsonArray)?.Select(n => (string?)n).ToHashSet() ?? [];
+                : (store.Doc("staff")[(string)caller["sub"]!]?["locations"] as JsonArray)?.Select(n => (string?)n).ToHashSet();
             var names = new Dictionary<string, string>();
             foreach (var (id, doc) in Docs(store, bucket, $"users/{owner}/locations"))
                 if (allowed is null || allowed.Contains(id))

@@ -6,9 +6,9 @@ namespace Backend;
 
 /// <summary>The locations function: the caller's locations, read from their stored profiles
 /// (users/{owner}/locations/{id}.json in the data bucket). The owner sees every location, staff
-/// only the ones listed for them in staff.json. Also the payment-provider connection: no payment
-/// service is reached, so a connection is recorded in test mode only and never makes real payments
-/// possible; the credentials are not kept.</summary>
+/// only the ones listed for them in staff.json (all of them when none are listed). Also the
+/// payment-provider connection: no payment service is reached, so a connection is recorded in test
+/// mode only and never makes real payments possible; the credentials are not kept.</summary>
 public static class LocationsRoutes
 {
     public static void Map(WebApplication app, Store store)
@@ -20,7 +20,7 @@ public static class LocationsRoutes
             var bucket = StorageRoutes.DataBucket(store);
             var dir = Path.Combine(store.Dir, "objects", bucket, "users", owner, "locations");
             var allowed = (string?)caller["role"] == "owner" ? null
-                : (store.Doc("staff")[(string)caller["sub"]!]?["locations"] as JsonArray)?.Select(n => (string?)n).ToHashSet() ?? [];
+                : (store.Doc("staff")[(string)caller["sub"]!]?["locations"] as JsonArray)?.Select(n => (string?)n).ToHashSet();
             var list = new JsonArray();
             if (Directory.Exists(dir))
                 foreach (var file in Directory.GetFiles(dir, "*.json").Order())

@@ -34,6 +34,9 @@ public static class StaffRoutes
             if (email.Length > 0 && store.Doc("staff").Select(kv => kv.Value).OfType<JsonObject>()
                     .Any(e => (string?)e["owner"] == owner && (string?)e["email"] == email))
                 return Error(409, "email_already_employee");
+            if (AccountRoutes.Limit(store, owner, "staff") is { } limit &&
+                store.Doc("staff").Select(kv => kv.Value).OfType<JsonObject>().Count(e => (string?)e["owner"] == owner) >= limit)
+                return Error(403, "limit");
             string? fail = null;
             var sub = Guid.NewGuid().ToString("N");
             if (hasLogin)

@@ -9,8 +9,9 @@ namespace Backend;
 /// <summary>The consultant's knowledge base: it answers from the owner's own stored data (the
 /// JSON objects under users/{owner}/ in the data bucket, e.g. menu and orders) by simple
 /// retrieval: every named record is scored by the question's words, and the best ones make the
-/// answer. Collections are the top folders. No speech recognition or synthesis here: a recorded
-/// clip is refused (the app then says it could not recognise speech) and answers carry no audio.</summary>
+/// answer. Asking needs a paid plan (accounts.json). Collections are the top folders. No speech
+/// recognition or synthesis here: a recorded clip is refused (the app then says it could not
+/// recognise speech) and answers carry no audio.</summary>
 public static class TalkRoutes
 {
     private const int TopRecords = 3;
@@ -30,6 +31,9 @@ public static class TalkRoutes
         app.MapPost("/talk/ask", (JsonObject body, HttpRequest r) =>
         {
             if (Tokens.Caller(store, r) is not { } caller) return Results.StatusCode(401);
+            // The assistant is not in the free plan: refused as the subscription's refusal.
+            if (AccountRoutes.PlanOf(store, (string)caller["owner"]!) == "free")
+                return Results.Json(new { error = "subscription" }, statusCode: 403);
             var question = ((string?)body["question"])?.Trim();
             if (string.IsNullOrEmpty(question))
                 return Results.Json(new { error = body["clip"] is null ? "empty" : "stt" }, statusCode: 422);

@@ -18,10 +18,12 @@ public sealed class BackendFixture : IAsyncLifetime
     private readonly string _temp = Directory.CreateTempSubdirectory("garvora-tests-").FullName;
 
     public string Address { get; private set; } = "";
+    /// <summary>The stand-in's data folder (its JSON documents), for a test to set stored state.</summary>
+    public string DataDir => Path.Combine(_temp, "backend");
 
     public async Task InitializeAsync()
     {
-        _app = BackendApp.Build(Path.Combine(_temp, "backend"), "http://127.0.0.1:0");
+        _app = BackendApp.Build(DataDir, "http://127.0.0.1:0");
         await _app.StartAsync();
         Address = BackendApp.Address(_app);
     }

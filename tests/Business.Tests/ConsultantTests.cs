@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json.Nodes;
 using Garvora.Core.Storage;
 using Garvora.Talk.Api;
 using Garvora.Talk.Audio;
@@ -35,6 +36,18 @@ public sealed class ConsultantTests(BackendFixture backend)
 
         var answered = new TaskCompletionSource();
         session.StateChanged += s => { if (s is TalkState.AnsweredState or TalkState.FailedState) answered.TrySetResult(); };
+        // The free plan has no assistant: refused as the subscription's refusal, with the top-up.
+        session.AskText("What does the borscht cost?");
+        await answered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("subscription", Assert.IsType<TalkState.FailedState>(session.State).Code);
+        Assert.True(ConsultantText.ShowsTopUp(session.State));
+
+        // A paid plan, stored in the stand-in's account file by the test.
+        var accountsFile = Path.Combine(backend.DataDir, "accounts.json");
+        var accounts = File.Exists(accountsFile) ? JsonNode.Parse(File.ReadAllText(accountsFile))!.AsObject() : [];
+        accounts[owner!] = new JsonObject { ["plan"] = "pro" };
+        File.WriteAllText(accountsFile, accounts.ToJsonString());
+        answered = new TaskCompletionSource();
         session.AskText("What does the borscht cost?");
         await answered.Task.WaitAsync(TimeSpan.FromSeconds(10));
 

@@ -49,16 +49,19 @@ public sealed class LocationsStaffTests(BackendFixture backend)
         await s.LocationsRepo.SaveLocationAsync(id, LocationCodec.Diff(LocationCodec.FromProfile(null), original), s.Life);
         var edited = LocationCodec.FromProfile(await ProfileAsync(s, id)) with
         {
-            DisplayName = "Harbour Bar", SocialLinks = new Dictionary<string, string>(), TipsEnabled = true, HoursEnabled = true,
+            Name = "Harbour Bar", SocialLinks = new Dictionary<string, string>(), TipsEnabled = true, HoursEnabled = true,
             WorkingHours = new Dictionary<string, WorkingDay> { ["monday"] = new([new WorkingPeriod("09:00", "18:00")], false) },
             ScheduleExceptions = [new ScheduleException("2026-12-31", "", "", "", true)],
         };
         var saved = await s.LocationsRepo.SaveLocationAsync(id, LocationCodec.Diff(original, edited), s.Life);
         Assert.True(saved.Success, saved.Reason);
         var reread = LocationCodec.FromProfile(await ProfileAsync(s, id));
-        Assert.Equal(("Harbour Bar", "DE", true), (reread.DisplayName, reread.Country, reread.TipsEnabled));
+        Assert.Equal(("Harbour Bar", "DE", true), (reread.Name, reread.Country, reread.TipsEnabled));
         Assert.Empty(reread.SocialLinks);
         Assert.Empty(LocationCodec.Diff(edited, reread));
+        // The list shows the name as the editor wrote it.
+        await s.RefreshLocationsAsync();
+        Assert.Equal("Harbour Bar", s.Locations.Single().DisplayName);
 
         Assert.True((await s.LocationsRepo.ArchiveLocationAsync(id, s.Life)).Success);
         await s.RefreshLocationsAsync();
@@ -150,6 +153,24 @@ public sealed class LocationsStaffTests(BackendFixture backend)
         var bob = Assert.IsType<StaffResult<StaffEmployee>.Ok>(r).Value;
         var again = await c.CreateAsync("Bob", email, "waiter", "longpass1", true, false, s.Life);
         Assert.Equal(StaffErrorKind.EmailAlreadyEmployee, StaffErrors.Kind(Assert.IsType<StaffResult<StaffEmployee>.Err>(again).Code));
+        // The free plan takes two employees: the third is refused.
+        Assert.IsType<StaffResult<StaffEmployee>.Ok>(await c.CreateAsync("Carl", "", "cook", "", false, false, s.Life));
+        var third = await c.CreateAsync("Dan", "", "cook", "", false, false, s.Life);
+        Assert.Equal(StaffErrorKind.Limit, StaffErrors.Kind(Assert.IsType<StaffResult<StaffEmployee>.Err>(third).Code));
+
+        // Bob, with no locations of his own listed, works in the owner's; once blocked he cannot sign in.
+        var (hall, _) = await s.LocationsRepo.CreateLocationAsync("Hall", "EUR", "DE", s.Life);
+        var bobLayout = backend.NewLayout();
+        var bobAuth = backend.NewAuth(bobLayout);
+        await bobAuth.Gateway.SignInAsync(email, "longpass1");
+        await using (var bs = new BusinessSession(bobAuth, bobLayout, new BusinessPrefs(Path.Combine(bobLayout.Root, BusinessPrefs.FileName)), NullLog.Instance))
+        {
+            await bs.StartAsync();
+            Assert.Equal([hall], bs.Locations.Select(l => l.Id));
+        }
+        Assert.IsType<StaffResult<StaffUpdate>.Ok>(await c.SetActiveAsync(bob.Sub, false, s.Life));
+        var refused = await Assert.ThrowsAsync<AuthRefusedException>(() => backend.NewAuth().Gateway.SignInAsync(email, "longpass1"));
+        Assert.Equal("not_authorized", refused.Code);
 
         // Two shifts this month: one worked 8:00–16:30 (planned 8:00–16:00, clocked in 10 min late),
         // one planned 4 h and never started.

@@ -328,18 +328,21 @@ internal sealed class LoginCodesPanel : UserControl
         try
         {
             (string Id, Garvora.Core.Models.SignalResult Result) result;
+            NewDeviceCode? device = null;
             if (_kind == LoginCodeKind.Device)
             {
                 var target = (screenBox!.SelectedItem as ComboBoxItem)?.Tag as DeviceTarget ?? DeviceTarget.OrdersMonitor;
                 var locations = locChecks.Where(x => x.IsChecked == true).Select(x => (string)x.Tag!).ToList();
                 var perms = permChecks.Where(p => p.Value.IsChecked == true).Select(p => p.Key).ToHashSet();
                 var expiresAt = LoginCodesCodec.ExpiresAt((expiryBox!.SelectedItem as ComboBoxItem)?.Tag as int?, DateTimeOffset.UtcNow);
-                result = await _repo.CreateDeviceAsync(new NewDeviceCode(name.Text.Trim(), target, locations, expiresAt, pinDigits, perms), taken, _screen.Session.Life);
+                device = new NewDeviceCode(name.Text.Trim(), target, locations, expiresAt, pinDigits, perms);
+                result = await _repo.CreateDeviceAsync(device, taken, _screen.Session.Life);
             }
             else result = await _repo.CreateAdminAsync(name.Text.Trim(), pinDigits, taken, _screen.Session.Life);
             if (!result.Result.Success) { _screen.Toast(ConnectDeviceStrings.SaveFailed); return; }
             _screen.Toast(ConnectDeviceStrings.CodeCreated(result.Id.ToUpperInvariant()));
-            _codes = [.. _codes ?? [], new LoginCodeItem(result.Id, _kind, name.Text.Trim(), DateTimeOffset.UtcNow.ToString("O"), null, null, null, pinDigits is not null, null)];
+            _codes = [.. _codes ?? [], new LoginCodeItem(result.Id, _kind, name.Text.Trim(), DateTimeOffset.UtcNow.ToString("O"),
+                device?.Target.Wire, device?.ExpiresAt, device?.LocationIds, pinDigits is not null, device?.Permissions)];
             Render();
         }
         catch (Exception ex) when (ex is not OperationCanceledException) { _screen.Toast(ConnectDeviceStrings.SaveFailed); }

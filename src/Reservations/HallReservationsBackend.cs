@@ -6,7 +6,7 @@ using Garvora.Orders.Hall;
 namespace BrareTec.Reservations;
 
 /// <summary>The hall's bookings and tables of a location ("reservations.json" in its hall folder,
-/// beside the class sessions), read and changed under the booking rules.</summary>
+/// beside the class sessions; the bookings by id), read and changed under the booking rules.</summary>
 public sealed class HallReservationsBackend(HallRepository hall, Func<string, string> prefixOf, IS3Storing storage, string publicBase)
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
@@ -18,32 +18,30 @@ public sealed class HallReservationsBackend(HallRepository hall, Func<string, st
 
     public async Task<(IReadOnlyList<HallTable> Tables, IReadOnlyList<Reservation> Bookings)> LoadAsync(string locationId, CancellationToken ct = default)
     {
-        var doc = await Hall.ReadAsync(FolderOf(locationId), Doc, ct).ConfigureAwait(false);
+        var doc = await Hall.ReadAsync(FolderOf(locationId), Doc, ct: ct).ConfigureAwait(false);
         return (doc?["tables"].Deserialize<List<HallTable>>(Json) ?? [], Bookings(doc, locationId));
     }
 
     /// <summary>Applies a change to one booking and stores it. The change returns the new booking or
     /// a refusal code; a live booking that would share its table with another at the same time is
-    /// refused ("table_conflict").</summary>
+    /// refused ("table_conflict"). The change goes as a signal on the last bookings read when there
+    /// is no network, and waits in the queue.</summary>
     public async Task<RsvWrite> ChangeAsync(string locationId, string id, Func<Reservation, (Reservation? Next, string? Refusal)> change, CancellationToken ct = default)
     {
         var folder = FolderOf(locationId);
-        var doc = await Hall.ReadAsync(folder, Doc, ct).ConfigureAwait(false) ?? new JsonObject();
-        var all = Bookings(doc, locationId);
+        var all = Bookings(await Hall.ReadAsync(folder, Doc, orLast: true, ct).ConfigureAwait(false), locationId);
         if (all.FirstOrDefault(r => r.Id == id) is not { } current) return new RsvWrite(null, null, NotFound: true);
         var (next, refusal) = change(current);
         if (next is null) return new RsvWrite(null, refusal ?? "invalid_transition");
         if (ReservationsBook.IsLive(next) && ReservationsBook.Clashes(next, next.CodeId, next.Start, ReservationsBook.Duration(next), all))
             return new RsvWrite(null, "table_conflict");
-        var list = (JsonArray)doc["reservations"]!;
-        var at = list.Select((n, i) => (n, i)).First(x => (string?)x.n?["id"] == id).i;
-        list[at] = JsonSerializer.SerializeToNode(next, Json);
-        await Hall.WriteAsync(folder, Doc, doc, ct).ConfigureAwait(false);
-        return new RsvWrite(next, null);
+        var sent = await Hall.SendAsync(folder, Doc, new JsonObject { ["reservations"] = new JsonObject { [id] = JsonSerializer.SerializeToNode(next, Json) } }, ct).ConfigureAwait(false);
+        return sent.Success ? new RsvWrite(next, null) : new RsvWrite(null, sent.Reason ?? "failed");
     }
 
     private static List<Reservation> Bookings(JsonObject? doc, string locationId) =>
-        (doc?["reservations"].Deserialize<List<Reservation>>(Json) ?? []).Select(r => r with { LocationId = r.LocationId ?? locationId }).ToList();
+        (doc?["reservations"] as JsonObject ?? []).Select(p => p.Value.Deserialize<Reservation>(Json)! with { Id = p.Key })
+            .Select(r => r with { LocationId = r.LocationId ?? locationId }).ToList();
 }
 
 /// <summary>The outcome of a change: the stored booking, or the refusal code, or not found.</summary>

@@ -15,9 +15,10 @@ public sealed class ReservationsController(HallReservationsBackend backend, Func
     public DateOnly Today => DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(_clock.GetUtcNow(), Zone).DateTime);
     private DateOnly Day => Ui.Day == default ? Today : Ui.Day;
 
-    /// <summary>The day's bookings by start; finished ones (completed, cancelled, no-show) only when asked.</summary>
+    /// <summary>The day's bookings by start; finished ones (completed, cancelled, no-show) only when
+    /// asked, or the one in focus.</summary>
     public IReadOnlyList<Reservation> DayList => (Ui.Canon ?? [])
-        .Where(r => ReservationsBook.LocalDay(r, Zone) == Day && (Ui.ShowFinished || ReservationsBook.IsLive(r)))
+        .Where(r => ReservationsBook.LocalDay(r, Zone) == Day && (Ui.ShowFinished || ReservationsBook.IsLive(r) || r.Id == Ui.FocusId))
         .OrderBy(r => ReservationsBook.StartOf(r)).ToList();
 
     public int PendingOnDay => (Ui.Canon ?? []).Count(r => r.Status == "pending" && ReservationsBook.LocalDay(r, Zone) == Day);

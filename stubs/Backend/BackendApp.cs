@@ -28,7 +28,7 @@ public static class BackendApp
         DeviceRoutes.Map(app, store);
         StaffRoutes.Map(app, store);
         ShiftTasksRoutes.Map(app, store);
-        SalonRoutes.Map(app, store);
+        HallRoutes.Map(app, store);
         PushRoutes.Map(app, store);
         GuestChatRoutes.Map(app, store);
         ImageRoutes.Map(app, store);

@@ -10,7 +10,7 @@ namespace Backend;
 /// <summary>Customer orders and the live channel: a placed order is stored in the orders bucket
 /// ({owner}/{location}/{id}.json), its row is added to the owner's aggregate
 /// (users/{owner}/orders.user.json in the data bucket), and every websocket of that owner (/ws,
-/// bearer token) is told "orders.changed".</summary>
+/// bearer token) is told "orders.changed" (and "salon.changed" when a salon booking changes).</summary>
 public static class OrdersRoutes
 {
     public static void Map(WebApplication app, Store store)
@@ -65,6 +65,7 @@ public static class OrdersRoutes
         });
 
         OrderActionsRoutes.Map(app, store, owner => NotifyAsync(live, owner));
+        SalonRoutes.Map(app, store, owner => NotifyAsync(live, owner, "salon.changed"));
 
         app.Map("/ws", async (HttpContext c) =>
         {
@@ -134,10 +135,11 @@ public static class OrdersRoutes
         }
     }
 
-    private static async Task NotifyAsync(ConcurrentDictionary<string, ConcurrentDictionary<WebSocket, SemaphoreSlim>> live, string owner)
+    private static async Task NotifyAsync(ConcurrentDictionary<string, ConcurrentDictionary<WebSocket, SemaphoreSlim>> live, string owner,
+        string type = "orders.changed")
     {
         if (!live.TryGetValue(owner, out var set)) return;
-        var message = Encoding.UTF8.GetBytes("{\"type\":\"orders.changed\"}");
+        var message = Encoding.UTF8.GetBytes(new JsonObject { ["type"] = type }.ToJsonString());
         // One message at a time per socket: two orders placed together must not send at once.
         foreach (var (socket, gate) in set)
         {

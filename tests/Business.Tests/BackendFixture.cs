@@ -18,10 +18,12 @@ public sealed class BackendFixture : IAsyncLifetime
     private readonly string _temp = Directory.CreateTempSubdirectory("garvora-tests-").FullName;
 
     public string Address { get; private set; } = "";
+    /// <summary>The stand-in's data folder (a second stand-in started over it shares its data).</summary>
+    public string DataDir => Path.Combine(_temp, "backend");
 
     public async Task InitializeAsync()
     {
-        _app = BackendApp.Build(Path.Combine(_temp, "backend"), "http://127.0.0.1:0");
+        _app = BackendApp.Build(DataDir, "http://127.0.0.1:0");
         await _app.StartAsync();
         Address = BackendApp.Address(_app);
     }
@@ -32,11 +34,12 @@ public sealed class BackendFixture : IAsyncLifetime
         try { Directory.Delete(_temp, true); } catch (IOException) { }
     }
 
-    /// <summary>A fresh app folder whose API-base setting (settings.json) points at the stand-in.</summary>
-    public AppDataLayout NewLayout()
+    /// <summary>A fresh app folder whose API-base setting (settings.json) points at the stand-in (or
+    /// the address given).</summary>
+    public AppDataLayout NewLayout(string? address = null)
     {
         var root = Directory.CreateDirectory(Path.Combine(_temp, "app-" + Guid.NewGuid().ToString("N"))).FullName;
-        File.WriteAllText(Path.Combine(root, "settings.json"), new JsonObject { ["apiBase"] = Address }.ToJsonString());
+        File.WriteAllText(Path.Combine(root, "settings.json"), new JsonObject { ["apiBase"] = address ?? Address }.ToJsonString());
         return new AppDataLayout(root);
     }
 
@@ -50,9 +53,9 @@ public sealed class BackendFixture : IAsyncLifetime
     }
 
     /// <summary>A started session of a new owner with one location, created as the app creates it.</summary>
-    public async Task<(BusinessSession S, string Location)> OwnerWithLocationAsync()
+    public async Task<(BusinessSession S, string Location)> OwnerWithLocationAsync(string? address = null)
     {
-        var layout = NewLayout();
+        var layout = NewLayout(address);
         var auth = NewAuth(layout);
         await auth.Gateway.SignUpAsync(NewEmail(), "secret-1", "Ann Owner");
         var s = new BusinessSession(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);

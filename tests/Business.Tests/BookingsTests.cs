@@ -1,6 +1,6 @@
 using System.Net.Http.Json;
-using System.Text;
 using System.Text.Json.Nodes;
+using Backend;
 using BrareTec.Enrollments;
 using BrareTec.Leads;
 using BrareTec.Reservations;
@@ -20,27 +20,40 @@ public sealed class BookingsTests(BackendFixture backend)
         loc => s.Locations.FirstOrDefault(l => l.Id == loc)?.S3Prefix is { Length: > 0 } p ? p : s.Monitor.OrderFolder(loc),
         s.Auth.Storage, s.Brand.OrdersPublicBase);
 
-    private static Task SeedAsync(BusinessSession s, HallReservationsBackend bridge, string loc, string name, JsonObject doc) =>
-        bridge.Hall.WriteAsync(bridge.FolderOf(loc), name, doc);
+    /// <summary>A guest's request on the booking pages (no sign-in); the id of what it made.</summary>
+    private async Task<string> GuestAsync(string path, object body)
+    {
+        using var http = new HttpClient();
+        using var r = await http.PostAsJsonAsync(backend.Address + path, body);
+        r.EnsureSuccessStatusCode();
+        return r.StatusCode == System.Net.HttpStatusCode.NoContent ? "" : (string)(await r.Content.ReadFromJsonAsync<JsonObject>())!["id"]!;
+    }
+
+    private static string At(DateOnly day, int h) => ReservationsBook.IsoAt(day, new TimeOnly(h, 0), TimeZoneInfo.Utc);
 
     [Fact]
-    public async Task AHallBookingIsConfirmedATableClashRefusedAndSeated()
+    public async Task GuestsHallBookingsAreConfirmedATableClashRefusedSeatedAndACancelledOneOpensFromItsLink()
     {
         var (s, loc) = await backend.OwnerWithLocationAsync();
+        await using var _s = s;
         var bridge = Bridge(s);
-        var day = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(1);
-        string At(int h) => ReservationsBook.IsoAt(day, new TimeOnly(h, 0), TimeZoneInfo.Utc);
-        await SeedAsync(s, bridge, loc, "reservations.json", new JsonObject
+        // The floor plan, as the admin web keeps it.
+        await bridge.Hall.SendAsync(bridge.FolderOf(loc), "reservations.json", new JsonObject
         {
             ["tables"] = new JsonArray(new JsonObject { ["id"] = "t1", ["name"] = "Window" }, new JsonObject { ["id"] = "t2", ["name"] = "Bar" }),
-            ["reservations"] = new JsonArray(
-                new JsonObject { ["id"] = "a", ["status"] = "pending", ["name"] = "Ann", ["partySize"] = 2, ["start"] = At(19), ["durationMinutes"] = 120, ["codeId"] = "t1" },
-                new JsonObject { ["id"] = "b", ["status"] = "pending", ["name"] = "Bob", ["partySize"] = 4, ["start"] = At(20), ["durationMinutes"] = 90, ["codeId"] = "t2" }),
         });
+        var day = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(1);
+        var path = $"/public/hall/{s.OwnerSub}/{loc}/reservations";
+        var ann = await GuestAsync(path, new { name = "Ann", partySize = 2, start = At(day, 19), durationMinutes = 120, codeId = "t1" });
+        var bob = await GuestAsync(path, new { name = "Bob", partySize = 4, start = At(day, 20), durationMinutes = 90, codeId = "t2" });
+        using (var http = new HttpClient())
+        using (var clash = await http.PostAsJsonAsync(backend.Address + path, new { name = "Cy", start = At(day, 20), codeId = "t1" }))
+            Assert.Equal(System.Net.HttpStatusCode.Conflict, clash.StatusCode);
+
         var c = new ReservationsController(bridge, _ => TimeZoneInfo.Utc);
         await c.SelectAsync(loc);
         c.SetDay(day);
-        Assert.Equal(["a", "b"], c.DayList.Select(r => r.Id));
+        Assert.Equal([ann, bob], c.DayList.Select(r => r.Id));
         Assert.Equal(2, c.PendingOnDay);
         Assert.Equal("Window", c.Ui.TableName(c.DayList[0]));
 
@@ -48,54 +61,93 @@ public sealed class BookingsTests(BackendFixture backend)
         Assert.Equal(RsvNotice.SavedConfirmed, c.Ui.Notice);
 
         // Bob at the window table while Ann holds it (19:00–21:00) is a double booking.
-        var bob = c.DayList.Single(r => r.Id == "b");
-        Assert.True(c.Overlaps(bob with { CodeId = "t1" }, bob.Start, 90));
-        await c.AssignTableAsync(bob, c.Ui.Tables.Single(t => t.Id == "t1"));
+        var b = c.DayList.Single(r => r.Id == bob);
+        Assert.True(c.Overlaps(b with { CodeId = "t1" }, b.Start, 90));
+        await c.AssignTableAsync(b, c.Ui.Tables.Single(t => t.Id == "t1"));
         Assert.Equal(RsvNotice.Rejected, c.Ui.Notice);
         Assert.Equal("table_conflict", c.Ui.NoticeReason);
+        await c.ActAsync(c.DayList.Single(r => r.Id == ann), RsvAction.Seat);
 
-        await c.ActAsync(c.DayList.Single(r => r.Id == "a"), RsvAction.Seat);
+        // Bob cancels: the link of that push opens his day with his finished booking on it.
+        await GuestAsync($"{path}/{bob}/cancel", new { });
         var again = new ReservationsController(Bridge(s), _ => TimeZoneInfo.Utc);
-        await again.SelectAsync(loc);
-        Assert.Equal("seated", again.Ui.Canon!.Single(r => r.Id == "a").Status);
-        Assert.Equal("t2", again.Ui.Canon!.Single(r => r.Id == "b").CodeId);
+        await again.OpenTargetAsync(bob, loc);
+        Assert.Equal([(ann, "seated", "t1"), (bob, "cancelled", "t2")], again.DayList.Select(r => (r.Id, r.Status, r.CodeId)));
     }
 
     [Fact]
-    public async Task AConfirmedSeatTakesAPlaceAndAFullClassRefusesTheNext()
+    public async Task AConfirmMadeOfflineWaitsInTheQueueAndIsSentLaterWithoutLosingAGuestsBooking()
+    {
+        // A second stand-in over the same data: stopping it takes the network from the session on it.
+        await using var edge = BackendApp.Build(backend.DataDir, "http://127.0.0.1:0");
+        await edge.StartAsync();
+        var (s, loc) = await backend.OwnerWithLocationAsync(BackendApp.Address(edge));
+        var (layout, owner) = (s.Auth.Layout, s.OwnerSub);
+        var day = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(1);
+        var path = $"/public/hall/{owner}/{loc}/reservations";
+        var ann = await GuestAsync(path, new { name = "Ann", start = At(day, 19) });
+        var c = new ReservationsController(Bridge(s), _ => TimeZoneInfo.Utc);
+        await c.SelectAsync(loc);
+
+        await edge.StopAsync(new CancellationTokenSource(200).Token);
+        await c.ActAsync(c.Ui.Canon!.Single(), RsvAction.Confirm);
+        Assert.Equal((RsvNotice.SavedConfirmed, "confirmed"), (c.Ui.Notice, c.Ui.Canon!.Single().Status));
+        Assert.Contains(s.Sync.Items, i => i.Key.EndsWith("/reservations.json") && !i.Failed);
+        var bob = await GuestAsync(path, new { name = "Bob", start = At(day, 20) });
+        await s.DisposeAsync();
+
+        // The next run finds the network: the confirm goes out, and Bob's booking made meanwhile stays.
+        File.WriteAllText(Path.Combine(layout.Root, "settings.json"), new JsonObject { ["apiBase"] = backend.Address }.ToJsonString());
+        var auth = backend.NewAuth(layout);
+        await auth.Sessions.RestoreAsync();
+        await using var next = new BusinessSession(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);
+        var sent = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        next.Sync.Changed += () => { if (next.Sync.Items.Count == 0) sent.TrySetResult(); };
+        await next.StartAsync();
+        await sent.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var again = new ReservationsController(Bridge(next), _ => TimeZoneInfo.Utc);
+        await again.SelectAsync(loc);
+        Assert.Equal([(ann, "confirmed"), (bob, "pending")], again.Ui.Canon!.Select(r => (r.Id, r.Status)));
+    }
+
+    [Fact]
+    public async Task GuestsSeatsHoldPlacesUntilTheClassIsFullAndAConfirmPastItIsRefused()
     {
         var (s, loc) = await backend.OwnerWithLocationAsync();
+        await using var _s = s;
         var bridge = Bridge(s);
         var start = DateTimeOffset.UtcNow.AddDays(2);
-        await SeedAsync(s, bridge, loc, "classes.json", new JsonObject
+        await bridge.Hall.SendAsync(bridge.FolderOf(loc), "classes.json", new JsonObject
         {
-            ["sessions"] = new JsonArray(new JsonObject
-            {
-                ["id"] = "yoga", ["name"] = "Yoga", ["start"] = start, ["end"] = start.AddHours(1), ["capacity"] = 3,
-                ["seats"] = new JsonArray(
-                    new JsonObject { ["id"] = "s1", ["name"] = "Ann", ["state"] = "Confirmed", ["partySize"] = 1 },
-                    new JsonObject { ["id"] = "s2", ["name"] = "Bob", ["state"] = "Waitlisted", ["partySize"] = 2, ["wait"] = 1 },
-                    new JsonObject { ["id"] = "s3", ["name"] = "Cy", ["state"] = "Waitlisted", ["partySize"] = 1, ["wait"] = 2 }),
-            }),
+            ["sessions"] = new JsonObject { ["yoga"] = new JsonObject { ["name"] = "Yoga", ["start"] = start, ["end"] = start.AddHours(1), ["capacity"] = 3 } },
         });
+        var path = $"/public/classes/{s.OwnerSub}/{loc}/yoga/seats";
+        var ann = await GuestAsync(path, new { name = "Ann" });
+        var bob = await GuestAsync(path, new { name = "Bob", partySize = 2 });
+        var cy = await GuestAsync(path, new { name = "Cy" });
         var c = new ClassEnrollmentsController(new StorageEnrollmentsBackend(s.Env, bridge), _ => TimeZoneInfo.Utc);
-        await c.OpenTargetAsync(new EnrollmentTarget("yoga", "s2", null), [loc]);
+        await c.OpenTargetAsync(new EnrollmentTarget("yoga", bob, null), [loc]);
         Assert.Equal("yoga", c.Ui.FocusSession);
         var yoga = c.Ui.Sessions.Single();
-        Assert.Equal(1, yoga.Session.Reserved);
-
-        await c.ActAsync(yoga.Session, yoga.Seats.Single(x => x.Id == "s2"), SeatAction.Confirm);
-        Assert.Equal(EnrollNotice.Done, c.Ui.Notice);
-        yoga = c.Ui.Sessions.Single();
+        Assert.Equal([SeatState.Hold, SeatState.Hold, SeatState.Waitlisted], yoga.Seats.Select(x => x.State));
         Assert.Equal(3, yoga.Session.Reserved);
 
-        await c.ActAsync(yoga.Session, yoga.Seats.Single(x => x.Id == "s3"), SeatAction.Confirm);
+        await c.ActAsync(yoga.Session, yoga.Seats.Single(x => x.Id == bob), SeatAction.Confirm);
+        Assert.Equal(EnrollNotice.Done, c.Ui.Notice);
+        yoga = c.Ui.Sessions.Single();
+        await c.ActAsync(yoga.Session, yoga.Seats.Single(x => x.Id == cy), SeatAction.Confirm);
         Assert.Equal(EnrollNotice.Rejected, c.Ui.Notice);
         Assert.Equal("session_full", c.Ui.NoticeReason);
 
+        // Ann lets her place go; Cy takes it.
+        await c.ActAsync(yoga.Session, yoga.Seats.Single(x => x.Id == ann), SeatAction.Cancel, "ill");
+        yoga = c.Ui.Sessions.Single();
+        await c.ActAsync(yoga.Session, yoga.Seats.Single(x => x.Id == cy), SeatAction.Confirm);
+        Assert.Equal(EnrollNotice.Done, c.Ui.Notice);
+
         var again = new ClassEnrollmentsController(new StorageEnrollmentsBackend(s.Env, Bridge(s)), _ => TimeZoneInfo.Utc);
         await again.SelectAsync(loc);
-        Assert.Equal([SeatState.Confirmed, SeatState.Confirmed, SeatState.Waitlisted], again.Ui.Sessions.Single().Seats.Select(x => x.State));
+        Assert.Equal([SeatState.Cancelled, SeatState.Confirmed, SeatState.Confirmed], again.Ui.Sessions.Single().Seats.Select(x => x.State));
     }
 
     [Fact]

@@ -5,7 +5,9 @@ using BrareTec.Salon;
 using BrareTec.Session;
 using BrareTec.ShiftTasks;
 using Garvora.Core.Models;
+using Garvora.Core.Net;
 using Garvora.Core.Storage;
+using Garvora.Orders.State;
 
 namespace Business.Tests;
 
@@ -121,11 +123,24 @@ public sealed class SectionsTests(BackendFixture backend)
         await c.SetStatusAsync(eve.Id, "confirmed");    // no way back from seated
         Assert.Equal(("seated", false, "invalid_transition"), (c.Ui.Reservations[eve.Id].Status, settled[^1].Success, settled[^1].Reason));
 
-        // Stored: a fresh board reads the journal back.
-        var again = new SalonController(new AppointmentsRepository(s.Env, new MemoryCache()), (_, _) => Task.CompletedTask);
+        // Stored: a second board reads the journal back, and hears of a guest's booking as it is made.
+        var sessions = s.Auth.Sessions;
+        var feed = new WebSocketLiveFeed(new GarvoraWebSocketClient(sessions, () => sessions.WsUrl), "salon.changed");
+        var again = new SalonController(new AppointmentsRepository(s.Env, new MemoryCache()), (_, _) => Task.CompletedTask, feed);
         await again.StartAsync(loc, "");
         Assert.Equal("seated", again.Ui.Reservations[eve.Id].Status);
         Assert.Equal(2, again.Ui.Reservations.Count);
+        var heard = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        again.Changed += ui => { if (ui.Reservations.Values.Any(r => r is { Name: "Gus", Status: "pending" })) heard.TrySetResult(); };
+        for (var i = 0; i < 100 && !feed.Connected; i++) await Task.Delay(50);
+        await Task.Delay(100);
+        using var http = new HttpClient();
+        using (var r = await http.PostAsJsonAsync($"{backend.Address}/public/salon/{s.OwnerSub}/{loc}/reservations",
+                   new { name = "Gus", start = day.ToDateTime(new TimeOnly(12, 0)).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"), durationMinutes = 30, resourceId = maria }))
+            r.EnsureSuccessStatusCode();
+        await heard.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(3, again.Ui.Reservations.Count);
+        await again.StopAsync();
     }
 
     private sealed class MemoryCache : ISalonLocalCache

@@ -52,7 +52,7 @@ public sealed class SalonScreen : UserControl
         var repo = new AppointmentsRepository(session.Env, cache);
         var sessions = session.Auth.Sessions;
         var feed = sessions.CloudWsEnabled
-            ? (IOrdersLiveFeed)new WebSocketLiveFeed(new GarvoraWebSocketClient(sessions, () => sessions.WsUrl, log: session.Log))
+            ? (IOrdersLiveFeed)new WebSocketLiveFeed(new GarvoraWebSocketClient(sessions, () => sessions.WsUrl, log: session.Log), "salon.changed")
             : null;
         _controller = new SalonController(
             repo,

@@ -72,8 +72,9 @@ public sealed record OrderAlert(OrderAlert.AlertKind Kind, string OrderId, strin
     }
 }
 
-/// <summary>The websocket's "your orders changed" messages.</summary>
-public sealed class WebSocketLiveFeed(GarvoraWebSocketClient client) : IOrdersLiveFeed
+/// <summary>The websocket's "something changed" messages of one kind: "orders.changed" (your
+/// orders), or "salon.changed" (a location's appointment journal) for the salon board.</summary>
+public sealed class WebSocketLiveFeed(GarvoraWebSocketClient client, string type = "orders.changed") : IOrdersLiveFeed
 {
     public event Action? Changed;
     public event Action<bool>? ConnectedChanged;
@@ -92,7 +93,7 @@ public sealed class WebSocketLiveFeed(GarvoraWebSocketClient client) : IOrdersLi
     {
         try
         {
-            if ((string?)(JsonNode.Parse(text) as JsonObject)?["type"] == "orders.changed") Changed?.Invoke();
+            if ((string?)(JsonNode.Parse(text) as JsonObject)?["type"] == type) Changed?.Invoke();
         }
         catch (System.Text.Json.JsonException) { }
     }

@@ -18,7 +18,7 @@ public sealed class BackendFixture : IAsyncLifetime
     private readonly string _temp = Directory.CreateTempSubdirectory("garvora-tests-").FullName;
 
     public string Address { get; private set; } = "";
-    /// <summary>The stand-in's data folder (its JSON documents), for a test to set stored state.</summary>
+    /// <summary>The stand-in's data folder, for a test to set stored state or start a second stand-in over it.</summary>
     public string DataDir => Path.Combine(_temp, "backend");
 
     public async Task InitializeAsync()
@@ -34,11 +34,12 @@ public sealed class BackendFixture : IAsyncLifetime
         try { Directory.Delete(_temp, true); } catch (IOException) { }
     }
 
-    /// <summary>A fresh app folder whose API-base setting (settings.json) points at the stand-in.</summary>
-    public AppDataLayout NewLayout()
+    /// <summary>A fresh app folder whose API-base setting (settings.json) points at the stand-in (or
+    /// the address given).</summary>
+    public AppDataLayout NewLayout(string? address = null)
     {
         var root = Directory.CreateDirectory(Path.Combine(_temp, "app-" + Guid.NewGuid().ToString("N"))).FullName;
-        File.WriteAllText(Path.Combine(root, "settings.json"), new JsonObject { ["apiBase"] = Address }.ToJsonString());
+        File.WriteAllText(Path.Combine(root, "settings.json"), new JsonObject { ["apiBase"] = address ?? Address }.ToJsonString());
         return new AppDataLayout(root);
     }
 
@@ -52,9 +53,9 @@ public sealed class BackendFixture : IAsyncLifetime
     }
 
     /// <summary>A started session of a new owner with one location, created as the app creates it.</summary>
-    public async Task<(BusinessSession S, string Location)> OwnerWithLocationAsync()
+    public async Task<(BusinessSession S, string Location)> OwnerWithLocationAsync(string? address = null)
     {
-        var layout = NewLayout();
+        var layout = NewLayout(address);
         var auth = NewAuth(layout);
         await auth.Gateway.SignUpAsync(NewEmail(), "secret-1", "Ann Owner");
         var s = new BusinessSession(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);

@@ -14,33 +14,38 @@ public sealed partial class MenuRepository
     /// the hint stands in, marked <see cref="EditableDish.CanonUnknown"/>; with neither it throws.</summary>
     public async Task LoadDishAsync(string itemId, DishSummary? hint, Action<EditableDish> onDish, CancellationToken ct)
     {
-        var owner = await Env.OwnerIdAsync(ct).ConfigureAwait(false);
-        Exception? failed = null;
         var delivered = false;
-        await Env.Cache.LoadAsync<EditableDish?>($"dish/{owner}/{itemId}", async c =>
-        {
-            try { return Read(itemId, await Env.ReadOrNullAsync(DishKey(owner, itemId), c).ConfigureAwait(false), hint); }
-            catch (Exception e) when (e is not OperationCanceledException && hint is not null)
-            {
-                return FromSummary(hint) with { CanonUnknown = true };
-            }
-            catch (Exception e) when (e is not OperationCanceledException) { failed = e; throw; }
-        }, null, snap =>
-        {
-            if (snap.Value is not { } d) return;
-            delivered = true;
-            // The last dish read stands in when this read failed: what is stored now is unknown.
-            onDish(snap.Failure is null ? d : d with { CanonUnknown = true });
-        }, ct).ConfigureAwait(false);
-        if (!delivered) throw failed ?? new KeyNotFoundException("dish " + itemId + " not found");
+        var failed = await ReadDishAsync(itemId, hint, d => { delivered = true; onDish(d); }, ct).ConfigureAwait(false);
+        if (delivered) return;
+        if (failed is not null && hint is not null) onDish(FromSummary(hint) with { CanonUnknown = true });
+        else throw failed ?? new KeyNotFoundException("dish " + itemId + " not found");
     }
 
-    /// <summary>The dish as stored now (see the callback form).</summary>
+    /// <summary>The dish as stored now; a failed read throws (nothing stands in for it).</summary>
     public async Task<EditableDish> LoadDishAsync(string itemId, DishSummary? hint, CancellationToken ct)
     {
         EditableDish? last = null;
-        await LoadDishAsync(itemId, hint, d => last = d, ct).ConfigureAwait(false);
-        return last!;
+        var failed = await ReadDishAsync(itemId, hint, d => last = d, ct).ConfigureAwait(false);
+        return failed is null && last is not null ? last : throw failed ?? new KeyNotFoundException("dish " + itemId + " not found");
+    }
+
+    /// <summary>Reads the dish through the cache, calling back with each dish seen (a failed read's
+    /// marked <see cref="EditableDish.CanonUnknown"/>); returns the read's failure, if any.</summary>
+    private async Task<Exception?> ReadDishAsync(string itemId, DishSummary? hint, Action<EditableDish> onDish, CancellationToken ct)
+    {
+        var owner = await Env.OwnerIdAsync(ct).ConfigureAwait(false);
+        Exception? failed = null;
+        await Env.Cache.LoadAsync<EditableDish?>($"dish/{owner}/{itemId}", async c =>
+        {
+            try { return Read(itemId, await Env.ReadOrNullAsync(DishKey(owner, itemId), c).ConfigureAwait(false), hint); }
+            catch (Exception e) when (!c.IsCancellationRequested) { failed = e; throw; }
+        }, null, snap =>
+        {
+            if (snap.Value is not { } d) return;
+            // The last dish read stands in when this read failed: what is stored now is unknown.
+            onDish(snap.Failure is null ? d : d with { CanonUnknown = true });
+        }, ct).ConfigureAwait(false);
+        return failed;
     }
 
     private static EditableDish? Read(string itemId, string? text, DishSummary? hint) =>

@@ -32,6 +32,19 @@ public sealed class BackendFixture : IAsyncLifetime
         try { Directory.Delete(_temp, true); } catch (IOException) { }
     }
 
+    /// <summary>Stops the stand-in, runs <paramref name="offline"/> while it is unreachable, then
+    /// starts it again at the same address over the same data.</summary>
+    public async Task WhileDownAsync(Func<Task> offline)
+    {
+        await _app!.DisposeAsync();
+        try { await offline(); }
+        finally
+        {
+            _app = BackendApp.Build(Path.Combine(_temp, "backend"), Address);
+            await _app.StartAsync();
+        }
+    }
+
     /// <summary>A fresh app folder whose API-base setting (settings.json) points at the stand-in.</summary>
     public AppDataLayout NewLayout()
     {

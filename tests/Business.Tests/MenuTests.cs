@@ -93,6 +93,48 @@ public sealed class MenuTests(BackendFixture backend)
     }
 
     [Fact]
+    public async Task AQuickPriceMadeWhileTheStandInIsDownIsQueuedAndLandsOnTheWholeDishWhenItIsBack()
+    {
+        await using var s = await OwnerSessionAsync(backend);
+        var dish = await SoupAsync(s);
+        Assert.True((await s.Menu.UpdateDishDeltaAsync("soups", dish.Id, new JsonObject
+        {
+            ["description"] = "Beetroot soup",
+            ["variantGroups"] = new JsonArray(new JsonObject
+            {
+                ["id"] = "size", ["name"] = "Size",
+                ["variants"] = new JsonArray(new JsonObject { ["id"] = "big", ["name"] = "Big", ["price"] = 3.0 }),
+            }),
+        }, default)).Success);
+        await s.Menu.LoadDishAsync(dish.Id, dish, default);
+        var now = s.Env.NowMs();
+        var edit = MenuQuick.PriceEdit(dish, "hall", 13, now);
+        var outbox = new MenuOutboxStore(Path.Combine(s.Layout.Root, "menu-outbox.json"));
+
+        await backend.WhileDownAsync(async () =>
+        {
+            // The quick write reads the stored dish first (with the list row as hint): offline that
+            // read fails as offline, so the edit is queued instead of written over the row.
+            var failed = await Assert.ThrowsAnyAsync<Exception>(() => s.Menu.LoadDishAsync(dish.Id, dish, default));
+            Assert.True(MenuOutbox.IsOfflineError(failed));
+            outbox.Save(MenuOutbox.Enqueue(outbox.Load(), MenuOutbox.Of(dish, edit, MenuQuick.Inverse(dish, edit, now), s.OwnerSub, dish.Name, now)));
+        });
+
+        // Back: the flush reads the stored dish, judges the queued edit against it and writes it.
+        var q = Assert.Single(outbox.Load());
+        var canon = await s.Menu.LoadDishAsync(q.ItemId, null, default);
+        Assert.Equal(MenuOutbox.Verdict.Write, MenuOutbox.VerdictOf(q, canon.Price, canon.LocationPrices, canon.Stoplist, canon.StoplistUntil,
+            MenuOutbox.StopByLocationOf(canon.Raw), now));
+        var updates = MenuQuick.UpdatesOf(MenuOutbox.ToPending(q, now, 5 * 60_000), canon.LocationPrices);
+        Assert.True((await s.Menu.UpdateDishDeltaAsync(q.CategoryId ?? canon.CategoryId ?? "", q.ItemId, updates, default)).Success);
+
+        var stored = await s.Menu.LoadDishAsync(dish.Id, null, default);
+        Assert.Equal((13.0, 14.0, 12.0), (stored.LocationPrices["hall"], stored.LocationPrices["terrace"], stored.Price));
+        Assert.Equal("Beetroot soup", stored.Description);
+        Assert.Equal(["Big"], Assert.Single(stored.VariantGroups).Variants.Select(v => v.Name));
+    }
+
+    [Fact]
     public async Task ACategoryIsAddedRenamedGivenAPhotoReorderedAndDeletedAndItsDishesBecomeUncategorized()
     {
         await using var s = await OwnerSessionAsync(backend);

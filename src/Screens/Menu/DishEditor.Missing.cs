@@ -1,8 +1,9 @@
 /*
  * The dish editor's members that its other pieces call: the card's stop switch and undo, the
  * location membership write and its queue watch, the option stops (write with undo, and the "⋯"
- * sheet for scope and term), the draft-level stop shortcuts, the weekly schedule and price-rule
- * edits, the applied enhanced photo, and the muted link.
+ * sheet for scope and term, with the fields and constructor of its pane), the draft-level stop
+ * shortcuts, the weekly schedule and price-rule edits, the applied enhanced photo, and the muted
+ * link.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -113,14 +114,7 @@ internal sealed partial class DishEditor
     /// or restore it when it is stopped.</summary>
     private async Task OpenOptionStopSheetAsync(EditableDish d, OptionRef r)
     {
-        var shown = OptShown;
-        var lid = _menu.SelectedLocationId;
-        var state = OptionStops.StateOf(shown, r.Key, lid, _menu.Now);
-        var labels = _menu.Labels;
         var t = _menu.OptionStopLabels;
-        var scope = state?.Scope ?? _menu.DefaultScope;
-        var term = _menu.DefaultTerm;
-        var restore = false;
         var panel = new StackPanel { MinWidth = 320 };
         var dialog = new GarvoraDialog
         {
@@ -130,58 +124,53 @@ internal sealed partial class DishEditor
             SecondaryText = BusinessStrings.Cancel,
             PrimaryTestId = "dish-option-stop-apply",
         };
-        void Draw()
+        var pane = new OptionStopPane(this, panel, dialog, r);
+        pane.Draw();
+        var ok = await GarvoraDialogs.ShowAsync(_anchor, dialog);
+        if (_closed) return;
+        if (pane.restore && pane.chosen is { } back)
         {
-            panel.Children.Clear();
-            if (_menu.MultiLocation)
-            {
-                panel.Children.Add(Ux.Caption(labels.ScopeTitle));
-                var scopes = new WrapPanel();
-                if (S.Selected is { } here)
-                    scopes.Children.Add(ChipAt(Ux.Chip(MenuLabels.Fill(labels.ScopeHereOption, ("loc", here.DisplayName)),
-                        scope == StopScope.Here, "dish-option-stop-scope-here", () => { scope = StopScope.Here; Draw(); })));
-                scopes.Children.Add(ChipAt(Ux.Chip(MenuLabels.Fill(labels.ScopeEverywhereOption, ("n", _menu.ActiveLocationCount)),
-                    scope == StopScope.Everywhere, "dish-option-stop-scope-everywhere", () => { scope = StopScope.Everywhere; Draw(); })));
-                panel.Children.Add(scopes);
-                if (scope == StopScope.Everywhere)
-                    panel.Children.Add(Ux.Text(labels.ScopeEverywhereWarn, "Garvora.Text.Caption", OsAmber));
-            }
-            panel.Children.Add(Ux.Caption(labels.TermTitle));
-            var terms = new WrapPanel();
-            foreach (var tt in StopTerms.All)
-            {
-                var text = tt switch
-                {
-                    StopTerm.Tomorrow => labels.TermTomorrow,
-                    StopTerm.EndOfDay => labels.TermEndOfDay,
-                    _ => labels.TermUntilCancel,
-                };
-                terms.Children.Add(ChipAt(Ux.Chip(text, term == tt, "dish-option-stop-term-" + StopTerms.Wire(tt), () => { term = tt; Draw(); })));
-            }
-            panel.Children.Add(terms);
-            if (state is not null)
-            {
-                var back = Ux.Button(t.Restore, "dish-option-stop-restore", () =>
-                {
-                    restore = true;
-                    dialog.RequestClose(true);
-                });
-                back.HorizontalAlignment = HorizontalAlignment.Left;
-                back.Margin = new Thickness(0, 10, 0, 0);
-                panel.Children.Add(back);
-            }
-        }
-        Draw();
-        if (!await GarvoraDialogs.ShowAsync(_anchor, dialog) || _closed) return;
-        shown = OptShown;
-        if (restore)
-        {
-            OptionWrite(d, r, OptionStops.RestoreEdit(shown, r.Key, lid), OptionStopText.Fill(t.Restored, ("name", r.Label)));
+            OptionWrite(d, r, back, OptionStopText.Fill(t.Restored, ("name", r.Label)));
             return;
         }
-        var until = MenuQuick.UntilFor(term, S.Selected?.Timezone, S.Env.NowMs());
-        var edit = OptionStops.StopEdit(shown, r.Key, lid, scope, until);
+        if (!ok) return;
+        var until = MenuQuick.UntilFor(pane.term, S.Selected?.Timezone, S.Env.NowMs());
+        var edit = OptionStops.StopEdit(OptShown, r.Key, pane.lid, pane.scope, until);
         OptionWrite(d, r, edit, OptionStopMessage(r, edit));
+    }
+
+    /// <summary>What the option-stop sheet's Draw reads: the editor, the panel and dialog it draws
+    /// in, the option and its state when opened, and the choices it keeps (scope, term, restore).</summary>
+    private sealed partial class OptionStopPane
+    {
+        private readonly DishEditor eqf;
+        private readonly StackPanel panel;
+        private readonly GarvoraDialog dialog;
+        private readonly OptionRef r;
+        private readonly MenuLabels l;
+        private readonly OptionStopText t;
+        private readonly IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> shown;
+        internal readonly string? lid;
+        private readonly StopState? st;
+        internal StopScope scope;
+        internal StopTerm term;
+        internal OptionStopEdit? chosen;
+        internal bool restore;
+
+        internal OptionStopPane(DishEditor eqf, StackPanel panel, GarvoraDialog dialog, OptionRef r)
+        {
+            this.eqf = eqf;
+            this.panel = panel;
+            this.dialog = dialog;
+            this.r = r;
+            l = eqf._menu.Labels;
+            t = eqf._menu.OptionStopLabels;
+            shown = eqf.OptShown;
+            lid = eqf._menu.SelectedLocationId;
+            st = OptionStops.StateOf(shown, r.Key, lid, eqf._menu.Now);
+            scope = st?.Scope ?? eqf._menu.DefaultScope;
+            term = eqf._menu.DefaultTerm;
+        }
     }
 
     /// <summary>A new dish's stop shortcuts: now (until taken off), until <paramref name="until"/>,

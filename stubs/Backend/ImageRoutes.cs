@@ -10,7 +10,8 @@ namespace Backend;
 /// owner's data-bucket folder (users/{owner}/images/…), each upload a new version, rendered to the
 /// sizes the app shows under images/… in the data bucket (which anyone may read); the picture generator, which draws a
 /// picture for a dish (no model here: a plain card of the dish's name, in a colour of its own);
-/// and taking such a picture over as a dish's original.</summary>
+/// taking such a picture over as a dish's original; and the admin web's standard label icons (a
+/// blank placeholder).</summary>
 public static class ImageRoutes
 {
     private static readonly Dictionary<string, uint> Sizes = new() { ["small"] = 256, ["medium"] = 512, ["large"] = 1024 };
@@ -54,6 +55,13 @@ public static class ImageRoutes
             store.Put(StorageRoutes.DataBucket(store), $"users/{(string)caller["owner"]!}/images/generated/{token}.png",
                 img.ToByteArray(MagickFormat.Png), "image/png", null, null);
             return Results.Ok(new JsonObject { ["status"] = "done", ["imageUrl"] = $"{Store.BaseOf(r)}/images/generated/{(string)caller["owner"]!}/{token}" });
+        });
+
+        // The admin web's standard label icons: no art here, so any id gets one blank placeholder.
+        app.MapGet("/admin-web/label-icons/{id}.png", (string id) =>
+        {
+            using var blank = new MagickImage(MagickColors.Transparent, 64, 64);
+            return Results.Bytes(blank.ToByteArray(MagickFormat.Png), "image/png");
         });
 
         app.MapGet("/images/generated/{owner}/{token}", (string owner, string token) =>

@@ -34,12 +34,24 @@ public sealed class BackendFixture : IAsyncLifetime
         try { Directory.Delete(_temp, true); } catch (IOException) { }
     }
 
-    /// <summary>A fresh app folder whose API-base setting (settings.json) points at the stand-in (or
-    /// the address given).</summary>
-    public AppDataLayout NewLayout(string? address = null)
+    /// <summary>Stops the stand-in, runs <paramref name="offline"/> while it is unreachable, then
+    /// starts it again at the same address over the same data.</summary>
+    public async Task WhileDownAsync(Func<Task> offline)
+    {
+        await _app!.DisposeAsync();
+        try { await offline(); }
+        finally
+        {
+            _app = BackendApp.Build(DataDir, Address);
+            await _app.StartAsync();
+        }
+    }
+
+    /// <summary>A fresh app folder whose API-base setting (settings.json) points at the stand-in.</summary>
+    public AppDataLayout NewLayout()
     {
         var root = Directory.CreateDirectory(Path.Combine(_temp, "app-" + Guid.NewGuid().ToString("N"))).FullName;
-        File.WriteAllText(Path.Combine(root, "settings.json"), new JsonObject { ["apiBase"] = address ?? Address }.ToJsonString());
+        File.WriteAllText(Path.Combine(root, "settings.json"), new JsonObject { ["apiBase"] = Address }.ToJsonString());
         return new AppDataLayout(root);
     }
 
@@ -53,9 +65,9 @@ public sealed class BackendFixture : IAsyncLifetime
     }
 
     /// <summary>A started session of a new owner with one location, created as the app creates it.</summary>
-    public async Task<(BusinessSession S, string Location)> OwnerWithLocationAsync(string? address = null)
+    public async Task<(BusinessSession S, string Location)> OwnerWithLocationAsync()
     {
-        var layout = NewLayout(address);
+        var layout = NewLayout();
         var auth = NewAuth(layout);
         await auth.Gateway.SignUpAsync(NewEmail(), "secret-1", "Ann Owner");
         var s = new BusinessSession(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);

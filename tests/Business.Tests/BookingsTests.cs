@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
-using Backend;
 using BrareTec.Enrollments;
 using BrareTec.Leads;
 using BrareTec.Reservations;
@@ -78,34 +77,28 @@ public sealed class BookingsTests(BackendFixture backend)
     [Fact]
     public async Task AConfirmMadeOfflineWaitsInTheQueueAndIsSentLaterWithoutLosingAGuestsBooking()
     {
-        // A second stand-in over the same data: stopping it takes the network from the session on it.
-        await using var edge = BackendApp.Build(backend.DataDir, "http://127.0.0.1:0");
-        await edge.StartAsync();
-        var (s, loc) = await backend.OwnerWithLocationAsync(BackendApp.Address(edge));
-        var (layout, owner) = (s.Auth.Layout, s.OwnerSub);
+        var (s, loc) = await backend.OwnerWithLocationAsync();
+        await using var _s = s;
         var day = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(1);
-        var path = $"/public/hall/{owner}/{loc}/reservations";
+        var path = $"/public/hall/{s.OwnerSub}/{loc}/reservations";
         var ann = await GuestAsync(path, new { name = "Ann", start = At(day, 19) });
         var c = new ReservationsController(Bridge(s), _ => TimeZoneInfo.Utc);
         await c.SelectAsync(loc);
 
-        await edge.StopAsync(new CancellationTokenSource(200).Token);
-        await c.ActAsync(c.Ui.Canon!.Single(), RsvAction.Confirm);
-        Assert.Equal((RsvNotice.SavedConfirmed, "confirmed"), (c.Ui.Notice, c.Ui.Canon!.Single().Status));
-        Assert.Contains(s.Sync.Items, i => i.Key.EndsWith("/reservations.json") && !i.Failed);
-        var bob = await GuestAsync(path, new { name = "Bob", start = At(day, 20) });
-        await s.DisposeAsync();
+        await backend.WhileDownAsync(async () =>
+        {
+            await c.ActAsync(c.Ui.Canon!.Single(), RsvAction.Confirm);
+            Assert.Equal((RsvNotice.SavedConfirmed, "confirmed"), (c.Ui.Notice, c.Ui.Canon!.Single().Status));
+            Assert.Contains(s.Sync.Items, i => i.Key.EndsWith("/reservations.json") && !i.Failed);
+        });
 
-        // The next run finds the network: the confirm goes out, and Bob's booking made meanwhile stays.
-        File.WriteAllText(Path.Combine(layout.Root, "settings.json"), new JsonObject { ["apiBase"] = backend.Address }.ToJsonString());
-        var auth = backend.NewAuth(layout);
-        await auth.Sessions.RestoreAsync();
-        await using var next = new BusinessSession(auth, layout, new BusinessPrefs(Path.Combine(layout.Root, BusinessPrefs.FileName)), NullLog.Instance);
+        // Back: a guest books before the queued confirm goes out, and the confirm keeps that booking.
+        var bob = await GuestAsync(path, new { name = "Bob", start = At(day, 20) });
         var sent = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        next.Sync.Changed += () => { if (next.Sync.Items.Count == 0) sent.TrySetResult(); };
-        await next.StartAsync();
+        s.Sync.Changed += () => { if (s.Sync.Items.Count == 0) sent.TrySetResult(); };
+        s.Sync.Kick();
         await sent.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        var again = new ReservationsController(Bridge(next), _ => TimeZoneInfo.Utc);
+        var again = new ReservationsController(Bridge(s), _ => TimeZoneInfo.Utc);
         await again.SelectAsync(loc);
         Assert.Equal([(ann, "confirmed"), (bob, "pending")], again.Ui.Canon!.Select(r => (r.Id, r.Status)));
     }

@@ -1,3 +1,5 @@
+// Part of the backend stand-in: the account service's sign-up options, company bootstrap and
+// deletion request.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;

@@ -1,3 +1,5 @@
+// Part of the backend stand-in: the account service as the admin app reads it (person, company,
+// plan, balance, support code).
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;

@@ -1,3 +1,5 @@
+// Part of the backend stand-in: the sign-in service (sign-up, sign-in, tokens, social sign-in) and
+// the brand info.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;

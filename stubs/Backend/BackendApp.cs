@@ -1,3 +1,4 @@
+// Part of the backend stand-in: the host that builds the backend's routes over one data folder.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Logging;
 

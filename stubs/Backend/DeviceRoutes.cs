@@ -1,3 +1,5 @@
+// Part of the backend stand-in: the device sign-in service (user codes, approval, link codes, login
+// codes).
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;

@@ -1,3 +1,4 @@
+// Part of the backend stand-in: the guest chat service (staff inbox and the website widget).
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;

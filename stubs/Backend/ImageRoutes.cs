@@ -1,3 +1,5 @@
+// Part of the backend stand-in: the image service (uploads, renditions, the picture generator,
+// label icons).
 using System.Text.Json.Nodes;
 using ImageMagick;
 using ImageMagick.Drawing;

@@ -1,3 +1,4 @@
+// Part of the backend stand-in: the leads function.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;

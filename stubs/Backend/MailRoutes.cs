@@ -1,3 +1,4 @@
+// Part of the backend stand-in: the venue mail service and the mail server's delivery.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;

@@ -1,3 +1,4 @@
+// Part of the backend stand-in: the menu function and the stock products.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;

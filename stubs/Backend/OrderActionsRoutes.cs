@@ -1,3 +1,5 @@
+// Part of the backend stand-in: the order processing that applies order actions, and the order
+// history, couriers and customers functions.
 using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;

@@ -1,3 +1,5 @@
+// Part of the backend stand-in: the guest ordering function, the owner's orders aggregate and the
+// live websocket channel.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;

@@ -1,3 +1,4 @@
+// Part of the backend stand-in: the photo-enhance service.
 using System.Text.Json.Nodes;
 using ImageMagick;
 using Microsoft.AspNetCore.Builder;

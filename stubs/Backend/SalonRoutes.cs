@@ -1,3 +1,4 @@
+// Part of the backend stand-in: the salon appointments function (staff and guest bookings).
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;

@@ -1,3 +1,4 @@
+// Part of the backend stand-in: the staff function.
 using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;

@@ -1,3 +1,4 @@
+// Part of the backend stand-in: the object storage (buckets, ETags, presigned URLs).
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;

@@ -1,3 +1,4 @@
+// Part of the backend stand-in: the backend's data store, kept as JSON and bytes in one folder.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

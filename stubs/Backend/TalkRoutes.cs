@@ -1,3 +1,4 @@
+// Part of the backend stand-in: the consultant's knowledge-base service.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;

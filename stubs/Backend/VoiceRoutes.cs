@@ -1,3 +1,4 @@
+// Part of the backend stand-in: the voice assistant's intent service.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;

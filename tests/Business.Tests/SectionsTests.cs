@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using BrareTec.Analytics;
 using BrareTec.Salon;
+using BrareTec.Screens.Salon;
 using BrareTec.Session;
 using BrareTec.ShiftTasks;
 using Garvora.Core.Models;
@@ -102,7 +103,7 @@ public sealed class SectionsTests(BackendFixture backend)
     {
         var (s, loc) = await backend.OwnerWithLocationAsync();
         await using var _s = s;
-        var c = new SalonController(new AppointmentsRepository(s.Env, new MemoryCache()), (_, _) => Task.CompletedTask);
+        var c = new SalonController(new AppointmentsRepository(s.Env, new SwrSalonCache(s.Auth.Cache)), (_, _) => Task.CompletedTask);
         var settled = new List<SignalResult>();
         c.Settled += settled.Add;
         await c.StartAsync(loc, s.Locations[0].S3Prefix);
@@ -127,10 +128,12 @@ public sealed class SectionsTests(BackendFixture backend)
         await c.SetStatusAsync(eve.Id, "confirmed");    // no way back from seated
         Assert.Equal(("seated", false, "invalid_transition"), (c.Ui.Reservations[eve.Id].Status, settled[^1].Success, settled[^1].Reason));
 
-        // Stored: a second board reads the journal back, and hears of a guest's booking as it is made.
+        // Stored: a board on another device (its own cache) reads the journal back, and hears of a
+        // guest's booking as it is made.
         var sessions = s.Auth.Sessions;
+        var otherDevice = new SwrSalonCache(new Garvora.Core.Cache.CacheStore(backend.NewLayout().Root, () => sessions.CachePersonKey));
         var feed = new WebSocketLiveFeed(new GarvoraWebSocketClient(sessions, () => sessions.WsUrl), "salon.changed");
-        var again = new SalonController(new AppointmentsRepository(s.Env, new MemoryCache()), (_, _) => Task.CompletedTask, feed);
+        var again = new SalonController(new AppointmentsRepository(s.Env, otherDevice), (_, _) => Task.CompletedTask, feed);
         await again.StartAsync(loc, "");
         Assert.Equal("seated", again.Ui.Reservations[eve.Id].Status);
         Assert.Equal(2, again.Ui.Reservations.Count);
@@ -145,12 +148,5 @@ public sealed class SectionsTests(BackendFixture backend)
         await heard.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(3, again.Ui.Reservations.Count);
         await again.StopAsync();
-    }
-
-    private sealed class MemoryCache : ISalonLocalCache
-    {
-        private readonly Dictionary<string, string> _d = [];
-        public string? Peek(string key) => _d.GetValueOrDefault(key);
-        public void Put(string key, string value) => _d[key] = value;
     }
 }

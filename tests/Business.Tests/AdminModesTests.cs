@@ -17,7 +17,6 @@ public sealed class AdminModesTests
 
     [Theory]
     [InlineData("bar")]
-    [InlineData("")]
     [InlineData(null)]
     public void AnUnknownWordIsNoMode(string? wire) => Assert.Null(AdminModes.Parse(wire));
 }

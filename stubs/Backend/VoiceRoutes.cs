@@ -108,13 +108,13 @@ public static class VoiceRoutes
 
     /// <summary>"tomorrow", "today" or a yyyy-mm-dd date as a date; else nothing. The menu reads a
     /// date as its midnight, the end of the day before, so "today" (to the end of today) is sent as
-    /// tomorrow's date, as is "tomorrow" (back when tomorrow begins).</summary>
+    /// tomorrow's date and "tomorrow" (to the end of tomorrow, as the menu's own term) as the next.</summary>
     private static string? Until(string s)
     {
         var today = DateOnly.FromDateTime(DateTime.UtcNow);
         return s.Trim().ToLowerInvariant() switch
         {
-            "tomorrow" or "завтра" => today.AddDays(1).ToString("yyyy-MM-dd"),
+            "tomorrow" or "завтра" => today.AddDays(2).ToString("yyyy-MM-dd"),
             "today" or "end of day" or "tonight" or "сегодня" or "конца дня" => today.AddDays(1).ToString("yyyy-MM-dd"),
             var d when DateOnly.TryParseExact(d, "yyyy-MM-dd", out var date) => date.ToString("yyyy-MM-dd"),
             _ => null,

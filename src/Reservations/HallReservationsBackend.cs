@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Core.Storage;
@@ -5,8 +6,10 @@ using Garvora.Orders.Hall;
 
 namespace BrareTec.Reservations;
 
-/// <summary>The hall's bookings and tables of a location ("reservations.json" in its hall folder,
-/// beside the class sessions; the bookings by id), read and changed under the booking rules.</summary>
+/// <summary>The hall's bookings of a location ("reservations.json" in its hall folder, beside the
+/// class sessions; the bookings by id), read and changed under the booking rules, and the tables of
+/// its floor plan ("tables.json" in the location's folder under the public base, where the admin
+/// web's editor publishes it for the guest pages).</summary>
 public sealed class HallReservationsBackend(HallRepository hall, Func<string, string> prefixOf, IS3Storing storage, string publicBase)
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
@@ -18,8 +21,21 @@ public sealed class HallReservationsBackend(HallRepository hall, Func<string, st
 
     public async Task<(IReadOnlyList<HallTable> Tables, IReadOnlyList<Reservation> Bookings)> LoadAsync(string locationId, CancellationToken ct = default)
     {
-        var doc = await Hall.ReadAsync(FolderOf(locationId), Doc, ct: ct).ConfigureAwait(false);
-        return (doc?["tables"].Deserialize<List<HallTable>>(Json) ?? [], Bookings(doc, locationId));
+        var folder = FolderOf(locationId);
+        var doc = await Hall.ReadAsync(folder, Doc, ct: ct).ConfigureAwait(false);
+        return (await TablesAsync(folder, ct).ConfigureAwait(false), Bookings(doc, locationId));
+    }
+
+    /// <summary>The floor plan's tables; none until a plan is published. The public base addresses
+    /// its bucket by name, which the storage reads under the session.</summary>
+    private async Task<List<HallTable>> TablesAsync(string folder, CancellationToken ct)
+    {
+        try
+        {
+            var plan = await storage.DownloadTextAsync(publicBase.TrimEnd('/').Split('/')[^1], $"{folder.Trim('/')}/tables.json", ct).ConfigureAwait(false);
+            return (JsonNode.Parse(plan) as JsonObject)?["tables"].Deserialize<List<HallTable>>(Json) ?? [];
+        }
+        catch (HttpRequestException e) when (e.StatusCode == HttpStatusCode.NotFound) { return []; }
     }
 
     /// <summary>Applies a change to one booking and stores it. The change returns the new booking or

@@ -36,11 +36,12 @@ public sealed class BookingsTests(BackendFixture backend)
         var (s, loc) = await backend.OwnerWithLocationAsync();
         await using var _s = s;
         var bridge = Bridge(s);
-        // The floor plan, as the admin web keeps it.
-        await bridge.Hall.SendAsync(bridge.FolderOf(loc), "reservations.json", new JsonObject
+        // The floor plan, as the admin web publishes it in the location's public folder.
+        var store = new Backend.Store(backend.DataDir);
+        store.Put(Backend.StorageRoutes.OrdersBucket(store), bridge.FolderOf(loc) + "/tables.json", System.Text.Encoding.UTF8.GetBytes(new JsonObject
         {
             ["tables"] = new JsonArray(new JsonObject { ["id"] = "t1", ["name"] = "Window" }, new JsonObject { ["id"] = "t2", ["name"] = "Bar" }),
-        });
+        }.ToJsonString()), "application/json", null, null);
         var day = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(1);
         var path = $"/public/hall/{s.OwnerSub}/{loc}/reservations";
         var ann = await GuestAsync(path, new { name = "Ann", partySize = 2, start = At(day, 19), durationMinutes = 120, codeId = "t1" });

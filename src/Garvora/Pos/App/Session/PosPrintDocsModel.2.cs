@@ -269,7 +269,8 @@ public sealed partial class PosPrintDocsModel
                 if (Rank(result) > Rank(worst) || (worst == PrintDocsSaveKind.Saved && result == PrintDocsSaveKind.NoPeerReceived)) worst = result;
             }
         }
-        catch (Exception ex) when (ex is not OperationCanceledException) { worst = PrintDocsSaveKind.TransportFailed; }
+        catch (OperationCanceledException) { Set(_ui with { Busy = false }); throw; }
+        catch (Exception) { if (Rank(PrintDocsSaveKind.TransportFailed) > Rank(worst)) worst = PrintDocsSaveKind.TransportFailed; }
         // reload the saved kind at the current level
         var base2 = _ui;
         // The kind is reloaded at the level that was current after saving, with Busy cleared and

@@ -55,10 +55,10 @@ public sealed partial class PosPrintDocsModel
         // The old banner and its text are cleared up front so no stale message sits beside the
         // busy state.
         Set(_ui with { Busy = true, Banner = null, BannerText = null });
-        // Cancellation propagates to the caller instead of becoming the Failed banner; any other
-        // exception ends busy and shows Failed.
+        // Cancellation ends busy and propagates to the caller instead of becoming the Failed
+        // banner; any other exception ends busy and shows Failed.
         try { await discard(loc, ct).ConfigureAwait(false); }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) { Set(_ui with { Busy = false }); throw; }
         catch (Exception) { Set(_ui with { Busy = false, Banner = PrintDocsBanner.Failed }); return false; }
         // The reload starts from the non-busy state; with no current kind there is nothing to
         // reload, and only busy is cleared.
@@ -139,11 +139,11 @@ public sealed partial class PosPrintDocsModel
         Set(_ui with { Busy = true, Banner = null });
         PrintDocsSave save;
         try { save = await _p.Save(loc, new PrintDocsEdit.Image(id, prepared), ct).ConfigureAwait(false); }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) { Set(_ui with { Busy = false }); throw; }
         catch (Exception) { save = new PrintDocsSave(PrintDocsSaveKind.Failed); }
-        // Only a Write result stops here with ImageFailed and leaves the image unreferenced; every
-        // other result goes on to reference the new id.
-        if (save.Kind == PrintDocsSaveKind.Write)
+        // Only a Write or Failed result stops here with ImageFailed and leaves the image
+        // unreferenced; every other result goes on to reference the new id.
+        if (save.Kind is PrintDocsSaveKind.Write or PrintDocsSaveKind.Failed)
         {
             Set(_ui with { Busy = false, Banner = PrintDocsBanner.ImageFailed });
             return false;

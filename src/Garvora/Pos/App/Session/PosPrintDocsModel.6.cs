@@ -78,6 +78,11 @@ public sealed partial class PosPrintDocsModel
             // carrying the exception's message.
             outcome = new PrecheckOutcome.Failed(ex.Message, InnerSlip: true);
         }
+        catch (OperationCanceledException)
+        {
+            Set(_ui with { Busy = false });
+            throw;
+        }
 
         var state = _ui with { Busy = false };
         // Printed and Fiscal count as success, Queued as queued, and every other outcome as

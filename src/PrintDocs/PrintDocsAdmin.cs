@@ -739,8 +739,8 @@ public sealed class PrintDocsAdmin
 
     /// <summary>
     /// A draft with nothing to patch reports Saved without writing. Any error except cancellation
-    /// is reported as Failed. The base is then rebuilt from the adopted file, so a successful save
-    /// leaves the draft clean.
+    /// is reported as Failed. Only a save rebuilds the base from the adopted file, leaving the draft
+    /// clean; a failed one keeps the draft's edits.
     /// </summary>
     public async Task<PrintDocsSaveKind?> SaveFormatAsync(CancellationToken ct = default)
     {
@@ -753,9 +753,11 @@ public sealed class PrintDocsAdmin
         PrintDocsSave res;
         try { res = await WriteFormatAsync(new PrintDocsFormatEdit(Level, kind, patch, WorkspaceSel, DeviceSel), ct).ConfigureAwait(false); }
         catch (Exception ex) when (ex is not OperationCanceledException) { res = new(PrintDocsSaveKind.Failed); }
+        catch (OperationCanceledException) { FormatBusy = false; Raise(); throw; }
         FormatBusy = false;
         FormatSaved = res.Kind;
-        LoadFormat(); Raise();
+        if (res.Kind is PrintDocsSaveKind.Saved or PrintDocsSaveKind.NoPeerReceived) LoadFormat();
+        Raise();
         return res.Kind;
     }
 

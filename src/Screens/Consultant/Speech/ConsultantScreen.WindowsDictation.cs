@@ -95,6 +95,7 @@ public sealed class WindowsDictationEngine : ISpeechEngine
         private readonly StringBuilder _text = new();
         private readonly CancellationTokenSource _watch = new();
         private SpeechRecognizer _rec;
+        private CancellationTokenSource? _linked;
         private bool _heard, _done, _disposed;
 
         public Run(SpeechRequest req, ICoreLog log) { _req = req; _log = log; }
@@ -142,8 +143,8 @@ public sealed class WindowsDictationEngine : ISpeechEngine
             await _rec.ContinuousRecognitionSession.StartAsync();
             _events.Writer.TryWrite(SpeechEvent.Listening);
 
-            _ = WatchStartAsync(CancellationTokenSource
-                .CreateLinkedTokenSource(ct, _watch.Token).Token);
+            _linked = CancellationTokenSource.CreateLinkedTokenSource(ct, _watch.Token);
+            _ = WatchStartAsync(_linked.Token);
         }
 
         /// <summary>
@@ -197,7 +198,7 @@ public sealed class WindowsDictationEngine : ISpeechEngine
 
         public async ValueTask DisposeAsync()
         {
-            if (!_disposed) { _disposed = true; _watch.Cancel(); }
+            if (!_disposed) { _disposed = true; _watch.Cancel(); _linked?.Dispose(); }
             Finish(null);
             var rec = _rec;
             _rec = null;

@@ -105,6 +105,7 @@ namespace BrareTec.Screens.Couriers
             {
                 // A new linked source per load, because the previous one was cancelled by
                 // Unloaded.
+                _cts.Dispose();
                 _cts = CancellationTokenSource.CreateLinkedTokenSource(_s.Life);
                 // Subscribed only while loaded and removed on Unloaded, so feed changes don't
                 // redraw a view that is out of the tree.
@@ -183,7 +184,7 @@ namespace BrareTec.Screens.Couriers
                 // on screen.
                 _failure = CouriersFailure.Request;
             }
-            finally { _loading = false; Queue(); }
+            finally { _loading = false; Queue(); if (loc != _locationId) _ = LoadAsync(); }
         }
 
         async Task LoadVenueAsync(string loc)
@@ -199,9 +200,9 @@ namespace BrareTec.Screens.Couriers
                     Dispatcher.BeginInvoke(() => { _venues[loc] = venue; Queue(); });
                 }, _cts.Token);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception)
             {
-                // The sentinel is removed on failure so a later load tries the venue again.
+                // The sentinel is removed on failure or cancellation so a later load tries the venue again.
                 _venues.Remove(loc);
             }
         }
@@ -229,7 +230,11 @@ namespace BrareTec.Screens.Couriers
                     var detail = await monitor.OrdersRepository.FetchOrderDetailsAsync(o.Domain, o.OrderId, cts.Token);
                     _destinations[o.OrderId] = CouriersCodec.DestinationOf(o.OrderId, detail);
                 }
-                catch (OperationCanceledException) when (_cts.IsCancellationRequested) { return; }
+                catch (OperationCanceledException) when (_cts.IsCancellationRequested)
+                {
+                    foreach (var r in missing.SkipWhile(x => x.OrderId != o.OrderId)) _destinations.Remove(r.OrderId);
+                    return;
+                }
                 catch (Exception) { _destinations.Remove(o.OrderId); }   // не загрузилось - попробуем позже
             }
             // One redraw after all fetches, so the new addresses and map points appear together.

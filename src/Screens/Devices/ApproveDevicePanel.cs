@@ -54,6 +54,7 @@ internal sealed class ApproveDevicePanel : UserControl
     private CameraScannerView? _camera;
     private DateTimeOffset _pollUntil, _nextPoll;
     private int _gen;
+    private ContentControl? _countdown;
 
     public ApproveDevicePanel(ConnectDeviceScreen screen, DeviceApproval api, string? initialCode)
     {
@@ -205,6 +206,7 @@ internal sealed class ApproveDevicePanel : UserControl
             PrimaryTestId = "connect-device-revoke-confirm",
         });
         if (!confirmed) { return; }
+        var gen = _gen;
         _busy = true;
         _actionError = null;
         Render();
@@ -212,9 +214,10 @@ internal sealed class ApproveDevicePanel : UserControl
         {
             // The response is the card again.
             var settled = await _api.RevokeSessionAsync(card.UserCode, _screen.Session.Life);
+            if (gen != _gen) { return; }
             Set(new View.Used(settled));
         }
-        catch (ConnectApiException e) { Fail(e, toEnter: false); }
+        catch (ConnectApiException e) { if (gen == _gen) { Fail(e, toEnter: false); } }
         finally { _busy = false; Render(); }
     }
 
@@ -243,7 +246,7 @@ internal sealed class ApproveDevicePanel : UserControl
     {
         switch (_view)
         {
-            case View.Card: Render(); return; // the countdown, nothing else on it changes
+            case View.Card c: if (_countdown is not null) { _countdown.Content = Countdown(c.Data); } return; // the countdown, nothing else on it changes
             case View.Approved: break;
             default: _tick.Stop(); return;
         }
@@ -425,13 +428,10 @@ internal sealed class ApproveDevicePanel : UserControl
         var box = Ux.Column(6,
             Ux.Text(ConnectDeviceStrings.CardTitle(c.App.Name), "Garvora.Text.Title", null, true, true),
             Ux.Text(ConnectDeviceStrings.CheckCode(UserCode.Display(c.UserCode)), "Garvora.Text.Body", null, false, true));
-        if (DateTimeOffset.TryParse(c.ExpiresAt, System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.AssumeUniversal, out var expires)
-            && expires - DateTimeOffset.UtcNow is { } left)
+        _countdown = new ContentControl { Focusable = false, IsTabStop = false, Content = Countdown(c) };
+        if (_countdown.Content is not null)
         {
-            box.Children.Add(left > TimeSpan.Zero
-                ? Ux.Caption(ConnectDeviceStrings.ExpiresIn($"{(int)left.TotalMinutes}:{left.Seconds:00}"))
-                : Ux.Text(ConnectDeviceStrings.Expired, "Garvora.Text.Body", Ux.Rgb(0xDC2626, 1), false, true));
+            box.Children.Add(_countdown);
         }
         box.Children.Add(Ux.Divider());
         box.Children.Add(DeviceFacts(c));
@@ -492,6 +492,19 @@ internal sealed class ApproveDevicePanel : UserControl
         var back = Ux.Button(ConnectDeviceStrings.Back, testId: null, Reset, enabled: !_busy);
         back.Margin = new Thickness(8, 0, 0, 0);
         _col.Children.Add(Ux.Row(approve, deny, back));
+    }
+
+    private static UIElement? Countdown(DeviceCodeCard c)
+    {
+        if (DateTimeOffset.TryParse(c.ExpiresAt, System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AssumeUniversal, out var expires)
+            && expires - DateTimeOffset.UtcNow is { } left)
+        {
+            return left > TimeSpan.Zero
+                ? Ux.Caption(ConnectDeviceStrings.ExpiresIn($"{(int)left.TotalMinutes}:{left.Seconds:00}"))
+                : Ux.Text(ConnectDeviceStrings.Expired, "Garvora.Text.Body", Ux.Rgb(0xDC2626, 1), false, true);
+        }
+        return null;
     }
 
     private void RenderApproved(View.Approved a)

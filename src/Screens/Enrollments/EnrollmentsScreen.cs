@@ -53,6 +53,8 @@ public sealed class EnrollmentsScreen : Sections.SectionScreen
 	/// events queues only one rebuild.
 	/// </summary>
 	private bool _queued;
+	/// <summary>The list's scroll viewer from the last Render, read so a rebuild keeps the user's place.</summary>
+	private ScrollViewer? _scroll;
 
 	public EnrollmentsScreen(ClassEnrollmentsController controller, BusinessSession session, ReservationsSync sync) : base(session)
 	{
@@ -176,6 +178,8 @@ public sealed class EnrollmentsScreen : Sections.SectionScreen
 	{
 		var ui = _c.Ui;
 		var school = School;
+		var offset = _scroll?.VerticalOffset ?? 0;
+		_scroll = null;
 		Scaffold.Title = school ? EnrollmentsStrings.TitleSchool : EnrollmentsStrings.Title;
 		_refresh.IsEnabled = !ui.Loading;
 
@@ -257,11 +261,14 @@ public sealed class EnrollmentsScreen : Sections.SectionScreen
 				stack.Children.Add(card);
 			}
 			var scroll = new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(16, 4, 16, 16) };
+			_scroll = scroll;
 			body = Ux.Group("enrollments-list", scroll);
 			// Deferred to Loaded priority because the new cards have no layout until the dock is
 			// attached and measured.
 			if (focus != null)
 				Dispatcher.BeginInvoke(DispatcherPriority.Loaded, (Action)(() => focus.BringIntoView()));
+			else if (offset > 0)
+				Dispatcher.BeginInvoke(DispatcherPriority.Loaded, (Action)(() => scroll.ScrollToVerticalOffset(offset)));
 		}
 
 		var dock = new DockPanel();

@@ -28,6 +28,8 @@ public sealed class LeadsScreen : SectionScreen
     private readonly Button _refresh;
     private readonly DispatcherTimer _noticeTimer = new() { Interval = TimeSpan.FromSeconds(5) };
     private bool _queued;
+    /// <summary>The list's scroll viewer from the last Render, read so a rebuild keeps the user's place.</summary>
+    private ScrollViewer? _scroll;
 
     public LeadsScreen(BusinessWindow window, BusinessSession session) : base(window, session, LeadsStrings.Title)
     {
@@ -58,6 +60,8 @@ public sealed class LeadsScreen : SectionScreen
     private void Render()
     {
         var ui = _c.Ui;
+        var offset = _scroll?.VerticalOffset ?? 0;
+        _scroll = null;
         _refresh.IsEnabled = !ui.Loading;
         if (ui.Notice is not null) { _noticeTimer.Stop(); _noticeTimer.Start(); }
         var top = new StackPanel { Margin = new Thickness(16, 8, 16, 0) };
@@ -91,8 +95,10 @@ public sealed class LeadsScreen : SectionScreen
                 if (lead.Id == ui.FocusId) focus = card;
                 list.Children.Add(card);
             }
-            center = Ux.Group("leads-list", new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(16, 4, 16, 16) });
+            var scroll = _scroll = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(16, 4, 16, 16) };
+            center = Ux.Group("leads-list", scroll);
             if (focus != null) Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => focus.BringIntoView());
+            else if (offset > 0) Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => scroll.ScrollToVerticalOffset(offset));
         }
         var dock = new DockPanel();
         DockPanel.SetDock(top, Dock.Top);

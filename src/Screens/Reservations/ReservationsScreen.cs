@@ -49,6 +49,8 @@ public sealed class ReservationsScreen : SectionScreen
   /// of change events into one rebuild.
   /// </summary>
   private bool _queued;
+  /// <summary>The list's scroll viewer from the last Render, read so a rebuild keeps the user's place.</summary>
+  private ScrollViewer? _scroll;
 
   /// <summary>
   /// Wires the controller the hub keeps for the session: the refresh and web actions, the notice
@@ -120,6 +122,8 @@ public sealed class ReservationsScreen : SectionScreen
   private void Render()
   {
     var ui = _c.Ui;
+    var offset = _scroll?.VerticalOffset ?? 0;
+    _scroll = null;
     _refresh.IsEnabled = !ui.Loading;
     if (ui.Notice is not null) { _noticeTimer.Stop(); _noticeTimer.Start(); }
     var top = new StackPanel { Margin = new Thickness(16, 8, 16, 0) };
@@ -191,12 +195,16 @@ public sealed class ReservationsScreen : SectionScreen
           VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
           Padding = new Thickness(16, 4, 16, 16),
         };
+        _scroll = scroller;
         center = Ux.Group("reservations-list", scroller);
         // BringIntoView is deferred to Loaded priority because the new list has not been measured
         // when Render returns, so an immediate call would have no position to scroll to.
         if (focus != null)
           Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,
             () => focus.BringIntoView());
+        else if (offset > 0)
+          Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,
+            () => scroller.ScrollToVerticalOffset(offset));
       }
     }
 

@@ -117,7 +117,10 @@ public sealed class HomeScreen : UserControl
         _pendingOrderId = orderId;
         _nav.Select(AdminHomeTabs.TestId(AdminHomeTab.Orders));
         if (_views.TryGetValue(AdminHomeTab.Orders, out var o) && o is OrdersPane orders)
+        {
             orders.OpenPending(orderId);
+            _pendingOrderId = null;
+        }
     }
 
     private void ShowTab(AdminHomeTab? tab)
@@ -142,7 +145,11 @@ public sealed class HomeScreen : UserControl
         else if (view is IRefreshable r) r.Refresh();
 
         _nav.Content = view;
-        if (t == AdminHomeTab.Orders && _pendingOrderId is { } id && view is OrdersPane op) op.OpenPending(id);
+        if (t == AdminHomeTab.Orders && _pendingOrderId is { } id && view is OrdersPane op)
+        {
+            op.OpenPending(id);
+            _pendingOrderId = null;
+        }
         RenderChrome();
     }
 

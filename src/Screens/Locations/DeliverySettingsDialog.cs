@@ -417,7 +417,16 @@ public sealed class DeliverySettingsDialog
 
         _body.Children.Add(Head(_t.OfferTitle));
         _body.Children.Add(Toggle(_t.OfferToggle, "delivery-offer-mode", _draft.OfferMode, locked,
-            on => Update(_draft with { OfferMode = on })));
+            on =>
+            {
+                var offerSec = _draft.OfferSec;
+                if (!on && _badText.Remove("delivery-offer-sec"))
+                {
+                    offerSec = _saved.OfferSec;
+                    _offerSec = offerSec?.ToString(CultureInfo.InvariantCulture) ?? "";
+                }
+                Update(_draft with { OfferMode = on, OfferSec = offerSec });
+            }));
         _body.Children.Add(Muted(_t.OfferHint));
         // The warning appears when offers are on but automatic dispatch is off; saving is still
         // allowed.
@@ -426,7 +435,7 @@ public sealed class DeliverySettingsDialog
             _body.Children.Add(Banner("delivery-offer-needs-auto", _t.NeedsAuto, 0xFFB45309u));
         }
         // The offer time field exists only while offer mode is on; turning the mode off leaves
-        // OfferSec in the draft as it was.
+        // OfferSec in the draft as it was, unless its text was bad, which resets it to the saved value.
         if (_draft.OfferMode)
         {
             _body.Children.Add(IntField(_t.OfferSec, "delivery-offer-sec", _offerSec, 45,

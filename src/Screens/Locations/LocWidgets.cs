@@ -324,13 +324,13 @@ internal static partial class LocWidgets
                 row.Children.Add(Box(first.Open, v =>
                 {
                     WorkingDay current = Day(d);
-                    Put(d, current with { Periods = [FirstPeriod(current) with { Open = v }] });
+                    Put(d, current with { Periods = [FirstPeriod(current) with { Open = v }, .. current.Periods.Skip(1)] });
                 }, name.Text, width: 92));
                 row.Children.Add(new TextBlock { Text = " – ", VerticalAlignment = VerticalAlignment.Center, Margin = new(4, 0, 4, 0) });
                 row.Children.Add(Box(first.Close, v =>
                 {
                     WorkingDay current = Day(d);
-                    Put(d, current with { Periods = [FirstPeriod(current) with { Close = v }] });
+                    Put(d, current with { Periods = [FirstPeriod(current) with { Close = v }, .. current.Periods.Skip(1)] });
                 }, name.Text, width: 92));
             }
             else

@@ -54,6 +54,7 @@ internal static class ChannelSheets
         dlg.TestId("menu-channel-sheet");
         // The price boxes survive a re-render so focus and text stay put.
         var priceBoxes = new Dictionary<SalesChannel, TextBox>();
+        var priceHandlers = new Dictionary<SalesChannel, TextChangedEventHandler>();
         // Clears and rebuilds every child from the current snapshot. Nothing but the price boxes
         // carries over from the previous render.
         void Render()
@@ -196,7 +197,10 @@ internal static class ChannelSheets
             }
             save = Ux.Button(box.Text.Trim().Length == 0 && current != null ? tt.Clear : tt.Save, testId + "-save", Commit);
             // Every keystroke recomputes the button state and the red border.
-            box.TextChanged += (_, _) => RefreshSave();
+            if (priceHandlers.TryGetValue(channel, out var previous)) box.TextChanged -= previous;
+            TextChangedEventHandler onText = (_, _) => RefreshSave();
+            box.TextChanged += onText;
+            priceHandlers[channel] = onText;
             RefreshSave();
             save.Margin = new Thickness(8, 0, 0, 0);
             var field = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };

@@ -150,9 +150,11 @@ internal sealed partial class DishEditor
         var w = schedule.Count == 0
             ? Weekdays.Order.Select(o => new DaySchedule(Weekdays.Wire(o), false, [])).ToList()
             : [..schedule];
-        // Days are only replaced, never appended, and every entry matching the weekday is
-        // replaced.
-        return w.Select(x => Weekdays.FromWire(x.Weekday) == wd ? day : x).ToList();
+        // Every entry matching the weekday is replaced, and the day is appended when no entry
+        // matches.
+        return w.Any(x => Weekdays.FromWire(x.Weekday) == wd)
+            ? w.Select(x => Weekdays.FromWire(x.Weekday) == wd ? day : x).ToList()
+            : [..w, day];
     }
 
     private static Border Card(UIElement content)

@@ -498,9 +498,9 @@ internal sealed partial class DishEditor
             row.Children.Add(toggle);
             if (entry.IsOpen)
             {
-                var start = MenuFields.Box(period.Start, value => SetPeriod(wire, period with { Start = value }),
+                var start = MenuFields.Box(period.Start, value => SetPeriod(wire, cur => cur with { Start = value }),
                     $"{wire} start", null);
-                var end = MenuFields.Box(period.End, value => SetPeriod(wire, period with { End = value }),
+                var end = MenuFields.Box(period.End, value => SetPeriod(wire, cur => cur with { End = value }),
                     $"{wire} end", null);
                 start.Width = end.Width = 96;
                 start.Margin = new Thickness(8, 0, 0, 0);

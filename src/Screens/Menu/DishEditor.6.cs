@@ -171,7 +171,7 @@ internal sealed partial class DishEditor
             panel.Children.Add(wrap);
         }
         // "Доступность по времени" block
-        panel.Children.Add(Switch(Tr("Доступность по времени"), d.Availability is not null, on => Set(x => x with { Availability = on ? null : new DishAvailability(DefaultWeek()) }, true)));
+        panel.Children.Add(Switch(Tr("Доступность по времени"), d.Availability is not null, on => Set(x => x with { Availability = on ? new DishAvailability(DefaultWeek()) : null }, true)));
         // Rows are drawn Monday to Sunday in fixed order, whatever order the stored schedule uses.
         if (d.Availability is not null)
         {
@@ -206,7 +206,7 @@ internal sealed partial class DishEditor
             // Typed values pass false to Set, while the mode and delete chips pass true.
             block.Children.Add(NumberField(T().RuleDiscount, r.DiscountPercent, v => Set(x => x with { Pricing = SetAt(x.Pricing, idx, x.Pricing[idx] with { DiscountPercent = v }) }, false), label: "Garvora.Text.Label"));
             block.Children.Add(NumberField(T().AbsolutePrice, r.Price, v => Set(x => x with { Pricing = SetAt(x.Pricing, idx, x.Pricing[idx] with { Price = v }) }, false)));
-            var row = new StackPanel();
+            var row = new DockPanel { LastChildFill = false };
             // Any mode other than "absolute", including null, shows the percent chip as selected.
             row.Children.Add(ChipAt(Ux.Chip(T().DiscountPercent, r.Mode != "absolute", SpanTest("dish-editor-mode-percent"), () => Set(x => x with { Pricing = SetAt(x.Pricing, idx, x.Pricing[idx] with { Mode = "percent" }) }, true))));
             row.Children.Add(ChipAt(Ux.Chip(T().AbsolutePriceChip, r.Mode == "absolute", SpanTest("dish-editor-mode-absolute"), () => Set(x => x with { Pricing = SetAt(x.Pricing, idx, x.Pricing[idx] with { Mode = "absolute" }) }, true))));
@@ -241,7 +241,7 @@ internal sealed partial class DishEditor
         var block = new StackPanel();
         block.Children.Add(Switch(Tr("Открыт"), day.IsOpen, on => Set(x => x with
         {
-            Availability = new DishAvailability(UpsertDay(schedule, wd, day with
+            Availability = new DishAvailability(UpsertDay(x.Availability?.Schedule ?? Array.Empty<DaySchedule>(), wd, DayOf(x, wd) with
             {
                 IsOpen = on,
                 Periods = on ? new[] { period } : Array.Empty<DayPeriod>(),
@@ -283,10 +283,12 @@ internal sealed partial class DishEditor
         panel.Children.Add(Card("", "", null, false, block));
     }
 
-    /// <summary>Replaces the given weekday's entry in the schedule.</summary>
+    /// <summary>Replaces the given weekday's entry in the schedule, or appends it when absent.</summary>
     internal static IReadOnlyList<DaySchedule> UpsertDay(
         IReadOnlyList<DaySchedule> schedule, Weekday wd, DaySchedule day) =>
-        schedule.Select(s => Weekdays.FromWire(s.Weekday) == wd ? day : s).ToList();
+        schedule.Any(s => Weekdays.FromWire(s.Weekday) == wd)
+            ? schedule.Select(s => Weekdays.FromWire(s.Weekday) == wd ? day : s).ToList()
+            : schedule.Append(day).ToList();
 
     #endregion Availability block
 

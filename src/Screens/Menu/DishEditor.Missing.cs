@@ -184,17 +184,17 @@ internal sealed partial class DishEditor
         Set(x => x with
         {
             Availability = new DishAvailability(UpsertDay(x.Availability?.Schedule ?? [], wd,
-                DayOf(x, wd) with { IsOpen = on, Periods = [PeriodOf(x, wd)] })),
+                DayOf(x, wd) with { IsOpen = on, Periods = [PeriodOf(x, wd), .. DayOf(x, wd).Periods.Skip(1)] })),
         }, true);
     }
 
-    /// <summary>Typing a time: the tab is not rebuilt under the cursor.</summary>
-    private void SetPeriod(string wire, DayPeriod period)
+    /// <summary>Typing a time edits the day's current first period; the tab is not rebuilt under the cursor.</summary>
+    private void SetPeriod(string wire, Func<DayPeriod, DayPeriod> edit)
     {
         if (Weekdays.FromWire(wire) is not { } wd) return;
         Set(x => x with
         {
-            Availability = new DishAvailability(UpsertDay(x.Availability?.Schedule ?? [], wd, DayOf(x, wd) with { Periods = [period] })),
+            Availability = new DishAvailability(UpsertDay(x.Availability?.Schedule ?? [], wd, DayOf(x, wd) with { Periods = [edit(PeriodOf(x, wd)), .. DayOf(x, wd).Periods.Skip(1)] })),
         });
     }
 

@@ -463,10 +463,10 @@ internal sealed partial class DishEditor
 
         // Availability — the dish-card weekday schedule.
         p.Children.Add(Heading(BusinessStrings.ScheduleTitle));
-        // A missing availability counts as an empty schedule, and with no open day the dish is
+        // A missing availability counts as an empty schedule, and only an empty schedule is
         // treated as always available.
         var schedule = d.Availability?.Schedule ?? [];
-        var always = !schedule.Any(day => day.IsOpen);
+        var always = schedule.Count == 0;
         // Switching on drops the schedule entirely. Switching off rebuilds one entry per day in
         // Weekdays.Order, keeping each day's open flag and periods and defaulting to an open day
         // with a single 09:00–22:00 period.

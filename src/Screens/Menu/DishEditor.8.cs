@@ -809,7 +809,7 @@ internal sealed class DishEditor
         p.Children.Add(Ux.Divider());
         p.Children.Add(Heading(BusinessStrings.ScheduleTitle));
         IReadOnlyList<DaySchedule> schedule = d.Availability?.Schedule ?? [];
-        bool open = !schedule.Any(s => s.IsOpen);
+        bool open = schedule.Count == 0;
         p.Children.Add(Switch(BusinessStrings.ScheduleAlways, open, null, on => Set(x => x with
         {
             Availability = on ? null : new DishAvailability(DefaultWeek())

@@ -494,7 +494,8 @@ public sealed class MenuController : IMembershipApi, IOptionStopApi
         _ = RefreshAsync();
     }
     /// <summary>
-    /// Subscribes at most once per controller and never unsubscribes. When the network becomes
+    /// Subscribes at most once per controller and holds it only weakly; the handler removes itself
+    /// once the controller is gone. When the network becomes
     /// available, the flush is posted to the dispatcher because the event may be raised on another
     /// thread. If the platform refuses the subscription, the failure is only logged.
     /// </summary>
@@ -502,10 +503,17 @@ public sealed class MenuController : IMembershipApi, IOptionStopApi
         if (_networkWatched) return;
         _networkWatched = true;
         try {
-            NetworkChange.NetworkAvailabilityChanged += (sender, e) => {
+            var self = new WeakReference<MenuController>(this);
+            NetworkAvailabilityChangedEventHandler? handler = null;
+            handler = (sender, e) => {
+                if (!self.TryGetTarget(out var c)) {
+                    NetworkChange.NetworkAvailabilityChanged -= handler;
+                    return;
+                }
                 if (e.IsAvailable)
-                    _home.Dispatcher.BeginInvoke(new Action(() => { _ = FlushOutboxAsync(); }));
+                    c._home.Dispatcher.BeginInvoke(new Action(() => { _ = c.FlushOutboxAsync(); }));
             };
+            NetworkChange.NetworkAvailabilityChanged += handler;
         } catch (Exception ex) when (ex is NetworkInformationException || ex is PlatformNotSupportedException) {
             S.Log.Warn("menu", "очередь: слежение за сетью недоступно — отправка по таймеру экрана", ex);
         }

@@ -49,8 +49,8 @@ public sealed class MenuView : UserControl, IRefreshable
             Padding = new(12, 8, 12, 8),
             Child = Ux.Split(_search, addCategory),
         };
-        DependencyPropertyDescriptor.FromProperty(SearchBox.TextProperty, typeof(SearchBox))
-            .AddValueChanged(_search, (_, _) => RenderList());
+        var searchText = DependencyPropertyDescriptor.FromProperty(SearchBox.TextProperty, typeof(SearchBox));
+        EventHandler onSearch = (_, _) => RenderList();
 
         // Шапка сверху, ниже — список.
         var top = new StackPanel { Children =
@@ -63,8 +63,8 @@ public sealed class MenuView : UserControl, IRefreshable
         Content = _root;
 
         _menu.Changed += Render;
-        Loaded += (_, _) => { S.LocationsChanged += OnLocations; OnLocations(); };
-        Unloaded += (_, _) => S.LocationsChanged -= OnLocations;
+        Loaded += (_, _) => { searchText.AddValueChanged(_search, onSearch); S.LocationsChanged += OnLocations; OnLocations(); };
+        Unloaded += (_, _) => { searchText.RemoveValueChanged(_search, onSearch); S.LocationsChanged -= OnLocations; };
 
         _locationId = S.Selected?.Id;
         Render();
@@ -197,7 +197,7 @@ public sealed class MenuView : UserControl, IRefreshable
                         Has(d.Name, q) || Has(Localize.Localized(d.Name, d.NameTranslations, Locale), q))
                     .ToList();
                 var cn = Localize.Localized(c.Name, c.NameTranslations, Locale);
-                return items.Count > 0 || Has(cn, q) ? c with { Items = items } : null;
+                return Has(cn, q) ? c : items.Count > 0 ? c with { Items = items } : null;
             }).OfType<CategorySummary>()];
         }
 

@@ -154,8 +154,8 @@ public sealed class MenuView : UserControl, IRefreshable
         _searchRow = new Border { Padding = new(12, 8, 12, 8), Child = searchLine };
         // A text change redraws only the list, because Display reads the search text directly and
         // nothing above the list depends on it.
-        DependencyPropertyDescriptor.FromProperty(SearchBox.TextProperty, typeof(SearchBox))
-            .AddValueChanged(_search, (_, _) => RenderList());
+        var searchText = DependencyPropertyDescriptor.FromProperty(SearchBox.TextProperty, typeof(SearchBox));
+        EventHandler onSearch = (_, _) => RenderList();
 
         // Pick header, search, chips, menu actions, banner and outbox bar in one
         // band above the list.
@@ -204,6 +204,7 @@ public sealed class MenuView : UserControl, IRefreshable
         // location changes made while the view was unloaded.
         Loaded += (_, _) =>
         {
+            searchText.AddValueChanged(_search, onSearch);
             S.LocationsChanged += OnLocations;
             OnLocations();
             // 30 s (SPEC.md §18.8).
@@ -211,7 +212,7 @@ public sealed class MenuView : UserControl, IRefreshable
         };
         // All three timers stop here. The outbox timer restarts on the next RenderOutbox that
         // finds queued work, and the undo timer on the next new offer.
-        Unloaded += (_, _) => { S.LocationsChanged -= OnLocations; _portionsTimer.Stop(); _undoTimer.Stop(); _outboxTimer.Stop(); };
+        Unloaded += (_, _) => { searchText.RemoveValueChanged(_search, onSearch); S.LocationsChanged -= OnLocations; _portionsTimer.Stop(); _undoTimer.Stop(); _outboxTimer.Stop(); };
 
         // Captured before the first load, so OnLocations only reloads when the selection later
         // differs from this value.
@@ -610,18 +611,16 @@ public sealed class MenuView : UserControl, IRefreshable
         // Leading and trailing spaces are ignored, so a query of only spaces shows the unfiltered
         // menu.
         var query = Query.Trim();
-        // A dish matches on its raw or its localized name. A category is kept when any dish
-        // matches or when its own localized name matches; in the latter case with no matching
-        // dishes it is kept with an empty item list, so "soup" can show a "Soups" header with no
-        // rows.
+        // A dish matches on its raw or its localized name. A category whose own localized name
+        // matches is kept with all its dishes; any other is kept with its matching dishes, if any.
         IReadOnlyList<CategorySummary> searched = query.Length == 0 ? _menu.Categories
             : _menu.Categories
                 .Select(c =>
                 {
                     var items = c.Items.Where(d => Has(d.Name, query)
                         || Has(Localize.Localized(d.Name, d.NameTranslations, Locale), query)).ToList();
-                    return items.Count > 0 || Has(Localize.Localized(c.Name, c.NameTranslations, Locale), query)
-                        ? c with { Items = items } : null;
+                    return Has(Localize.Localized(c.Name, c.NameTranslations, Locale), query) ? c
+                        : items.Count > 0 ? c with { Items = items } : null;
                 })
                 .OfType<CategorySummary>().ToList();
 

@@ -239,6 +239,7 @@ internal sealed class OrdersHistoryView : UserControl
             // error leaves the empty key.
             try { _supportKey = await _auth.DataBucketAsync(_s.Life); }
             catch (Exception ex) when (ex is not OperationCanceledException) { _supportKey = ""; }
+            catch (OperationCanceledException) { return; }
             _phoneSupport = OrdersPhoneSearch.Support.Get(_supportKey);
             Render();
         };

@@ -95,6 +95,10 @@ internal sealed partial class PhotoEnhanceScreen
     /// </summary>
     Image? _before;
     FrameworkElement? _beforeHost;
+    /// <summary>
+    /// Detaches the host-window resize handler set up by Fit; null when there is no host window.
+    /// </summary>
+    Action? _unfit;
 
     /// <summary>Ширина правой колонки; всё остальное место отдано фото.</summary>
     const double RightColumn = 336;
@@ -202,6 +206,7 @@ internal sealed partial class PhotoEnhanceScreen
             screen._closed = true;
             screen._tick.Stop();
             session.Changed -= screen.OnChanged;
+            screen._unfit?.Invoke();
             session.Close();
         }
     }
@@ -239,7 +244,9 @@ internal sealed partial class PhotoEnhanceScreen
         Size();
         // The window keeps resizing the root while the screen is open; the _closed check makes
         // later resizes do nothing.
-        win.SizeChanged += (_, _) => { if (!_closed) Size(); };
+        SizeChangedEventHandler onSize = (_, _) => { if (!_closed) Size(); };
+        win.SizeChanged += onSize;
+        _unfit = () => win.SizeChanged -= onSize;
     }
 
     async Task AskCloseAsync()

@@ -55,7 +55,7 @@ internal static class ShopDialogs
         GarvoraDialog dialog = new()
         {
             Title = VerticalStrings.ShopChoosePayment,
-            PrimaryText = VerticalStrings.ShopClear,
+            PrimaryText = VerticalStrings.SalonClose,
             ShowSecondary = false
         };
 

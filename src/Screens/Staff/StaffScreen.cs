@@ -151,7 +151,11 @@ public sealed class StaffScreen : SectionScreen
         });
     }
 
-    private void OnSearchChanged(object sender, System.EventArgs e) => RenderList();
+    private void OnSearchChanged(object sender, System.EventArgs e)
+    {
+        RenderList();
+        RenderTimesheet();
+    }
 
     private void OnPrevMonth() => _c.ShiftMonthAsync(-1, Session.Life);
 
@@ -244,6 +248,7 @@ public sealed class StaffScreen : SectionScreen
                         _filter = ff;
                         RenderChips();
                         RenderList();
+                        RenderTimesheet();
                     }
                 )
             );

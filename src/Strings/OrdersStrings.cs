@@ -353,7 +353,8 @@ public static class OrdersStrings
                 b?.MaxRetries ?? 3, clock(b?.DueAt)),
         Garvora.Orders.Courier.OwnerRetry.View.Exhausted =>
             LifecycleRetryExhausted(System.Math.Max(b?.Attempt ?? 0, 0)),
-        Garvora.Orders.Courier.OwnerRetry.View.Attention => LifecycleRetryFailed,
+        Garvora.Orders.Courier.OwnerRetry.View.Attention =>
+            b?.State == "failed" ? LifecycleRetryFailed : LifecycleRetryAttention,
         _ => null,
     };
     /// <summary>Key names, for drift checks.</summary>

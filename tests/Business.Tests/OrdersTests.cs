@@ -253,3 +253,17 @@ public sealed class OrderArrivalTrackerTests
         Assert.False(t.OnTick(repeat, 30_000, true));
     }
 }
+
+public sealed class OwnerRetryBannerTests
+{
+    [Fact]
+    public void ARetryThatNeedsAttentionIsToldApartFromAFailedOne()
+    {
+        Garvora.UI.Localization.GarvoraLanguage.SetOverride("en");
+        string? Banner(string state) => BrareTec.Strings.OrdersStrings.RetryBanner(Garvora.Orders.Courier.OwnerRetry.View.Attention,
+            Garvora.Orders.Courier.OwnerRetry.Parse(new JsonObject { ["state"] = state, ["attempt"] = 2 }), _ => "");
+        Assert.Equal(BrareTec.Strings.OrdersStrings.LifecycleRetryAttention, Banner("attention"));
+        Assert.Equal(BrareTec.Strings.OrdersStrings.LifecycleRetryFailed, Banner("failed"));
+        Assert.NotEqual(Banner("attention"), Banner("failed"));
+    }
+}

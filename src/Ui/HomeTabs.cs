@@ -63,6 +63,7 @@ public sealed class TranslatableField : UserControl
     private readonly IReadOnlyList<string> _languages;
     private readonly string _label, _tag;
     private readonly int _minLines;
+    private bool _syncing;
     /// <summary>The restaurant's own base language, when the caller knows it; the base is then never
     /// inferred from matching text.</summary>
     private readonly string? _baseLanguage;
@@ -88,7 +89,7 @@ public sealed class TranslatableField : UserControl
         if (minLines > 1) { _box.AcceptsReturn = true; _box.TextWrapping = TextWrapping.Wrap; }
         AutomationProperties.SetName(_box, label);
         if (tag.Length > 0) AutomationProperties.SetAutomationId(_box, tag);
-        _box.TextChanged += (_, _) => SetValueFor(_locale, _box.Text);
+        _box.TextChanged += (_, _) => { if (!_syncing) SetValueFor(_locale, _box.Text); };
 
         var dock = new DockPanel();
         // The translations button opens every language at once.
@@ -155,6 +156,8 @@ public sealed class TranslatableField : UserControl
         if (!await GarvoraDialogs.ShowAsync(this, dialog)) return;
         foreach (var (lang, box) in boxes) SetValueFor(lang, box.Text);
         // The visible field follows the per-language value if it changed.
+        _syncing = true;
         _box.Text = ValueFor(_locale) is { Length: > 0 } cur ? cur : Base;
+        _syncing = false;
     }
 }

@@ -87,7 +87,9 @@ public sealed class BusinessVoice : IAdminVoiceHost
         {
             _home = home;
             _view = view;
-            if (_hotkeys is null && Window.GetWindow(view) is { } window)
+            _hotkeys?.Dispose();
+            _hotkeys = null;
+            if (Window.GetWindow(view) is { } window)
                 _hotkeys = new(window, Session, static () => VoiceKeyBindings.Defaults, () => view.MicVisible);
             // Each tab change re-creates this view; the menu is warmed once and then kept fresh by
             // mutations, rather than re-read from local storage on every open.

@@ -4,7 +4,7 @@
  * OnTab, OnRouteStack and the token-based BeginModal, UpdateModalTab and EndModal calls.
  * CurrentPage, CurrentTab, Windows and OpenEntity build their answers from it on read. Attach or
  * AttachMode puts the mic view over some content, and its Loaded handler re-anchors the window and
- * home references, binds hotkeys once and starts the first menu load. Spoken writes go through
+ * home references, rebinds hotkeys and starts the first menu load. Spoken writes go through
  * Accepted, which toasts failures, successful structural edits reload the menu, and every touch of
  * a WPF object is marshalled through OnUi.
  */
@@ -147,16 +147,15 @@ public sealed class BusinessVoice : IAdminVoiceHost
             _home = home;
             _window = home.Window;
             _view = view;
-            // Hotkeys bind only once per load; an Unloaded of the current view disposes and nulls
-            // them, so loading again rebinds.
-            if (_hotkeys is null)
-            {
-                var window = Window.GetWindow(view);
-                // GetWindow is null while the view is not yet inside a window; no hotkeys are
-                // bound on that load.
-                if (window is not null)
-                    _hotkeys = new VoiceHotkeys(window, Session, () => VoiceKeyBindings.Defaults, () => view.MicVisible);
-            }
+            // Every load rebinds the hotkeys to this view, also when an older view's unload comes
+            // later and is skipped.
+            _hotkeys?.Dispose();
+            _hotkeys = null;
+            var window = Window.GetWindow(view);
+            // GetWindow is null while the view is not yet inside a window; no hotkeys are
+            // bound on that load.
+            if (window is not null)
+                _hotkeys = new VoiceHotkeys(window, Session, () => VoiceKeyBindings.Defaults, () => view.MicVisible);
 
             // Only the first load of any attached view starts the menu reload.
             if (!_menuLoaded) RefreshMenu();

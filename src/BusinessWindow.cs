@@ -51,7 +51,7 @@ using Completed = Garvora.Auth.Account.BootstrapReply.Completed;
 
 namespace BrareTec;
 
-/// <summary>Главное окно: начало — вход, контейнер-экран — PLAN §Stage 0 - Step 4.</summary>
+/// <summary>Главное окно: начало — вход, контейнер-экран.</summary>
 public sealed class BusinessWindow : Window
 {
     private readonly AuthServices _auth;
@@ -258,7 +258,7 @@ public sealed class BusinessWindow : Window
             case BusinessDeepLink.Route.InApp { Target: { Kind: BusinessDeepLink.Kind.Order } t } when
                 Content is HomeScreen home: home.OpenOrderById(t.Id); break;
             // запись открывается только при выбранной компании (операция — в отсеке выбранной);
-            // без выбранной — «нет» по EM-62 — в браузере
+            // без выбранной — «нет» — в браузере
             case BusinessDeepLink.Route.InApp { Target: { Kind: BusinessDeepLink.Kind.Reservation } t }:
                 PushDeepLink.Shared.SetReservation(t.Id); break;
             case BusinessDeepLink.Route.Web web when target.Kind == BusinessDeepLink.Kind.Reservation &&
@@ -300,7 +300,7 @@ public sealed class BusinessWindow : Window
         if (_sessionStart is { } starting) await starting;
         // Sign-out can end the session while its start is awaited.
         if (_session is null) return;
-        // компанию проверять (PR-97): только что созданную — вместо проверки
+        // компанию проверять: только что созданную — вместо проверки
         if (_pendingSignup is { } signed)
         {
             // A company just created during sign-in replaces the check and counts as checked.
@@ -349,13 +349,13 @@ public sealed class BusinessWindow : Window
         OpenPendingEnrollment();
     }
 
-    /// <summary>PR-97c: компания не вышла из шагов сама — «Продолжить настройку» в «Аккаунте».</summary>
+    /// <summary>Компания не вышла из шагов сама — «Продолжить настройку» в «Аккаунте».</summary>
     public bool CompanyMissing { get; private set; }
 
     public AccountLifecycle Lifecycle => _lifecycle;
     public AccountDeletionFlow Deletion => _deletion;
 
-    /// <summary>Новая компания (PR-97): вход → шаги → показ как после обычного входа.</summary>
+    /// <summary>Новая компания: вход → шаги → показ как после обычного входа.</summary>
     private async Task OnSignedInAsync(Completed company)
     {
         // Stored first so that ShowCurrentAsync applies it instead of running the company check.
@@ -376,7 +376,7 @@ public sealed class BusinessWindow : Window
 
     /// <summary>true — повторный шаг (ввод/выбор) открыт; false — компания есть, вход дальше.
     /// Приложение активно — обычная быстрая проверка. Свежий вход — её не торопят:
-    /// событие «вход принят» приходит с сервера раньше, чем читается компания (EM-210),
+    /// событие «вход принят» приходит с сервера раньше, чем читается компания,
     /// а ложный «добавьте компанию» тут хуже любого ожидания. «Это не вы» => Heartbeat 403
     /// завершает процесс, поэтому ждать вечно не страшно.</summary>
     private async Task<bool> CompanyStepAsync()
@@ -389,7 +389,7 @@ public sealed class BusinessWindow : Window
             // The gate is computed from session data alone: owner flag, loading flag, load error
             // and location count.
             var gate = Gate(s);
-            // PR-230 (N2): места ещё грузятся — до CompanyCheckTimeout ждём их, а не шлём
+            // Места ещё грузятся — до CompanyCheckTimeout ждём их, а не шлём
             // заведомо лишний запрос и не показываем при ему подобном сбое (офлайн).
             if (gate == CompanyGate.Loading)
             {
@@ -513,11 +513,11 @@ public sealed class BusinessWindow : Window
         CompanyMissing = false;
         // Only an unset mode takes the one derived from the new company; a mode the owner already
         // chose is kept.
-        _prefs.Mode ??= AccountSetup.ModeAfterSignup(company); // выбор владельца дороже (EM-339)
+        _prefs.Mode ??= AccountSetup.ModeAfterSignup(company); // выбор владельца дороже
         if (_session is { } s) await s.ApplySignupResultAsync(company);
     }
 
-    /// <summary>План с сервера (PR-173): коды, лимиты и оплата — одним чтением
+    /// <summary>План с сервера: коды, лимиты и оплата — одним чтением
     /// на запуск. Нет сети/сервера — null (извещения без числа и ссылки).</summary>
     public async Task<FreePlanInfo?> FreePlanAsync()
     {
@@ -600,7 +600,7 @@ public sealed class BusinessWindow : Window
 
     /// <summary>Гостевой чат — во вкладке домна «ЧАТЫ» отсека компании (Еженедельный маршрут 24.07,
     /// этап 3) — внутри коробки
-    /// режима, как переписка 3.3 (PR-196): в окне другого отсека чатов — push. Смена
+    /// режима, как переписка 3.3: в окне другого отсека чатов — push. Смена
     /// компании по открытию — в той же функции (решение 24.07).</summary>
     private void OpenPendingGuest()
     {
@@ -623,10 +623,10 @@ public sealed class BusinessWindow : Window
     {
         if (_pendingMail is not { } target || _session is not { } s || _signIn is not null || _prefs.Mode is not { } mode) return;
         _pendingMail = null;
-        BusinessMail.Open(this, s, target); // отсек из входа/ссылки (PR-107): смена домна — в почте
+        BusinessMail.Open(this, s, target); // отсек из входа/ссылки: смена домна — в почте
     }
 
-    /// <summary>Другая коробка (PR-24): home у shop сейчас, salon — когда стоит (3.3).</summary>
+    /// <summary>Другая коробка: home у shop сейчас, salon — когда стоит (3.3).</summary>
     public async Task SwitchModeAsync()
     {
         // Clearing the mode makes ShowCurrentAsync show the mode picker.
@@ -634,13 +634,13 @@ public sealed class BusinessWindow : Window
         await ShowCurrentAsync();
     }
 
-    /// <summary>Клиент не принимает уведомления — «Системе» включить (EM-254);
+    /// <summary>Клиент не принимает уведомления — «Системе» включить;
     /// сбой запроса прав — нет, молчание.</summary>
     public bool SystemNotificationsOff => _notifications.SystemNotificationsOff;
 
     public Task SignOutAsync() => SignOutAsync(confirmMail: true);
 
-    /// <summary>PR-124: удаление аккаунта — наружу; это приложение, нестандартный вход — несколько кнопок выхода.</summary>
+    /// <summary>Удаление аккаунта — наружу; это приложение, нестандартный вход — несколько кнопок выхода.</summary>
     public Task SignOutQuietAsync() => SignOutAsync(confirmMail: false);
 
     private async Task SignOutAsync(bool confirmMail)
@@ -662,7 +662,7 @@ public sealed class BusinessWindow : Window
         await ShowCurrentAsync();
     }
 
-    /// <summary>Вход отвергнут посреди работы (EM-62c): вход поверх экрана — позиция
+    /// <summary>Вход отвергнут посреди работы: вход поверх экрана — позиция
     /// и то, что таблица показывала, живы; вошёл тот же аккаунт — корень перезагружается
     /// (новый токен, устройство на месте), другой — сборка заново; не вошёл — назад.</summary>
     private void OnSessionDormant()
@@ -749,7 +749,7 @@ public sealed class BusinessWindow : Window
         NotifyVoiceRoutes();
     }
 
-    // PR-142: стек маршрутов — местоимению «назад». Канал внутри (одно место переходов
+    // Стек маршрутов — местоимению «назад». Канал внутри (одно место переходов
     // 9.06); здесь единственный способ навигации, отдавать канал самой распаковке — лишнее.
     private void NotifyVoiceRoutes()
     {
@@ -758,7 +758,7 @@ public sealed class BusinessWindow : Window
         if (_session is { } session) BusinessVoice.For(session).OnRouteStack(_routes);
     }
 
-    /// <summary>PR-106: экран без фокуса — RDP подключается и до сети, команда не доходит;
+    /// <summary>Экран без фокуса — RDP подключается и до сети, команда не доходит;
     /// навигация вперёд/назад и смена домна — подтверждённое действие, фокус с него.</summary>
     private void FocusInto(UIElement? root)
     {

@@ -21,7 +21,7 @@ using Garvora.UI.Controls;
 
 namespace BrareTec.Screens.Menu;
 
-// The mass updates (Step 23) — sheets only. The arithmetic lives in MenuBulk
+// The mass updates — sheets only. The arithmetic lives in MenuBulk
 // (BrareTec.Core, unit-tested); these just chose, show, and confirm.
 internal static class BulkSheets
 {
@@ -34,7 +34,7 @@ internal static class BulkSheets
     private static readonly Brush Warn = Ux.Rgb(0xB45309);
     private static readonly Brush Danger = Ux.Rgb(0xDC2626);
 
-    // The global mark-up/-down (Step 23) — a + / − then %: typing a leading
+    // The global mark-up/-down — a + / − then %: typing a leading
     // minus, or pressing the chip, flips the sign; plus only rises. A round-to
     // chip makes every landing a whole multiple. Warning at ±30 %: the first
     // apply arms, the second confirms. Result: the plan plus the SIGNED percent.
@@ -225,7 +225,7 @@ internal static class BulkSheets
         return await GarvoraDialogs.ShowAsync(anchor, dialog) ? result : null;
     }
 
-    // Discard the queued changes (Step 23) — confirmed before acting.
+    // Discard the queued changes — confirmed before acting.
     public static async Task<bool> DiscardOutboxAsync(FrameworkElement anchor, MenuController menu, int n)
     {
         var l = menu.Labels;

@@ -1,5 +1,5 @@
 /*
- * The option-stop sheet's drawing, moved here whole from DishEditor.6.cs (which stays out of the
+ * The option-stop sheet's drawing, moved here whole from DishEditor.PortedFragments.cs (which stays out of the
  * build): the scope and term chips, the "available now" line and the restore button. Its fields
  * and constructor are in DishEditor.Missing.cs.
  */

@@ -29,18 +29,18 @@ public sealed record PrintDocsFormatEdit(
 ) : PrintDocsEdit {
 	/// <summary>Временный вид: на время правки документ лежит под ним и затем
 	/// возвращается под свой.</summary>
-	private const string Tmp = "system.pd-n8-format";
+	private const string TempKind = "system.pd-n8-format";
 
 	public override JsonObject Apply(JsonObject file) {
 		if (!KindRx.IsMatch(Kind))
 			throw new PrintDocsPatchException("printDocs: негодный kind " + Kind);
 		// The clone leaves the caller's file untouched by the first move. If Kind is absent, any
 		// leftover entry under the temporary kind is removed instead.
-		var moved = Move((JsonObject)file.DeepClone(), Kind, Tmp);
-		moved = PosPrintDocsPatch.Patch(moved, Level, Tmp, Patch, WorkspaceId, DeviceId);
+		var moved = Move((JsonObject)file.DeepClone(), Kind, TempKind);
+		moved = PosPrintDocsPatch.Patch(moved, Level, TempKind, Patch, WorkspaceId, DeviceId);
 		// If the patch leaves nothing under the temporary kind, this move removes Kind, so the
 		// document disappears at this level.
-		return Move(moved, Tmp, Kind);
+		return Move(moved, TempKind, Kind);
 	}
 
 	/// <summary>Переносит вид документа в фигуре уровня. Нет фигуры видов — файл

@@ -570,8 +570,8 @@ public sealed class DeliverySettingsDialog
             // Text is bad when the parser flags it or the number lies outside the inclusive range.
             // With a range of 1 to 10, "33x" is malformed and "33" is out of range: both add the
             // test id to _badText and pass null to onChange, while "7" removes it and passes 7.
-            var out0 = malformed || (v is { } nv && (nv < range.Min || nv > range.Max));
-            if (out0)
+            var bad = malformed || (v is { } nv && (nv < range.Min || nv > range.Max));
+            if (bad)
             {
                 _badText.Add(testId);
             }
@@ -579,8 +579,8 @@ public sealed class DeliverySettingsDialog
             {
                 _badText.Remove(testId);
             }
-            err.Visibility = out0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-            onChange(box.Text, out0 ? null : v);
+            err.Visibility = bad ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+            onChange(box.Text, bad ? null : v);
         };
         // The line under the box is the given hint or, when none is given, the default value text
         // filled with def.

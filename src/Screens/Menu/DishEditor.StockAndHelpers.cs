@@ -44,7 +44,7 @@ internal sealed partial class DishEditor
     }
 
     /// <summary>Restores the editor's own size within the owner window, keeping the minimum sizes.</summary>
-    private void OnRestoreSize(object a, RoutedEventArgs b)
+    private void OnRestoreSize(object sender, RoutedEventArgs e)
     {
         var owner = Window.GetWindow(_anchor);
         if (owner is null)

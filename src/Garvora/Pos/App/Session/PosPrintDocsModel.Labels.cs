@@ -314,8 +314,8 @@ public sealed partial class PosPrintDocsModel
         // Orientation is not applied here; only LabelPagePreview swaps width and height.
         var l = LabelResolved()?["label"] as System.Text.Json.Nodes.JsonObject;
         var doc = _ui.Kind is { } k ? PosPrintDocsLabel.Doc(k)?["size"] as System.Text.Json.Nodes.JsonObject : null;
-        return (Num2(l?["width"]) ?? Num2(doc?["width"]) ?? 58,
-                Num2(l?["height"]) ?? Num2(doc?["height"]) ?? 40);
+        return (ReadNum(l?["width"]) ?? ReadNum(doc?["width"]) ?? 58,
+                ReadNum(l?["height"]) ?? ReadNum(doc?["height"]) ?? 40);
     }
 
     /// <summary>Подпись выбранного варианта для сводки: output — подстановки {name}/{page}/{cols}/{rows}.</summary>
@@ -352,8 +352,8 @@ public sealed partial class PosPrintDocsModel
             || PosPrintDocsLabel.Doc(kind) is not { } doc) return null;
         var l = LabelResolved()?["label"] as System.Text.Json.Nodes.JsonObject ?? new();
         var doc0 = doc["size"] as System.Text.Json.Nodes.JsonObject;
-        var w = Num2(l["width"]) ?? Num2(doc0?["width"]) ?? 58;
-        var h = Num2(l["height"]) ?? Num2(doc0?["height"]) ?? 40;
+        var w = ReadNum(l["width"]) ?? ReadNum(doc0?["width"]) ?? 58;
+        var h = ReadNum(l["height"]) ?? ReadNum(doc0?["height"]) ?? 40;
         // Landscape swaps the sides. For example, 58×40 becomes 40×58, with the orientation taken
         // from the own layer or else from the document size.
         if ((Str(l["orientation"]) ?? Str(doc0?["orientation"])) == "landscape") (w, h) = (h, w);
@@ -370,7 +370,7 @@ public sealed partial class PosPrintDocsModel
     /// Accepts a numeric value as a double or an int; objects, arrays and non-numeric values give
     /// null.
     /// </summary>
-    private static double? Num2(System.Text.Json.Nodes.JsonNode? n) => n is System.Text.Json.Nodes.JsonValue v
+    private static double? ReadNum(System.Text.Json.Nodes.JsonNode? n) => n is System.Text.Json.Nodes.JsonValue v
         ? (v.TryGetValue<double>(out var d) ? d : v.TryGetValue<int>(out var i) ? i : null) : null;
 
     // Вкладки ручек: вид / состав (блоки) / принтер / авто.

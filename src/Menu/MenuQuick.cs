@@ -171,7 +171,7 @@ public static class MenuQuick
         }
         if (e.HasPrice)
         {
-            var now = e.PriceLocation is { } pl ? (d.LocationPrices.TryGetValue(pl, out var lp) ? lp : (double?)null) : d.Price;
+            var now = e.PriceLocation is { } pl ? (d.LocationPrices.TryGetValue(pl, out var lp) ? lp : null) : d.Price;
             if (now != e.Price) return false;
         }
         return true;

@@ -43,7 +43,7 @@ public sealed class CodesView : UserControl, IRefreshable
 
     string CodesHost => S.Brand.CodesHost;
 
-    void OnLocations() => Dispatcher.BeginInvoke((Action)Render);
+    void OnLocations() => Dispatcher.BeginInvoke(Render);
 
     public void Refresh() { _ = LoadAsync(); }
 

@@ -40,7 +40,7 @@ public static class DeviceRoutes
         app.MapPost("/devices/token", (JsonObject body) =>
         {
             var deviceCode = (string?)body["deviceCode"];
-            var issued = store.Update("device-codes", d =>
+            return store.Update("device-codes", d =>
             {
                 var c = d.Select(p => p.Value as JsonObject).FirstOrDefault(c => c is not null && (string?)c["deviceCode"] == deviceCode);
                 if (c is null) return Fail("invalid_grant");
@@ -63,7 +63,6 @@ public static class DeviceRoutes
                 decision["refreshToken"] = (string?)tokens["refreshToken"];
                 return Results.Ok(tokens);
             });
-            return issued;
         });
 
         // ---- the approver's side ----

@@ -190,7 +190,7 @@ public sealed class GuestInboxScreen : UserControl
         if (m.Note) badges.Children.Add(Ux.Pill(GuestChatStrings.NoteBadge, 0xFFB45309));
         if (m.Author == GuestAuthor.Bot) badges.Children.Add(Ux.Pill(GuestChatStrings.BotBadge));
         var name = m.Author == GuestAuthor.Guest ? Text.Visitor(m.Name) : m.Name ?? "";
-        var bubble = new Border
+        return new Border
         {
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10, 6, 10, 6),
@@ -199,7 +199,6 @@ public sealed class GuestInboxScreen : UserControl
             Background = m.Note ? Ux.Argb(0xFFF59E0B, 0.18) : mine ? Ux.Argb(0xFF2563EB, 0.14) : Ux.Argb(0xFF6B7280, 0.12),
             Child = Ux.Column(2, Ux.Split(Ux.Caption($"{name} · {m.At.ToLocalTime():t}"), badges), Ux.Text(m.Text)),
         };
-        return bubble;
     }
 
     private FrameworkElement Composer()

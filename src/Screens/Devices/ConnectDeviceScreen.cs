@@ -265,7 +265,7 @@ internal sealed class LinkQrPanel : UserControl
             case LinkView.Failed fail:
                 // Typed code → its message; retryable ones offer Retry.
                 _col.Children.Add(ConnectDeviceScreen.Banner(FailText(fail.Error),
-                    retry: ConnectErrors.Retryable(fail.Error) ? (Action?)Start : null));
+                    retry: ConnectErrors.Retryable(fail.Error) ? Start : null));
                 break;
         }
     }

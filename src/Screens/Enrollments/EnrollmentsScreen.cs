@@ -165,13 +165,13 @@ public sealed class EnrollmentsScreen : Sections.SectionScreen
 		// Coalesced: one frame rebuild is enough for a burst of changes.
 		if (_queued) return;
 		_queued = true;
-		Dispatcher.BeginInvoke((Action)(() =>
+		Dispatcher.BeginInvoke(() =>
 		{
 			// Cleared before Render, so a Changed raised during the rebuild queues another pass
 			// instead of being dropped.
 			_queued = false;
 			Render();
-		}));
+		});
 	}
 
 	private void Render()
@@ -266,9 +266,9 @@ public sealed class EnrollmentsScreen : Sections.SectionScreen
 			// Deferred to Loaded priority because the new cards have no layout until the dock is
 			// attached and measured.
 			if (focus != null)
-				Dispatcher.BeginInvoke(DispatcherPriority.Loaded, (Action)(() => focus.BringIntoView()));
+				Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => focus.BringIntoView());
 			else if (offset > 0)
-				Dispatcher.BeginInvoke(DispatcherPriority.Loaded, (Action)(() => scroll.ScrollToVerticalOffset(offset)));
+				Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => scroll.ScrollToVerticalOffset(offset));
 		}
 
 		var dock = new DockPanel();

@@ -959,7 +959,7 @@ public sealed class MenuController : IMembershipApi, IOptionStopApi
         }
         // Writes to one item are spaced by MenuMembership.WriteDelay, which works from the last
         // successful write time.
-        var delay = MenuMembership.WriteDelay(_lastMembershipWriteMs.TryGetValue(itemId, out var last) ? last : (long?)null, NowMs);
+        var delay = MenuMembership.WriteDelay(_lastMembershipWriteMs.TryGetValue(itemId, out var last) ? last : null, NowMs);
         if (delay > 0) await Task.Delay(TimeSpan.FromMilliseconds(delay));
         (IReadOnlyDictionary<string, double>, IReadOnlyDictionary<string, double?>) written;
         try {
@@ -1138,7 +1138,7 @@ public sealed class MenuController : IMembershipApi, IOptionStopApi
                     case MenuOutbox.Verdict.Write: {
                         // The same spacing is applied as for live writes, so a queued change
                         // cannot crowd a recent write for the same item.
-                        var delay = MenuMembership.WriteDelay(_lastMembershipWriteMs.TryGetValue(q.ItemId, out var last) ? last : (long?)null, NowMs);
+                        var delay = MenuMembership.WriteDelay(_lastMembershipWriteMs.TryGetValue(q.ItemId, out var last) ? last : null, NowMs);
                         if (delay > 0) await Task.Delay(TimeSpan.FromMilliseconds(delay));
                         try {
                             await MembershipWriter.WriteAsync(this, q.ItemId, fresh.CategoryId, fresh.LocationId, fresh.Member, fresh.RestorePrice, S.Life);
@@ -1624,7 +1624,7 @@ public sealed class MenuController : IMembershipApi, IOptionStopApi
             if (edit.HasPrice) {
                 // A price write too soon after the previous one waits for the delay from
                 // MenuQuick.PriceWriteDelay.
-                var delay = MenuQuick.PriceWriteDelay(_lastPriceWriteMs.TryGetValue(dish.Id, out var last) ? last : (long?)null, NowMs);
+                var delay = MenuQuick.PriceWriteDelay(_lastPriceWriteMs.TryGetValue(dish.Id, out var last) ? last : null, NowMs);
                 if (delay > 0) {
                     await Task.Delay(TimeSpan.FromMilliseconds(delay));
                     // The overlay is extended by five minutes after the wait, so it does not

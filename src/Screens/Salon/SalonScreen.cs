@@ -325,7 +325,7 @@ public sealed class SalonScreen : UserControl
     private UIElement BusyCard(Reservation r)
     {
         var muted = (Brush)FindResource("Garvora.Brand.TextMuted.Brush");
-        var card = new Border
+        return new Border
         {
             Margin = new Thickness(0, 3, 0, 3),
             CornerRadius = new CornerRadius(10),
@@ -333,7 +333,6 @@ public sealed class SalonScreen : UserControl
             Background = Ux.Argb(0xFF808080, 0.1),
             Child = CardBody(r, muted, VerticalStrings.DoctorBusy, muted, null),
         };
-        return card;
     }
 
     private async Task OpenAsync(Reservation r)

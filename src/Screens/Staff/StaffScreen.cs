@@ -495,7 +495,7 @@ public sealed class StaffScreen : SectionScreen
     internal static UIElement Avatar(StaffEmployee e, double size)
     {
         Brush bg = ParseHex(e.Color) ?? Ux.Rgb(0xE0F2FE);
-        var circle = new Border
+        return new Border
         {
             Width = size,
             Height = size,
@@ -512,7 +512,6 @@ public sealed class StaffScreen : SectionScreen
                 VerticalAlignment = VerticalAlignment.Center,
             },
         };
-        return circle;
     }
 
     /// <summary>RGB/ARGB-hex → кисть; мусор/не-hex — null (фолбэк).</summary>

@@ -110,7 +110,7 @@ public sealed class ShiftTasksScreen : Sections.SectionScreen
 		return null;
 	}
 
-	private void OnLocations() => Dispatcher.BeginInvoke((Action)(() =>
+	private void OnLocations() => Dispatcher.BeginInvoke(() =>
 	{
 		var wasEmpty = _c.LocationId is null;
 		_c.SetLocations(Session.Locations);
@@ -119,7 +119,7 @@ public sealed class ShiftTasksScreen : Sections.SectionScreen
 		{
 			_ = Guard(_c.RefreshAsync(Session.Life));
 		}
-	}));
+	});
 
 	private void QueueRender()
 	{
@@ -129,11 +129,11 @@ public sealed class ShiftTasksScreen : Sections.SectionScreen
 		}
 
 		_queued = true;
-		Dispatcher.BeginInvoke((Action)(() =>
+		Dispatcher.BeginInvoke(() =>
 		{
 			_queued = false;
 			Render();
-		}));
+		});
 	}
 
 	private void RenderActions()
@@ -598,10 +598,10 @@ public sealed class ShiftTasksScreen : Sections.SectionScreen
 		_quickAddBtn.IsEnabled = _quickAdd.Text.Trim().Length > 0;
 	}
 
-	private void OnNotice(ShiftNotice n) => Dispatcher.BeginInvoke((Action)(() =>
+	private void OnNotice(ShiftNotice n) => Dispatcher.BeginInvoke(() =>
 	{
 		Toast(NoticeText(n, Session.SyncStatus.Strings));
-	}));
+	});
 
 	private void OnUnloaded(object sender, RoutedEventArgs e)
 	{

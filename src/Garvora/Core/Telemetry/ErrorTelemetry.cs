@@ -64,7 +64,7 @@ public sealed class ErrorTelemetry(
         try
         {
             JsonArray crumbs;
-            lock (_breadcrumbs) crumbs = new JsonArray(_breadcrumbs.Select(b => (JsonNode)b.DeepClone()).ToArray());
+            lock (_breadcrumbs) crumbs = new JsonArray(_breadcrumbs.Select(b => b.DeepClone()).ToArray());
             var id = Guid.NewGuid().ToString("N");
             var report = new JsonObject
             {

@@ -260,7 +260,7 @@ public sealed class AccountView : UserControl, IRefreshable
                 Content = label,
                 GroupName = "contour",
                 IsChecked = prefs.Mode == mode,
-                MinHeight = 48,
+                MinHeight = Ux.Touch,
                 VerticalContentAlignment = System.Windows.VerticalAlignment.Center,
             }.TestId(id);
             button.Checked += (_, _) =>

@@ -345,7 +345,7 @@ public sealed class HomeScreen : UserControl
             // Hidden elements with no button inside are left out of the menu.
             if (FindButton(element) is not { } button) continue;
             // The menu item takes its label and test id from the button's automation name and id.
-            MenuItem item = new() { Header = AutomationProperties.GetName(button), MinHeight = 48 };
+            MenuItem item = new() { Header = AutomationProperties.GetName(button), MinHeight = Ux.Touch };
             string? id = AutomationProperties.GetAutomationId(button);
             if (!string.IsNullOrEmpty(id)) item.TestId(id);
             // Raising Click on the original button runs that button's own handlers, so the menu
@@ -418,7 +418,7 @@ public sealed class HomeScreen : UserControl
             MenuItem item = new()
             {
                 Header    = loc.DisplayName + (loc.Active ? "" : " (" + BusinessStrings.Archived + ")"),
-                MinHeight = 48,
+                MinHeight = Ux.Touch,
                 IsChecked = loc.Id == Session.Selected?.Id,
             };
             // Only asks the session to switch; the strip itself is not redrawn here.

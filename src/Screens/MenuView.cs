@@ -1250,7 +1250,7 @@ public sealed class MenuView : UserControl, IRefreshable
             Content = content,
             Template = template,
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
-            Cursor = System.Windows.Input.Cursors.Hand, MinHeight = 48,
+            Cursor = System.Windows.Input.Cursors.Hand, MinHeight = Ux.Touch,
             VerticalContentAlignment = VerticalAlignment.Center,
         };
         // Named for screen readers; an empty name reads as a dash.
@@ -1264,7 +1264,7 @@ public sealed class MenuView : UserControl, IRefreshable
     private static MenuItem Item(string header, Action onClick)
     {
         // The 48-unit height gives menu entries the same touch target as row surfaces.
-        var item = new MenuItem { Header = header, MinHeight = 48 };
+        var item = new MenuItem { Header = header, MinHeight = Ux.Touch };
         item.Click += (_, _) => onClick();
         return item;
     }

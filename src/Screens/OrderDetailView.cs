@@ -608,7 +608,7 @@ public sealed class OrderDetailView : UserControl
             var more = Ux.IconButton("\uE712", OrdersStrings.MoreActions, "item-more", () => { });
             more.IsEnabled = enabled;
             var menu = new ContextMenu();
-            var unclear = new MenuItem { Header = OrdersStrings.StepBackAction, MinHeight = 48 };
+            var unclear = new MenuItem { Header = OrdersStrings.StepBackAction, MinHeight = Ux.Touch };
             unclear.TestId("item-step-back");
             unclear.Click += (_, _) => _ = M.ChangeItemStatusAsync(live, item.LineId, back);
             menu.Items.Add(unclear);
@@ -782,7 +782,7 @@ public sealed class OrderDetailView : UserControl
             var menu = new ContextMenu();
             foreach (var opt in roster)
             {
-                var item = new MenuItem { Header = opt.Name, MinHeight = 48, IsEnabled = opt.Sub != assignedSub };
+                var item = new MenuItem { Header = opt.Name, MinHeight = Ux.Touch, IsEnabled = opt.Sub != assignedSub };
                 item.TestId($"order-courier-option-{opt.Sub}");
                 item.Click += (_, _) => _ = M.AssignCourierAsync(live, opt.Sub, opt.Name,
                     assignedSub is not null);
@@ -947,7 +947,7 @@ public sealed class OrderDetailView : UserControl
                 Content = OwnerLifecycleText.Reason(M.Strings, r),
                 GroupName = "order-return-reason",
                 IsChecked = r == reason,
-                MinHeight = 48, VerticalContentAlignment = VerticalAlignment.Center,
+                MinHeight = Ux.Touch, VerticalContentAlignment = VerticalAlignment.Center,
             };
             rb.TestId($"order-return-reason-{r}");
             var captured = r;

@@ -118,7 +118,7 @@ public sealed class ConsultantScreen : SectionScreen, IHolder
             AcceptsReturn = false,
             TextWrapping = TextWrapping.Wrap,
             MaxLines = 3,
-            MinHeight = 48,
+            MinHeight = Ux.Touch,
             Padding = new Thickness(8, 6, 8, 6),
             VerticalContentAlignment = VerticalAlignment.Center,
         }.TestId("consultant-input");
@@ -278,7 +278,7 @@ public sealed class ConsultantScreen : SectionScreen, IHolder
             var item = new MenuItem
             {
                 Header = ConsultantText.ScopeLabel(collection, _texts),
-                MinHeight = 48,
+                MinHeight = Ux.Touch,
                 IsChecked = collection.Id == _host.Selected,
             };
             item.Click += (_, _) => _host.Select(collection.Id);

@@ -449,7 +449,7 @@ internal sealed class ApproveDevicePanel : UserControl
                 GroupName = "connect-as",
                 IsChecked = _choice == as_,
                 IsEnabled = allowed && !_busy,
-                MinHeight = 48,
+                MinHeight = Ux.Touch,
                 VerticalContentAlignment = VerticalAlignment.Center,
             }.TestId("connect-device-as-" + as_);
             radio.Checked += (_, _) => { _choice = as_; Render(); };

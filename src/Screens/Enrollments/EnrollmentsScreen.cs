@@ -218,7 +218,7 @@ public sealed class EnrollmentsScreen : Sections.SectionScreen
 			var attention = ui.AttentionCount > 0
 				? Ux.Pill(EnrollmentsStrings.Attention(ui.AttentionCount), AttentionArgb, "enrollments-attention")
 				: (UIElement)Ux.Group("enrollments-attention", new Border());
-			var only = new CheckBox { Content = EnrollmentsStrings.OnlyAttention, IsChecked = ui.OnlyAttention, MinHeight = 48, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+			var only = new CheckBox { Content = EnrollmentsStrings.OnlyAttention, IsChecked = ui.OnlyAttention, MinHeight = Ux.Touch, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
 			only.TestId("enrollments-only-attention");
 			// Click fires after the toggle, so IsChecked already holds the new value.
 			only.Click += (_, _) => _c.SetOnlyAttention(only.IsChecked == true);

@@ -70,7 +70,7 @@ public sealed class LeadsScreen : SectionScreen
                 (UIElement)Ux.Chip(l.DisplayName, ui.LocationId == l.Id, "leads-location-" + l.Id, () => _c.SelectAsync(l.Id)))]));
         var channels = Ux.Wrap([.. Channels.Select(ch =>
             (UIElement)Ux.Chip(ch.Label(), ui.Channel == ch.Channel, "leads-channel-" + (ch.Channel ?? "all"), () => _c.SetChannel(ch.Channel)))]);
-        var onlyOpen = new CheckBox { Content = LeadsStrings.OnlyOpen, IsChecked = ui.OnlyOpen, MinHeight = 48, VerticalContentAlignment = VerticalAlignment.Center }
+        var onlyOpen = new CheckBox { Content = LeadsStrings.OnlyOpen, IsChecked = ui.OnlyOpen, MinHeight = Ux.Touch, VerticalContentAlignment = VerticalAlignment.Center }
             .TestId("leads-only-open");
         onlyOpen.Click += (_, _) => _c.SetOnlyOpen(onlyOpen.IsChecked == true);
         channels.Children.Add(onlyOpen);

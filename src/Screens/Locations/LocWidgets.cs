@@ -202,7 +202,7 @@ internal static partial class LocWidgets
             ContextMenu menu = new();
             foreach (string key in hidden)
             {
-                MenuItem item = new() { Header = PlatformLabel(key), MinHeight = 48 };
+                MenuItem item = new() { Header = PlatformLabel(key), MinHeight = Ux.Touch };
                 item.Click += (_, _) =>
                 {
                     added.Add(key);

@@ -55,7 +55,7 @@ internal sealed partial class PhotoEnhanceScreen
             var go = Ux.Button(u.Applying ? _s.Loading : ActionLabel(p.Action, f), PhotoEnhanceContract.Element.Action(p.Action), () => RunPrimary(p),
                 ButtonKind.Primary, !p.Disabled && !u.Applying && !u.Starting);
             go.MinWidth = 200;
-            go.MinHeight = 48;
+            go.MinHeight = Ux.Touch;
             primary.Children.Add(go);
         }
         else if (f.Model.State == "starting")

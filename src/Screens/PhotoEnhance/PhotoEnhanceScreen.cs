@@ -873,7 +873,7 @@ internal sealed partial class PhotoEnhanceScreen
             big.HorizontalAlignment = HorizontalAlignment.Stretch;
             big.HorizontalContentAlignment = HorizontalAlignment.Left;
             big.FontWeight = FontWeights.SemiBold;
-            big.MinHeight = 48;
+            big.MinHeight = Ux.Touch;
             big.Margin = new Thickness(0, 6, 0, 8);
             panel.Children.Add(big);
         }

@@ -145,7 +145,7 @@ public sealed class ReservationsScreen : SectionScreen
       {
         Content = ReservationsStrings.ShowFinished,
         IsChecked = ui.ShowFinished,
-        MinHeight = 48,
+        MinHeight = Ux.Touch,
         VerticalContentAlignment = VerticalAlignment.Center,
       }.TestId("reservations-show-finished");
       showFinished.Click += (_, _) => _c.SetShowFinished(showFinished.IsChecked == true);

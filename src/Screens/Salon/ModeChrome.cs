@@ -24,7 +24,7 @@ internal static class ModeChrome
         foreach (LocationInfo loc in session.Locations)
         {
             LocationInfo location = loc;
-            MenuItem item = new() { Header = location.DisplayName, MinHeight = 48, IsChecked = location.Id == session.Selected?.Id };
+            MenuItem item = new() { Header = location.DisplayName, MinHeight = Ux.Touch, IsChecked = location.Id == session.Selected?.Id };
             item.Click += (_, _) => session.SelectLocation(location);
             menu.Items.Add(item);
         }
@@ -40,22 +40,22 @@ internal static class ModeChrome
         ContextMenu menu = new();
         foreach ((string label, Action onClick) in items)
         {
-            MenuItem item = new() { Header = label, MinHeight = 48 };
+            MenuItem item = new() { Header = label, MinHeight = Ux.Touch };
             item.Click += (_, _) => onClick();
             menu.Items.Add(item);
         }
 
-        MenuItem scannerClaims = new() { Header = ConnectDeviceStrings.PageTitle, MinHeight = 48 };
+        MenuItem scannerClaims = new() { Header = ConnectDeviceStrings.PageTitle, MinHeight = Ux.Touch };
         scannerClaims.Click += (_, _) => window.Push(new ConnectDeviceScreen(window, session), "connect-device");
         menu.Items.Add(scannerClaims);
 
-        MenuItem modeSwitch = new() { Header = BusinessStrings.ModeSwitchMode, MinHeight = 48 };
+        MenuItem modeSwitch = new() { Header = BusinessStrings.ModeSwitchMode, MinHeight = Ux.Touch };
         modeSwitch.Click += (_, _) => window.SwitchModeAsync();
         menu.Items.Add(modeSwitch);
 
         menu.Items.Add(new Separator());
 
-        MenuItem exit = new() { Header = BusinessStrings.SignOut, MinHeight = 48 };
+        MenuItem exit = new() { Header = BusinessStrings.SignOut, MinHeight = Ux.Touch };
         exit.Click += (_, _) => window.SignOutAsync();
         menu.Items.Add(exit);
 

@@ -201,7 +201,7 @@ internal static class SalonDialogs
         {
           Content = VerticalStrings.SalonActiveLabel,
           IsChecked = specialist.IsActive,
-          MinHeight = 48,
+          MinHeight = Ux.Touch,
           VerticalContentAlignment = VerticalAlignment.Center,
           Margin = new Thickness(8, 0, 4, 0)
         };

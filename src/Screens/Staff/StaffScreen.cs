@@ -342,7 +342,7 @@ public sealed class StaffScreen : SectionScreen
             Padding = new Thickness(16, 10, 16, 10),
             Child = content,
             BorderThickness = new Thickness(0, 0, 0, 1),
-            MinHeight = 48,
+            MinHeight = Ux.Touch,
         };
         card.SetResourceReference(
             Border.BorderBrushProperty,

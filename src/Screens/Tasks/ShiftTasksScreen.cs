@@ -264,7 +264,7 @@ public sealed class ShiftTasksScreen : Sections.SectionScreen
 	}
 
 	private UIElement TaskRow(ShiftTask task)    {
-		var check = new CheckBox { IsChecked = task.IsDone, VerticalAlignment = VerticalAlignment.Center, MinWidth = 48, MinHeight = 48, Margin = new Thickness(4, 0, 0, 0) };
+		var check = new CheckBox { IsChecked = task.IsDone, VerticalAlignment = VerticalAlignment.Center, MinWidth = Ux.Touch, MinHeight = Ux.Touch, Margin = new Thickness(4, 0, 0, 0) };
 		AutomationProperties.SetAutomationId(check, "task-check-" + task.Id);
 		AutomationProperties.SetName(check, task.Title);
 		check.Click += (_, _) => _ = Guard(_c.ToggleDoneAsync(task, Session.Life));
@@ -311,12 +311,12 @@ public sealed class ShiftTasksScreen : Sections.SectionScreen
 		void Move(string status) => _ = Guard(_c.UpdateAsync(task.Id, status: status, cancellationToken: Session.Life));
 		foreach (var status in ShiftTasksLogic.RowMoves(task))
 		{
-			var item = new MenuItem { Header = MoveLabel(status), MinHeight = 48 };
+			var item = new MenuItem { Header = MoveLabel(status), MinHeight = Ux.Touch };
 			item.Click += (_, _) => Move(status);
 			menu.Items.Add(item);
 		}
 
-		var remove = new MenuItem { Header = BusinessStrings.Delete, MinHeight = 48 };
+		var remove = new MenuItem { Header = BusinessStrings.Delete, MinHeight = Ux.Touch };
 		remove.SetResourceReference(Control.ForegroundProperty, "Garvora.Brand.Danger.Brush");
 		remove.Click += (_, _) => _ = Guard(_c.DeleteAsync(task.Id, Session.Life));
 		menu.Items.Add(remove);
@@ -476,7 +476,7 @@ public sealed class ShiftTasksScreen : Sections.SectionScreen
 			var item = new MenuItem
 			{
 				Header = location.DisplayName + (location.Active ? "" : " (" + BusinessStrings.Archived + ")"),
-				MinHeight = 48,
+				MinHeight = Ux.Touch,
 				IsChecked = location.Id == _c.LocationId
 			};
 			item.Click += (_, _) => _ = Guard(_c.SetLocationAsync(l.Id, Session.Life));
@@ -550,7 +550,7 @@ public sealed class ShiftTasksScreen : Sections.SectionScreen
 			Template = template,
 			HorizontalContentAlignment = HorizontalAlignment.Stretch,
 			Cursor = Cursors.Hand,
-			MinHeight = 48,
+			MinHeight = Ux.Touch,
 			Padding = new Thickness(0),
 			Background = Brushes.Transparent,
 			BorderThickness = new Thickness(0),

@@ -598,10 +598,9 @@ public sealed class BusinessWindow : Window
         if (url is not null) External.Open(url);
     }
 
-    /// <summary>Гостевой чат — во вкладке домна «ЧАТЫ» отсека компании (Еженедельный маршрут 24.07,
-    /// этап 3) — внутри коробки
+    /// <summary>Гостевой чат — во вкладке домна «ЧАТЫ» отсека компании — внутри коробки
     /// режима, как переписка 3.3: в окне другого отсека чатов — push. Смена
-    /// компании по открытию — в той же функции (решение 24.07).</summary>
+    /// компании по открытию — в той же функции.</summary>
     private void OpenPendingGuest()
     {
         if (!_pendingGuest || _session is not { } s || _signIn is not null || _prefs.Mode is not { } mode)

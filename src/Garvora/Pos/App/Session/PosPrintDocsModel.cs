@@ -143,7 +143,7 @@ public sealed partial class PosPrintDocsModel
         PaperDraft = paper, Banner = null, BannerText = null
     });
 
-    // ---- v2 print control (H-2) ----
+    // ---- v2 print control ----
 
     public IReadOnlySet<string> V2Caps() =>
         _ui.Kind is string kind ? Catalog.V2.Def(kind).Caps : new HashSet<string>();
@@ -308,7 +308,7 @@ public sealed partial class PosPrintDocsModel
 
     public string? FontPartValue(string part) => Effective()?.Font.Part(part);
 
-    // ---- Web — QR / barcode (H-2b) ----
+    // ---- Web — QR / barcode ----
 
     public IReadOnlyList<PrintCode> Codes() =>
         _ui.Draft.V2.Codes ?? Effective()?.V2Fields.Codes ?? Array.Empty<PrintCode>();
@@ -320,7 +320,7 @@ public sealed partial class PosPrintDocsModel
         EditV2(v => v with { Codes = codes });
 
     /// <summary>Error for one code value (or null) — the single validator
-    /// (TemplateTags, H-2c).</summary>
+    /// (TemplateTags).</summary>
     public static string? CodeError(PrintCode c) =>
         PosPrintDocsV2.CodeTemplateError(c.Kind, c.Value);
 

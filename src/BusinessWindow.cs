@@ -705,7 +705,7 @@ public sealed class BusinessWindow : Window
         DockPanel.SetDock(bar, Dock.Top);
         host.Children.Add(bar);
         host.Children.Add(signIn);
-        _log.Info("session", "вход отвергнут посреди работы — вход поверх экрана (EM-62c)");
+        _log.Info("session", "вход отвергнут посреди работы — вход поверх экрана");
         // Pushed rather than navigated, so the screen underneath and its input survive.
         Push(host, "sign-in-reauth");
     }

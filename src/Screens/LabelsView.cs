@@ -237,9 +237,12 @@ public sealed class LabelsView : UserControl, IRefreshable
             gen.Content = ml.AiGenerating;
             iconErr.Visibility = Visibility.Collapsed;
 
-            // Generation, download and upload all use S.Life, so closing the session cancels them.
-            // Cancellation is not caught here.
-            var result = await S.Images.GenerateLabelIconAsync(nameField.Base, descField.Base, ct: S.Life);
+            // Generation, download and upload all use S.Life, so closing the session cancels them,
+            // and a cancellation ends the handler quietly. A failed call reads as a failed generation.
+            AiImageResult result;
+            try { result = await S.Images.GenerateLabelIconAsync(nameField.Base, descField.Base, ct: S.Life); }
+            catch (OperationCanceledException) { return; }
+            catch (Exception e) { result = new AiImageResult.Failed("network", ReadFailures.Text(e)); }
             switch (result)
             {
                 case AiImageResult.Done done:
@@ -256,6 +259,7 @@ public sealed class LabelsView : UserControl, IRefreshable
                     {
                         ShowIconError(ml.AiApplyFailed);
                     }
+                    catch (OperationCanceledException) { return; }
 
                     break;
                 case AiImageResult.Failed failed:

@@ -85,6 +85,11 @@ internal sealed partial class DishEditor
     /// </summary>
     private DishProductAttrs _attrs = new("pcs", null, null, null, null, null);
     /// <summary>
+    /// Set while a stored dish's attributes have not loaded and the user has not edited them; a
+    /// save then leaves the stored product as it is.
+    /// </summary>
+    private bool _attrsPending;
+    /// <summary>
     /// Gates both the Save button and the discard prompt, and once set it stops later load results
     /// from overwriting the user's edits.
     /// </summary>
@@ -293,9 +298,9 @@ internal sealed partial class DishEditor
         // A cancelled close or an unnamed draft saves nothing.
         if (!saved || dish == null || string.IsNullOrWhiteSpace(dish.Name)) return;
 
-        // When dishes are products, the attributes are saved first; only the result of
+        // When dishes are products, known attributes are saved first; only the result of
         // SaveDishAsync decides whether the editor reopens.
-        if (_menu.DishesAreProducts)
+        if (_menu.DishesAreProducts && !_attrsPending)
             await _menu.SaveDishProductAsync(dish, _attrs);
         SignalResult result = await _menu.SaveDishAsync(_original, dish, _categoryId);
         if (result.Success) return;
@@ -309,6 +314,7 @@ internal sealed partial class DishEditor
         DishEditor retry = new(_home, _menu, _anchor, _categoryId, _itemId)
         {
             _localPhoto = _localPhoto,
+            _attrsPending = _attrsPending,
             _saveErrorText = CatalogPatchText.Fill(text.NotSaved,
                 ("name", Localize.Localized(dish.Name, dish.NameTranslations, Locale)),
                 ("reason", reason)),
@@ -324,6 +330,7 @@ internal sealed partial class DishEditor
     /// </summary>
     private async Task LoadAsync(string itemId)
     {
+        _attrsPending = true;
         try
         {
             await S.Menu.LoadDishAsync(itemId, _menu.FindDish(itemId), d => _home.Dispatcher.Invoke(() =>
@@ -342,12 +349,15 @@ internal sealed partial class DishEditor
                 RenderTab();
             }), S.Life);
 
-            // Attributes load after the dish and are dropped if editing has started; only the
-            // Stock tab shows them, so only that tab is rerendered.
+            // Attributes load after the dish and are dropped if the stock fields were edited
+            // meanwhile; a failed load keeps them pending. Only the Stock tab shows them, so only
+            // that tab is rerendered.
             if (_menu.DishesAreProducts
-                && await _menu.LoadDishProductAttrsAsync(itemId) is { } attrs
-                && !_dirty)
+                && await _menu.LoadDishProductAttrsAsync(itemId) is var attrs
+                && _attrsPending)
             {
+                _attrsPending = false;
+                if (attrs is null) return;
                 _attrs = attrs;
                 if (_tabs != null && Current == Tab.Stock) RenderTab();
             }
@@ -470,6 +480,7 @@ internal sealed partial class DishEditor
     private void SetAttrs(DishProductAttrs attrs, bool rerender = false)
     {
         _attrs = attrs;
+        _attrsPending = false;
         _dirty = true;
         UpdateChrome();
         if (rerender) RenderTab();

@@ -667,13 +667,15 @@ public sealed class MenuController : IMembershipApi, IOptionStopApi
         }
     }
     /// <summary>
-    /// Any failure other than cancellation yields null.
+    /// Null when the dish is no product yet. A failure is shown as a toast prefixed with the stock
+    /// tab title and thrown on, so the editor does not take it for a dish without attributes.
     /// </summary>
     public async Task<DishProductAttrs?> LoadDishProductAttrsAsync(string itemId) {
         try {
             return await S.Menu.LoadDishProductAttrsAsync(itemId, S.Life);
         } catch (Exception ex) when (ex is not OperationCanceledException) {
-            return null;
+            _home.Toast(BusinessStrings.TabStock + ": " + ReadFailures.Text(ex));
+            throw;
         }
     }
     /// <summary>

@@ -52,13 +52,15 @@ public sealed partial class PosPrintDocsModel
         // when the user typed.
         var ch = _ui.Channel;
         // With no channel selected, this writes the shared Header or Footer. Otherwise it rewrites
-        // only the ByChannel entry whose key matches and keeps the other half of that block
-        // unchanged. A null text skips Clip and clears the field.
+        // only the ByChannel entry whose key matches, adding an empty one first when the draft has
+        // none for that channel, and keeps the other half of that block unchanged. A null text
+        // skips Clip and clears the field.
         Edit(d => ch is null
             ? (footer ? d with { Footer = text } : d with { Header = text })
             : d with
             {
-                ByChannel = (d.ByChannel ?? []).Select(p => p.Key == ch
+                ByChannel = ((d.ByChannel ?? []).Any(p => p.Key == ch) ? d.ByChannel!
+                    : [.. d.ByChannel ?? [], new(ch, new PrintDocTextBlock())]).Select(p => p.Key == ch
                     ? new KeyValuePair<string, PrintDocTextBlock>(p.Key, p.Value with
                     {
                         Header = footer ? p.Value.Header : text,
